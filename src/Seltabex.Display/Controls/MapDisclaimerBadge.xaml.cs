@@ -1,0 +1,9 @@
+namespace Seltabex.Display.Controls;
+
+public partial class MapDisclaimerBadge : ContentView
+{
+    public MapDisclaimerBadge()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Seltabex.Display.Core;
+
+public static class PerfLog
+{
+	public static void Info(string message) { }
+}

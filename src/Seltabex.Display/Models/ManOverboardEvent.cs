@@ -1,0 +1,10 @@
+namespace Seltabex.Display.Models;
+
+public sealed class ManOverboardEvent
+{
+    public DateTime DeclaredUtc { get; set; }
+    public double? Latitude { get; set; }
+    public double? Longitude { get; set; }
+
+    public string? DeclaredBy { get; set; }
+}

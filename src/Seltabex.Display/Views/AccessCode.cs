@@ -1,0 +1,8 @@
+namespace Seltabex.Display.Views;
+
+public enum AccessCodeOutcome
+{
+    Ok,
+    Remote,
+    Cancelled,
+}

@@ -1,0 +1,3 @@
+namespace Seltabex.Display.Views;
+
+internal enum StepRole { Trigger, Condition, Action, SceneAction }

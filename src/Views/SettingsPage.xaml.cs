@@ -1,0 +1,7 @@
+using Microsoft.Maui.Controls;
+
+namespace Seltabex.Display.Pages;
+
+public partial class SettingsPage : ContentView
+{
+}

@@ -1,0 +1,5 @@
+namespace Seltabex.Display.Views;
+
+public partial class WeatherDayDetailPage : ContentPage
+{
+}
