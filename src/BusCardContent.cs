@@ -13,7 +13,7 @@ namespace Seltabex.Display.Controls;
 /// When true, row labels are drawn as separate pills rather than one line.
 /// </param>
 public sealed record BusCardContent(
-    BusCardHero Hero,
+    BusCardHero? Hero,
     IReadOnlyList<BusCardRow> Rows,
     string? Badge = null,
     bool Pills = false);

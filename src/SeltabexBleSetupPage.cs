@@ -1474,6 +1474,34 @@ public sealed partial class SeltabexBleSetupPage : ContentPage
         if (fejl == null) ShowActivated(); else ShowActivate(fejl);
     }
 
+    /// <summary>
+    /// Aktiverer med den givne vej (nøglen er den valgte licens, først ingen). Passer flere licenser,
+    /// vælger brugeren. Giver fejlen at vise, eller <see langword="null"/> når boksen er aktiveret.
+    /// </summary>
+    private async Task<string?> ActivateOverBleAsync(Func<string?, Task<ActivateLicenseResult?>> activate)
+    {
+        ActivateLicenseResult? result;
+        try
+        {
+            result = await activate(null);
+            if (result is { NeedsSelection: true })
+            {
+                var picked = await DisplayActionSheet(Strings.Get("License_ChooseInstallation"),
+                    Strings.Get("Common_Cancel"), null, result.Choices!.Select(c => c.Label).ToArray());
+                var chosen = result.Choices!.FirstOrDefault(c => c.Label == picked);
+                if (chosen is null) return result.Message;
+                result = await activate(chosen.LicenseKey);
+            }
+        }
+        catch (Exception ex)
+        {
+            DebugLog.Write("SELTABEX-BLE", $"aktivering fejlede: {ex.Message}");
+            return Strings.Get("BleSetup_Lost");
+        }
+        if (result is { Success: true }) return null;
+        return string.IsNullOrWhiteSpace(result?.Message) ? Strings.Get("Main_ActivationFailed") : result.Message;
+    }
+
     private void ShowActivated()
     {
         _step = 3;

@@ -26,7 +26,7 @@ public partial class PositionInstrumentCard : IInstrumentCard
             var apiClient = IPlatformApplication.Current?.Services.GetService<Services.IApiClient>();
             if (apiClient != null)
             {
-                _map = new MapInstrumentCard(apiClient, compact: true);
+                _map = new MapInstrumentCard(apiClient, embedded: true);
                 MapHost.Content = _map;
                 if (_lastStore != null)
                     _map.Refresh(_lastStore);

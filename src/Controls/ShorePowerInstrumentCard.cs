@@ -139,6 +139,22 @@ public partial class ShorePowerInstrumentCard : ContentView, IInstrumentCard
             string.Join(" · ", parts.Where(s => s is not null)) is { Length: > 0 } line ? line : null);
     }
 
+    // The large layout's gauge runs from 0 to the breaker limit; its scale and
+    // bands are only rebuilt when the limit changes.
+    private void UpdateGauge(ShorePowerInfo? sp, double limit)
+    {
+        if (limit != _gaugeLimit)
+        {
+            _gaugeLimit = limit;
+            Gauge.MaxValue = limit;
+            Gauge.MajorStep = limit > 20 ? 10 : 5;
+            Gauge.MinorStep = limit > 20 ? 5 : 1;
+            Gauge.Zones = [new GaugeZone(limit * 0.7, limit * 0.9, InstrumentZones.Warn), new GaugeZone(limit * 0.9, limit * 10, InstrumentZones.Alarm)];
+        }
+        Gauge.HasValue = sp?.CurrentA is not null;
+        Gauge.Value = sp?.CurrentA ?? 0;
+    }
+
     private async void OnBreakerTapped(object? sender, TappedEventArgs e)
     {
         try

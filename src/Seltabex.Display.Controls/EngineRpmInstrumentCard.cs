@@ -47,7 +47,7 @@ public partial class EngineRpmInstrumentCard : ContentView, IInstrumentCard, ISo
         }
         var rows = engines.Count == 0
             ? new[] { (Name: "Motor", Value: "--") }
-            : engines.Select(e => (Name: store.FindSensorName("engine", e.Instance.ToString()) ?? (store.Engines.Count > 1 ? $"Motor {e.Instance + 1}" : "Motor"), Value: e.Rapid?.Rpm?.ToString("0") ?? "--")).ToArray();
+            : engines.Select(e => (Name: store.FindSensorName("engine", e.Instance.ToString()) ?? (store.Engines.Count > 1 ? $"Motor {e.Instance + 1}" : "Motor"), Value: e.Rapid?.Rpm.ToString("0") ?? "--")).ToArray();
         if (engines.Count > 0 && EngineGaugeStrip.Fits(engines.Count, narrow))
         {
             // Shared max per card: two motors that look 500 rpm apart as text

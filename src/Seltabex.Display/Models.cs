@@ -195,6 +195,8 @@ public sealed class DscDistressCall {
     /// <summary>How far off the vessel's position is, when one is known.</summary>
     public double? DistanceNm { get; init; }
     public double? BearingDegrees { get; init; }
+
+    public bool HasPosition => Latitude is not null && Longitude is not null;
 }
 
 /// <summary>One unanswered inbound DSC call.</summary>

@@ -41,7 +41,7 @@ public interface IApiClient
     event EventHandler? BaseUrlChanged;
     string? AccessCodeValue { get; }
     Task<string?> GetAccessBoatNameAsync(CancellationToken ct = default);
-    Task<(string AccountId, string BoatId)?> GetAccessIdentityAsync(CancellationToken ct = default);
+    Task<(string? BoatName, string? DeviceName)?> GetAccessIdentityAsync(CancellationToken ct = default);
     Task<bool?> GetAccessClosedAsync(CancellationToken ct = default);
     Task<AccessCodeCheck> VerifyAccessCodeAsync(string code, CancellationToken ct = default);
     string? LastAccessError { get; }
@@ -65,7 +65,7 @@ public interface IApiClient
     Task<bool> TestRouteWeatherAsync(CancellationToken ct = default);
     Task<RouteForecast?> GetRouteForecastAsync(IReadOnlyList<RouteWaypoint> waypoints, DateTime departureUtc, double? speedKnots, CancellationToken ct = default);
     Task<ManOverboardEvent?> GetManOverboardAsync(CancellationToken ct = default);
-    Task<bool> DeclareManOverboardAsync(double? latitude, double? longitude, string declaredBy, CancellationToken ct = default);
+    Task<bool> DeclareManOverboardAsync(double? latitude, double? longitude, string source, CancellationToken ct = default);
     Task<bool> ClearManOverboardAsync(CancellationToken ct = default);
     Task<List<SwitchButtonInfo>?> GetSwitchButtonsAsync(CancellationToken ct = default);
     Task<List<SwitchButtonInfo>?> SaveSwitchButtonsAsync(IReadOnlyList<SwitchButtonInfo> buttons, CancellationToken ct = default);
@@ -86,7 +86,7 @@ public interface IApiClient
     Task<(byte[] Data, string FileName)?> DownloadRoutePlanGpxAsync(string id, CancellationToken ct = default);
     Task<byte[]?> GetMarinaPhotoAsync(string marinaId, CancellationToken ct = default);
     Task<byte[]?> GetMarinaGalleryImageAsync(int photoId, CancellationToken ct = default);
-    Task<(bool Ok, string? Fejl)> UploadMarinaPhotoAsync(string marinaId, Stream indhold, string contentType, string? caption, CancellationToken ct = default);
+    Task<(bool Ok, string? Besked)> UploadMarinaPhotoAsync(string marinaId, Stream indhold, string contentType, string? caption, CancellationToken ct = default);
     Task<WifiStatus?> GetWifiStatusAsync(CancellationToken ct = default);
     Task<CellularInfo?> GetCellularAsync(CancellationToken ct = default);
     Task<Nmea2000BusStatus?> GetNmea2000BusStatusAsync(CancellationToken ct = default);
@@ -108,7 +108,7 @@ public interface IApiClient
     Task<List<PlaceHit>?> SearchPlacesAsync(string query, double? nearLat, double? nearLon, CancellationToken ct = default);
     Task<AutoRouteStatus?> GetAutoRouteStatusAsync(double? lat = null, double? lon = null, CancellationToken ct = default);
     Task<List<RouteWarning>?> CheckRouteAsync(IReadOnlyList<RouteWaypoint> waypoints, double minDepth, double draft, CancellationToken ct = default);
-    Task<List<bool>?> OnIslandAsync(double lat, double lon, IReadOnlyList<(double Lat, double Lon)> punkter, CancellationToken ct = default);
+    Task<List<bool>?> OnIslandAsync(double lat, double lon, IReadOnlyList<(double lat, double lon)> punkter, CancellationToken ct = default);
     Task<AutoRouteJobStart?> StartAutoRouteJobAsync(double fromLat, double fromLon, double toLat, double toLon, double minDepth, double draft, CancellationToken ct = default, double? speedKnots = null);
     Task<AutoRouteJobStatus?> GetAutoRouteJobAsync(string id, CancellationToken ct = default);
     Task CancelAutoRouteJobAsync(string id);
@@ -187,12 +187,12 @@ public interface IApiClient
     Task<bool> DeleteSensorNameAsync(string sensorType, string instanceKey, CancellationToken ct = default);
     Task<List<WifiNetwork>> GetWifiNetworksAsync(CancellationToken ct = default);
     Task<bool> CompleteOnboardingAsync(CancellationToken ct = default);
-    Task<(bool Chartless, bool Closed)?> ClaimOnboardingAsync(string deviceId, CancellationToken ct = default);
+    Task<(bool Granted, bool Completed)?> ClaimOnboardingAsync(string deviceId, CancellationToken ct = default);
     Task ReleaseOnboardingAsync(string deviceId, CancellationToken ct = default);
     Task<LiveShareState?> GetLiveShareAsync(CancellationToken ct = default);
     Task<DepthGridStatusDto?> GetDepthGridStatusAsync(CancellationToken ct = default);
     Task<DepthGridSettingsDto?> SetDepthGridSettingsAsync(DepthGridSettingsDto settings, CancellationToken ct = default);
-    Task<(LiveShareState? State, string? Error)> StartLiveShareAsync(int hours, CancellationToken ct = default);
+    Task<(LiveShareState? State, string? Reason)> StartLiveShareAsync(int hours, CancellationToken ct = default);
     Task<LiveShareState?> StopLiveShareAsync(CancellationToken ct = default);
     Task<AssistantAskResponse?> AskAssistantAsync(object request, CancellationToken ct = default);
     Task<AssistantCreditStatus?> GetAssistantCreditsAsync(string? order = null, CancellationToken ct = default);
@@ -213,10 +213,10 @@ public interface IApiClient
     Task<List<TripSummary>?> GetTripsAsync(CancellationToken ct = default);
     Task<TripSummary?> GetTripAsync(int id, CancellationToken ct = default);
     Task<List<TripPoint>?> GetTripPointsAsync(int id, CancellationToken ct = default);
-    Task<(TripSummary? MergedIntoPrevious, string? Fejl)> MergeTripWithPreviousAsync(int id, CancellationToken ct = default);
+    Task<(TripSummary? Trip, string? Error)> MergeTripWithPreviousAsync(int id, CancellationToken ct = default);
     Task<List<TripPhoto>?> GetTripPhotosAsync(int id, CancellationToken ct = default);
     Task<byte[]?> GetTripPhotoBytesAsync(int tripId, int photoId, CancellationToken ct = default);
-    Task<(bool Ok, string? Fejl)> UploadTripPhotoAsync(int tripId, Stream image, string contentType, DateTime? takenUtc, CancellationToken ct = default);
+    Task<(bool Ok, string? Message)> UploadTripPhotoAsync(int tripId, Stream image, string contentType, DateTime? takenUtc = null, CancellationToken ct = default);
     Task<bool> DeleteTripPhotoAsync(int tripId, int photoId, CancellationToken ct = default);
     Task<bool> SetTankCapacityAsync(string instanceKey, double? capacityLitres, CancellationToken ct = default);
     Task<List<BatteryPeriodStats>> GetBatteryHistoryHourlyAsync(string key, DateTime fromUtc, DateTime toUtc, CancellationToken ct = default);
@@ -229,7 +229,7 @@ public interface IApiClient
     Task<bool> SetTripVoyageAsync(int id, long? voyageId, CancellationToken ct = default);
     Task<bool> EndOpenTripAsync(CancellationToken ct = default);
     Task<List<Voyage>?> GetVoyagesAsync(CancellationToken ct = default);
-    Task<(long? Id, string? Fejl)> CreateVoyageAsync(string name, CancellationToken ct = default);
+    Task<(long? Id, string? Error)> CreateVoyageAsync(string name, CancellationToken ct = default);
     Task<bool> RenameVoyageAsync(long id, string name, CancellationToken ct = default);
     Task<bool> DeleteVoyageAsync(long id, CancellationToken ct = default);
 }

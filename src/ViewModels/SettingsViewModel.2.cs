@@ -8,35 +8,6 @@ namespace Seltabex.Display.ViewModels;
 
 public partial class SettingsViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private string _appUpdateStatusText = "";
-
-    [ObservableProperty]
-    private string _licenseKeyText = "";
-
-    [ObservableProperty]
-    private string _licensePurchasedText = "";
-
-    [ObservableProperty]
-    private string _licenseExpiresText = "";
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DeviceInternetAvailable))]
-    [NotifyPropertyChangedFor(nameof(DeviceOffline))]
-    [NotifyPropertyChangedFor(nameof(CanUpdateToLatest))]
-    [NotifyPropertyChangedFor(nameof(CanUpdateApp))]
-    private bool? _deviceOnline;
-
-    [ObservableProperty]
-    private string _rebootStatusText = "";
-
-    [ObservableProperty]
-    private bool _rebootBusy;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SwitchBanksMissing))]
-    private bool _switchBanksSeen;
-
     partial void OnBoatNameChanged(string value)
     {
         if (!_applyingFromServer) ScheduleAutoSave();

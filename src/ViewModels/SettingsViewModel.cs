@@ -13,9 +13,6 @@ namespace Seltabex.Display.ViewModels;
 
 public partial class SettingsViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private string _apiBaseUrl;
-
     [RelayCommand]
     private async Task DownloadLatestApp()
     {

@@ -20,11 +20,11 @@ public partial class AccessCodePage : ContentPage
 	private readonly TaskCompletionSource<AccessCodeOutcome> _outcome = new();
 	private bool _closing;
 
-	public AccessCodePage(string title, string message, string confirmText, string? boatName, bool allowRemote,
-		Func<string, Task<string?>> verify, bool canCancel = true)
+	public AccessCodePage(string title, string message, string confirmText, string? boatName, bool remoteAction,
+		Func<string, Task<string?>> tryAsync, bool canCancel = true)
 	{
 		InitializeComponent();
-		_verify = verify;
+		_verify = tryAsync;
 		_canCancel = canCancel;
 		CloseButton.IsVisible = canCancel;
 
@@ -37,7 +37,7 @@ public partial class AccessCodePage : ContentPage
 		FormScroll.SizeChanged += (_, _) => FormHost.MinimumHeightRequest = FormScroll.Height;
 		BoatSection.IsVisible = !string.IsNullOrWhiteSpace(boatName);
 		BoatNameLabel.Text = boatName;
-		RemoteButton.IsVisible = allowRemote;
+		RemoteButton.IsVisible = remoteAction;
 
 		CodeEntry.HandlerChanged += (_, _) => LicenseGateOverlay.RemoveUnderline(CodeEntry);
 		Loaded += (_, _) => CodeEntry.Focus();

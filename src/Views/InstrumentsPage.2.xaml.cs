@@ -169,6 +169,7 @@ public partial class InstrumentsPage : ContentView
     // events that the children have already handled.
     void HookPageSwipe()
     {
+#if WINDOWS
         if (_pageSwipeHooked || NormalContent.Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement element)
             return;
         _pageSwipeHooked = true;
@@ -198,6 +199,15 @@ public partial class InstrumentsPage : ContentView
         }), handledEventsToo: true);
         element.AddHandler(Microsoft.UI.Xaml.UIElement.PointerCanceledEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler((_, _) =>
             _pageSwipeDown = null), handledEventsToo: true);
+#else
+        // Uden WinUI: MAUI's swipe på hele siden.
+        if (_pageSwipeHooked)
+            return;
+        _pageSwipeHooked = true;
+        var swipe = new SwipeGestureRecognizer { Direction = Microsoft.Maui.Controls.SwipeDirection.Left | Microsoft.Maui.Controls.SwipeDirection.Right };
+        swipe.Swiped += (_, e) => CardSwiped(e.Direction == Microsoft.Maui.Controls.SwipeDirection.Left ? 1 : -1);
+        NormalContent.GestureRecognizers.Add(swipe);
+#endif
     }
 
     async void SwitchPage(string id)

@@ -74,7 +74,7 @@ public partial class InstrumentsPage : ContentView
         while (col + colSpan < Columns && FitsAt(occupancy, row, col + colSpan, 1, 1))
             colSpan++;
         int visibleRows = VisibleRows;
-        int rowSpan = row < visibleRows ? visibleRows - row : CardSizes[type].Rows;
+        int rowSpan = row < visibleRows ? visibleRows - row : CardSizes[type].Height;
         while (rowSpan > 1 && !FitsAt(occupancy, row, col, colSpan, rowSpan))
             rowSpan--;
         return (row, col, colSpan, Math.Max(1, rowSpan));
@@ -292,11 +292,11 @@ public partial class InstrumentsPage : ContentView
     {
         if (_fullscreenActive)
         {
-            _holdRing.Stop(snap: false);
+            _holdRing.Stop(completed: false);
             return;
         }
         _suppressNextTap = true;
-        _holdRing.Stop(snap: true);
+        _holdRing.Stop(completed: true);
         _ = EnterEditModeWhenUnlockedAsync();
     }
 
@@ -322,7 +322,7 @@ public partial class InstrumentsPage : ContentView
     {
         if (!pressed || _editMode || _touched is not { Item2: var card })
         {
-            _holdRing.Stop(snap: false);
+            _holdRing.Stop(completed: false);
             return;
         }
         Point centre = new(card.X + card.Width / 2, card.Y + card.Height / 2);
@@ -374,7 +374,7 @@ public partial class InstrumentsPage : ContentView
             touch.Item2.Rotation = 0;
             LiftOutOfContainer(touch.Item1, touch.Item2);
             // Keeps the dragged card above the others.
-            RaiseCard(touch.Item2, top: true);
+            RaiseCard(touch.Item2, raised: true);
             touch.Item2.Scale = 1.04;
             touch.Item2.Opacity = 0.9;
             _dragScrollStart = CardsScroll.ScrollY;

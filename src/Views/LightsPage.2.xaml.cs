@@ -74,21 +74,6 @@ namespace Seltabex.Display.Views
             catch { return null; }
         }
 
-        private async void RenameGroup(int g)
-        {
-            string defaultName = Strings.Get("LightsPage_Group_" + LightGroups[g]);
-            string value = await Prompt.AskAsync(Strings.Get("LightsPage_RenameGroupTitle"),
-                Strings.Format("LightsPage_RenameGroupPrompt", defaultName));
-            if (value == null) return;
-
-            var names = LoadGroupNames() ?? new string[LightGroups.Length];
-            Array.Resize(ref names, LightGroups.Length);
-            // Blank/whitespace keeps the generated default rather than an invisible header.
-            names[g] = string.IsNullOrWhiteSpace(value) || value.Trim() == defaultName ? "" : value.Trim();
-            Microsoft.Maui.Storage.Preferences.Default.Set(GroupNamesKey, JsonSerializer.Serialize(names));
-            UpdateGroupLabels();
-        }
-
         private void UpdateGroupLabels()
         {
             if (_groupLabels == null) return;
@@ -146,14 +131,14 @@ namespace Seltabex.Display.Views
             {
                 var inGroup = _items.Where(i => GroupOf(i) == g).ToList();
                 int onCount = inGroup.Count(i => i.IsOn && i.IsReachable);
-                PaintGroup(_groupSections[g], _groupLines[g], g, onCount > 0);
+                StyleSection(_groupSections[g], _groupLines[g], g, onCount > 0, glow, card);
                 _groupLabels[g].TextColor = GroupAccent(g);
                 _groupCounts[g].Text = inGroup.Count == 0 || g == 4 ? "" : Strings.Format("LightsPage_GroupOnCount", onCount, inGroup.Count);
                 _groupCounts[g].TextColor = onCount > 0 ? GroupAccent(g) : GroupAccent(4);
             }
             // The box that takes the overflow lights.
             if (_overflowSection != null && _overflowLine != null && _overflowGroup >= 0)
-                PaintGroup(_overflowSection, _overflowLine, _overflowGroup, _items.Any(OnHere));
+                StyleSection(_overflowSection, _overflowLine, _overflowGroup, _items.Any(IsLitInOverflow), glow, card);
         }
 
         // "Hide" has to be explained, or the empty bin is just something unoccupied (and unusable).

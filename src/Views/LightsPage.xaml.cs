@@ -329,7 +329,7 @@ public partial class LightsPage : ContentView
     // ---------------------------------------------------------------
     private const double BoatLayoutMinWidth = 1500;
 
-    private enum BoatType { Seahog, Electra }
+    private enum BoatType { Seahog, Electra, Yacht, Sailing }
     private const string BoatTypeKey = "lights_boat_type";
 
     private readonly Dictionary<BoatType, byte[]> _boatImages = new();

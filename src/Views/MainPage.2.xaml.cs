@@ -39,7 +39,7 @@ public partial class MainPage : ContentPage
             }
             return rows;
         },
-        iconSource: NavMenuIcons.Kort));
+        Figure: NavMenuIcons.Kort));
 
         // Functions — submenu.
         items.Add(new SideMenuItem(Strings.Get("Nav_Functions"), null, null, () =>
@@ -61,7 +61,7 @@ public partial class MainPage : ContentPage
             fns.Add(Row(NavMenuIcons.Alarm, Strings.Get("Nav_AlarmHistory"), NavMenuTarget.AlarmHistory));
             return (IReadOnlyList<SideMenuItem>)fns;
         },
-        iconSource: NavMenuIcons.Funktioner));
+        Figure: NavMenuIcons.Funktioner));
 
         // Settings — submenu.
         items.Add(new SideMenuItem(Strings.Get("Nav_Settings"), null, null, () =>
@@ -80,7 +80,7 @@ public partial class MainPage : ContentPage
                     Row(NavMenuIcons.Bluetooth,       Strings.Get("Nav_BluetoothStatus"), NavMenuTarget.BluetoothStatus),
                 };
             },
-            iconSource: NavMenuIcons.Kommunikation));
+            Figure: NavMenuIcons.Kommunikation));
             settings.Add(Row(NavMenuIcons.SeltabexIndstillinger, Strings.Get("Nav_SeltabexSettings"), NavMenuTarget.Settings));
             settings.Add(Row(NavMenuIcons.LogUd, Strings.Get("Nav_LogOut"), NavMenuTarget.LogOut));
             if (Microsoft.Maui.Devices.DeviceInfo.Current.Platform == Microsoft.Maui.Devices.DevicePlatform.WinUI)
@@ -89,7 +89,7 @@ public partial class MainPage : ContentPage
             }
             return (IReadOnlyList<SideMenuItem>)settings;
         },
-        iconSource: NavMenuIcons.Indstillinger));
+        Figure: NavMenuIcons.Indstillinger));
 
         // Website — opens in the system browser.
         items.Add(Row(NavMenuIcons.Websted, Strings.Get("Nav_Website"), NavMenuTarget.Website));

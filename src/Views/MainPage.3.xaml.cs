@@ -29,16 +29,6 @@ public partial class MainPage : ContentPage
             Welcome.OnDiscoveryFailedAsync(_polling.ConsecutiveFailedScans);
     }
 
-    private void OnOnboardingCompleted(object? s, EventArgs e)
-    {
-        StartupNotice.Acknowledged -= OnOnboardingCompleted;
-        _ = AskPermissionsNowAsync();
-
-        // Start Shelly-søgning her, når introduktionen er kvitteret.
-        // De efterfølgende scanninger kører med 2 minutters pause.
-        StartShellyScanning();
-    }
-
     /// <summary>Checks whether a box's web interface answers on port 5000
     /// within three seconds. Any error counts as no answer.</summary>
     internal static async Task<bool> TryConnectAsync(string ip)
@@ -76,27 +66,27 @@ public partial class MainPage : ContentPage
         MainThread.BeginInvokeOnMainThread(() =>
             OnboardingWizard.ShowDownload(new SetupDownloadStatus { Running = true, Items = items.ToList() }, false));
 
-    private SideMenuItem Item(global::Microsoft.Maui.Controls.Shapes.Geometry figure, string title,
-        NavMenuTarget target, Func<bool>? disabled = null, bool danger = false)
+    private SideMenuItem Row(global::Microsoft.Maui.Controls.Shapes.Geometry figure, string title,
+        NavMenuTarget target, Func<bool>? visibleWhen = null, bool destructive = false)
     {
         var opensPage = OpensPage(target);
         return new(title,
             Action: async () =>
             {
-                if (disabled?.Invoke() == true) return;
+                if (visibleWhen?.Invoke() == true) return;
                 await NavigateAsync(target);
                 if (opensPage) ResumeMenuIfBack();
             },
-            Enabled: disabled,
+            Disabled: visibleWhen,
             Figure: figure,
-            Danger: danger,
+            Danger: destructive,
             OpensPage: opensPage);
     }
 
     // Wraps a map item so it switches to the Map tab itself before running.
     // The screen belongs to the tab the item stood on; from an app page it sits
     // at zero size under the page, and the item would do nothing.
-    private SideMenuItem OnMap(SideMenuItem item) => item with
+    private SideMenuItem ForMapTab(SideMenuItem item) => item with
     {
         Action = item.Action is null ? null : async () =>
         {

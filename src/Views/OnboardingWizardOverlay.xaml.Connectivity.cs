@@ -222,7 +222,7 @@ public partial class OnboardingWizardOverlay
             _boatType,
             _lengthFeet!.Value,
             _fuelType!,
-            (ParseMetres(HeightEntry.Text, 60)!.Value, ParseMetres(BeamEntry.Text, 15)!.Value)));
+            ParseMetres(HeightEntry.Text, 60)!.Value, ParseMetres(BeamEntry.Text, 15)!.Value));
         _step = Step.Equipment;
         MmsiCard.IsVisible = false;
         EquipmentContainer.Children.Clear();
@@ -259,8 +259,8 @@ public partial class OnboardingWizardOverlay
 
     private void ApplyBoatType()
     {
-        Style(SailTile, SailIcon, SailLabel, _boatType == "sail");
-        Style(MotorTile, MotorIcon, MotorLabel, _boatType == "motor");
+        StyleIconTile(SailTile, SailIcon, SailLabel, _boatType == "sail");
+        StyleIconTile(MotorTile, MotorIcon, MotorLabel, _boatType == "motor");
     }
 
     private void OnDieselTapped(object? sender, TappedEventArgs e)
@@ -277,8 +277,8 @@ public partial class OnboardingWizardOverlay
 
     private void ApplyFuelType()
     {
-        StyleFuel(DieselTile, DieselLabel, _fuelType == "Diesel");
-        StyleFuel(PetrolTile, PetrolLabel, _fuelType == "Petrol");
+        StyleChip(DieselTile, DieselLabel, _fuelType == "Diesel");
+        StyleChip(PetrolTile, PetrolLabel, _fuelType == "Petrol");
     }
 
     // -------------------------- Udstyr ("Sensorer")
@@ -472,8 +472,8 @@ public partial class OnboardingWizardOverlay
 
     private void ApplyAccess()
     {
-        Style(AccessClosedTile, AccessClosedLabel, _accessClosed);
-        Style(AccessOpenTile, AccessOpenLabel, !_accessClosed);
+        StyleTile(AccessClosedTile, AccessClosedLabel, _accessClosed);
+        StyleTile(AccessOpenTile, AccessOpenLabel, !_accessClosed);
         AccessCodeSection.IsVisible = _accessClosed; // åbne taster: ingen kode
         AccessErrorLabel.IsVisible = false;
     }

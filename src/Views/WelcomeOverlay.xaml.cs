@@ -128,6 +128,7 @@ public partial class WelcomeOverlay : ContentView
                 if (SeltabexHotspot.IsOnSeltabexHotspot() && SeltabexHotspot.InternetIsFree())
                 {
                     vagt.Cancel();
+                    MainThread.BeginInvokeOnMainThread(() => HotspotConnected?.Invoke(this, EventArgs.Empty));
                     break;
                 }
             }

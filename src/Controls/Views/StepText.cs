@@ -103,7 +103,7 @@ internal static partial class StepText
         };
     }
 
-    public static IReadOnlyList<(string Key, string Label)> AlertLevels() =>
+    public static IReadOnlyList<(string Level, string Label)> AlertLevels() =>
         [("info", Strings.Get("Flows_LevelInfo")), ("warning", Strings.Get("Flows_LevelWarning")), ("critical", Strings.Get("Flows_LevelCritical"))];
 
     /// <summary>The unit the step's figure is given in.</summary>
@@ -309,7 +309,7 @@ internal static partial class StepText
             condition = Strings.Format("Flows_EveryHours", Number(interval));
 
         if (s.Type == "alert")
-            condition = AlertLevels().FirstOrDefault(x => x.Key == s.Kind).Label;
+            condition = AlertLevels().FirstOrDefault(x => x.Level == s.Kind).Label;
 
         return string.Join(" ", new[] { TypeLabel(s.Type), label, condition?.ToLowerInvariant() }.Where(x => !string.IsNullOrWhiteSpace(x)));
     }

@@ -204,6 +204,48 @@ internal sealed partial class GearTrimVisual : IDrawable
     public double? TrimPortPercent { get; set; }
 
     public double? TrimStarboardPercent { get; set; }
+
+    // Gearet pr. motor øverst, trimklapperne (bagbord, styrbord) som to lodrette søjler nederst.
+    public void Draw(ICanvas canvas, RectF rect)
+    {
+        if (rect.Width < 40 || rect.Height < 30)
+        {
+            return;
+        }
+
+        float fontSize = Math.Clamp(rect.Height * 0.16f, 10, 16);
+        float column = rect.Width / Math.Max(1, Gears.Count);
+        for (int i = 0; i < Gears.Count; i++)
+        {
+            canvas.FontColor = Gears[i] == 2 ? BusVisualColors.Port : Gears[i] == 0 ? BusVisualColors.Starboard : BusVisualColors.Text;
+            canvas.FontSize = fontSize;
+            canvas.DrawTextCentered(BusDataText.Code("Gear", Gears[i]), column * (i + 0.5f), fontSize, fontSize, column);
+        }
+
+        float top = fontSize * 2 + 4;
+        float height = rect.Height - top - 4;
+        if (height < 10 || (TrimPortPercent is null && TrimStarboardPercent is null))
+        {
+            return;
+        }
+
+        foreach ((double? percent, float x, Color color) in new[]
+        {
+            (TrimPortPercent, rect.Width * 0.35f, BusVisualColors.Port),
+            (TrimStarboardPercent, rect.Width * 0.65f, BusVisualColors.Starboard),
+        })
+        {
+            canvas.FillColor = BusVisualColors.Track;
+            canvas.FillRoundedRectangle(x - 5, top, 10, height, 5);
+            if (percent is not { } value)
+            {
+                continue;
+            }
+            float filled = height * (float)Math.Clamp(value / 100, 0, 1);
+            canvas.FillColor = color;
+            canvas.FillRoundedRectangle(x - 5, top, 10, Math.Max(10, filled), 5);
+        }
+    }
 }
 
 internal sealed class WindlassVisual : IDrawable

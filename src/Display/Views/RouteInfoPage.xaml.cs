@@ -1,7 +1,6 @@
 using Seltabex.Display.Core;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
-using Seltabex.Display.Storage;
 using Seltabex.Display.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel.DataTransfer;

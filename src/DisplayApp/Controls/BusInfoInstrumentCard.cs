@@ -10,7 +10,7 @@ namespace Seltabex.Display.Controls;
 /// </summary>
 public sealed class BusInfoInstrumentCard : BusDataInstrumentCard
 {
-    public BusInfoInstrumentCard() : base("InstrumentCard_BusInfo", preview: true) { }
+    public BusInfoInstrumentCard() : base("InstrumentCard_BusInfo") { }
 
     protected override BusCardContent? Build(LiveDataStore store)
     {

@@ -3,7 +3,6 @@ using Seltabex.Display.Controls;
 using Seltabex.Display.Core;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
-using Seltabex.Display.ViewModels;
 
 namespace Seltabex.Display.Controls;
 

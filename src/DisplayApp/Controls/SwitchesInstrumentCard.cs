@@ -9,7 +9,7 @@ namespace Seltabex.Display.Controls;
 /// </summary>
 public sealed class SwitchesInstrumentCard : BusDataInstrumentCard
 {
-    public SwitchesInstrumentCard() : base("InstrumentCard_Switches", preview: true) { }
+    public SwitchesInstrumentCard() : base("InstrumentCard_Switches") { }
 
     protected override BusCardContent? Build(LiveDataStore store)
     {

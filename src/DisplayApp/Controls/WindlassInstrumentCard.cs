@@ -11,7 +11,7 @@ public sealed class WindlassInstrumentCard : BusDataInstrumentCard
 {
     private readonly WindlassVisual _chain = new();
 
-    public WindlassInstrumentCard() : base("InstrumentCard_Windlass", preview: true) { }
+    public WindlassInstrumentCard() : base("InstrumentCard_Windlass") { }
 
     protected override IDrawable Visual => _chain;
     protected override double VisualAspect => 0.80;

@@ -35,12 +35,12 @@ public partial class LightsPage : ContentView
         BoatWater.IsDark = Application.Current?.RequestedTheme == AppTheme.Dark;
         BoatShade.SetBoat(_boatRect, _boatHulls.GetValueOrDefault(_boatType), BoatWater.IsDark);
         BoatWater.SetMotion(speed >= 1.5 ? BoatWaterView.Motion.Underway
-            : engineRunning ? BoatWaterView.Motion.Idling
-            : BoatWaterView.Motion.Moored, speed);
+            : engineRunning ? BoatWaterView.Motion.Idle
+            : BoatWaterView.Motion.Still, speed);
         BoatWater.SetLights(
-            IsLightOn(LightFunction.Underwater),
-            IsLightOn(LightFunction.Navigation),
-            IsLightOn(LightFunction.Anchor));
+            FunctionLevel(LightFunction.Underwater),
+            FunctionLevel(LightFunction.Navigation),
+            FunctionLevel(LightFunction.Anchor));
         BoatImage.Shadow = null;
     }
 
@@ -155,7 +155,7 @@ public partial class LightsPage : ContentView
             Content = row
         };
         chip.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() =>
-            OnSceneChipTapped(scene, chip, normalBg, trykkedBg)) });
+            RunSceneChip(chip, scene, trykkedBg, normalBg)) });
         return chip;
     }
 
@@ -253,8 +253,8 @@ public partial class LightsPage : ContentView
             }
             catch { }
         }
-        EditOverlay.Show(item, item.AutoOffHours, offerDelete: !_remote.IsRemote,
-            autoOffInitialState: initial, offerEnergyMeter: true);
+        EditOverlay.Show(item, item.AutoOffHours, canEditAutoOff: !_remote.IsRemote,
+            shoreInitialState: initial);
     }
 
     // Landstrømsrollen settes på kretsen som blir landstrøm, eller fjernes fra den som var det.

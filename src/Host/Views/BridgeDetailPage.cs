@@ -26,7 +26,7 @@ public sealed class BridgeDetailPage : ContentPage
     public BridgeDetailPage(BridgeDetail bro, bool visPaaKortet)
     {
         _bro = bro;
-        SetAppThemeColor(BackgroundColorProperty, Color.FromArgb("#EDF0F5"), Color.FromArgb("#07091A"));
+        this.SetAppThemeColor(BackgroundColorProperty, Color.FromArgb("#EDF0F5"), Color.FromArgb("#07091A"));
 
         var indhold = new VerticalStackLayout { Spacing = 14, Padding = new Thickness(20, 18, 20, 32), MaximumWidthRequest = 760 };
 

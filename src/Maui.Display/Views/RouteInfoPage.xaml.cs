@@ -12,41 +12,6 @@ using Microsoft.Maui.Graphics;
 /// <summary>Sejlrutepanelets indhold.</summary>
 public partial class RouteInfoPage : ContentPage
 {
-    /// <summary>Delay before the forecast is refreshed.</summary>
-    private static readonly System.TimeSpan ForecastDelay = System.TimeSpan.FromMilliseconds(700);
-
-    /// <summary>Level colours in the light theme.</summary>
-    private static readonly Color[] LevelLight =
-    {
-        Color.FromArgb("#1E7E3C"), // green
-        Color.FromArgb("#B26A00"), // orange (amber)
-        Color.FromArgb("#C62828"), // red
-    };
-
-    /// <summary>Level colours in the dark theme.</summary>
-    private static readonly Color[] LevelDark =
-    {
-        Color.FromArgb("#5FD08A"),
-        Color.FromArgb("#F0B44C"),
-        Color.FromArgb("#FF7A7A"),
-    };
-
-    /// <summary>Level fill colours in the light theme.</summary>
-    private static readonly Color[] LevelFillLight =
-    {
-        Color.FromArgb("#E3F4E8"),
-        Color.FromArgb("#FFF1D6"),
-        Color.FromArgb("#FDE3E3"),
-    };
-
-    /// <summary>Level fill colours in the dark theme.</summary>
-    private static readonly Color[] LevelFillDark =
-    {
-        Color.FromArgb("#12301F"),
-        Color.FromArgb("#3A2A0E"),
-        Color.FromArgb("#3A1518"),
-    };
-
     /// <summary>Persists a changed speed shortly after the last value change.</summary>
     private static readonly System.TimeSpan SpeedSaveDelay = System.TimeSpan.FromMilliseconds(900);
 

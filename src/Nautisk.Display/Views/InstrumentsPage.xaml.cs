@@ -65,8 +65,10 @@ public partial class InstrumentsPage : ContentView
     private CardSlot? _touchedSource;
     private Point _dragOrigin;
     private const string WiggleName = "kortryst";
+#if WINDOWS
     private readonly System.Runtime.CompilerServices.ConditionalWeakTable<
         Microsoft.UI.Xaml.UIElement, CardPointerHandler> _pointerHandlers = new();
+#endif
 
     /// <summary>Den aktuelle side. Gemmes i brugerens indstillinger, så appen
     /// genopstår på den side man anvendte sidst.</summary>
@@ -75,7 +77,9 @@ public partial class InstrumentsPage : ContentView
     private string? _currentPage = Preferences.Default.Get<string?>(CurrentPageKey, "");
 
     private string? _pageTabsSignature;
+#if WINDOWS
     private Windows.Foundation.Point? _pageSwipeDown;
+#endif
     private bool _pageSwipeHooked;
     private bool _switchingPage;
     private bool _forceFullRefresh;

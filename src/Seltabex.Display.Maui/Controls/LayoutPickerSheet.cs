@@ -29,8 +29,8 @@ public sealed class LayoutPickerSheet : Grid
     {
         _host = host;
         ZIndex = 1000;
-        SetRowSpan(this, 99);
-        SetColumnSpan(this, 99);
+        Grid.SetRowSpan(this, 99);
+        Grid.SetColumnSpan(this, 99);
 
         var dim = new BoxView { Color = Colors.Black, Opacity = 0.5 };
         dim.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => Close(null)) });
@@ -167,8 +167,8 @@ public sealed class LayoutPickerSheet : Grid
             tile.SetAppThemeColor(Border.StrokeProperty, ArgbColor.FromArgb("#DCE1EC"), ArgbColor.FromArgb("#223061"));
             tile.SetAppThemeColor(VisualElement.BackgroundColorProperty, Colors.White, ArgbColor.FromArgb("#111A36"));
             grid.Add(tile, box.Column, box.Row);
-            SetColumnSpan(tile, Math.Max(1, box.Width));
-            SetRowSpan(tile, Math.Max(1, Math.Min(box.Height, rows - box.Row)));
+            Grid.SetColumnSpan(tile, Math.Max(1, box.Width));
+            Grid.SetRowSpan(tile, Math.Max(1, Math.Min(box.Height, rows - box.Row)));
         }
         return grid;
     }

@@ -30,5 +30,6 @@ public sealed class SolarCharger
     public DateTime? LastSeenUtc { get; init; }
     // Sekunden seit dem zuletzt empfangenen Datenpaket.
     public double? AgeSeconds { get; init; }
+    public static bool HasBattery(SolarCharger c) => c.BatteryVoltageV is not null;
     public double? Age => AgeSeconds ?? (LastSeenUtc is { } seen ? Math.Max(0, (DateTime.UtcNow - seen).TotalSeconds) : null);
 }

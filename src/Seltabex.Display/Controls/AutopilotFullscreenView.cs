@@ -183,6 +183,37 @@ public sealed class AutopilotFullscreenView : ContentView, IInstrumentCard
         ApplyOrientation(landscape: true);
     }
 
+    public void Refresh(LiveDataStore store)
+    {
+        var autopilot = store.Autopilot;
+        _engaged = autopilot?.Engaged == true;
+        _status.Text = autopilot?.Engaged is null ? "--" : AutopilotInstrumentCard.StatusText(autopilot);
+        _status.TextColor = _engaged ? Green : Gold;
+        _statusPill.Stroke = _engaged ? Green : Gold;
+        _heading.Text = _engaged && autopilot?.LockedHeadingDegrees is { } locked
+            ? Strings.Format("Autopilot_LockedHeading", Math.Round(locked).ToString("0"))
+            : "";
+        StyleButton(_standby, autopilot?.Engaged == false);
+        StyleButton(_auto, _engaged);
+        foreach (var button in _adjust) button.IsEnabled = _engaged;
+
+        _compass.HeadingDegrees = store.Course?.HeadingDegrees;
+        _compass.TargetHeadingDegrees = _engaged ? autopilot?.LockedHeadingDegrees : null;
+        _rudderDrawable.AngleDegrees = store.Rudder?.AngleDegrees;
+        _rudderDrawable.OrderedAngleDegrees = store.Rudder?.OrderedAngleDegrees;
+        _rudder.IsVisible = store.Rudder?.AngleDegrees is not null;
+        _rudder.Invalidate();
+
+        // Rutestyring kun mens en rute følges.
+        _routeEnabled = store.RouteAutopilot?.Enabled == true;
+        _routeBlock.IsVisible = store.Navigation is { Arrived: false };
+        _routeText.Text = store.Navigation?.RouteName ?? "";
+        _routeState.Text = store.Navigation?.NextWaypointName ?? "";
+        _routeButton.Text = Strings.Get(_routeEnabled ? "RouteAutopilot_Stop" : "RouteAutopilot_Start");
+        StyleButton(_routeButton, _routeEnabled);
+        if (Width > 0 && Height > 0) FitDial(Width, Height);
+    }
+
     protected override void OnSizeAllocated(double width, double height)
     {
         base.OnSizeAllocated(width, height);

@@ -172,7 +172,7 @@ public sealed class EngineHistoryChart : IDrawable
         }
 
         const float LeftMargin = 52, RightMargin = 8, BottomMargin = 18, PanelGap = 14;
-        var panels = new[]
+        var panels = new (string, Func<TripEnginePoint, double?>, string)[]
         {
             ("EngineHistory_Rpm", (TripEnginePoint e) => e.Rpm, ""),
             ("EngineHistory_Coolant", (TripEnginePoint e) => e.CoolantTempC, "°"),

@@ -84,22 +84,22 @@ public sealed class LightInstrumentCard : ContentView, IInstrumentCard
         _requestedUtc = DateTime.UtcNow;
         if (_remote.IsRemote)
         {
-            _ = _api.QueueShellyCommandAsync(_deviceName, _componentId, _isLightComponent ? "light" : "switch", isOn);
+            _ = _api.QueueShellyCommandAsync(_deviceName, _componentId, _isLightComponent ? "light" : "switch", isOn, null);
             return;
         }
         if (!_isLightComponent)
             _ = _api.SetShellySwitchAsync(_deviceName, _componentId, isOn);
         else
-            _ = _api.SetShellyLightAsync(_deviceName, _componentId, on: isOn);
+            _ = _api.SetShellyLightAsync(_deviceName, _componentId, on: isOn, brightnessPercent: null);
     }
 
     private void OnBrightness(object? sender, double brightness)
     {
         if (_remote.IsRemote)
         {
-            _ = _api.QueueShellyCommandAsync(_deviceName, _componentId, "light", brightness: brightness);
+            _ = _api.QueueShellyCommandAsync(_deviceName, _componentId, "light", null, brightnessPercent: brightness);
             return;
         }
-        _ = _api.SetShellyLightAsync(_deviceName, _componentId, brightness: brightness);
+        _ = _api.SetShellyLightAsync(_deviceName, _componentId, null, brightnessPercent: brightness);
     }
 }

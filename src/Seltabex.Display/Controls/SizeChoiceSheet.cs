@@ -21,8 +21,8 @@ public sealed class SizeChoiceSheet : Grid
     {
         _host = host;
         ZIndex = 1000;
-        SetRowSpan(this, 99);
-        SetColumnSpan(this, 99);
+        Grid.SetRowSpan(this, 99);
+        Grid.SetColumnSpan(this, 99);
 
         var scrim = new BoxView { Color = Colors.Black, Opacity = 0.5 };
         scrim.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => Close(null)) });

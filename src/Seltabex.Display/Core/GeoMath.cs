@@ -4,6 +4,8 @@ public static class GeoMath
 {
     private const double EarthRadiusMeters = 6371000d;
 
+    public const double MetersPerNauticalMile = 1852d;
+
     public static double HaversineMeters(double lat1, double lon1, double lat2, double lon2)
     {
         var dLat = ToRadians(lat2 - lat1);
@@ -14,6 +16,10 @@ public static class GeoMath
         var angle = 2 * Math.Atan2(Math.Sqrt(h), Math.Sqrt(1 - h));
         return EarthRadiusMeters * angle;
     }
+
+    /// <summary>Afstanden i sømil.</summary>
+    public static double DistanceSm(double lat1, double lon1, double lat2, double lon2)
+        => HaversineMeters(lat1, lon1, lat2, lon2) / MetersPerNauticalMile;
 
     private static double ToRadians(double degrees) => degrees * Math.PI / 180d;
 

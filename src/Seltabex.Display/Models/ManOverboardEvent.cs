@@ -7,4 +7,6 @@ public sealed class ManOverboardEvent
     public double? Longitude { get; set; }
 
     public string? DeclaredBy { get; set; }
+
+    public bool HasPosition => Latitude is not null && Longitude is not null;
 }

@@ -365,7 +365,7 @@ public sealed class AccessCodeService
                     // code or the master code is accepted.
                     result = code == Code || Seltabex.Shared.AccessMasterCode.Matches(code)
                         ? AccessCodeCheck.Ok
-                        : AccessCodeCheck.WrongCode;
+                        : AccessCodeCheck.Wrong;
                 }
                 else
                 {

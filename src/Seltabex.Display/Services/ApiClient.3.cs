@@ -11,7 +11,7 @@ public sealed partial class ApiClient : IApiClient
     private sealed partial record OnboardingClaim;
     private sealed record ErrorCode(string Code);
     private sealed record EndTripResult(bool Success, long? TripId, string Message);
-    public async Task<System.Collections.Generic.List<Seltabex.Display.Models.PharmacyInfo>?> GetPharmaciesAsync(double lat,
+    public async Task<System.Collections.Generic.List<Seltabex.Display.Models.PharmacyInfo>?> GetPharmaciesNearAsync(double lat,
         double lon,
         double radiusKm,
         int limit,
@@ -23,7 +23,7 @@ public sealed partial class ApiClient : IApiClient
 
     /// <summary>Wakes the device's sleeping screens and returns how many were woken; <c>null</c> when
     /// the call could not be made or failed.</summary>
-    public async Task<int?> WakeDisplayAsync(string deviceId, System.Threading.CancellationToken ct = default)
+    public async Task<int?> WakeScreensAsync(string deviceId, System.Threading.CancellationToken ct = default)
     {
         if (_http.BaseAddress is null)
         {

@@ -18,6 +18,7 @@ public static class AppFactoryReset
     /// <summary>Beder Windows om at genstarte appen; <c>true</c> når genstarten er sat i gang.</summary>
     public static bool Restart()
     {
+#if WINDOWS
         try
         {
             return Microsoft.Windows.AppLifecycle.AppInstance.Restart(
@@ -27,5 +28,8 @@ public static class AppFactoryReset
         {
             return false;
         }
+#else
+        return false;
+#endif
     }
 }

@@ -32,7 +32,7 @@ public static class CardPreviewData
 
         // A descending swell so the depth profile card has an actual shape rather than one point.
         for (int i = 30; i > 0; i--)
-            store.Apply(depth: new DepthInfo { DepthMeters = 8.6 + (i * 0.35) + (Math.Sin(i / 3.0) * 1.2), Timestamp = now.AddMinutes(-i) });
+            store.Apply(null, null, null, null, null, depth: new DepthInfo { DepthMeters = 8.6 + (i * 0.35) + (Math.Sin(i / 3.0) * 1.2), Timestamp = now.AddMinutes(-i) }, null, null, null, null, null, null, null, null, null, true);
 
         double latitude = real.Position?.LatitudeDegrees ?? FallbackLatitude;
         double longitude = real.Position?.LongitudeDegrees ?? FallbackLongitude;
@@ -46,12 +46,12 @@ public static class CardPreviewData
             depth: new DepthInfo { DepthMeters = 8.6, Timestamp = now },
             autopilot: new AutopilotStatus { Engaged = true, Mode = "auto", LockedHeadingDegrees = 212.0, Timestamp = now },
             wind: new WindStatus { SpeedKnots = 14.2, AngleDegrees = 38.0, Timestamp = now, TrueDirectionDegrees = 250.0, TrueSpeedKnots = 11.5 },
-            shelly: real.ShellyDevices,
-            smartSwitch: null,
+            shellyDevices: real.ShellyDevices,
+            status: null,
             boatSettings: real.BoatSettings,
             position: new PositionInfo { LatitudeDegrees = latitude, LongitudeDegrees = longitude, Timestamp = now, SatelliteCount = 11, IsFromOnboardGnss = true },
             license: real.License,
-            weather: real.WeatherSettings,
+            weatherSettings: real.WeatherSettings,
             sensorNames: real.SensorNames,
             true,
             rudder: new RudderInfo { AngleDegrees = -4.0, OrderedAngleDegrees = -5.0, Timestamp = now },

@@ -11,5 +11,5 @@ public interface IApiDiscoveryService
     Task<string?> DiscoverAsync(
         int port,
         IProgress<string>? progress,
-        CancellationToken ct);
+        CancellationToken ct = default);
 }

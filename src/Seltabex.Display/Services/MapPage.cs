@@ -6,7 +6,6 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.Shapes;
 using Seltabex.Display.Controls;
 using Seltabex.Display.Core;
-using Seltabex.Display.Data;
 using Seltabex.Display.Models;
 using Microsoft.Maui.Graphics;
 

@@ -83,7 +83,7 @@ public partial class InstrumentsPage : ContentView
               + "|" + string.Join(",", cards.Where(c => c.Ref != null && containerRefs.Contains(c.Ref))
                 .Select(c => c.Name))
               + $"|{(int)CardsGrid.Width}";
-        var signature = string.Join(",", slots.Select(s => $"{s}@{CardWidth(s)}x{BoxFor(s).Tall}{CardVariant(s)}"))
+        var signature = string.Join(",", slots.Select(s => $"{s}@{CardWidth(s)}x{BoxFor(s).H}{CardVariant(s)}"))
                      + $"|{Columns}|{_currentPage}{containerImageKey}"
                      + $"|{VisibleRows}";
         if (signature == _appliedLayoutSignature) return;
@@ -165,7 +165,7 @@ public partial class InstrumentsPage : ContentView
             // Kompakt: ét kort pr. række. Kort, der kun er mest på højden, ændrer ikke forstand - de bliver lige lange og
             // større. Et sigtekort teer nu to rækker eller hele fire, og et hvidt kort to eller fire, afhængigt af hvilken
             // rækkedeling der gælder lige nu.
-            var h = BoxFor(slot).Tall;
+            var h = BoxFor(slot).H;
             var w = CardWidth(slot);
             if (type == InstrumentCardType.Battery && Columns == 2) h = 2;
             // Sol og vind er to struktureret i højden - der skal være noget tre rækker ved siden af

@@ -86,6 +86,29 @@ public partial class InstrumentsPage : ContentView
 		return shelly?.Components?.FirstOrDefault(c => c.Id == componentId)?.Kind == "light";
 	}
 
+	// Whether the store holds data for a card type right now; cards that need
+	// no reading (clock, map, marina, layout cards, alarms) always do.
+	private bool HasLiveData(InstrumentCardType type) => type switch
+	{
+		InstrumentCardType.Speed => _store.Speed is not null,
+		InstrumentCardType.Depth => _store.Depth is not null,
+		InstrumentCardType.Wind => _store.Wind is not null,
+		InstrumentCardType.Autopilot => _store.Autopilot is not null,
+		InstrumentCardType.Rudder => _store.Rudder is not null,
+		InstrumentCardType.ShorePower => _store.ShorePower is not null,
+		InstrumentCardType.Position or InstrumentCardType.Anchor => _store.Position is not null,
+		InstrumentCardType.Battery => _store.Batteries.Count > 0,
+		InstrumentCardType.Fuel => _store.Tanks.Count > 0,
+		InstrumentCardType.EngineRpm or InstrumentCardType.EngineTemp => _store.Engines.Count > 0,
+		InstrumentCardType.Weather => _weatherCache.Forecast is not null,
+		InstrumentCardType.Navigation => _store.Navigation is not null || _store.BusData?.PlotterNavigation is not null,
+		InstrumentCardType.BusInfo => _store.BusData is not null,
+		InstrumentCardType.Climate or InstrumentCardType.Temperatures or InstrumentCardType.Motion
+			or InstrumentCardType.DistanceLog or InstrumentCardType.Solar or InstrumentCardType.Charger
+			or InstrumentCardType.Drive or InstrumentCardType.Windlass or InstrumentCardType.Switches => GetDataStamp(type) is not null,
+		_ => true,
+	};
+
 	// Record server-side change stamps and which card types currently carry
 	// data, along with the addresses of engines that have reported.
 	private void RecordLiveData()

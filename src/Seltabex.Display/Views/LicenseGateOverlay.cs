@@ -3,10 +3,12 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Seltabex.Display.Core;
+#if WINDOWS
 using WinMicrosoft = Microsoft.UI;
 using WinElementTheme = Microsoft.UI.Xaml.ElementTheme;
 using WinHorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment;
 using WinColor = Windows.UI.Color;
+#endif
 
 namespace Seltabex.Display.Views;
 
@@ -40,6 +42,7 @@ public partial class LicenseGateOverlay : ContentView
     // tilstande (normal, hover og fokus), så kun den omgivende Border ses.
     internal static void RemoveUnderline(Entry entry)
     {
+#if WINDOWS
         if (entry.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.TextBox box) return;
 
         // Baggrunds- og rammefarverne overskrives med transparent.
@@ -56,12 +59,14 @@ public partial class LicenseGateOverlay : ContentView
             SetBrush(box, "TextControlForegroundFocused", aktuel);
             SetBrush(box, "TextControlForegroundPointerOver", aktuel);
         }
+#endif
     }
 
     // Samme behandling for en Picker: ComboBox'ens baggrund og ramme gøres
     // gennemsigtige i alle tilstande, den får mørkt tema og strækkes i bredden.
     internal static void RemoveUnderline(Picker picker)
     {
+#if WINDOWS
         if (picker.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.ComboBox box) return;
         var gennemsigtig = new Microsoft.UI.Xaml.Media.SolidColorBrush(WinMicrosoft.Colors.Transparent);
         foreach (string noegle in new[] {
@@ -70,8 +75,10 @@ public partial class LicenseGateOverlay : ContentView
             box.Resources[noegle] = gennemsigtig;
         box.RequestedTheme = WinElementTheme.Dark;
         box.HorizontalAlignment = WinHorizontalAlignment.Stretch;
+#endif
     }
 
+#if WINDOWS
     internal static void SetBrush(Microsoft.UI.Xaml.Controls.TextBox box, string noegle, WinColor farve)
     {
         try
@@ -83,6 +90,7 @@ public partial class LicenseGateOverlay : ContentView
             DebugLog.Write("Felt", noegle + " kunne ikke sættes: " + ex.Message);
         }
     }
+#endif
 
     public void SetExpired(bool expired)
     {
@@ -216,7 +224,7 @@ public partial class LicenseGateOverlay : ContentView
         ShowHeaderLine();
     }
 
-    public void SetMessage(string? message, bool isError)
+    public void SetMessage(string? message, bool isError = false)
     {
         StatusLabel.Text      = message ?? "";
         StatusLabel.IsVisible = !string.IsNullOrWhiteSpace(message);

@@ -106,6 +106,13 @@ public partial class LightsPage : ContentView
         if (g >= 0) MoveToGroup(item, g);
     }
 
+    // Skifter lyset på kortet bag den trykkede flade, som et tryk på selve kortet.
+    void ToggleItem(object sender)
+    {
+        if ((sender as Element)?.Parent is Layout layout && layout.Children.OfType<LightCardView>().FirstOrDefault() is { IsReachable: true } card)
+            card.SetOn(!card.IsOn);
+    }
+
     // ---- Boat --------------------------------------------------------------
 
     async void ChooseBoatType()

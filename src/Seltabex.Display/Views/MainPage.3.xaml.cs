@@ -71,7 +71,7 @@ public partial class MainPage : ContentPage
                 {
                     Finished = true,
                     Items = new[] { "firmware", "maps", "marinas" }
-                        .Select(SetupDownloadItem.Queued).ToList(),
+                        .Select(WaitingItem).ToList(),
                 };
                 MainThread.BeginInvokeOnMainThread(() =>
                 {

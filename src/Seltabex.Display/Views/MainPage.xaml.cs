@@ -274,7 +274,7 @@ public partial class MainPage : ContentPage
         // foran.
         if (StartupNotice.IsVisible)
         {
-            StartupNotice.Acknowledged += (_, _) => AskPermissionsNowAsync();
+            StartupNotice.Acknowledged += (_, _) => { AskPermissionsNowAsync(); StartShellyScanning(); };
             return;
         }
         AskPermissionsNowAsync();

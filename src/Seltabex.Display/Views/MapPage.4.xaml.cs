@@ -6,12 +6,6 @@ namespace Seltabex.Display.Views;
 
 public partial class MapPage : ContentView
 {
-    private enum IconMenuPlacement
-    {
-        LeftOfButton = 0,
-        BelowButton = 1,
-    }
-
     private async void OnWeatherTimeSliderChanged(object? sender, ValueChangedEventArgs e)
     {
         if (!_weatherOn || _weatherSliderFromSail) return;

@@ -114,9 +114,9 @@ public partial class MapPage :ContentView {
         new SideMenuItem(Strings.Get("MapMenu_Laylines"), null,
             () => SetLaylinesAsync(!LaylinesOn),
             isOn: () => LaylinesOn),
-        new SideMenuItem(Strings.Format("MapPage_MenuVendevinkel", MarinaSearchMaxResults), null,
-            () => SetTackAngleAsync(MarinaSearchMaxResults), null, null,
-            () => TackAngle == MarinaSearchMaxResults),
+        new SideMenuItem(Strings.Format("MapPage_MenuVendevinkel", 40), null,
+            () => SetTackAngleAsync(40), null, null,
+            () => TackAngle == 40),
         new SideMenuItem(Strings.Format("MapPage_MenuVendevinkel", 45), null,
             () => SetTackAngleAsync(45), null, null,
             () => TackAngle == 45),
@@ -209,12 +209,12 @@ public partial class MapPage :ContentView {
             // Panelet er endnu ikke målt — klemmes, når det er.
             Dispatcher.Dispatch(() => {
                 if (WeatherPanel.Width > 0) {
-                    KlemVejrPanelPlacering();
+                    ClampWeatherPanel();
                 }
             });
             return;
         }
-        KlemVejrPanelPlacering();
+        ClampWeatherPanel();
     }
 
     /// <summary>Klemmer vejrpanelets forskydning, så panelet bliver inden for kortets ramme.</summary>
@@ -274,7 +274,6 @@ public partial class MapPage :ContentView {
     private bool _ruteRedigeres = true;
     private string _sidstTjekketRute = "";
     private string _navneforslagEnder = "";
-    private readonly Dictionary<Border, (Brush Stregfarve, double Tykkelse)> _knapKanter = new();
     private readonly HashSet<long> _shownTrackMmsis = new();
     private readonly List<(AisTrackPoint Punkt, View Bred)> _aisHistoryRows = new();
     private List<AisPassageSummary> _wideTure = new();

@@ -20,7 +20,7 @@ namespace Seltabex.Display.Views;
 public partial class MediaView : ContentView
 {
     private readonly EqualizerDrawable _eq = new(bars: 6);
-    private readonly Dictionary<int, (Slider Slider, Label Percent, Microsoft.Maui.Controls.Shapes.Path Mute)> _zoneControls = new();
+    private readonly Dictionary<int, (Slider slider, Label value, Microsoft.Maui.Controls.Shapes.Path icon)> _zoneControls = new();
     private readonly ProgressDrawable _progress = new();
     private readonly LiveDataStore _store;
     private readonly IApiClient _api;
@@ -183,7 +183,7 @@ public partial class MediaView : ContentView
         _store.Updated += OnStoreUpdated;
         _clock = Dispatcher.CreateTimer();                                  // clock on: the progress bar runs continuously
         _clock.Interval = TimeSpan.FromMilliseconds(500);
-        _clock.Tick += (_, _) => RenderProgress(moveSlider: true);
+        _clock.Tick += (_, _) => RenderProgress(tick: true);
         _clock.Start();
 
         // Equaliser: animates while music is ACTUALLY heard (power on, playing, not muted, not radio); otherwise they fall flat.
@@ -286,6 +286,6 @@ public partial class MediaView : ContentView
             _shownPosition = p.PositionSeconds;
             _shownAtUtc = DateTime.UtcNow;
         }
-        RenderProgress(moveSlider: true);
+        RenderProgress(tick: true);
     }
 }

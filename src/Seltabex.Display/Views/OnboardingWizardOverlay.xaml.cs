@@ -9,8 +9,6 @@ namespace Seltabex.Display.Views;
 
 public partial class OnboardingWizardOverlay : ContentView
 {
-    enum Step { Hello, BoatInfo, BoatSize, Alarm, Equipment, Access, Connectivity, WifiPicker, Done }
-
     /// <summary>
     /// Kunden har allerede internet (Ethernet, Wi-Fi eller 4G via en router
     /// der ikke er displayet). Da vises trådløst-trinnene ikke, og der byttes ikke om.
@@ -204,9 +202,9 @@ public partial class OnboardingWizardOverlay : ContentView
         // Firmwaren er først færdig, når enheden igen er startet op efter installationen.
         // Til den tid antager vi at den genstarter, indtil det modsatte er sagt.
         Linje(FirmwareBar, FirmwareDetail, FirmwareMark,
-            restarting ? new SetupDownloadItem { State = "restarting", Progress = 1 } : status?.F("firmware"));
-        Linje(MapsBar, MapsDetail, MapsMark, status?.F("maps"));
-        Linje(MarinasBar, MarinasDetail, MarinasMark, status?.F("marinas"));
+            restarting ? new SetupDownloadItem { State = "restarting", Progress = 1 } : ItemFor("firmware", status));
+        Linje(MapsBar, MapsDetail, MapsMark, ItemFor("maps", status));
+        Linje(MarinasBar, MarinasDetail, MarinasMark, ItemFor("marinas", status));
         bool finished = status is { Finished: true, Running: false } && !restarting;
         bool grat = finished && status!.Items.Any(i => i.State is "waiting" or "working" or "restarting");
         bool ok = finished && !grat;

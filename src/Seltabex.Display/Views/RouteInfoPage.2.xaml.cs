@@ -6,9 +6,6 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
 using Seltabex.Display.Core;
-using Seltabex.Display.Models.BoatLog;
-using Seltabex.Display.Services.BoatLog;
-using Seltabex.Display.Services.Social;
 using Check = Microsoft.Maui.Controls.CheckBox;
 
 namespace Seltabex.Display.Views;

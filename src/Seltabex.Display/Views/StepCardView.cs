@@ -1,3 +1,3 @@
 namespace Seltabex.Display.Views;
 
-internal enum StepRole { Trigger, Condition, Action, SceneAction }
+internal enum StepRole { Trigger, Condition, Action, SceneAction, InverseAction, Recheck }

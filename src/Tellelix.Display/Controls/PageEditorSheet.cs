@@ -31,8 +31,8 @@ public sealed class PageEditorSheet : Grid
         _host = host;
         _color = color;
         ZIndex = 1000;
-        SetRowSpan(this, 99);
-        SetColumnSpan(this, 99);
+        Grid.SetRowSpan(this, 99);
+        Grid.SetColumnSpan(this, 99);
 
         // Scrim.
         var scrim = new BoxView { Color = Colors.Black, Opacity = 0.5 };

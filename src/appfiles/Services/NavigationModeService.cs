@@ -93,7 +93,7 @@ public static class NavigationModePlatform
     {
         try
         {
-            WindowsNavigation.Apply(NavigationOn);
+            WindowsNavigation.Apply(Desired);
         }
         catch (Exception ex)
         {
@@ -110,16 +110,20 @@ public static class NavigationModePlatform
         private const uint EsContinuous = 0x80000000;
         private const uint EsSystemRequired = 0x00000001;
 
+#if WINDOWS
         // Kun systemet holdes vågent; skærmen følger sine egne indstillinger.
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         private static extern uint SetThreadExecutionState(uint flags);
+#endif
 
         public static void Apply(bool on)
         {
+#if WINDOWS
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 SetThreadExecutionState(on ? EsContinuous | EsSystemRequired : EsContinuous);
             });
+#endif
         }
     }
 }

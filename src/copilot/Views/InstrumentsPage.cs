@@ -58,7 +58,7 @@ public partial class InstrumentsPage : global::Microsoft.Maui.Controls.ContentVi
             if (_store.Engines.Count <= 1) break;
             foreach (var engine in _store.Engines.OrderBy(x => x.Instance))
             {
-                var ref_ = CardSource.MakeRef(new[] { engine.Instance.ToString() });
+                var ref_ = CardSource.MakeRef(engine.Instance.ToString());
                 if (present.Contains($"{t}:{ref_}")) continue;
                 var name = _store.FindSensorName("engine", engine.Instance.ToString()) ?? $"Motor {engine.Instance + 1}";
                 InsertAfterType(options, t, (PickerItem(t, ref_, name), new InstrumentCardSetting { Type = t.ToString(), Enabled = true, Ref = ref_ }));
@@ -77,7 +77,7 @@ public partial class InstrumentsPage : global::Microsoft.Maui.Controls.ContentVi
         {
             foreach (var b in _store.Batteries.OrderBy(b => b.Source).ThenBy(b => b.Instance))
             {
-                var ref_ = CardSource.MakeRef(new[] { b.Key });
+                var ref_ = CardSource.MakeRef(b.Key);
                 if (present.Contains($"{InstrumentCardType.Battery}:{ref_}")) continue;
                 var label = Seltabex.Display.Controls.BatteryLabel.For(_store, b, _store.Batteries.Count);
                 InsertAfterType(options, InstrumentCardType.Battery, (PickerItem(InstrumentCardType.Battery, ref_, label), new InstrumentCardSetting { Type = InstrumentCardType.Battery.ToString(), Enabled = true, Ref = ref_ }));

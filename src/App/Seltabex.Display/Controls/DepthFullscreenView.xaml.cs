@@ -17,7 +17,7 @@ public partial class DepthFullscreenView : ContentView, IInstrumentCard
 
     public void Refresh(LiveDataStore store)
     {
-        DepthValueLabel.Text = store.Depth?.DepthMeters.ToString("0.0") ?? "--";
+        DepthValueLabel.Text = store.Depth?.DepthMeters?.ToString("0.0") ?? "--";
 
         _drawable.History = store.DepthHistory;
         _drawable.IsDark = Microsoft.Maui.Controls.Application.Current?.RequestedTheme

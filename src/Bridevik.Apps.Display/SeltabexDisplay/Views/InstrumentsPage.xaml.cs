@@ -5,11 +5,13 @@ using Seltabex.Display.Models;
 using Seltabex.Display.Services;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
 using Windows.Foundation;
 using Point = Windows.Foundation.Point;
 using UIElement = Microsoft.UI.Xaml.UIElement;
+#endif
 
 namespace Seltabex.Display.Views;
 
@@ -83,6 +85,7 @@ public partial class InstrumentsPage
     private static readonly TimeSpan LongPressDelay = Seltabex.Display.Controls.HoldRing.Total;
     private static readonly TimeSpan ScrollQuiet = TimeSpan.FromMilliseconds(250);
 
+#if WINDOWS
     /// <summary>Pointer gestures on a card host: tap, long-press, drag when dragging is allowed,
     /// and horizontal swipe. The card shows the press feedback while the long-press delay runs.</summary>
     private sealed class CardPointerHandler
@@ -272,6 +275,7 @@ public partial class InstrumentsPage
             _hold = null;
         }
     }
+#endif
 
     /// <summary>One card of a board template, with an optional size.</summary>
     private sealed partial record TemplateCard(InstrumentCardType Type, CardSize? Size = null);

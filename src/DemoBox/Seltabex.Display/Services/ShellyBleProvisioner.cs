@@ -54,12 +54,16 @@ public sealed class ShellyBleProvisioner
     public async Task<bool> HasRadioAsync()
     {
         if (!_ble.IsAvailable) return false;
+#if WINDOWS
         try
         {
             var adapter = await Windows.Devices.Bluetooth.BluetoothAdapter.GetDefaultAsync();
             return adapter is { IsLowEnergySupported: true } && await adapter.GetRadioAsync() != null;
         }
         catch { return false; }
+#else
+        return true;
+#endif
     }
 
     /// <summary>Sikrer at appen har Bluetooth-tilladelsen, og beder om den hvis ikke.</summary>
@@ -77,7 +81,7 @@ public sealed class ShellyBleProvisioner
     /// <summary>
     /// Scanner efter Shelly-enheder i nærheden over Bluetooth i den givne tid.
     /// </summary>
-    public async Task<ShellyScanResult> ScanAsync(TimeSpan duration, CancellationToken ct)
+    public async Task<ShellyScanResult> ScanAsync(TimeSpan duration, CancellationToken ct = default)
     {
         var empty = Array.Empty<DiscoveredShellyOverBle>();
 

@@ -8,13 +8,11 @@ namespace Seltabex.Display.Views;
 
 public partial class InstrumentsPage : ContentView
 {
-    private sealed record TemplateCard(InstrumentCardType Type, CardSize? Size);
-
     /// <summary>Cycles a card in place: a container card steps its alignment
     /// (left, center, right), any other card moves on to the next source of its
     /// type that no other card on the page already shows. The card keeps its
     /// size and the layout is saved.</summary>
-    private async Task CycleCardAsync(CardSlot slot)
+    private async Task CycleSourceAsync(CardSlot slot)
     {
         if (_store.BoatSettings is not { } settings) return;
         var entry = FindEntry(settings, slot);
@@ -56,9 +54,7 @@ public partial class InstrumentsPage : ContentView
         entry.Ref = next;
         if (size is { } kept)
         {
-            var moved = slot;
-            moved.Ref = next;
-            _slotSizes[moved] = kept;
+            _slotSizes[slot with { Ref = next }] = kept;
         }
         Tick();
         await SaveLayoutAsync();

@@ -36,6 +36,10 @@ public static class SeltabexHotspot
         return false;
     }
 
+    /// <summary>Whether the network lets traffic through freely: neither gone nor held by a sign-in page.</summary>
+    public static bool InternetIsFree() =>
+        Connectivity.Current.NetworkAccess is NetworkAccess.Internet or NetworkAccess.Local;
+
     /// <summary>Looks for a box's network and returns its name; here there is nothing to find.</summary>
     public static async Task<string?> FindAsync(bool askPermission = true)
     {

@@ -114,7 +114,7 @@ internal sealed class FlowEditorPage : ContentPage
             ? FlowUi.BottomBar(FlowUi.Button(Seltabex.Display.Core.Strings.Get("Flows_Save"), primary: true, SaveAsync))
             : FlowUi.BottomBar(
                 FlowUi.Button(Seltabex.Display.Core.Strings.Get("Flows_RunNow"), primary: false,
-                    async () => { if (await _owner.SaveFlowAsync(_flow)) await _owner.RunAsync(_flow.Id, sceneAction: false); },
+                    async () => { if (await _owner.SaveFlowAsync(_flow)) await _owner.RunAsync(_flow.Id, isScene: false); },
                     icon: "M8 5v14l11-7z"),
                 FlowUi.Button(Seltabex.Display.Core.Strings.Get("Flows_Save"), primary: true, SaveAsync));
 

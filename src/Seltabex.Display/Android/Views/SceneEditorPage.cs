@@ -62,7 +62,7 @@ internal sealed class SceneEditorPage : ContentPage
             ? FlowUi.BottomBar(FlowUi.Button(Seltabex.Display.Core.Strings.Get("Flows_Save"), primary: true, SaveAsync))
             : FlowUi.BottomBar(
                 FlowUi.Button(Seltabex.Display.Core.Strings.Get("Flows_Run"), primary: false,
-                    async () => { if (await _owner.SaveSceneAsync(_scene)) await _owner.RunAsync(_scene.Id, sceneAction: true); },
+                    async () => { if (await _owner.SaveSceneAsync(_scene)) await _owner.RunAsync(_scene.Id, isScene: true); },
                     icon: "M8 5v14l11-7z"),
                 FlowUi.Button(Seltabex.Display.Core.Strings.Get("Flows_Save"), primary: true, SaveAsync));
 

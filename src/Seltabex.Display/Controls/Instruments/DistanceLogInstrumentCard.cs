@@ -11,7 +11,7 @@ namespace Seltabex.Display.Controls;
 /// </summary>
 public sealed class DistanceLogInstrumentCard : BusDataInstrumentCard
 {
-    public DistanceLogInstrumentCard() : base("InstrumentCard_DistanceLog", requiresLive: false) { }
+    public DistanceLogInstrumentCard() : base("InstrumentCard_DistanceLog") { }
 
     protected override BusCardContent? Build(LiveDataStore store)
     {
@@ -35,7 +35,7 @@ public sealed class DistanceLogInstrumentCard : BusDataInstrumentCard
         if (hero is not null)
         {
             return new BusCardContent(
-                hero.Value with { Sub = log.TripNm is { } t ? $"{Strings.Get("Bus_LogTrip")}: {NavigationText.Nm(t)}" : null },
+                hero with { Sub = log.TripNm is { } t ? $"{Strings.Get("Bus_LogTrip")}: {NavigationText.Nm(t)}" : null },
                 Array.Empty<BusCardRow>());
         }
 

@@ -68,14 +68,18 @@ public sealed class BoatWaterView : GraphicsView
         if (_running) return;
         _running = true;
         _last = DateTime.UtcNow;
+#if WINDOWS
         Microsoft.UI.Xaml.Media.CompositionTarget.Rendering += OnFrame;
+#endif
     }
 
     public void Stop()
     {
         if (!_running) return;
         _running = false;
+#if WINDOWS
         Microsoft.UI.Xaml.Media.CompositionTarget.Rendering -= OnFrame;
+#endif
     }
 
     void OnFrame(object? sender, object e)

@@ -52,7 +52,7 @@ public sealed class BoatShadeView : GraphicsView
             {
                 StartPoint = new Point(0, 0.5),
                 EndPoint = new Point(1, 0.5),
-                GradientStops =
+                GradientStops = new PaintGradientStop[]
                 {
                     new PaintGradientStop(0.00f, Colors.White.WithAlpha(IsDark ? 0.10f : 0.18f)),
                     new PaintGradientStop(0.45f, Colors.White.WithAlpha(0f)),
@@ -67,7 +67,7 @@ public sealed class BoatShadeView : GraphicsView
             {
                 StartPoint = new Point(0.5, 0),
                 EndPoint = new Point(0.5, 1),
-                GradientStops =
+                GradientStops = new PaintGradientStop[]
                 {
                     new PaintGradientStop(0.00f, Colors.White.WithAlpha(IsDark ? 0.05f : 0.10f)),
                     new PaintGradientStop(0.50f, Colors.White.WithAlpha(0f)),

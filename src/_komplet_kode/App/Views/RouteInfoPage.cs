@@ -233,11 +233,6 @@ public partial class RouteInfoPage : ContentPage
         _departureLocal = state.DepartureLocal;
     }
 
-    public record ViewState(
-        double ScrollY,
-        IReadOnlyDictionary<string, bool> Expanded,
-        DateTime? DepartureLocal);
-
     private bool Expanded(string titel, bool standard)
         => _restore is not null && _restore.Expanded.TryGetValue(titel, out bool v) ? v : standard;
 

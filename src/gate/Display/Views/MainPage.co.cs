@@ -240,7 +240,7 @@ public partial class MainPage
             {
                 return;
             }
-            if (!await kan_naa(ip))
+            if (!await TryConnectAsync(ip))
             {
                 await DisplayAlertAsync(Strings.Get("NewBox_Title"), string.Join(" ", Strings.Format("NewBox_Activated", r.BoxName), Strings.Format("NewBox_JoinSameWifi", r.Ssid ?? "")), Strings.Get("Common_Ok"));
                 return;

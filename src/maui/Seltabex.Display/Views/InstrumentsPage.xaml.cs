@@ -158,6 +158,7 @@ public partial class InstrumentsPage : ContentView
         wrapper.VerticalOptions = LayoutOptions.Fill;
     }
 
+#if WINDOWS
     /// WinUI z-order for a card being dragged. z only paints, so the drop
     /// point and container hit tests are unchanged.
     private static void RaiseCard(View wrapper, bool raised)
@@ -180,19 +181,70 @@ public partial class InstrumentsPage : ContentView
             control.Background = transparent;
         if (_pointerHandlers.TryGetValue(platform, out _)) return;
         _pointerHandlers.Add(platform, new CardPointerHandler(platform, LongPressDelay,
-            pickCardAt: PickCardAt,
-            isEditMode: () => _editMode,
-            cardLongPressed: CardLongPressed,
-            cardTapped: CardTapped,
-            cardPressed: CardPressed,
-            cardDragMove: CardDragMove,
-            cardDragEnded: CardDragEnded,
-            cardSwiped: CardSwiped)
+            onDown: PickCardAt,
+            canDrag: () => _editMode,
+            onLongPress: CardLongPressed,
+            onTap: CardTapped,
+            onPress: CardPressed,
+            onDragMove: CardDragMove,
+            onDragEnd: CardDragEnded,
+            onSwipe: CardSwiped)
         {
             ScrollY = () => CardsScroll.ScrollY,
             ScrollTo = y => CardsScroll.ScrollToAsync(0, Math.Max(0, y), animated: false),
         });
     }
+
+#else
+    // Uden WinUI: z-ordenen i MAUI.
+    private static void RaiseCard(View wrapper, bool raised) => wrapper.ZIndex = raised ? 24 : 0;
+
+    /// Uden WinUI's pointer-hændelser får kortets fangflade MAUI-gestus: tryk og langt
+    /// tryk (TapOrHold), træk i redigering (pan); dets mærker tager imod tryk.
+    private void Attach(View target)
+    {
+        if (!target.GestureRecognizers.OfType<PanGestureRecognizer>().Any())
+        {
+            TapOrHold.Attach(target, () => { if (PickCard(target)) CardTapped(); },
+                () => { if (PickCard(target)) CardLongPressed(); });
+            var pan = new PanGestureRecognizer();
+            Point last = default;
+            pan.PanUpdated += (_, e) =>
+            {
+                if (!_editMode) return;
+                if (e.StatusType == GestureStatus.Started) PickCard(target);
+                else if (e.StatusType == GestureStatus.Running) CardDragMove((last = new Point(e.TotalX, e.TotalY)).X, last.Y);
+                else CardDragEnded(last.X, last.Y);
+            };
+            target.GestureRecognizers.Add(pan);
+        }
+        if (target.Parent is not Layout host) return;
+        foreach (var badge in host.Children.OfType<View>().Where(b => b.GestureRecognizers.Count == 0
+                     && (_removeBadges.Contains(b) || _sizeBadges.ContainsKey(b) || _sourceBadges.ContainsKey(b))))
+        {
+            badge.InputTransparent = false;
+            badge.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() =>
+            {
+                if (!PickCard(target)) return;
+                var slot = _touched!.Value.Slot;
+                if (_removeBadges.Contains(badge)) _touchedRemove = slot;
+                else if (_sizeBadges.ContainsKey(badge)) _touchedSize = slot;
+                else _touchedSource = slot;
+                CardDragEnded(0, 0);
+            }) });
+        }
+    }
+
+    /// Kortet som fangfladen dækker (PickCardAt på WinUI).
+    private bool PickCard(View target)
+    {
+        _touched = null;
+        _touchedRemove = _touchedSize = _touchedSource = null;
+        foreach (var (slot, card) in _activeCards)
+            if (card.Parent is View host && host == target.Parent) { _touched = (slot, host); return true; }
+        return false;
+    }
+#endif
 
     private static bool OpensOnTap(InstrumentCardType type) => type is
         InstrumentCardType.Speed
@@ -213,6 +265,7 @@ public partial class InstrumentsPage : ContentView
 
     /// Hit-tests a raw pointer position against the cards: records the card
     /// under it and whether its remove, size or source badge was hit.
+#if WINDOWS
     private bool PickCardAt(float rawX, float rawY)
     {
         _touched = null;
@@ -282,6 +335,7 @@ public partial class InstrumentsPage : ContentView
 
         return false;
     }
+#endif
 
     /// Switch to edit mode: shows the edit toolbar, applies the edit visuals
     /// and raises EditModeChanged.
@@ -309,7 +363,7 @@ public partial class InstrumentsPage : ContentView
             _ => CreateFixedCard(type),
         }, reference);
         return new CardPickerItem(
-            Strings.Get(CardGroup(type).Title),
+            Strings.Get(CardGroup(type).LabelKey),
             CardTypeLabel(type),
             CardIcons.For(type),
             detail,

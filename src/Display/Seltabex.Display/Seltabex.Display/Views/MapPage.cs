@@ -96,11 +96,11 @@ public partial class MapPage
             HorizontalTextAlignment = TextAlignment.Center, Text = " ",
         };
         kaldemeddelelse.SetAppThemeColor(Label.TextColorProperty, BarAccentLys, BarAccentMoerk);
-        var standby = PilotKnap(Strings.Get("Autopilot_Mode_standby"), () => _api.SetAutopilotEngagedAsync(false));
-        var auto = PilotKnap(Strings.Get("Autopilot_Mode_auto"), () => _api.SetAutopilotEngagedAsync(true));
+        var standby = CreatePilotButton(Strings.Get("Autopilot_Mode_standby"), () => _api.SetAutopilotEngagedAsync(false));
+        var auto = CreatePilotButton(Strings.Get("Autopilot_Mode_auto"), () => _api.SetAutopilotEngagedAsync(true));
         var justeringer = new[] { -1, +1, -10, +10 }.Select(d =>
         {
-            var knap = PilotKnap(d switch { -10 => "◀◀ 10", -1 => "◀ 1", 1 => "1 ▶", _ => "10 ▶▶" }, () => _api.AdjustAutopilotAsync(d));
+            var knap = CreatePilotButton(d switch { -10 => "◀◀ 10", -1 => "◀ 1", 1 => "1 ▶", _ => "10 ▶▶" }, () => _api.AdjustAutopilotAsync(d));
             knap.FontFamily = "DMMonoLight";
             knap.TextColor = d < 0 ? PilotBagbord : BarGroen; // rød mod bagbord, grøn mod styrbord
             return knap;

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
-using Seltabex.Display.Viewmodels;
+using Seltabex.Display.ViewModels;
 using Microsoft.Maui.Networking;
 namespace Seltabex.Display.Views;
 

@@ -18,7 +18,7 @@ public partial class MapPage : ContentView
     {
         public void Draw(ICanvas canvas, RectF rect)
         {
-            float maks = _stops[^1].T;
+            float maks = _stops[^1].Position;
             if (maks <= 0) return;
             var paint = new LinearGradientPaint { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
             foreach (var (t, cr) in _stops) paint.AddOffset(t / maks, cr);
@@ -26,6 +26,4 @@ public partial class MapPage : ContentView
             canvas.FillRoundedRectangle(rect, rect.Height / 2);
         }
     }
-
-    private readonly record struct IconMenuOption(string Icon, string Text, bool IsCurrent, Func<Task> Action, bool Disabled = false);
 }

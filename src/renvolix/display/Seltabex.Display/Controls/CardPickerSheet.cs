@@ -57,8 +57,8 @@ public sealed class CardPickerSheet : Grid
         _items = items;
         _store = store;
         ZIndex = 1000;
-        SetRowSpan(this, 99);
-        SetColumnSpan(this, 99);
+        Grid.SetRowSpan(this, 99);
+        Grid.SetColumnSpan(this, 99);
 
         var scrim = new BoxView { Color = Colors.Black, Opacity = 0.5 };
         scrim.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => Close(null)) });
@@ -181,8 +181,8 @@ public sealed class CardPickerSheet : Grid
                     grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
                 var tile = Tile(item, index, span, rows, tileWidth, tileHeight, scale);
                 grid.Add(tile, columnIndex, rowIndex);
-                SetColumnSpan(tile, span);
-                SetRowSpan(tile, rows);
+                Grid.SetColumnSpan(tile, span);
+                Grid.SetRowSpan(tile, rows);
             }
 
             _sections.Children.Add(grid);

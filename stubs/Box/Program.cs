@@ -1,0 +1,177 @@
+// Stand-in for the Seltabex box (the boat computer): a plain HTTP server over a data folder, not the box itself.
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.StaticFiles;
+
+namespace Seltabex.Box;
+
+/// <summary>Every request the stand-in answered, one line each ("METHOD /path?query body").</summary>
+public sealed class BoxLog
+{
+    public ConcurrentQueue<string> Lines { get; } = new();
+    public bool Echo { get; init; } = true;
+    public void Add(string line) { Lines.Enqueue(line); if (Echo) Console.WriteLine(line); }
+}
+
+public static class BoxServer
+{
+    static readonly JsonNodeOptions NodeOptions = new() { PropertyNameCaseInsensitive = true };
+    static readonly JsonSerializerOptions Pretty = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping },
+        Plain = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    static readonly FileExtensionContentTypeProvider ContentTypes = new();
+
+    /// <summary>The licence as the box reports it: never activated, never valid.</summary>
+    public const string NotActivated = """{"isActivated":false,"isValid":false,"hasCompletedOnboarding":false,"isDemo":false,"licenseKey":null,"expiresUtc":null}""";
+    /// <summary>The answer (403) to every other api/license call.</summary>
+    public const string Refused = """{"success":false,"isActivated":false,"isValid":false,"granted":false,"completed":false,"code":"notActivated","error":"not activated","message":"SELTABEX-licensen er ikke aktiveret"}""";
+
+    /// <summary>The sample data folder next to this project (else the copy in the output folder).</summary>
+    public static string SampleDir()
+    {
+        string dir = Path.Combine(Path.GetDirectoryName(Here()) ?? "", "sample");
+        return Directory.Exists(dir) ? dir : Path.Combine(AppContext.BaseDirectory, "sample");
+    }
+
+    static string Here([CallerFilePath] string path = "") => path;
+
+    public static async Task Main(string[] args)
+    {
+        var app = Build(args);
+        await app.StartAsync();
+        Console.WriteLine($"Seltabex box stand-in on {string.Join(", ", app.Urls)} - data {app.Services.GetRequiredService<BoxData>().Dir}");
+        await app.WaitForShutdownAsync();
+    }
+
+    /// <summary>Args: <c>--urls URL</c> (default http://127.0.0.1:5080), <c>--data DIR</c> (default the sample folder), <c>--quiet</c>.</summary>
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateSlimBuilder(args.Where(a => a != "--quiet").ToArray());
+        builder.Logging.ClearProviders();
+        if (builder.Configuration["urls"] is null) builder.WebHost.UseUrls("http://127.0.0.1:5080");
+        string dir = Path.GetFullPath(builder.Configuration["data"] ?? SampleDir());
+        builder.Services.AddSingleton(new BoxData(dir));
+        builder.Services.AddSingleton(new BoxLog { Echo = !args.Contains("--quiet") });
+        var app = builder.Build();
+        var log = app.Services.GetRequiredService<BoxLog>();
+        app.Run(ctx => Handle(ctx, dir, log));
+        return app;
+    }
+
+    /// <summary>Starts a stand-in on 127.0.0.1 (port 0 = a free one) over <paramref name="dataDir"/>; for tests.</summary>
+    public static (WebApplication App, string BaseUrl) Start(string dataDir, int port = 0, bool quiet = true)
+    {
+        var args = new List<string> { "--urls", $"http://127.0.0.1:{port}", "--data", dataDir };
+        if (quiet) args.Add("--quiet");
+        var app = Build(args.ToArray());
+        app.StartAsync().GetAwaiter().GetResult();
+        return (app, app.Urls.First().TrimEnd('/') + "/");
+    }
+
+    /// <summary>The requests a started stand-in has answered so far.</summary>
+    public static BoxLog RequestLog(this WebApplication app) => app.Services.GetRequiredService<BoxLog>();
+
+    static async Task Handle(HttpContext ctx, string dir, BoxLog log)
+    {
+        var req = ctx.Request;
+        string path = Uri.UnescapeDataString(req.Path.Value ?? "").Trim('/');
+        string body = await new StreamReader(req.Body).ReadToEndAsync();
+        string shown = (req.ContentType ?? "").StartsWith("multipart/") ? $"[{req.ContentType?.Split(';')[0]} {body.Length} chars]"
+            : body.Length > 300 ? body[..300] + "..." : body;
+        log.Add($"{req.Method} /{path}{req.QueryString} {shown.ReplaceLineEndings(" ")}".TrimEnd());
+
+        string full = Path.GetFullPath(Path.Combine(dir, path));
+        if (full != dir && !full.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.Ordinal)) { await Answer(ctx, 400, """{"error":"bad path"}"""); return; }
+
+        // Licence: refused whatever the data folder holds.
+        if (path.StartsWith("api/license", StringComparison.OrdinalIgnoreCase))
+        {
+            bool status = HttpMethods.IsGet(req.Method) && path.Equals("api/license/status", StringComparison.OrdinalIgnoreCase);
+            await Answer(ctx, status ? 200 : 403, status ? NotActivated : Refused);
+            return;
+        }
+
+        if (HttpMethods.IsGet(req.Method) || HttpMethods.IsHead(req.Method))
+        {
+            string? file = File.Exists(full) ? full
+                : Directory.Exists(full) && File.Exists(Path.Combine(full, "index.html")) ? Path.Combine(full, "index.html") : null;
+            if (file is not null)
+            {
+                ctx.Response.ContentType = ContentTypes.TryGetContentType(file, out var type) ? type : "application/octet-stream";
+                await ctx.Response.SendFileAsync(file);
+                return;
+            }
+            if (!File.Exists(full + ".json")) { await Answer(ctx, 404, """{"error":"not found"}"""); return; }
+            string json = await File.ReadAllTextAsync(full + ".json");
+            if (path.Equals("api/live", StringComparison.OrdinalIgnoreCase) && JsonNode.Parse(json, NodeOptions) is JsonObject live)
+            {
+                live["license"] = JsonNode.Parse(NotActivated);   // the envelope's licence is the box's licence: not activated
+                json = live.ToJsonString(Plain);
+            }
+            await Answer(ctx, 200, json);
+            return;
+        }
+
+        // Other methods: a canned answer if the folder has one (path.METHOD.json) ...
+        string canned = $"{full}.{req.Method.ToUpperInvariant()}.json";
+        if (File.Exists(canned)) { await Answer(ctx, 200, await File.ReadAllTextAsync(canned)); return; }
+
+        // ... else the write lands where the app reads it back.
+        bool save = path.EndsWith("/save", StringComparison.OrdinalIgnoreCase);
+        string target = (save ? full[..^"/save".Length] : full) + ".json";
+        string parent = Path.GetDirectoryName(full) + ".json";
+        JsonNode? sent = null;
+        try { if (body.Length > 0 && !(req.ContentType ?? "").StartsWith("multipart/")) sent = JsonNode.Parse(body, NodeOptions); } catch (JsonException) { }
+
+        string answer = "{}";
+        lock (log)
+        {
+            if (HttpMethods.IsDelete(req.Method))
+            {
+                if (File.Exists(target)) File.Delete(target);
+                else if (Read(parent) is JsonArray list && Find(list, Path.GetFileName(full)) is { } gone) { list.Remove(gone); Write(parent, list); }
+            }
+            else if (sent is not null && (save || File.Exists(target)))
+            {
+                if (Read(target) is JsonArray list && sent is JsonObject item)
+                {
+                    var same = Key(item) is { } key ? Find(list, key) : null;
+                    if (same is JsonObject old) foreach (var (k, v) in item.ToList()) old[k] = v?.DeepClone();
+                    else
+                    {
+                        if (Key(item) is null && list.FirstOrDefault() is JsonObject { } first && first.ContainsKey("id"))
+                            item["id"] = list.Select(n => n?["id"] is JsonValue v && v.TryGetValue(out long l) ? l : 0).DefaultIfEmpty().Max() + 1;
+                        list.Add(item.DeepClone());
+                        same = item;
+                    }
+                    Write(target, list);
+                    answer = same!.ToJsonString(Plain);
+                }
+                else { Write(target, sent); answer = sent.ToJsonString(Plain); }
+            }
+        }
+        await Answer(ctx, 200, answer);
+    }
+
+    static string? Key(JsonObject item) => item["id"]?.ToString() is { Length: > 0 } id ? id
+        : item["instanceKey"] is { } k ? $"{item["sensorType"]}|{k}" : null;
+
+    static JsonNode? Find(JsonArray list, string key) => list.FirstOrDefault(n => n is JsonObject o && (o["id"]?.ToString() == key
+        || (o["instanceKey"] is { } k && $"{o["sensorType"]}|{k}" == key)));
+
+    static JsonNode? Read(string file) { try { return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file), NodeOptions) : null; } catch (JsonException) { return null; } }
+
+    static void Write(string file, JsonNode node) => File.WriteAllText(file, node.ToJsonString(Pretty));
+
+    static Task Answer(HttpContext ctx, int status, string json)
+    {
+        ctx.Response.StatusCode = status;
+        ctx.Response.ContentType = "application/json; charset=utf-8";
+        return ctx.Response.WriteAsync(json);
+    }
+}
+
+/// <summary>The data folder the stand-in serves.</summary>
+public sealed record BoxData(string Dir);

@@ -1,0 +1,124 @@
+using System.Runtime.CompilerServices;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Headless;
+using Microsoft.Maui.Storage;
+using Seltabex.Box;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Seltabex.Display.Tests;
+
+/// <summary>Before anything reads them: the app's data folder (Preferences) in a temp folder of the test run.</summary>
+static class TestEnvironment
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "seltabex-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+    }
+}
+
+/// <summary>The box stand-in on 127.0.0.1 with its own temp copy of the sample data.</summary>
+public sealed class BoxFixture : IDisposable
+{
+    public string DataDir { get; }
+    public string BaseUrl { get; }
+    public WebApplication Server { get; }
+
+    public BoxFixture()
+    {
+        DataDir = Path.Combine(TestEnvironment.Root, "box-" + Guid.NewGuid().ToString("N")[..8]);
+        CopyDir(BoxServer.SampleDir(), DataDir);
+        (Server, BaseUrl) = BoxServer.Start(DataDir);
+    }
+
+    /// <summary>Replaces what the box answers on GET path.</summary>
+    public void Serve(string path, string json)
+    {
+        var file = Path.Combine(DataDir, path + ".json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, json);
+    }
+
+    public void Remove(string path) => File.Delete(Path.Combine(DataDir, path + ".json"));
+
+    public string Stored(string path) => File.ReadAllText(Path.Combine(DataDir, path + ".json"));
+
+    public IReadOnlyList<string> Requests => Server.RequestLog().Lines.ToList();
+
+    public void ClearRequests() => Server.RequestLog().Lines.Clear();
+
+    public bool Received(string method, string path) =>
+        Requests.Any(l => l.StartsWith(method + " /" + path, StringComparison.OrdinalIgnoreCase));
+
+    public void Dispose() => Server.StopAsync().GetAwaiter().GetResult();
+
+    static void CopyDir(string from, string to)
+    {
+        foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+            Directory.CreateDirectory(dir.Replace(from, to));
+        Directory.CreateDirectory(to);
+        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            File.Copy(file, file.Replace(from, to), true);
+    }
+}
+
+/// <summary>The app started once per test run through its own chain (WinUI App → MauiProgram → App → window →
+/// MainPage) against one box stand-in, with the box address stored in the settings first (no discovery).</summary>
+public sealed class AppFixture : IDisposable
+{
+    static readonly object Gate = new();
+    static BoxFixture? _box;
+    static Microsoft.Maui.MauiWinUIApplication? _app;
+
+    public BoxFixture Box => _box!;
+    public IServiceProvider Services => _app!.Services;
+
+    public AppFixture()
+    {
+        lock (Gate)
+        {
+            if (_app != null) return;
+            _box = new BoxFixture();
+            Preferences.Default.Set("ApiBaseUrl", _box.BaseUrl);
+            UiLoop.Start();
+            // The WinUI host class (Platforms/Windows/App.xaml.cs), as Program.cs starts it.
+            var host = typeof(Seltabex.Display.Core.Strings).Assembly.GetType("Seltabex.Display.WinUI.App", true)!;
+            UiLoop.Invoke(() => { _app = (Microsoft.Maui.MauiWinUIApplication)Activator.CreateInstance(host)!; _app.Launch(); });
+            UiLoop.Settle(TimeSpan.FromSeconds(3));
+        }
+    }
+
+    public T Get<T>() where T : notnull => (T)Services.GetService(typeof(T))!;
+
+    /// <summary>Runs a host command (tap, type, pick, toggle, answer, back, screen ...) and returns the screen after it.</summary>
+    public string Do(string command) => ScreenHost.Execute(command);
+
+    public string Screen() { UiLoop.Settle(TimeSpan.FromSeconds(2)); return ScreenHost.Render(); }
+
+    /// <summary>Opens a page the way MainPage does (modal in a NavigationPage) and lets it load.</summary>
+    public string Open(Page page)
+    {
+        UiLoop.InvokeAsync(() => Application.Current!.Windows[0].Page!.Navigation.PushModalAsync(new NavigationPage(page))).GetAwaiter().GetResult();
+        return Screen();
+    }
+
+    /// <summary>Closes every modal page the tests opened.</summary>
+    public void CloseModals()
+    {
+        UiLoop.InvokeAsync(async () =>
+        {
+            var nav = Application.Current!.Windows[0].Page!.Navigation;
+            while (nav.ModalStack.Count > 0) await nav.PopModalAsync();
+        }).GetAwaiter().GetResult();
+    }
+
+    public void Dispose() { }
+}
+
+[CollectionDefinition("app")]
+public sealed class AppCollection : ICollectionFixture<AppFixture> { }
