@@ -30,7 +30,7 @@ public partial class MapPage : ContentView
         var kultur = System.Globalization.CultureInfo.CurrentCulture;
         var liste = new List<DataItem>
         {
-            new("sog", Strings.Get("DataBar_sog"), () => _sog.HasValue ? (_sog.Value * 1.852).ToString("F1", kultur) : null),
+            new("sog", Strings.Get("DataBar_sog"), () => _sog.HasValue ? (_sog.Value * 1.944).ToString("F1", kultur) : null),
             new("cog", Strings.Get("DataBar_cog"), () => _cog.HasValue ? ((_cog.Value * 180 / Math.PI + 360) % 360).ToString("F0", kultur) + "°" : null),
             new("depth", Strings.Get("DataBar_depth"), () => _depth?.ToString("F1", kultur)),
             new("autopilot", Strings.Get("DataBar_autopilot"), PilotZoneVaerdi, PilotZoneFarve),
@@ -57,15 +57,15 @@ public partial class MapPage : ContentView
             var kort = _store.Engines.Count > 1 ? " · " + (SensorNavn("engine", i) ?? (i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture)) : "";
             (string Key, string LabelKey, Func<EngineSummary, string?> Raw)[] felter =
             {
-                ("rpm", "DataBar_rpm", e => e.Rpm is double r && r > 0 ? Math.Round(r, 0).ToString(kultur) : null),
-                ("coolant", "DataBar_coolant", e => e.CoolantTemperature is double k ? Math.Round(k - 273.15, 0).ToString(kultur) + (_metricUnits ? "°C" : "°F") : null),
-                ("oiltemp", "DataBar_oiltemp", e => e.OilTemperature is double o ? Math.Round(o - 273.15, 0).ToString(kultur) + (_metricUnits ? "°C" : "°F") : null),
-                ("oilpress", "DataBar_oilpress", e => e.OilPressure is double p ? Math.Round(p / (_metricUnits ? 1000 : 6894.76), 0).ToString(kultur)
+                ("rpm", "DataBar_rpm", e => e.Rapid?.Rpm is double r && r > 0 ? Math.Round(r, 0).ToString(kultur) : null),
+                ("coolant", "DataBar_coolant", e => e.Dynamic?.CoolantTempK is double k ? Math.Round(k - 273.15, 0).ToString(kultur) + (_metricUnits ? "°C" : "°F") : null),
+                ("oiltemp", "DataBar_oiltemp", e => e.Dynamic?.OilTempK is double o ? Math.Round(o - 273.15, 0).ToString(kultur) + (_metricUnits ? "°C" : "°F") : null),
+                ("oilpress", "DataBar_oilpress", e => e.Dynamic?.OilPressureKpa is double p ? Math.Round(p / (_metricUnits ? 1 : 6.89476), 0).ToString(kultur)
                     + (_metricUnits ? " " + Strings.Get("Onboarding_UnitKpa") : " psi") : null),
-                ("fuelrate", "DataBar_fuelrate", e => e.FuelRate is double f ? (f * 3600 * 1000 / 3785.41).ToString("F2", kultur) + " gal/h" : null),
-                ("load", "DataBar_load", e => e.Load is double l ? Math.Round(l, 0).ToString(kultur) + "%" : null),
-                ("alt", "DataBar_alt", e => e.Alternatorvoltage is double a ? a.ToString("F1", kultur) + " V" : null),
-                ("hours", "DataBar_hours", e => e.Hours is double h ? $"{Math.Floor(h / 3600):F0}:{Math.Floor(h % 3600 / 60):00}" : null),
+                ("fuelrate", "DataBar_fuelrate", e => e.Dynamic?.FuelRateLh is double f ? (f / 3.78541).ToString("F2", kultur) + " gal/h" : null),
+                ("load", "DataBar_load", e => e.Dynamic?.EngineLoadPercent is int l ? Math.Round((double)l, 0).ToString(kultur) + "%" : null),
+                ("alt", "DataBar_alt", e => e.Dynamic?.AlternatorVoltage is double a ? a.ToString("F1", kultur) + " V" : null),
+                ("hours", "DataBar_hours", e => e.Dynamic?.EngineHoursSeconds is double h ? $"{Math.Floor(h / 3600):F0}:{Math.Floor(h % 3600 / 60):00}" : null),
             };
             foreach (var (Key, LabelKey, Raw) in felter)
                 liste.Add(new DataItem($"{Key}:{i}", Strings.Get(LabelKey) + lang,
@@ -82,9 +82,9 @@ public partial class MapPage : ContentView
             var kort = SensorNavn("battery", b.Instance, b.Key) ?? Strings.Format("Onboarding_BatteryN", n + 1);
             (string Key, string LabelKey, Func<BatteryValue, string?> Raw)[] felter =
             {
-                ("batv", "DataBar_volt", v => v.Voltage is double u ? u.ToString("F2", kultur) + " V" : null),
-                ("batsoc", "DataBar_charge", v => v.Stateofcharge is double s ? Math.Round(s, 0).ToString(kultur) + "%" : null),
-                ("bata", "DataBar_current", v => v.Current is double a ? a.ToString("F1", kultur) + " A" : null),
+                ("batv", "DataBar_volt", v => v.VoltageV is double u ? u.ToString("F2", kultur) + " V" : null),
+                ("batsoc", "DataBar_charge", v => v.SocPercent is double s ? Math.Round(s, 0).ToString(kultur) + "%" : null),
+                ("bata", "DataBar_current", v => v.CurrentA is double a ? a.ToString("F1", kultur) + " A" : null),
             };
             foreach (var (Key, LabelKey, Raw) in felter)
                 liste.Add(new DataItem($"{Key}:{id}", Strings.Get(LabelKey) + " · " + lang,
@@ -109,7 +109,7 @@ public partial class MapPage : ContentView
             liste.Add(new DataItem($"tank:{i}", navn, () =>
             {
                 var v = _store.Tanks.FirstOrDefault(x => x.Instance == i);
-                return v?.Level is double niv ? $"{Math.Round(niv * 100, 0).ToString(kultur)}%" : null;
+                return v?.LevelPercent is double niv ? $"{Math.Round(niv, 0).ToString(kultur)}%" : null;
             }));
         }
         return liste;

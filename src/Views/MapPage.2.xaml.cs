@@ -127,17 +127,17 @@ public partial class MapPage
     {
         ShowIconMenuBelow(SoundingToggleBorder,
             new IconMenuOption(
-                Emoji: "📏",
-                Label: Strings.Get("MapPage_MenuMineLodskud"),
-                IsProminent: _soundingsOn,
+                Icon: "📏",
+                Text: Strings.Get("MapPage_MenuMineLodskud"),
+                IsCurrent: _soundingsOn,
                 Action: () => SetSoundingModeAsync(!_soundingsOn, _soundingsOwnOnly),
-                WideMargin: false),
+                Disabled: false),
             new IconMenuOption(
-                Emoji: "🗺️",
-                Label: Strings.Get("MapMenu_RealtimeContours"),
-                IsProminent: _depthGridOn,
+                Icon: "🗺️",
+                Text: Strings.Get("MapMenu_RealtimeContours"),
+                IsCurrent: _depthGridOn,
                 Action: () => SetDepthGridAsync(!_depthGridOn),
-                WideMargin: false));
+                Disabled: false));
     }
 
     private async Task SetDepthGridAsync(bool on)
@@ -369,11 +369,11 @@ public partial class MapPage
     private void OnMarkSoundingTapped(object? sender, TappedEventArgs e)
     {
         ShowIconMenu(MarkSoundingBorder, new IconMenuOption(
-            Emoji: "📏",
-            Label: Strings.Get("MapPage_MenuLavLodskud"),
-            IsProminent: false,
+            Icon: "📏",
+            Text: Strings.Get("MapPage_MenuLavLodskud"),
+            IsCurrent: false,
             Action: MarkSoundingAsync,
-            WideMargin: false));
+            Disabled: false));
     }
 
     private async Task MarkSoundingAsync()

@@ -747,7 +747,7 @@ public partial class MapPage
     {
         RoutePlanPanel.IsVisible = true;
         await LoadRoutePlansAsync();
-        StartRoutePlanEditing();
+        StartRoutePlanEditing(null);
         ShowActionStatus("MapPage_StatusRuteNy");
     }
 

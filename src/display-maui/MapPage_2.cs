@@ -198,7 +198,7 @@ public partial class MapPage : ContentView
         }
 
         _shownRoutePlanId = route.Id;
-        await StopRoutePlanEditingAsync(discardTemporaryLine: false);
+        await StopRoutePlanEditingAsync(clearFromMap: false);
         await LoadRoutePlansAsync();
     }
 
@@ -324,7 +324,7 @@ public partial class MapPage : ContentView
         }
 
         _shownRoutePlanId = route.Id;
-        await StopRoutePlanEditingAsync(discardTemporaryLine: false);
+        await StopRoutePlanEditingAsync(clearFromMap: false);
         await LoadRoutePlansAsync();
         ShowRoutePlanList();
     }

@@ -45,6 +45,20 @@ internal static partial class StepText
     public static IReadOnlyList<string> TypesFor(StepRole role, StepOptions opts, string? current) =>
         TypesFor(role).Where(t => t == current || HasSource(t, opts)).ToList();
 
+    /// <summary>Whether the boat reports something a step of this kind can name right now.</summary>
+    public static bool HasSource(string type, StepOptions opts) => type switch
+    {
+        "switch" or "switch_count" => opts.SwitchChannels().Count > 0,
+        "shelly" => opts.Outputs().Count > 0,
+        "scene" => opts.Scenes.Count > 0,
+        "battery" => opts.BatteryOptions().Count > 0,
+        "temperature" => opts.TemperatureOptions().Count > 0,
+        "tank" => opts.TankOptions().Count > 0,
+        "humidity" => opts.HumidityOptions().Count > 0,
+        "engine" or "engine_value" or "engine_hours" => opts.Store.Engines.Any(),
+        _ => true,
+    };
+
     public static string TypeLabel(string type) => Strings.Get("Flows_T_" + type);
 
     /// <summary>What the step does, as the page reads it: "Sword light turns on". A trigger says "turns", a

@@ -8,7 +8,6 @@ using Seltabex.Display.Core;
 using Seltabex.Display.Controls;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
-using Seltabex.Display.ViewModels;
 
 namespace Seltabex.Display.Views;
 

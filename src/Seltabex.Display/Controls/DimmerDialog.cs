@@ -19,6 +19,69 @@ public sealed partial class DimmerDialog : ContentPage
     private readonly List<(Border Frame, Label Text, int Value)> _presets;
     private bool _updating;
 
+    private DimmerDialog(LightCardView card)
+    {
+        _card = card;
+        BackgroundColor = Colors.Transparent;
+        bool dark = Application.Current?.RequestedTheme == AppTheme.Dark;
+
+        _icon = new LightIconDrawable { IconType = card.IconType };
+        _iconView = new GraphicsView { Drawable = _icon, InputTransparent = true };
+        _ring = new Border
+        {
+            WidthRequest = 96, HeightRequest = 96, HorizontalOptions = LayoutOptions.Center,
+            StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 48 }, Content = _iconView,
+        };
+        _ring.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(OnToggleTapped) });
+        _state = new Label { FontSize = 14, HorizontalOptions = LayoutOptions.Center };
+        _percent = new Label { FontSize = 34, FontAttributes = FontAttributes.Bold, HorizontalOptions = LayoutOptions.Center };
+        _slider = new Slider { Minimum = 1, Maximum = 100 };
+        _slider.ValueChanged += OnSliderValueChanged;
+        _slider.DragCompleted += OnSliderDragCompleted;
+
+        // Faste trin under slideren.
+        _presets = new();
+        var presetRow = new HorizontalStackLayout { Spacing = 8, HorizontalOptions = LayoutOptions.Center };
+        foreach (int value in new[] { 10, 25, 50, 75, 100 })
+        {
+            var text = new Label { Text = $"{value} %", FontSize = 14 };
+            var frame = new Border
+            {
+                StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 10 },
+                StrokeThickness = 1, Padding = new Thickness(12, 6), Content = text,
+            };
+            frame.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => ApplyPreset(value)) });
+            _presets.Add((frame, text, value));
+            presetRow.Add(frame);
+        }
+
+        var close = new Label { Text = Strings.Get("Common_Close"), FontSize = 15, HorizontalOptions = LayoutOptions.Center, Padding = new Thickness(16, 8) };
+        close.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(OnCloseTapped) });
+
+        var panel = new Border
+        {
+            WidthRequest = 420, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center,
+            Padding = new Thickness(24, 20), StrokeThickness = 0,
+            StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 20 },
+            BackgroundColor = Color.FromArgb(dark ? "#0D1328" : "#FFFFFF"),
+            Content = new VerticalStackLayout
+            {
+                Spacing = 14,
+                Children =
+                {
+                    new Label { Text = card.GroupName, FontSize = 18, FontAttributes = FontAttributes.Bold, HorizontalOptions = LayoutOptions.Center },
+                    _ring, _state, _percent, _slider, presetRow, close,
+                },
+            },
+        };
+        var backdrop = new BoxView { Color = Colors.Black, Opacity = 0.55 };
+        backdrop.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(OnBackdropTapped) });
+        Content = new Grid { Children = { backdrop, panel } };
+
+        _card.PropertyChanged += OnCardChanged;
+        Update();
+    }
+
     public static async Task ShowAsync(LightCardView card)
     {
         if (Application.Current?.Windows.FirstOrDefault()?.Page is not Page page)

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using Seltabex.Display.Core;
-using Seltabex.Display.Core.Localization;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
 using CommunityToolkit.Mvvm.Input;

@@ -22,6 +22,32 @@ sealed class StepEditor
 
     public View View { get; }
 
+    public StepEditor(FlowStep step, StepRole role, StepOptions opts, Action? onDelete = null, Action? onMoveUp = null)
+    {
+        _step = step;
+        _role = role;
+        _opts = opts;
+        _fields = new VerticalStackLayout { Spacing = 10 };
+
+        // The step's kind first; choosing another kind starts its fields over.
+        var types = StepText.TypesFor(role, opts, step.Type);
+        var type = MakePicker(types.Select(StepText.TypeLabel).ToList(), types.ToList().IndexOf(step.Type), i =>
+        {
+            StepText.Reset(_step, types[i], _role, _opts);
+            BuildFields();
+        });
+        var head = new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
+            ColumnSpacing = 8,
+        };
+        head.Add(FlowUi.Box(type), 0, 0);
+        if (onMoveUp != null) head.Add(AutomationsPage.Link("↑", onMoveUp), 1, 0);
+        if (onDelete != null) head.Add(AutomationsPage.Link("✕", onDelete), 2, 0);
+        View = AutomationsPage.Card(new VerticalStackLayout { Spacing = 10, Children = { head, _fields } });
+        BuildFields();
+    }
+
     void BuildFields()
     {
         _fields.Children.Clear();

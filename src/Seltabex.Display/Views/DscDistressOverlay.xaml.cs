@@ -64,6 +64,39 @@ public partial class DscDistressOverlay : ContentView
     }
 
     /// <summary>
+    /// Zeigt den gewählten Notruf: Art, MMSI, Peilung und Abstand von der eigenen Position,
+    /// Position und Empfang.
+    /// </summary>
+    private void Render(PositionInfo? own)
+    {
+        if (_call is not { } call) return;
+        NatureLabel.Text = NatureText(call.Nature);
+        MmsiLabel.Text = Core.Strings.Format("Dsc_Mmsi", call.Mmsi);
+        PositionBlock.IsVisible = call.HasPosition;
+        NoPositionLabel.IsVisible = !call.HasPosition;
+        ShowMapButton.IsEnabled = call.HasPosition;
+
+        double? peilung = call.BearingDegrees, abstandSm = call.DistanceNm;
+        if (call.Latitude is double lat && call.Longitude is double lon)
+        {
+            PositionValue.Text = Core.GeoMath.FormatCoordinate(lat, lat >= 0 ? "N" : "S") + "   "
+                + Core.GeoMath.FormatCoordinate(lon, lon >= 0 ? "E" : "W");
+            if (own is not null)
+            {
+                peilung ??= Core.GeoMath.BearingDegrees(own.LatitudeDegrees, own.LongitudeDegrees, lat, lon);
+                abstandSm ??= Core.GeoMath.HaversineMeters(own.LatitudeDegrees, own.LongitudeDegrees, lat, lon) / 1852;
+            }
+        }
+        BearingGrid.IsVisible = peilung is not null && abstandSm is not null;
+        BearingValue.Text = $"{peilung:000}°";
+        DistanceValue.Text = $"{abstandSm:0.0} sm";
+
+        ReceivedLabel.Text = call.LastUtc.ToLocalTime().ToString("HH\\:mm\\:ss")
+            + (call.Received > 1 ? $" · {call.Received}×" : "")
+            + (call.Acknowledged ? " · " + Core.Strings.Get("Dsc_Acknowledged") : "");
+    }
+
+    /// <summary>
     /// Nature-Of-Distress-Code → lokalisierter Text.
     /// </summary>
     public static string NatureText(int? nature) => nature switch

@@ -168,9 +168,27 @@ public partial class MapPage
     private static int InstanceFra(string? key)
         => int.TryParse(key?.Split(':')[^1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : -1;
 
-    private double? _sog => _store.Speed?.SogKnots;
+    // Data-båndets felter regner i SI-enheder (m/s, radianer, meter), som båndet blev skrevet til.
+    private double? _sog => _store.Speed?.SpeedOverGroundKnots / 1.944;
     private double? _cog => _store.Course?.CourseOverGroundDegrees is { } g ? g * Math.PI / 180 : null;
     private double? _depth => _store.Depth?.DepthMeters;
+
+    private VesselReadings _vessel => new(_store);
+
+    /// <summary>Bådens øvrige målinger fra LiveDataStore, i de enheder data-båndet regner med.</summary>
+    private sealed class VesselReadings(LiveDataStore store)
+    {
+        private static double? Rad(double? grader) => grader * Math.PI / 180;
+        public double Speedthroughwater => (store.Speed?.SpeedThroughWaterKnots ?? 0) / 1.944;
+        public double? Courseovergroundrad => Rad(store.Course?.CourseOverGroundDegrees);
+        public double Speedapparent => (store.Wind?.SpeedKnots ?? 0) / 1.944;
+        public double? Windangleapparent => Rad(store.Wind?.AngleDegrees);
+        public double Speedtrue => (store.Wind?.TrueSpeedKnots ?? 0) / 1.944;
+        public double? Winddirection => Rad(store.Wind?.TrueDirectionDegrees);
+        public double? Rudderposition => Rad(store.Rudder?.AngleDegrees);
+        public double? Nextwaypointdistance => store.Navigation?.DistanceToNextNm * 1852;
+        public DateTime? Timestamp => store.Speed?.Timestamp;
+    }
 
     private string? PilotZoneVaerdi()
         => _store.Autopilot is not { Engaged: { } engaged } status ? null
@@ -373,24 +391,23 @@ public partial class MapPage
     // --- AIS ---
     private void FillAisDetail(AisTarget target)
     {
-        AisTitleLabel.Text = string.IsNullOrWhiteSpace(target.Name) ? UdenNavn(target.Mmsi, "SKIB") : target.Name!.ToUpperInvariant();
+        AisTitleLabel.Text = string.IsNullOrWhiteSpace(target.ShipName) ? UdenNavn(target.Mmsi, "SKIB") : target.ShipName!.ToUpperInvariant();
         VisMmsi(target.Mmsi);
         AisCallSignLabel.Text = target.CallSign ?? "";
         AisCallSignGroup.IsVisible = !string.IsNullOrWhiteSpace(target.CallSign);
-        AisSpeedCourseLabel.Text = $"{target.SogKnots?.ToString("0.0", CultureInfo.CurrentCulture) ?? "--"} kn · {target.CogDegrees?.ToString("0", CultureInfo.CurrentCulture) ?? "--"}°";
-        AisPositionLabel.Text = target.Latitude is { } lat && target.Longitude is { } lon
-            ? $"{GeoMath.FormatCoordinate(lat, lat >= 0 ? "N" : "S")} {GeoMath.FormatCoordinate(lon, lon >= 0 ? "E" : "W")}" : "--";
-        AisSourceLabel.Text = ProviderDisplayName(target.Provider ?? "");
+        AisSpeedCourseLabel.Text = $"{target.SpeedOverGroundKnots?.ToString("0.0", CultureInfo.CurrentCulture) ?? "--"} kn · {target.CourseOverGroundDegrees?.ToString("0", CultureInfo.CurrentCulture) ?? "--"}°";
+        AisPositionLabel.Text = $"{GeoMath.FormatCoordinate(target.Latitude, target.Latitude >= 0 ? "N" : "S")} {GeoMath.FormatCoordinate(target.Longitude, target.Longitude >= 0 ? "E" : "W")}";
+        AisSourceLabel.Text = ProviderDisplayName(target.ProviderName);
     }
 
     // --- Kortets lag (sidepanelet) ---
     private IReadOnlyList<SideMenuItem> LayerItems() => [
         new SideMenuItem(Strings.Get(_satelliteOn ? "MapPage_MenuSatellitFra" : "MapPage_MenuSatellitTil"), IconSatellite,
-            () => SetSatelliteAsync(!_satelliteOn), isOn: () => _satelliteOn),
+            () => SetSatelliteAsync(!_satelliteOn), IsOn: () => _satelliteOn),
         new SideMenuItem(Strings.Get(_aisEnabled ? "MapPage_MenuAisFra" : "MapPage_MenuAisTil"), null,
-            () => SetAisVisibleAsync(!_aisEnabled), isOn: () => _aisEnabled),
-        new SideMenuItem(Strings.Get("MapMenu_Laylines"), null, onTap: null, children: LaylineItems),
+            () => SetAisVisibleAsync(!_aisEnabled), IsOn: () => _aisEnabled),
+        new SideMenuItem(Strings.Get("MapMenu_Laylines"), null, Children: LaylineItems),
         new SideMenuItem(Strings.Get("MapMenu_RealtimeContours"), null,
-            () => SetDepthGridAsync(!_depthGridOn), isOn: () => _depthGridOn),
+            () => SetDepthGridAsync(!_depthGridOn), IsOn: () => _depthGridOn),
     ];
 }

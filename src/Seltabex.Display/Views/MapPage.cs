@@ -80,26 +80,26 @@ public partial class MapPage :ContentView {
         // I remote-tilstand viser panelet kun visningsmuligheder, ikke kommandoerne.
         bool remote = _remote.IsRemote;
         var items = new List<SideMenuItem> {
-            new(Strings.Get("MapMenu_Layers"), IconLayers, onTap: null,
-                children: LayerItems, hint: Strings.Get("MapMenu_LayersHint")),
-            new(Strings.Get("MapMenu_Routes"), IconRoute, onTap: null,
-                children: RouteItems),
+            new(Strings.Get("MapMenu_Layers"), IconLayers, Action: null,
+                Children: LayerItems, Hint: Strings.Get("MapMenu_LayersHint")),
+            new(Strings.Get("MapMenu_Routes"), IconRoute, Action: null,
+                Children: RouteItems),
         };
         if (!remote) {
             items.Add(new SideMenuItem(Strings.Get("MapMenu_AnchorWatch"), IconAnchor,
                 () => SetAnchorWatchAsync(_store.AlarmSettings?.Mode != BoatMode.Anchored),
-                isOn: () => _store.AlarmSettings?.Mode == BoatMode.Anchored,
-                isVisible: () => !HarPositionTilAnkervagt
+                IsOn: () => _store.AlarmSettings?.Mode == BoatMode.Anchored,
+                Disabled: () => !HarPositionTilAnkervagt
                     && _store.AlarmSettings?.Mode != BoatMode.Anchored,
-                hint: Strings.Get("MapMenu_AnchorWatchHint")));
+                Hint: Strings.Get("MapMenu_AnchorWatchHint")));
             items.Add(new SideMenuItem(Strings.Get("MapPage_MenuLavLodskud"), IconMarkDepth,
-                MarkSoundingAsync, hint: Strings.Get("MapMenu_MarkDepthHint")));
+                MarkSoundingAsync, Hint: Strings.Get("MapMenu_MarkDepthHint")));
             _ = RefreshAltNavAsync();
             items.Add(new SideMenuItem(Strings.Get("MapMenu_AltNav"), IconSatellite,
                 AltNavFromMenuAsync,
-                isOn: () => _altNavOn == true,
-                isVisible: () => _altNavOn == null,
-                hint: Strings.Get(_altNavOn == null
+                IsOn: () => _altNavOn == true,
+                Disabled: () => _altNavOn == null,
+                Hint: Strings.Get(_altNavOn == null
                     ? "MapMenu_AltNavUnavailable" : "MapMenu_AltNavHint")));
         }
         items.Add(new SideMenuItem(Strings.Get("MapMenu_FullScreen"), IconFullscreen,
@@ -113,7 +113,7 @@ public partial class MapPage :ContentView {
     private IReadOnlyList<SideMenuItem> LaylineItems() => [
         new SideMenuItem(Strings.Get("MapMenu_Laylines"), null,
             () => SetLaylinesAsync(!LaylinesOn),
-            isOn: () => LaylinesOn),
+            IsOn: () => LaylinesOn),
         new SideMenuItem(Strings.Format("MapPage_MenuVendevinkel", 40), null,
             () => SetTackAngleAsync(40), null, null,
             () => TackAngle == 40),

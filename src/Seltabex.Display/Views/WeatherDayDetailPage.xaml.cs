@@ -1,20 +1,10 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Seltabex.Display.Controls;
-using Seltabex.Display.Helpers;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
-using Seltabex.Display.ViewModels;
 
 namespace Seltabex.Display.Views;
-
-public partial class WeatherDayDetailPage : ContentPage
-{
-    public WeatherDayDetailPage()
-    {
-        InitializeComponent();
-    }
-}
 
 public sealed class WeatherHourRowItem : INotifyPropertyChanged
 {

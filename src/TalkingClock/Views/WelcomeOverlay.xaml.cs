@@ -144,7 +144,7 @@ public partial class WelcomeOverlay : ContentView
             OnBoardLink.IsVisible = SeltabexHotspot.IsOnSeltabexHotspot();
             while (IsVisible)
             {
-                var ssid = await SeltabexHotspot.FindAsync(force: false);
+                var ssid = await SeltabexHotspot.FindAsync(false);
                 OnBoardLink.IsVisible = ssid != null || SeltabexHotspot.IsOnSeltabexHotspot();
                 Dispatcher.Dispatch(FitCardHeight);
                 await Task.Delay(TimeSpan.FromSeconds(15));

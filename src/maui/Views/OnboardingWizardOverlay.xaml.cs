@@ -1,4 +1,3 @@
-using Seltabex.Display.ViewModels;
 using Seltabex.Display.Controls;
 using Seltabex.Display.Core;
 using Seltabex.Display.Models;

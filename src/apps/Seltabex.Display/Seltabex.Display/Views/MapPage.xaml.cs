@@ -24,11 +24,11 @@ public partial class MapPage : ContentView
 
 		var dsc = _store.DscCalls.Where(d => d.Latitude is not null).Select(d => new
 		{
-			id = d.MaritimeMobileServiceIdentity,
+			id = d.Mmsi,
 			lat = d.Latitude,
 			lon = d.Longitude,
-			cancelled = d.Cancelled,
-			title = d.StatusTitle,
+			cancelled = d.Acknowledged,
+			title = d.Mmsi.ToString(),
         });
 		await Browser.EvaluateJavaScriptAsync("window.SeltabexMap && window.SeltabexMap.setDscCalls && window.SeltabexMap.setDscCalls(" + JsonSerializer.Serialize(dsc, AisJsonOptions) + ");");
 	}
