@@ -239,7 +239,7 @@ public partial class LightCardView : ContentView
                 new ColumnDefinition(GridLength.Star),
             ];
             InnerGrid.ColumnSpacing = 0;
-            foreach ((View view, int row) in new[]
+            foreach ((View view, int row) in new (View, int)[]
             {
                 (IconRing, 0),
                 (HeaderRow, 1),

@@ -309,6 +309,8 @@ public sealed class OfficialChartLocal {
     public string Country { get; init; } = "";
     public string? PackVersion { get; init; }
     public DateTime? UnlockedUntil { get; init; }
+    /// <summary>The box can use this country's charts.</summary>
+    public bool Supported { get; init; }
 }
 
 /// <summary>The official chart products on offer.</summary>

@@ -154,22 +154,22 @@ public partial class AisPassageDetailPage : ContentPage
         var til = tur.EndUtc.ToLocalTime();
 
         AisVesselDetailPage.AddRow(SummaryHost, Strings.Get("AisPassage_Dato"),
-            fra.ToString("d. MMMM yyyy"), hvid: false);
+            fra.ToString("d. MMMM yyyy"), mono: false);
         AisVesselDetailPage.AddRow(SummaryHost, Strings.Get("AisPassage_Tidsrum"),
             fra.Date == til.Date
                 ? $"{fra.ToString(Klokken)}-{til.ToString(Klokken)}"
-                : $"{fra.ToString(Klokken)} - {til:d. MMM} {til.ToString(Klokken)}", hvid: true);
+                : $"{fra.ToString(Klokken)} - {til:d. MMM} {til.ToString(Klokken)}", mono: true);
         AisVesselDetailPage.AddRow(SummaryHost, Strings.Get("AisPassage_Varighed"),
-            AisVesselDetailPage.FormatSpan(tur.Duration), hvid: false);
+            AisVesselDetailPage.FormatSpan(tur.Duration), mono: false);
         AisVesselDetailPage.AddRow(SummaryHost, Strings.Get("AisPassage_Distance"),
-            $"{tur.DistanceNauticalMiles.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture)} sm", hvid: true);
+            $"{tur.DistanceNauticalMiles.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture)} sm", mono: true);
         if (tur.TopSpeedKnots is double top)
         {
             AisVesselDetailPage.AddRow(SummaryHost, Strings.Get("AisPassage_Topfart"),
-                $"{top.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture)} kn", hvid: true);
+                $"{top.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture)} kn", mono: true);
         }
         AisVesselDetailPage.AddRow(SummaryHost, Strings.Get("AisPassage_Antal"),
-            tur.PointCount.ToString(System.Globalization.CultureInfo.CurrentCulture), hvid: true);
+            tur.PointCount.ToString(System.Globalization.CultureInfo.CurrentCulture), mono: true);
 
         if (DeviceInfo.Current.Idiom != DeviceIdiom.Phone)
         {

@@ -3,6 +3,7 @@ using Seltabex.Display.Models;
 using Seltabex.Display.Services;
 using MConfig = Microsoft.Maui.Controls.Application;
 using Microsoft.Maui.Controls.Shapes;
+using Microsoft.Maui.Layouts;
 
 namespace Seltabex.Display.Views;
 

@@ -37,14 +37,14 @@ public sealed class SwitchButtonsPage : ContentPage
             MaximumWidthRequest = 760,
             Children =
             {
-                Ui.Tekst(Strings.Get("SwitchButtons_Buttons"), skriftstoerrelse: 15, fed: true,
-                    farve: "#0F1A2E", farveMoerk: "#E8EDF5"),
+                Ui.Tekst(Strings.Get("SwitchButtons_Buttons"), str: 15, bold: true,
+                    lys: "#0F1A2E", moerk: "#E8EDF5"),
                 _knapper,
                 ny,
-                Ui.Tekst(Strings.Get("SwitchButtons_Modules"), skriftstoerrelse: 15, fed: true,
-                    farve: "#0F1A2E", farveMoerk: "#E8EDF5"),
-                Ui.Tekst(Strings.Get("SwitchButtons_ModulesHint"), skriftstoerrelse: 12,
-                    farve: "#5A6880", farveMoerk: "#8A9AB8"),
+                Ui.Tekst(Strings.Get("SwitchButtons_Modules"), str: 15, bold: true,
+                    lys: "#0F1A2E", moerk: "#E8EDF5"),
+                Ui.Tekst(Strings.Get("SwitchButtons_ModulesHint"), str: 12,
+                    lys: "#5A6880", moerk: "#8A9AB8"),
                 _moduler,
             },
         };
@@ -92,13 +92,13 @@ public sealed class SwitchButtonsPage : ContentPage
         if (fejl && _liste.Count == 0)
         {
             _knapper.Children.Add(Ui.Tekst(Strings.Get("SwitchButtons_Unavailable"),
-                skriftstoerrelse: 13, farve: "#0F1A2E", farveMoerk: "#E8EDF5"));
+                str: 13, lys: "#0F1A2E", moerk: "#E8EDF5"));
             return;
         }
         if (_liste.Count == 0)
         {
             _knapper.Children.Add(Ui.Tekst(Strings.Get("SwitchButtons_NoButtons"),
-                skriftstoerrelse: 13, farve: "#5A6880", farveMoerk: "#8A9AB8"));
+                str: 13, lys: "#5A6880", moerk: "#8A9AB8"));
             return;
         }
 
@@ -112,16 +112,16 @@ public sealed class SwitchButtonsPage : ContentPage
                 Spacing = 2,
                 Children =
                 {
-                    Ui.Tekst(knap.Name, skriftstoerrelse: 15, fed: true,
-                        farve: "#0F1A2E", farveMoerk: "#E8EDF5"),
+                    Ui.Tekst(knap.Name, str: 15, bold: true,
+                        lys: "#0F1A2E", moerk: "#E8EDF5"),
                     Ui.Tekst(medlemmer.Length > 0 ? medlemmer : Strings.Get("SwitchButtons_NoMembers"),
-                        skriftstoerrelse: 12, farve: "#5A6880", farveMoerk: "#8A9AB8"),
+                        str: 12, lys: "#5A6880", moerk: "#8A9AB8"),
                 },
             };
             if (knap.ConfirmOff)
             {
-                boks.Children.Add(Ui.Tekst(Strings.Get("SwitchButtons_ConfirmOff"), skriftstoerrelse: 12,
-                    farve: "#047857", farveMoerk: "#6EE7A8"));
+                boks.Children.Add(Ui.Tekst(Strings.Get("SwitchButtons_ConfirmOff"), str: 12,
+                    lys: "#047857", moerk: "#6EE7A8"));
             }
 
             var redigerKnap = Knap(Strings.Get("SwitchButtons_Edit"));
@@ -138,14 +138,14 @@ public sealed class SwitchButtonsPage : ContentPage
 
         if (moduler is null)
         {
-            _moduler.Children.Add(Ui.Tekst(Strings.Get("SwitchButtons_Unavailable"), skriftstoerrelse: 13,
-                farve: "#0F1A2E", farveMoerk: "#E8EDF5"));
+            _moduler.Children.Add(Ui.Tekst(Strings.Get("SwitchButtons_Unavailable"), str: 13,
+                lys: "#0F1A2E", moerk: "#E8EDF5"));
             return;
         }
         if (moduler.Count == 0)
         {
-            _moduler.Children.Add(Ui.Tekst(Strings.Get("SwitchButtons_NoModules"), skriftstoerrelse: 13,
-                farve: "#5A6880", farveMoerk: "#8A9AB8"));
+            _moduler.Children.Add(Ui.Tekst(Strings.Get("SwitchButtons_NoModules"), str: 13,
+                lys: "#5A6880", moerk: "#8A9AB8"));
             return;
         }
 
@@ -160,16 +160,16 @@ public sealed class SwitchButtonsPage : ContentPage
                 Spacing = 2,
                 Children =
                 {
-                    Ui.Tekst(m.ModelId, skriftstoerrelse: 15, fed: true,
-                        farve: "#0F1A2E", farveMoerk: "#E8EDF5"),
+                    Ui.Tekst(m.ModelId, str: 15, bold: true,
+                        lys: "#0F1A2E", moerk: "#E8EDF5"),
                     Ui.Tekst(Strings.Format("SwitchButtons_ModuleLine", bank, m.Source, m.SerialCode ?? "-"),
-                        skriftstoerrelse: 12, farve: "#5A6880", farveMoerk: "#8A9AB8"),
+                        str: 12, lys: "#5A6880", moerk: "#8A9AB8"),
                 },
             };
             if (kanaler.Length > 0)
             {
-                boks.Children.Add(Ui.Tekst(kanaler, skriftstoerrelse: 12,
-                    farve: "#5A6880", farveMoerk: "#8A9AB8"));
+                boks.Children.Add(Ui.Tekst(kanaler, str: 12,
+                    lys: "#5A6880", moerk: "#8A9AB8"));
             }
 
             var bankKnap = Knap(Strings.Get("SwitchButtons_ChangeBank"));

@@ -1,3 +1,5 @@
+using Microsoft.Maui.Controls.Shapes;
+
 namespace Seltabex.Display.Views;
 
 /// <summary> Fælles byggeklodser (tekst, kort, knapper, felter) og sidehoved for skærmene. </summary>

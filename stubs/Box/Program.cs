@@ -80,7 +80,8 @@ public static class BoxServer
         string body = await new StreamReader(req.Body).ReadToEndAsync();
         string shown = (req.ContentType ?? "").StartsWith("multipart/") ? $"[{req.ContentType?.Split(';')[0]} {body.Length} chars]"
             : body.Length > 300 ? body[..300] + "..." : body;
-        log.Add($"{req.Method} /{path}{req.QueryString} {shown.ReplaceLineEndings(" ")}".TrimEnd());
+        string code = req.Headers["X-Seltabex-Code"].ToString();
+        log.Add($"{req.Method} /{path}{req.QueryString} {shown.ReplaceLineEndings(" ")}".TrimEnd() + (code.Length > 0 ? $" [code {code}]" : ""));
 
         string full = Path.GetFullPath(Path.Combine(dir, path));
         if (full != dir && !full.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.Ordinal)) { await Answer(ctx, 400, """{"error":"bad path"}"""); return; }
@@ -108,11 +109,17 @@ public static class BoxServer
             if (path.Equals("api/live", StringComparison.OrdinalIgnoreCase) && JsonNode.Parse(json, NodeOptions) is JsonObject live)
             {
                 live["license"] = JsonNode.Parse(NotActivated);   // the envelope's licence is the box's licence: not activated
+                if (Read(Path.Combine(dir, "api/settings/boat.json")) is JsonObject boat) live["boatSettings"] = boat;   // the boat settings as last saved
                 json = live.ToJsonString(Plain);
             }
             await Answer(ctx, 200, json);
             return;
         }
+
+        // The door lock: a code is right when api/access.json holds none or the same.
+        if (path.Equals("api/access/verify", StringComparison.OrdinalIgnoreCase) && Read(Path.Combine(dir, "api/access.json"))?["code"] is { } lockCode
+            && JsonNode.Parse(body.Length > 0 ? body : "{}", NodeOptions)?["code"]?.ToString() != lockCode.ToString())
+        { await Answer(ctx, 401, """{"message":"forkert kode"}"""); return; }
 
         // Other methods: a canned answer if the folder has one (path.METHOD.json) ...
         string canned = $"{full}.{req.Method.ToUpperInvariant()}.json";

@@ -294,7 +294,7 @@ internal static partial class StepText
             "delay" => $"{s.Seconds ?? 0} s",
             "battery" => opts.BatteryLabel(s.Device),
             "temperature" => opts.TemperatureLabel(s.Device),
-            "tank" => opts.TankOptions().FirstOrDefault(o => o.Key == s.Device).Label ?? s.Device,
+            "tank" => opts.TankOptions().FirstOrDefault(o => o.Instance == s.Device).Label ?? s.Device,
             "humidity" => opts.HumidityOptions().FirstOrDefault(o => o.Key == s.Device).Label ?? s.Device,
             "engine_value" or "engine_hours" => s.Instance is { } j ? Strings.Format("Flows_EngineN", j + 1) : Strings.Get("Flows_AnyEngine"),
             "switch_count" => opts.SwitchLabel(s.Bank, s.Channel),

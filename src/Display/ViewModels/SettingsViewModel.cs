@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Seltabex.Display.Models;
+using Seltabex.Display.Core;
 
 namespace Seltabex.Display.ViewModels;
 
@@ -123,6 +124,21 @@ public partial class SensorNameRow : ObservableObject
     private string _capacityLitresText;
 }
 
-public sealed record RecordingDurationOption(string Label, int Seconds);
-public sealed record ScreensaverTimeoutOption(string Label, int? Seconds);
+public sealed record RecordingDurationOption(string Label, int Seconds)
+{
+    public RecordingDurationOption(int hours, string label) : this(label, hours * 3600) { }
+}
+
+public sealed record ScreensaverTimeoutOption(string Label, int? Seconds)
+{
+    public static List<ScreensaverTimeoutOption> Standard => new()
+    {
+        new(Strings.Format("Nav_Minutes", 1), 60),
+        new(Strings.Format("Nav_Minutes", 2), 120),
+        new(Strings.Format("Nav_Minutes", 5), 300),
+        new(Strings.Format("Nav_Minutes", 10), 600),
+        new(Strings.Format("Nav_Minutes", 30), 1800),
+        new(Strings.Get("Settings_ScreensaverNever"), null),
+    };
+}
 public sealed record FuelTypeOption(string Label, string Value);

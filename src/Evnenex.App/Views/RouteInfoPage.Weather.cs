@@ -234,7 +234,7 @@ public partial class RouteInfoPage
     private static string Legs(List<int> ben) =>
         string.Join(", ", ben.Select(b => $"{b + 1}–{b + 2}"));
 
-    private static Microsoft.Maui.Controls.Label Line(string text, Color? farve)
+    private static Microsoft.Maui.Controls.Label Line(string text, Color? farve = null)
     {
         var label = new Microsoft.Maui.Controls.Label
         {

@@ -30,7 +30,7 @@ public partial class LightsPage : ContentView
         }
 
         var speed = _store.Speed?.SpeedOverGroundKnots ?? _store.Speed?.SpeedThroughWaterKnots ?? 0;
-        var engineRunning = _store.Engines.Any(e => e.Rpm > 50);
+        var engineRunning = _store.Engines.Any(IsEngineRunning);
         BoatWater.IsDark = Application.Current?.RequestedTheme == AppTheme.Dark;
         BoatShade.SetBoat(_boatRect, _boatHulls.GetValueOrDefault(_boatType), BoatWater.IsDark);
         BoatWater.SetMotion(speed >= 1.5 ? BoatWaterView.Motion.Underway
@@ -88,9 +88,9 @@ public partial class LightsPage : ContentView
             if (_remote.IsRemote)
                 _ = QueueAndRefreshAsync(item, isOn);
             else if (!item.IsLightComponent)
-                _ = _api.SetShellySwitchAsync(item.DeviceName, item.ComponentId, isOn, bypassConfirm: bypassConfirm);
+                _ = _api.SetShellySwitchAsync(item.DeviceName, item.ComponentId, isOn, confirm: bypassConfirm);
             else
-                _ = _api.SetShellyLightAsync(item.DeviceName, item.ComponentId, isOn);
+                _ = _api.SetShellyLightAsync(item.DeviceName, item.ComponentId, isOn, null);
         }
 
         UpdateActiveCount();
@@ -325,9 +325,9 @@ public partial class LightsPage : ContentView
             item.IsOn = false;
             MarkPressed(item);
             if (!item.IsLightComponent)
-                _ = _api.SetShellySwitchAsync(item.DeviceName, item.ComponentId, false, bypassConfirm: false);
+                _ = _api.SetShellySwitchAsync(item.DeviceName, item.ComponentId, false, confirm: false);
             else
-                _ = _api.SetShellyLightAsync(item.DeviceName, item.ComponentId, false);
+                _ = _api.SetShellyLightAsync(item.DeviceName, item.ComponentId, false, null);
         }
         UpdateActiveCount();
     }

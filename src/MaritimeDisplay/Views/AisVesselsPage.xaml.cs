@@ -174,6 +174,46 @@ public partial class AisVesselsPage : ContentPage
         await Navigation.PushModalAsync(navigering, false);
     }
 
+    /// <summary>Et skib i listen: navn, type, fart/kurs, position, afstand og alder. Tryk åbner detaljerne.</summary>
+    private View BuildRow(AisHistoryVessel v)
+    {
+        var navn = new Label
+        {
+            Text = string.IsNullOrWhiteSpace(v.Name) ? $"MMSI {v.Mmsi}" : v.Name.Trim(),
+            FontSize = 16,
+            LineBreakMode = LineBreakMode.TailTruncation,
+            MaxLines = 1
+        };
+        navn.SetAppThemeColor(Label.TextColorProperty, Color.FromArgb("#0F1A2E"), Color.FromArgb("#E8EDF5"));
+
+        var alder = new Label { Text = FormatAlder(DateTime.UtcNow - v.LastSeenUtc), FontSize = 13, VerticalOptions = LayoutOptions.Center };
+        alder.SetAppThemeColor(Label.TextColorProperty, Color.FromArgb("#5A6373"), Color.FromArgb("#8A94A6"));
+        var top = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } };
+        top.Add(navn, 0, 0);
+        top.Add(alder, 1, 0);
+
+        var dele = new List<string>();
+        if (!string.IsNullOrWhiteSpace(v.ShipType)) dele.Add(v.ShipType.Trim());
+        if (v.SpeedOverGroundKnots is double sog) dele.Add(sog.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture) + " kn");
+        if (v.CourseOverGroundDegrees is double cog) dele.Add($"{cog:0}°");
+        if (AfstandTil(v) is double sm) dele.Add(sm.ToString("0.0", System.Globalization.CultureInfo.CurrentCulture) + " sm");
+        if (v.Latitude is double lat && v.Longitude is double lon) dele.Add(FormatPosition(lat, lon));
+        var linje = new Label { Text = string.Join(" · ", dele), FontFamily = "DMMonoLight", FontSize = 13 };
+        linje.SetAppThemeColor(Label.TextColorProperty, Color.FromArgb("#5A6373"), Color.FromArgb("#8A94A6"));
+
+        var ramme = new Border
+        {
+            Padding = new Thickness(14, 12),
+            StrokeThickness = 1,
+            StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = new CornerRadius(8) },
+            Content = new VerticalStackLayout { Spacing = 3, Children = { top, linje } }
+        };
+        ramme.SetAppThemeColor(VisualElement.BackgroundColorProperty, Color.FromArgb("#FFFFFF"), Color.FromArgb("#141C30"));
+        AisVesselDetailPage.MarkerTur(ramme, valgt: false);
+        ramme.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => _ = AabnDetaljeAsync(v)) });
+        return ramme;
+    }
+
     private static string FormatAlder(TimeSpan alder)
     {
         if (alder < TimeSpan.FromMinutes(1)) return Strings.Get("AisList_LigeNu");

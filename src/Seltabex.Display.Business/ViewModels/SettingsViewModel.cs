@@ -108,7 +108,7 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private FuelTypeOption? _selectedBoatTypeOption;
     [ObservableProperty]
-    private BoatMode _boatMode = BoatMode.Sail;
+    private BoatMode _boatMode = BoatMode.Home;
     [ObservableProperty]
     private VoltageThresholdOption? _selectedLowBatteryThreshold;
     private string? _lowBatteryRuleId;

@@ -195,7 +195,6 @@ public sealed class AutopilotFullscreenView : ContentView, IInstrumentCard
             : "";
         StyleButton(_standby, autopilot?.Engaged == false);
         StyleButton(_auto, _engaged);
-        foreach (var button in _adjust) button.IsEnabled = _engaged;
 
         _compass.HeadingDegrees = store.Course?.HeadingDegrees;
         _compass.TargetHeadingDegrees = _engaged ? autopilot?.LockedHeadingDegrees : null;

@@ -12,15 +12,18 @@ public enum LightFunction { General, Navigation, Anchor, Underwater, ShorePower 
 // Hvor et AIS-mål kommer fra (boksen sender tallet; ingen værdier læses i appen).
 public enum AisTargetSource { }
 
-// Instrumentkortenes typer — gemmes som navn (InstrumentCardSetting.Type).
+// Instrumentkortenes typer — gemmes som navn (InstrumentCardSetting.Type). Rækkefølgen bruges:
+// typerne fra SailTrim til SailArea lægges ikke af sig selv på instrumentbrættet
+// (BoatSettings.EnsureKnownInstrumentCardTypes): kort der kræver en Ref, gamle brede typer og typer uden kort.
 public enum InstrumentCardType
 {
-    Speed, Depth, Wind, Position, Map, MapWide, Navigation, Autopilot, Rudder, Battery, Fuel, EngineRpm, EngineTemp,
-    Drive, Charger, Solar, ShorePower, Switches, Light, LightWide, Temperatures, Climate, Motion, Windlass, Weather,
-    Marina, MarinaWide, Clock, ClockLarge, ClockWide, Alarms, Anchor, BusInfo, DistanceLog, Media, MediaMini, MediaWide,
-    Spacer, Container, ContainerCenter, ContainerGroup, Column, Row, Split, Group, Condition, Current, Monitor,
-    Entity, EntityChart, EntityComparison, LightingDevice, LightingZone, SailArea, SailTrim, WindPower,
-    PageLeft, PageCenter, PageRight, PageHidden
+    Speed, Depth, Wind, Position, Map, Navigation, Autopilot, Rudder, Battery, Fuel, EngineRpm, EngineTemp,
+    Drive, Charger, Solar, ShorePower, Switches, Temperatures, Climate, Motion, Windlass, Weather,
+    Marina, Clock, Alarms, Anchor, BusInfo, DistanceLog,
+    SailTrim, Light, LightWide, Spacer, Container, MapWide, MarinaWide, ClockWide, ClockLarge, Media, MediaMini, MediaWide,
+    ContainerCenter, ContainerGroup, Column, Row, Split, Group, Condition, Current, Monitor,
+    Entity, EntityChart, EntityComparison, LightingDevice, LightingZone, WindPower,
+    PageLeft, PageCenter, PageRight, PageHidden, SailArea
 }
 
 // NMEA 2000 temperaturkilder (PGN 130312/130316).

@@ -7,10 +7,17 @@ using CommunityToolkit.Mvvm.Input;
 namespace Seltabex.Display.ViewModels;
 
 public sealed record BatteryOption(string Label, string Key, int Instance);
-public sealed record LanguageOption(string Label, string Code);
+public sealed record LanguageOption(string Label, string? Code);
 public sealed record VoltageThresholdOption(string Label, double? Volts);
-public sealed record AisCollisionMinutesOption(string Label, int Minutes);
-public sealed record AisPassingDistanceOption(string Label, int Meters);
+public sealed record AisCollisionMinutesOption(string Label, int Minutes)
+{
+    public AisCollisionMinutesOption(int minutes) : this(Strings.Format("Nav_Minutes", minutes), minutes) { }
+}
+
+public sealed record AisPassingDistanceOption(string Label, int Meters)
+{
+    public AisPassingDistanceOption(double nauticalMiles) : this(Strings.Format("Nav_NmValue", nauticalMiles), (int)Math.Round(nauticalMiles * 1852)) { }
+}
 public sealed record SwitchChannelOption(int Bank, int Channel, int? Source, string Label);
 
 public sealed partial class SwitchInputRow : CommunityToolkit.Mvvm.ComponentModel.ObservableObject

@@ -222,7 +222,7 @@ public sealed class AlarmsPage : ContentPage
 /// <summary>Fælles sidehoved — også brugt af de indstillinger der sender til displayet.</summary>
 internal static class PageHeader
 {
-    public static View Build(string title, string subtitle, Func<Task> back)
+    public static View Build(string title, string? subtitle, Func<Task> back)
     {
         var doer = new Border
         {

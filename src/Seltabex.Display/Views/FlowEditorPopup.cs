@@ -70,7 +70,7 @@ internal sealed record StepOptions(
             .Select(t => (t.Key, BusDataText.TemperatureName(Store, t))).ToList();
 
     /// Vessels currently in range of the AIS receiver.
-    public List<(string Mmsi, string Label)> Vessels() =>
+    public List<(string Id, string Label)> Vessels() =>
         Store.AisTargets.Where(t => t.Mmsi is > 0 and < 1_000_000_000).GroupBy(t => t.Mmsi)
             .Select(g => g.First())
             .Select(t =>
@@ -86,7 +86,7 @@ internal sealed record StepOptions(
     /// Display name for a stored MMSI — ship name and call sign rather than a raw ID. Falls back
     /// to "MMSI n" when the vessel isn't among the currently-loaded targets.
     public string? VesselLabel(string? mmsi) => string.IsNullOrWhiteSpace(mmsi) ? null
-        : Vessels().FirstOrDefault(v => v.Mmsi == mmsi).Label ?? "MMSI " + mmsi;
+        : Vessels().FirstOrDefault(v => v.Id == mmsi).Label ?? "MMSI " + mmsi;
 
     public List<(string Instance, string Label)> TankOptions()
     {

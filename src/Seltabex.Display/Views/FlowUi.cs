@@ -22,7 +22,7 @@ internal static class FlowUi
         _ => "M12 4a8 8 0 1 0 0.01 0z",
     };
 
-    public static View Icon(string data, Color color, int size) => new Path
+    public static View Icon(string data, Color color, int size) => new Microsoft.Maui.Controls.Shapes.Path
     {
         Data = (Geometry)new PathGeometryConverter().ConvertFromInvariantString(data)!,
         Stroke = color, StrokeThickness = 2, Aspect = Stretch.Uniform,

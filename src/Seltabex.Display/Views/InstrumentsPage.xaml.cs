@@ -86,8 +86,8 @@ public partial class InstrumentsPage : ContentView
 		return shelly?.Components?.FirstOrDefault(c => c.Id == componentId)?.Kind == "light";
 	}
 
-	// Whether the store holds data for a card type right now; cards that need
-	// no reading (clock, map, marina, layout cards, alarms) always do.
+	// Whether the store holds data for a card type right now. The clock and the
+	// layout cards always do; chart and marina cards need a position.
 	private bool HasLiveData(InstrumentCardType type) => type switch
 	{
 		InstrumentCardType.Speed => _store.Speed is not null,
@@ -96,7 +96,11 @@ public partial class InstrumentsPage : ContentView
 		InstrumentCardType.Autopilot => _store.Autopilot is not null,
 		InstrumentCardType.Rudder => _store.Rudder is not null,
 		InstrumentCardType.ShorePower => _store.ShorePower is not null,
-		InstrumentCardType.Position or InstrumentCardType.Anchor => _store.Position is not null,
+		InstrumentCardType.Position or InstrumentCardType.Anchor or InstrumentCardType.Map or InstrumentCardType.MapWide
+			or InstrumentCardType.Marina or InstrumentCardType.MarinaWide => _store.Position is not null,
+		InstrumentCardType.Alarms => _store.AlarmSettings is not null,
+		InstrumentCardType.Clock or InstrumentCardType.ClockWide or InstrumentCardType.ClockLarge
+			or InstrumentCardType.Spacer or InstrumentCardType.Container => true,
 		InstrumentCardType.Battery => _store.Batteries.Count > 0,
 		InstrumentCardType.Fuel => _store.Tanks.Count > 0,
 		InstrumentCardType.EngineRpm or InstrumentCardType.EngineTemp => _store.Engines.Count > 0,
@@ -106,7 +110,7 @@ public partial class InstrumentsPage : ContentView
 		InstrumentCardType.Climate or InstrumentCardType.Temperatures or InstrumentCardType.Motion
 			or InstrumentCardType.DistanceLog or InstrumentCardType.Solar or InstrumentCardType.Charger
 			or InstrumentCardType.Drive or InstrumentCardType.Windlass or InstrumentCardType.Switches => GetDataStamp(type) is not null,
-		_ => true,
+		_ => false,
 	};
 
 	// Record server-side change stamps and which card types currently carry

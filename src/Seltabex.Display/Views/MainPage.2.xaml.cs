@@ -154,7 +154,7 @@ public partial class MainPage : ContentPage
             }
             await _api.RememberShellyNameAsync(e.Device.DeviceId, e.Name);
             var shore = ShellyPrompt.ShoreChoice;
-            await _ble.ProvisionAsync(e.Device, ssid, password, e.Name);
+            await _ble.ProvisionAsync(e.Device, ssid, password, e.Name, CancellationToken.None);
             if (shore is var (use, initial))
                 _ = SaveShoreChoiceAfterProvisionAsync(e.Device.DeviceId, use, initial);
             ShellyPrompt.Close();

@@ -1,3 +1,4 @@
+using Seltabex.Display.Core;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
 

@@ -451,7 +451,7 @@ public partial class MarinaDetailPage : ContentPage
             Content = new HorizontalStackLayout { Spacing = ChipLuft, Children = { icon, name } },
         };
         row.SetAppTheme(Border.StrokeProperty, KantPenselLys, KantPenselMoerk);
-        PressFeedback.Attach(row, onTap: () => _ = OpenWebcamAsync(camera));
+        PressFeedback.Attach(row, () => { }, () => { }, onTapped: () => _ = OpenWebcamAsync(camera));
         return row;
     }
 

@@ -6,6 +6,47 @@ namespace Seltabex.Display.Views;
 
 public partial class MarinaDetailPage : ContentPage
 {
+	/// <summary>Viser en havn: stamdata med det samme, billeder, apoteker og den fulde havn hentes bagefter.</summary>
+	public void SetMarina(Marina marina)
+	{
+		Tidtagning.Mark("SetMarina");
+		_marina = marina;
+		BindingContext = marina;
+		_websiteUrl = string.IsNullOrWhiteSpace(marina.Website) ? null
+			: marina.Website.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? marina.Website : "https://" + marina.Website;
+		_photoSourceUrl = string.IsNullOrWhiteSpace(marina.PhotoSourceUrl) ? null : marina.PhotoSourceUrl;
+		NulstilTilNyHavn();
+		ApplyMarinaTint(marina.Name);
+		ShowChartExcerpt(marina);
+		ContactCard.IsVisible = !string.IsNullOrWhiteSpace(marina.Phone) || !string.IsNullOrWhiteSpace(marina.Email) || _websiteUrl is not null;
+		ServicesCard.IsVisible = marina.Services is { Length: > 0 };
+		BuildServiceChips(marina.Services ?? []);
+		OpeningHoursCard.IsVisible = marina.OpeningHours is { Length: > 0 };
+		BuildOpeningHoursLines(marina.OpeningHours);
+		PricingCard.IsVisible = marina.GuestBerthPricing is { Length: > 0 };
+		BuildPricingRows(marina.GuestBerthPricing);
+		ShowBooking(marina);
+		BuildChandleryRows(marina.Nearby);
+		ChandleryCard.IsVisible = ChandleryHost.Children.Count > 0;
+		RepairCard.IsVisible = RepairHost.Children.Count > 0;
+		BuildGroceryRows(marina.Nearby);
+		GroceryCard.IsVisible = GroceryHost.Children.Count > 0;
+		BuildWebcamRows(marina.Webcams);
+		WebcamCard.IsVisible = WebcamHost.Children.Count > 0;
+		if (marina.HasPhoto)
+			_ = VisBannerAsync(marina);
+		else
+		{
+			_bannerRun++;
+			PhotoBannerHost.IsVisible = false;
+		}
+		_ = BuildGalleryAsync(marina.Gallery);
+		_ = BuildPharmacyRowsAsync(marina);
+		_ = HentHelHavnAsync(marina.Id);
+	}
+
+	void OnAddPhotoClicked(object? sender, EventArgs e) => AddPhotoAsync();
+
 	async void OnWebcamWallTapped(object? sender, TappedEventArgs e)
 	{
 		var m = _marina;

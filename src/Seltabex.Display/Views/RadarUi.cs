@@ -24,7 +24,7 @@ internal static class RadarUi
     public static void Tone(Label label, (string Light, string Dark) tone) =>
         label.SetAppThemeColor(Label.TextColorProperty, Color.FromArgb(tone.Light), Color.FromArgb(tone.Dark));
 
-    public static Label Text(string text, (string Light, string Dark) tone, double size)
+    public static Label Text(string text, (string Light, string Dark) tone, double size = 13)
     {
         var label = new Label { Text = text, FontFamily = "Outfit", FontSize = size };
         Tone(label, tone);

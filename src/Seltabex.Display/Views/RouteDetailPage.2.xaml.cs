@@ -25,19 +25,19 @@ public partial class RouteDetailPage : ContentPage
     {
         var sogPts   = points.Where(p => p.Sog.HasValue).ToList();
         var peakPt   = sogPts.MaxBy(p => p.Sog);
-        var depthPts = points.Where(p => p.DepthM.HasValue).ToList();
-        var windPts  = points.Where(p => p.WindMs.HasValue).ToList();
-        var rpms     = points.Select(p => p.RpmA).Where(v => v.HasValue).Select(v => v!.Value).ToList();
+        var depthPts = points.Where(p => p.Dep.HasValue).ToList();
+        var windPts  = points.Where(p => p.Ws.HasValue).ToList();
+        var rpms     = points.Select(p => p.Engines is { Count: > 0 } e ? e[0].Rpm : null).Where(v => v.HasValue).Select(v => v!.Value).ToList();
 
         return new TripSummaryData {
             DistanceNm  = trip.DistanceNm,
             AvgSogKn    = sogPts.Count   > 0 ? sogPts.Average(p => p.Sog!.Value)        : null,
             MaxSogKn    = peakPt?.Sog,
             MaxSogUtc   = peakPt?.Ts,
-            MinDepthM   = depthPts.Count > 0 ? depthPts.Min(p => p.DepthM!.Value)       : null,
-            AvgDepthM   = depthPts.Count > 0 ? depthPts.Average(p => p.DepthM!.Value)   : null,
-            AvgWindMs   = windPts.Count  > 0 ? windPts.Average(p => p.WindMs!.Value)    : null,
-            MaxWindMs   = windPts.Count  > 0 ? windPts.Max(p => p.WindMs!.Value)        : null,
+            MinDepthM   = depthPts.Count > 0 ? depthPts.Min(p => p.Dep!.Value)       : null,
+            AvgDepthM   = depthPts.Count > 0 ? depthPts.Average(p => p.Dep!.Value)   : null,
+            AvgWindMs   = windPts.Count  > 0 ? windPts.Average(p => p.Ws!.Value)    : null,
+            MaxWindMs   = windPts.Count  > 0 ? windPts.Max(p => p.Ws!.Value)        : null,
             Engines     = rpms.Count > 0
                 ? [new TripEngineSummary { RunSeconds = rpms.Count * 60,
                     AvgRpm = rpms.Average(), MaxRpm = rpms.Max() }]

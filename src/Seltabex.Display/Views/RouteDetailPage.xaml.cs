@@ -69,7 +69,7 @@ public partial class RouteDetailPage : ContentPage
 
         var baseUrl = _api.BaseUrl;
         if (!string.IsNullOrEmpty(baseUrl) && Browser.Source is null)
-            Browser.Source = MapPageUrl.Build(baseUrl, "maps-app/route.html",
+            Browser.Source = MapPageUrl.Build(baseUrl, "maps-app/route.html", null,
                                               bearerToken: _api.BearerTokenValue);
 
         var fetched = await _api.GetTripPointsAsync(trip.Id);
@@ -117,6 +117,28 @@ public partial class RouteDetailPage : ContentPage
         StatusLabel.IsVisible = true;
         LayoutHost.IsVisible = false;
         MapLoadingIndicator.IsRunning = false;
+    }
+
+    /// <summary>Lægger sektionerne ud efter bredden: én kolonne på smalle skærme,
+    /// kort og tal side om side på brede.</summary>
+    private void Arrange(double width)
+    {
+        if (width <= 0) return;
+        var mode = width >= 1000 ? 1 : 0;
+        if (mode == _mode) return;
+        _mode = mode;
+        foreach (var section in Sections) Detach(section);
+        LayoutHost.Children.Clear();
+        if (mode == 0)
+        {
+            foreach (var section in Sections) LayoutHost.Children.Add(section);
+        }
+        else
+        {
+            LayoutHost.Children.Add(Row(MapSection, Stack(StatsSection, ChartsSection), 3, 2));
+            LayoutHost.Children.Add(Row(Stack(WeatherSection, EngineSection, ShipsSection), Stack(EventsSection, PhotosSection, LogSection), 1, 1));
+        }
+        BuildStats(mode == 1 ? 2 : 4);
     }
 
     private View[] Sections => new View[]

@@ -78,7 +78,7 @@ public partial class RouteInfoPage : ContentPage
 
         var cache = _services.GetRequiredService<MarinaListCache>();
         var havneListe = await cache.GetAsync() ?? new List<Marina>();
-        var naer = havneListe.Select(m => (m, afstand: GeoMath.DistanceMeters(maal.Latitude, maal.Longitude, m.Latitude, m.Longitude)))
+        var naer = havneListe.Select(m => (m, afstand: GeoMath.HaversineMeters(maal.Latitude, maal.Longitude, m.Latitude, m.Longitude)))
             .Where(x => x.afstand <= 9260) // fem sømil
             .OrderBy(x => x.afstand).Take(8).ToList();
         if (naer.Count > 0 && naer[0].afstand <= DestinationMarinaMetres && _destinationMarina != naer[0].m.Name)
@@ -95,14 +95,14 @@ public partial class RouteInfoPage : ContentPage
 
         havne.Fill(naer.Select(x => (View)PlaceItem("F0 M11.1 7.4 H12.9 V21.4 H11.1 Z M12 2.2 A2.6 2.6 0 1 1 11.99 2.2 Z M12 4 A0.8 0.8 0 1 0 12.01 4 Z M7.6 8.4 H16.4 V10.1 H7.6 Z M3.2 13.2 H5 C5 17 8.1 20.1 11.9 20.1 V21.9 C7.1 21.9 3.2 18 3.2 13.2 Z M19 13.2 H20.8 C20.8 18 16.9 21.9 12.1 21.9 V20.1 C15.9 20.1 19 17 19 13.2 Z", Color.FromArgb("#D63384"),
             x.m.Name, SingleLine(GeoMath.DistanceSm(maal.Latitude, maal.Longitude, x.m.Latitude, x.m.Longitude)),
-            GeoMath.DistanceSm(maal.Latitude, maal.Longitude, x.m.Latitude, x.m.Longitude) is < 0.1 ? null : ShortDistance(GeoMath.DistanceMeters(maal.Latitude, maal.Longitude, x.m.Latitude, x.m.Longitude)),
+            GeoMath.DistanceSm(maal.Latitude, maal.Longitude, x.m.Latitude, x.m.Longitude) is < 0.1 ? null : ShortDistance(GeoMath.HaversineMeters(maal.Latitude, maal.Longitude, x.m.Latitude, x.m.Longitude)),
             () => Go(x.m))).ToList(), Strings.Format("RouteInfo_IntetFundet", radius));
 
         var braende = naer
             .Select(x => (m: x.m, afstand: x.afstand, tjenester: x.m.Services ?? Array.Empty<string>()))
             .Where(x => x.tjenester.Contains("diesel") || x.tjenester.Contains("petrol")).ToList();
         braendstof.Fill(braende.Select(x => (View)PlaceItem(MarinaServiceCatalog.All["diesel"].IconData, Color.FromArgb("#E07B1A"), x.m.Name,
-            SingleLine(((MarinaServiceCatalog.All.GetValueOrDefault("diesel") ?? MarinaServiceCatalog.Fallback)).Description), SingleLine(DistanceHelper.Short(x.afstand)),
+            SingleLine(MarinaServiceCatalog.All["diesel"].Label), SingleLine(DistanceHelper.Short(x.afstand)),
             () => Go(x.m))).ToList(), Strings.Format("RouteInfo_IntetFundet", radius));
 
         var steder = new List<(MarinaNearbyPlace sted, double afstand)>();

@@ -147,7 +147,7 @@ public partial class RouteInfoPage : ContentPage
         var nu = _departureLocal is null ? Strings.Get("RouteInfo_Nu").ToLowerInvariant() : WhenText(Afgang);
         string? framme = null;
         if (_route is { } route && Fart is double fart and > 0)
-            framme = WhenText(Afgang.AddHours(MapPage.RouteLegs(route).Sum(l => l.Metres) / 1852.0 / fart));
+            framme = WhenText(Afgang.AddHours(MapPage.RouteLegs(route).Sum(l => l.meters) / 1852.0 / fart));
 
         DepartureSummaryLabel.Text = framme is null
             ? Strings.Format("RouteInfo_AfgangKun", nu)
@@ -221,7 +221,7 @@ public partial class RouteInfoPage : ContentPage
             _route.Waypoints,
             MapPage.ParseSpeed(SpeedEntry.Text) ?? _route.SpeedKnots,
             departureUtc: _departureLocal?.ToUniversalTime(),
-            queue: e.Value);
+            queued: e.Value);
         if (saved is null)
         {
             ShowError(_api.LastError ?? Strings.Get("MapPage_RutenKunneIkkeGemmes"));

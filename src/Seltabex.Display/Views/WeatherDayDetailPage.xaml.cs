@@ -6,6 +6,16 @@ using Seltabex.Display.Services;
 
 namespace Seltabex.Display.Views;
 
+public partial class WeatherDayDetailPage : ContentPage
+{
+    /// <summary>Nedre grænse (m/s) for Beaufort 1..12.</summary>
+    private static readonly double[] BeaufortLimits = [0.3, 1.6, 3.4, 5.5, 8.0, 10.8, 13.9, 17.2, 20.8, 24.5, 28.5, 32.7];
+
+    /// <summary>Stort forbogstav (ugedagsnavne er smaa i dansk kultur).</summary>
+    private static string Capitalise(string text) =>
+        text.Length == 0 ? text : char.ToUpper(text[0], System.Globalization.CultureInfo.CurrentCulture) + text[1..];
+}
+
 public sealed class WeatherHourRowItem : INotifyPropertyChanged
 {
     private bool _isSelected;

@@ -13,7 +13,7 @@ public partial class ScreensaverOverlay : ContentView
 	private readonly System.Timers.Timer _clockTimer;
 	private readonly System.Timers.Timer _waveTimer;
 	private readonly VignetteDrawable _drawable = new();
-	private readonly EqualizerDrawable _nowPlayingEq = new(barCount: 5);
+	private readonly EqualizerDrawable _nowPlayingEq = new(bars: 5);
 	private IDispatcherTimer? _eqTimer;
 	private bool _eqLive;
 

@@ -231,7 +231,7 @@ public partial class MarinasPage : ContentView
         MapStatusLabel.Text = Strings.Get("Marinas_Loading");
         MapStatusLabel.IsVisible = true;
         MapBrowser.IsVisible = false;
-        MapBrowser.Source = MapPageUrl.Build(baseUrl, "maps-app/marinas.html", token: _api.BearerTokenValue);
+        MapBrowser.Source = MapPageUrl.Build(baseUrl, "maps-app/marinas.html", "", bearerToken: _api.BearerTokenValue);
     }
 
     private async Task PushMarinasToMapAsync(bool fitToResults)

@@ -41,7 +41,7 @@ public sealed class SmsCreditsPage : ContentPage
         }};
         grid.Add(PageHeader.Build(Strings.Get("Sms_Title"),
             subtitle: null,
-            onBack: async () => await Navigation.PopModalAsync(false)), 0, 0);
+            back: async () => await Navigation.PopModalAsync(false)), 0, 0);
 
         var scroll = new ScrollView { Content = new VerticalStackLayout
         {

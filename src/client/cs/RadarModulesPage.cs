@@ -240,7 +240,7 @@ public sealed class RadarModulesPage : ContentPage
                     Strings.Get("RadarModules_Forget"),
                     Strings.Get("Common_Cancel"));
                 if (!ok) return;
-                if (!await _api.ForgetRadarModuleAsync(o.Serial, releaseOnRadar: false))
+                if (!await _api.ForgetRadarModuleAsync(o.Serial, reset: false))
                     await DisplayAlertAsync(Strings.Get("RadarModules_Forget"), ErrorText(_api.LastError),
                         Strings.Get("Common_Ok"));
                 await RefreshAsync();
@@ -315,7 +315,7 @@ public sealed class RadarModulesPage : ContentPage
         };
 
     /// <summary>Mærke, model, scanner, adresse og effekt til en radar-linje.</summary>
-    internal static string RadarText(RadarDeviceInfo d, bool active) => BusDataText.Join(
+    internal static string RadarText(RadarDeviceInfo d, bool active = false) => BusDataText.Join(
         (d.Brand + " " + d.Model).Trim(), d.Scanner is { Length: > 0 } s ? s : null, d.Address, d.Power,
         active ? Strings.Get("RadarModules_RadarActive") : null);
 

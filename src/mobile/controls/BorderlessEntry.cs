@@ -14,7 +14,7 @@ public class BorderlessEntry : Entry
         HorizontalTextAlignment = TextAlignment.End;
         BackgroundColor         = Colors.Transparent;
         FontSize                = 15;
-        SetAppThemeColor(TextColorProperty,        Color.FromArgb("#3A4458"), Color.FromArgb("#C8CEDA"));
-        SetAppThemeColor(PlaceholderColorProperty, Color.FromArgb("#A0A7B4"), Color.FromArgb("#5A6480"));
+        this.SetAppThemeColor(TextColorProperty,        Color.FromArgb("#3A4458"), Color.FromArgb("#C8CEDA"));
+        this.SetAppThemeColor(PlaceholderColorProperty, Color.FromArgb("#A0A7B4"), Color.FromArgb("#5A6480"));
     }
 }

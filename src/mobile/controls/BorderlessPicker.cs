@@ -14,7 +14,7 @@ public class BorderlessPicker : Picker
         HorizontalTextAlignment = TextAlignment.End;
         BackgroundColor         = Colors.Transparent;
         FontSize                = 15;
-        SetAppThemeColor(TextColorProperty,  Color.FromArgb("#6B7385"), Color.FromArgb("#8A93AB"));
-        SetAppThemeColor(TitleColorProperty, Color.FromArgb("#A0A7B4"), Color.FromArgb("#5A6480"));
+        this.SetAppThemeColor(TextColorProperty,  Color.FromArgb("#6B7385"), Color.FromArgb("#8A93AB"));
+        this.SetAppThemeColor(TitleColorProperty, Color.FromArgb("#A0A7B4"), Color.FromArgb("#5A6480"));
     }
 }

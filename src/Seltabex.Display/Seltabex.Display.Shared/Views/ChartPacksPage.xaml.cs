@@ -59,7 +59,7 @@ public partial class ChartPacksPage : ContentPage
         var url = await _vm.StartCheckoutAsync(row);
         if (url == null) return;
         var browser = _services.GetRequiredService<InAppBrowserPage>();
-        browser.Open(url, Strings.Get("ChartPacks_Title"), returnModule: "seltabex-charts");
+        browser.Open(url, Strings.Get("ChartPacks_Title"), closeScheme: "seltabex-charts");
         var lukket = new TaskCompletionSource<bool>();
         void OnBrowserClosed(object? _, bool completed) { browser.Closed -= OnBrowserClosed; lukket.TrySetResult(completed); }
         browser.Closed += OnBrowserClosed;

@@ -1,6 +1,5 @@
 using Seltabex.Display.Controls;
 using Seltabex.Display.Core;
-using Seltabex.Display.Core.Services;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
 using CommunityToolkit.Mvvm.Messaging;
@@ -76,6 +75,40 @@ public partial class MarinasPage : ContentView
         }
     }
 
+    /// <summary>Raekken i havnelisterne: navn, undertitel, infolinje, afstand/land og favoritstjerne.</summary>
+    private object LoadMarinaRowTemplate()
+    {
+        var navn = new Label { FontSize = 18, LineBreakMode = LineBreakMode.TailTruncation, MaxLines = 1 };
+        navn.SetBinding(Label.TextProperty, nameof(MarinaRowItem.Name));
+        var undertitel = new Label { Style = FindStyle("CaptionLabel"), FontSize = 14 };
+        undertitel.SetBinding(Label.TextProperty, nameof(MarinaRowItem.Subtitle));
+        var info = new Label { Style = FindStyle("CaptionLabel"), FontSize = 12, LineBreakMode = LineBreakMode.TailTruncation, MaxLines = 1 };
+        info.SetBinding(Label.TextProperty, nameof(MarinaRowItem.InfoLine));
+        var bagerst = new Label { Style = FindStyle("CaptionLabel"), FontSize = 14, VerticalOptions = LayoutOptions.Center };
+        bagerst.SetBinding(Label.TextProperty, nameof(MarinaRowItem.TrailingText));
+
+        var stjerne = new Button { Text = "☆", FontSize = 22, BackgroundColor = Colors.Transparent, VerticalOptions = LayoutOptions.Center };
+        var erFavorit = new DataTrigger(typeof(Button)) { Binding = new Binding(nameof(MarinaRowItem.IsFavorite)), Value = true };
+        erFavorit.Setters.Add(new Setter { Property = Button.TextProperty, Value = "★" });
+        stjerne.Triggers.Add(erFavorit);
+        stjerne.Clicked += OnFavoriteClicked;
+
+        var raekke = new Grid
+        {
+            HeightRequest = RaekkeHoejde,
+            Padding = new Thickness(12, 8),
+            ColumnSpacing = 12,
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto) },
+        };
+        raekke.Add(new VerticalStackLayout { Spacing = 2, VerticalOptions = LayoutOptions.Center, Children = { navn, undertitel, info } }, 0, 0);
+        raekke.Add(bagerst, 1, 0);
+        raekke.Add(stjerne, 2, 0);
+        var tryk = new TapGestureRecognizer();
+        tryk.Tapped += OnMarinaRowTapped;
+        raekke.GestureRecognizers.Add(tryk);
+        return raekke;
+    }
+
     private async void OnMarinaRowTapped(object? sender, EventArgs e)
     {
         if (sender is not VisualElement { BindingContext: MarinaRowItem item } raekke)
@@ -98,4 +131,15 @@ public partial class MarinasPage : ContentView
         }
     }
 
+}
+
+/// <summary>En raekke i havnelisterne (favoritter, i naerheden, alle).</summary>
+public sealed class MarinaRowItem
+{
+    public required Marina Marina { get; init; }
+    public string Name { get; init; } = "";
+    public string Subtitle { get; init; } = "";
+    public string TrailingText { get; init; } = "";
+    public string InfoLine { get; init; } = "";
+    public bool IsFavorite { get; init; }
 }

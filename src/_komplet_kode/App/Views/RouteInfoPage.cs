@@ -75,14 +75,16 @@ public partial class RouteInfoPage : ContentPage
             stak.Add(knap);
         }
 
-        return new Microsoft.Maui.Controls.Border
+        var kort = new Microsoft.Maui.Controls.Border
         {
             StrokeShape = new RoundRectangle { CornerRadius = 10 },
             StrokeThickness = 1,
             Padding = new Thickness(14, 12),
             Content = stak,
-        }.SetAppThemeColor(Microsoft.Maui.Controls.Border.StrokeProperty, Color.FromArgb("#DCE0EA"), Color.FromArgb("#2A3350"))
-         .SetAppThemeColor(Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, Color.FromArgb("#F7F9FC"), Color.FromArgb("#111833"));
+        };
+        kort.SetAppThemeColor(Microsoft.Maui.Controls.Border.StrokeProperty, Color.FromArgb("#DCE0EA"), Color.FromArgb("#2A3350"));
+        kort.SetAppThemeColor(Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, Color.FromArgb("#F7F9FC"), Color.FromArgb("#111833"));
+        return kort;
     }
 
     private static string Kompas(double grader)
@@ -111,7 +113,8 @@ public partial class RouteInfoPage : ContentPage
         {
             Text = $"{WhenText(afgang)} · {Strings.Format("RouteInfo_VejrFremme", WhenText(a.ArrivalUtc.ToLocalTime()))}",
             FontSize = 15, FontAttributes = FontAttributes.Bold,
-        }.SetAppThemeColor(Microsoft.Maui.Controls.Label.TextColorProperty, Color.FromArgb("#0F1A2E"), Color.FromArgb("#E8EDF5"));
+        };
+        tid.SetAppThemeColor(Microsoft.Maui.Controls.Label.TextColorProperty, Color.FromArgb("#0F1A2E"), Color.FromArgb("#E8EDF5"));
         var forhold = new List<string>();
         if (a.MaxWindMs is double vind)
             forhold.Add(Strings.Format("RouteInfo_VejrVind", vind.ToString("0.#", kultur)));
@@ -349,7 +352,7 @@ public partial class RouteInfoPage : ContentPage
 
     private void RenderStats()
     {
-        double meter = MapPage.RouteLegs(_route).Sum(l => l.MetreAf);
+        double meter = MapPage.RouteLegs(_route).Sum(l => l.meters);
         TimeSpan? varighed = Fart is double f ? TimeSpan.FromHours(meter / 1852.0 / f) : null;
 
         StatsGrid.Children.Clear();

@@ -22,7 +22,7 @@ public partial class SettingsViewModel : ObservableObject
 
     public List<AisCollisionMinutesOption> AisCollisionMinutesOptions { get; } = new()
     {
-        new(10), new(20), new(30)
+        new(3), new(10), new(20), new(30)
     };
 
     public List<AisPassingDistanceOption> AisPassingDistanceOptions { get; } =
@@ -56,7 +56,7 @@ public partial class SettingsViewModel : ObservableObject
 
     public List<ScreensaverTimeoutOption> ScreensaverTimeoutOptions { get; } =
         ScreensaverTimeoutOption.Standard;
-    public List<LanguageOption> LanguageOptions { get; } = LanguageOption.Available;
+    public List<LanguageOption> LanguageOptions { get; } = new();
     public ObservableCollection<WeatherLocationSearchResult> WeatherSearchResults { get; } = new();
 
     public string AppVersion

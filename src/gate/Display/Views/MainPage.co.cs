@@ -119,7 +119,7 @@ public partial class MainPage
             {
                 try
                 {
-                    var (boxes, problem) = await client.ScanAsync(TimeSpan.FromSeconds(6), CancellationToken.None, requireSeltabexName: false, includeActivated: login);
+                    var (boxes, problem) = await client.ScanAsync(TimeSpan.FromSeconds(6), CancellationToken.None);
                     var nye = boxes.Where(b => !b.IsActivated).ToList();
                     sidsteProblem = problem;
                     var log = $"{boxes.Count} bokse, {nye.Count} ikke aktiveret ({problem})";
@@ -170,7 +170,7 @@ public partial class MainPage
                     DebugLog.Write("SELTABEX-BLE", "søgning fejlede: " + ex.Message);
                 }
             }
-            var kraeverBluetooth = login || sidsteProblem is BleScanProblem.BluetoothOff or BleScanProblem.MissingPermission;
+            var kraeverBluetooth = login || sidsteProblem is BleScanProblem.Off or BleScanProblem.NoPermission;
             var interval = kraeverBluetooth
                 ? TimeSpan.FromSeconds(2)
                 : uden ? TimeSpan.FromSeconds(10) : tidligt ? TimeSpan.FromMinutes(1) : TimeSpan.FromSeconds(10);

@@ -1,0 +1,251 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+using Plugin.BLE.Abstractions;
+using Microsoft.Maui.Headless;
+using Plugin.BLE.Abstractions.Contracts;
+using Plugin.BLE.Headless;
+using Seltabex.Display.Services;
+using Seltabex.Display.Views;
+using Seltabex.Shared;
+
+namespace Seltabex.Display.Tests;
+
+/// <summary>New box: Bluetooth setup against a box played through the Plugin.BLE stand-in, the sticker code,
+/// the box hotspot's QR text and Shelly relays over Bluetooth.</summary>
+public class NewBoxTests
+{
+    const string Code = "abcd2345efgh";
+
+    public NewBoxTests()
+    {
+        UiLoop.Start();
+        FakeRadio.Clear();
+        FakeRadio.State = BluetoothState.On;
+    }
+
+    static FakeSeltabexBox AddBox(string code = Code, byte flags = 0, int rssi = -55)
+    {
+        var box = new FakeSeltabexBox(code, flags, rssi);
+        FakeRadio.Add(box.Device);
+        return box;
+    }
+
+    static Task<(IReadOnlyList<DiscoveredSeltabex> Boxes, BleScanProblem Problem)> Scan(bool requireReachable = false) =>
+        new SeltabexBleClient().ScanAsync(TimeSpan.FromMilliseconds(300), CancellationToken.None, includeThisDevice: true, requireReachable);
+
+    [Fact]
+    public async Task Ble_setup_finds_the_box_puts_it_on_wifi_and_activation_stays_refused()
+    {
+        var fake = AddBox();
+        var (boxes, problem) = await Scan();
+        Assert.Equal(BleScanProblem.None, problem);
+        var box = Assert.Single(boxes);
+        Assert.Equal(fake.Name, box.Name);
+        Assert.False(box.IsActivated);
+
+        await using var session = await new SeltabexBleClient().ConnectAsync(box, CancellationToken.None);
+        await session.HelloAsync();
+        Assert.True(await session.OpenAsync());
+        var before = BleSetupResult.FromStatus(box.Name, await session.StatusAsync(), session)!;
+        Assert.Equal(("ap", fake.Name, "abcd-2345-efgh"), (before.Mode, before.HotspotSsid, before.HotspotPassword));
+
+        var nets = await session.ScanWifiAsync();
+        Assert.Equal(["Havnen", "Klubhuset-5G"], nets.Select(n => n.Ssid));
+        var steps = new List<string>();
+        var done = new TaskCompletionSource();
+        Assert.Null(await session.ConnectWifiAsync("Havnen", "havnen123", s => { lock (steps) steps.Add(s.Step); if (s.Step == "done") done.TrySetResult(); }));
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(["associated", "done"], steps);
+        var after = BleSetupResult.FromStatus(box.Name, await session.StatusAsync(), session)!;
+        Assert.Equal(("client", "Havnen", "127.0.0.1", false), (after.Mode, after.Ssid, after.Ip, after.Activated));
+
+        // The login crosses the air sealed; the box opens it, and the licence is refused.
+        var result = await session.ActivateAsync("ole@example.dk", "Hemmelig1", "", "", "");
+        Assert.False(result!.Success);
+        Assert.Equal("Licensen blev ikke aktiveret.", result.Message);
+        Assert.Equal(["hello", "open", "status", "scan", "connect", "status", "activate"], fake.Ops);
+    }
+
+    [Fact]
+    public async Task Ble_box_that_wants_its_code_accepts_only_the_sticker_code_and_wifi_failures_are_reported()
+    {
+        var fake = AddBox();
+        fake.RequireCode = true;
+        var box = Assert.Single((await Scan()).Boxes);
+        await using var session = await new SeltabexBleClient().ConnectAsync(box, CancellationToken.None);
+        await session.HelloAsync();
+        Assert.False(await session.OpenAsync());
+        Assert.Equal("notAuthenticated", await session.ConnectWifiAsync("Havnen", "x", _ => { }));
+        Assert.Equal((false, "wrongCode"), await session.AuthenticateAsync("zzzz-zzzz-zzzz"));
+        Assert.Equal((true, null), await session.AuthenticateAsync("ABCD 2345 EFGH"));
+
+        var failed = new TaskCompletionSource<SeltabexWifiStep>();
+        Assert.Null(await session.ConnectWifiAsync("Havnen", "forkert", s => { if (s.Step == "failed") failed.TrySetResult(s); }));
+        Assert.Equal("wrongPassword", (await failed.Task.WaitAsync(TimeSpan.FromSeconds(5))).Code);
+    }
+
+    [Fact]
+    public async Task Ble_scan_says_why_it_cannot_scan_and_leaves_out_boxes_too_weak_to_reach()
+    {
+        AddBox(flags: SeltabexBleClient.FlagActivated | SeltabexBleClient.FlagOnWifi);
+        AddBox("qqqq1111wwww", rssi: -95);
+        FakeRadio.Add(new FakeDevice("Naboens højttaler", -40));
+        var all = (await Scan()).Boxes;
+        Assert.Equal(2, all.Count);
+        Assert.True(all[0].IsActivated && all[0].OnWifi && !all[0].IsPreparing && !all[0].HasCellular);
+        Assert.Single((await Scan(requireReachable: true)).Boxes);
+
+        FakeRadio.State = BluetoothState.Off;
+        Assert.Equal(BleScanProblem.Off, (await Scan()).Problem);
+        FakeRadio.State = BluetoothState.Unavailable;
+        Assert.Equal(BleScanProblem.NoRadio, (await Scan()).Problem);
+    }
+
+    [Fact]
+    public void Sticker_code_belongs_to_its_box_and_the_hotspot_qr_is_read()
+    {
+        var name = new FakeSeltabexBox(Code).Name;
+        Assert.Equal("abcd2345efgh", HotspotCode.Normalize(" ABCD-2345 efgh "));
+        Assert.Null(HotspotCode.Normalize("abcd-2345"));
+        Assert.Equal("abcd-2345-efgh", HotspotCode.Format("ABCD2345EFGH"));
+        Assert.True(HotspotCode.IsValid(name, "abcd 2345 EFGH"));
+        Assert.False(HotspotCode.IsValid(name, "abcd2345efgj"));
+        Assert.False(HotspotCode.IsValid("Havnen", Code));
+
+        Assert.Equal((name, "abcd-2345-efgh"), QrScanPage.ParseWifi($"WIFI:T:WPA;S:{name};P:abcd-2345-efgh;;"));
+        Assert.Equal(("Båd;1", "a\\b"), QrScanPage.ParseWifi("WIFI:S:Båd\\;1;P:a\\\\b;;"));
+        Assert.Null(QrScanPage.ParseWifi("https://seltabex.example"));
+    }
+
+    [Fact]
+    public void Protocol_chunks_join_across_braces_in_strings_and_sealing_needs_the_key()
+    {
+        var json = "{\"op\":\"x\",\"s\":\"}{\\\"\",\"n\":{\"a\":[1,2]}}";
+        var joiner = new SeltabexBleProtocol.Reassembler();
+        var outputs = SeltabexBleProtocol.Split("noise" + json + json, 7).Select(joiner.Add).Where(t => t != null).ToList();
+        Assert.Equal([json, json], outputs);
+
+        var key = SeltabexBleProtocol.KeyFromCode(Code);
+        var sealedText = SeltabexBleProtocol.Encrypt(key, "havnen123");
+        Assert.Equal("havnen123", SeltabexBleProtocol.Decrypt(SeltabexBleProtocol.KeyFromCode("ABCD-2345-EFGH"), sealedText));
+        Assert.Null(SeltabexBleProtocol.Decrypt(SeltabexBleProtocol.KeyFromCode("zzzz2345efgh"), sealedText));
+    }
+
+    [Fact]
+    public async Task Shelly_scan_finds_relays_by_name_or_maker_id_but_not_nameless_ones()
+    {
+        FakeRadio.Add(new FakeDevice("shellyplus1pm-f012345678ab", -50));
+        FakeRadio.Add(new FakeDevice("", -45, new AdvertisementRecord(AdvertisementRecordType.ManufacturerSpecificData, [0xA9, 0x0B, 1])));
+        FakeRadio.Add(new FakeDevice("Naboens højttaler", -40));
+        var result = await new ShellyBleProvisioner().ScanAsync(TimeSpan.FromMilliseconds(300));
+        var relay = Assert.Single(result.Shellys);
+        Assert.Equal(("shellyplus1pm-f012345678ab", "shellyplus1pm"), (relay.DeviceId, relay.Model));
+        Assert.Equal(3, result.TotalSeen);
+    }
+}
+
+/// <summary>
+/// The box's side of the Bluetooth setup protocol, played through the Plugin.BLE stand-in: it advertises,
+/// answers hello/open/auth/status/scan/connect/activate, and reports the Wi-Fi steps. Activation is refused,
+/// as the real licence server refuses it here.
+/// </summary>
+public sealed class FakeSeltabexBox
+{
+    public static readonly Guid Service = Guid.Parse("6a1f0001-7c3e-4d5b-9a2e-a71000000001");
+    static readonly Guid RxId = Guid.Parse("6a1f0002-7c3e-4d5b-9a2e-a71000000001");
+    static readonly Guid TxId = Guid.Parse("6a1f0003-7c3e-4d5b-9a2e-a71000000001");
+
+    public FakeDevice Device { get; }
+    public string Code { get; }
+    /// <summary>Without a code the box meets the app with ECDH ("open"); with one it wants "auth".</summary>
+    public bool RequireCode { get; set; }
+    public string WifiMode { get; private set; } = "ap";
+    public string? WifiSsid { get; private set; }
+    public string WifiPassword { get; set; } = "havnen123";
+    public List<string> Ops { get; } = [];
+
+    readonly FakeCharacteristic _tx;
+    readonly SeltabexBleProtocol.Reassembler _in = new();
+    readonly string _nonce = SeltabexBleProtocol.NewNonce();
+    byte[]? _session;
+
+    /// <summary>A box named after its sticker code, as boxes are made.</summary>
+    public FakeSeltabexBox(string code, byte flags = 0, int rssi = -55)
+    {
+        Code = code;
+        var name = "SELTABEX-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("seltabex-hotspot|" + code)), 0, 2);
+        Device = new FakeDevice(name, rssi,
+            new AdvertisementRecord(AdvertisementRecordType.ManufacturerSpecificData, [0xFF, 0xFF, (byte)'S', (byte)'X', 1, flags]),
+            new AdvertisementRecord(AdvertisementRecordType.CompleteLocalName, Encoding.UTF8.GetBytes(name)));
+        var service = Device.AddService(Service);
+        var rx = service.AddCharacteristic(RxId, CharacteristicPropertyType.Write);
+        _tx = service.AddCharacteristic(TxId, CharacteristicPropertyType.Notify);
+        rx.Written += chunk => { if (_in.Add(chunk) is { } text) Handle(JsonNode.Parse(text)!.AsObject()); };
+    }
+
+    public string Name => Device.Name;
+
+    void Send(JsonObject message)
+    {
+        foreach (var chunk in SeltabexBleProtocol.Split(message.ToJsonString(), 20)) _tx.Notify(chunk);
+    }
+
+    void Handle(JsonObject m)
+    {
+        var op = m["op"]!.GetValue<string>();
+        var id = m["id"]!.GetValue<int>();
+        lock (Ops) Ops.Add(op);
+        switch (op)
+        {
+            case "hello":
+                Send(new() { ["id"] = id, ["nonce"] = _nonce, ["version"] = "1.0" });
+                break;
+            case "open":
+                if (RequireCode) { Send(new() { ["id"] = id, ["ok"] = false }); break; }
+                var (mine, pub) = SeltabexBleProtocol.NewKeyPair();
+                _session = SeltabexBleProtocol.OpenSessionKey(mine, m["appPublic"]!.GetValue<string>(), _nonce, m["appNonce"]!.GetValue<string>());
+                Send(new() { ["id"] = id, ["ok"] = true, ["boxPublic"] = pub });
+                break;
+            case "auth":
+                var key = SeltabexBleProtocol.KeyFromCode(Code);
+                var appNonce = m["appNonce"]!.GetValue<string>();
+                if (!SeltabexBleProtocol.ProofEquals(m["proof"]!.GetValue<string>(), SeltabexBleProtocol.ClientProof(key, _nonce, appNonce)))
+                { Send(new() { ["id"] = id, ["ok"] = false, ["error"] = "wrongCode" }); break; }
+                _session = SeltabexBleProtocol.SessionKey(key, _nonce, appNonce);
+                Send(new() { ["id"] = id, ["ok"] = true, ["proof"] = SeltabexBleProtocol.BoxProof(key, _nonce, appNonce) });
+                break;
+            case "status":
+                Send(new()
+                {
+                    ["id"] = id, ["activated"] = false,
+                    ["wifi"] = new JsonObject { ["mode"] = WifiMode, ["ssid"] = WifiSsid, ["ip"] = WifiMode == "client" ? "127.0.0.1" : null, ["cloud"] = WifiMode == "client" },
+                    ["cellular"] = new JsonObject { ["modem"] = false },
+                    ["hotspot"] = new JsonObject { ["ssid"] = Name, ["password"] = SeltabexBleProtocol.Encrypt(_session!, HotspotCode.Format(Code)) },
+                });
+                break;
+            case "scan":
+                Send(new() { ["id"] = id, ["networks"] = new JsonArray(
+                    new JsonObject { ["ssid"] = "Havnen", ["signal"] = 80, ["secured"] = true, ["band"] = "2.4" },
+                    new JsonObject { ["ssid"] = "Klubhuset-5G", ["signal"] = 90, ["secured"] = true, ["band"] = "5" }) });
+                break;
+            case "connect":
+                var ssid = m["ssid"]!.GetValue<string>();
+                var password = SeltabexBleProtocol.Decrypt(_session!, m["password"]!.GetValue<string>());
+                Send(new() { ["id"] = id, ["ok"] = true });
+                Send(new() { ["ev"] = "wifi", ["id"] = id, ["step"] = "associated" });
+                if (password == WifiPassword) { WifiMode = "client"; WifiSsid = ssid; Send(new() { ["ev"] = "wifi", ["id"] = id, ["step"] = "done" }); }
+                else Send(new() { ["ev"] = "wifi", ["id"] = id, ["step"] = "failed", ["code"] = "wrongPassword" });
+                break;
+            case "activate":
+                // The login arrives sealed; the licence server refuses it (not activated), as always here.
+                var login = SeltabexBleProtocol.Decrypt(_session!, m["login"]!.GetValue<string>());
+                Send(new() { ["id"] = id, ["ok"] = true, ["result"] = new JsonObject
+                {
+                    ["success"] = false, ["code"] = "notActivated",
+                    ["message"] = login is null ? "Forseglingen kunne ikke åbnes." : "Licensen blev ikke aktiveret.",
+                } });
+                break;
+        }
+    }
+}
