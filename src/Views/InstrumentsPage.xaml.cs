@@ -74,7 +74,7 @@ public partial class InstrumentsPage : ContentView
         while (col + colSpan < Columns && FitsAt(occupancy, row, col + colSpan, 1, 1))
             colSpan++;
         int visibleRows = VisibleRows;
-        int rowSpan = row < visibleRows ? visibleRows - row : CardSizes[type].Height;
+        int rowSpan = row < visibleRows ? visibleRows - row : CardSizes.GetValueOrDefault(type, (Width: 1, Height: 1)).Height;
         while (rowSpan > 1 && !FitsAt(occupancy, row, col, colSpan, rowSpan))
             rowSpan--;
         return (row, col, colSpan, Math.Max(1, rowSpan));

@@ -2,7 +2,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using Plugin.BLE.Abstractions;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
 using Microsoft.Maui.Headless;
+using Seltabex.Display.Core;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Headless;
 using Seltabex.Display.Services;
@@ -22,6 +25,71 @@ public class NewBoxTests
         UiLoop.Start();
         FakeRadio.Clear();
         FakeRadio.State = BluetoothState.On;
+        if (Application.Current?.Windows.Count > 0)
+            UiLoop.InvokeAsync(async () =>
+            {
+                var nav = Application.Current.Windows[0].Page!.Navigation;
+                while (nav.ModalStack.Count > 0) await nav.PopModalAsync();
+            }).GetAwaiter().GetResult();
+    }
+
+
+    /// <summary>The window the app runs in (the app's own once its start chain runs in the tests; until then a bare one
+    /// with the app's text styles), its navigation, and the catalog loaded.</summary>
+    static INavigation Nav()
+    {
+        UiLoop.Invoke(() =>
+        {
+            if (Application.Current?.Windows.Count > 0) return;
+            var app = Application.Current ?? new Application();
+            foreach (var key in new[] { "PageHeading", "CaptionLabel", "CardBorder" })
+                if (!app.Resources.ContainsKey(key)) app.Resources[key] = new Style(key == "CardBorder" ? typeof(Border) : typeof(Label));
+#pragma warning disable CS0618
+            app.MainPage ??= new ContentPage();
+#pragma warning restore CS0618
+            app.OpenWindowHeadless();
+        });
+        if (!Strings.Get("Common_Cancel").StartsWith("Annull"))
+        {
+            var translations = new TranslationService();
+            translations.InitializeAsync("da").GetAwaiter().GetResult();
+            Strings.Use(translations);
+            TranslateExtension.Use(translations);
+        }
+        return Application.Current!.Windows[0].Page!.Navigation;
+    }
+
+    static Task<T> Open<T>(Func<INavigation, Task<T>> open)
+    {
+        var nav = Nav();
+        Task<T>? started = null;
+        UiLoop.Invoke(() => started = open(nav));
+        UiLoop.Settle(TimeSpan.FromSeconds(2));
+        return started!;
+    }
+
+    /// <summary>The number the screen gives the first element whose line holds <paramref name="text"/>.</summary>
+    static string Num(string text) =>
+        Screen().Split('\n').First(l => l.Contains(text)).Trim().Split(' ')[0];
+
+    /// <summary>An overlay in a page of its own, opened like the app's pages.</summary>
+    static T Host<T>(Func<T> make) where T : View
+    {
+        var nav = Nav();
+        T view = null!;
+        UiLoop.InvokeAsync(() => { view = make(); return nav.PushModalAsync(new ContentPage { Content = view }); }).GetAwaiter().GetResult();
+        return view;
+    }
+
+    static string Screen() { UiLoop.Settle(TimeSpan.FromSeconds(2)); return ScreenHost.Render(); }
+
+    /// <summary>The screen once it shows <paramref name="text"/> (scans and splash timers run in real time).</summary>
+    static string WaitFor(string text, double seconds = 15)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        var screen = Screen();
+        while (!screen.Contains(text) && DateTime.UtcNow < until) { Thread.Sleep(250); screen = Screen(); }
+        return screen;
     }
 
     static FakeSeltabexBox AddBox(string code = Code, byte flags = 0, int rssi = -55)
@@ -143,7 +211,171 @@ public class NewBoxTests
         Assert.Equal(("shellyplus1pm-f012345678ab", "shellyplus1pm"), (relay.DeviceId, relay.Model));
         Assert.Equal(3, result.TotalSeen);
     }
+    [Fact]
+    public async Task Bluetooth_status_page_lists_new_boxes_and_hands_back_the_one_tapped()
+    {
+        AddBox(flags: SeltabexBleClient.FlagActivated);
+        var fresh = AddBox("qqqq1111wwww");
+        var picked = Open(BluetoothStatusPage.ShowAsync);
+        var screen = WaitFor("Bluetooth er klar");
+        Assert.Contains("Bluetooth er klar", screen);
+        Assert.DoesNotContain(new FakeSeltabexBox(Code).Name, screen);
+        ScreenHost.Execute("tap " + fresh.Name);
+        Assert.Equal(fresh.Name, (await picked.WaitAsync(TimeSpan.FromSeconds(5)))!.Name);
+    }
+
+    [Fact]
+    public async Task Code_login_sends_the_code_shows_what_the_sign_in_says_and_closes_on_success()
+    {
+        var sent = new List<string>();
+        var tries = 0;
+        var ok = Open(nav => CodeLoginPage.ShowAsync(nav, c => { sent.Add(c); return Task.FromResult(c.Contains('@')); },
+            (c, k) => Task.FromResult<string?>(++tries == 1 ? "Forkert kode." : null), "12345678"));
+        const string send = "Button \"Log ind med kode\"";
+        Assert.Contains("Koden kunne ikke sendes.", ScreenHost.Execute("tap " + Num(send)));
+        ScreenHost.Execute($"type {Num("Entry")} ole@example.dk");
+        Assert.Contains("Vi har sendt en kode til ole@example.dk", ScreenHost.Execute("tap " + Num(send)));
+        ScreenHost.Execute($"type {Num("Entry")} 4711");
+        Assert.Contains("Forkert kode.", ScreenHost.Execute("tap Log ind"));
+        ScreenHost.Execute("tap Log ind");
+        Assert.True(await ok.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Equal(["12345678", "ole@example.dk"], sent);
+    }
+
+    [Fact]
+    public async Task Qr_scan_hands_back_what_the_camera_reads()
+    {
+        var read = Open(QrScanPage.ScanAsync);
+        var camera = UiLoop.Invoke(() => Application.Current!.Windows[0].Page!.Navigation.ModalStack[^1]
+            .GetVisualTreeDescendants().OfType<ZXing.Net.Maui.Controls.CameraBarcodeReaderView>().Single());
+        UiLoop.Invoke(() => camera.Detect("WIFI:T:WPA;S:SELTABEX-28E0;P:abcd-2345-efgh;;"));
+        Assert.Equal(("SELTABEX-28E0", "abcd-2345-efgh"), QrScanPage.ParseWifi((await read.WaitAsync(TimeSpan.FromSeconds(5)))!));
+    }
+    [Fact]
+    public void Network_access_intro_explains_the_prompt_and_goes_away_on_continue()
+    {
+        var intro = Host(() => new NetworkAccessIntroOverlay());
+        var acknowledged = false;
+        intro.Acknowledged += (_, _) => acknowledged = true;
+        UiLoop.Invoke(intro.ShowIntro);
+        Assert.Contains("PromptLabel", Screen());
+        ScreenHost.Execute("tap ContinueButton");
+        Assert.True(acknowledged);
+        Assert.False(intro.IsVisible);
+    }
+
+#if NEWBOX_WIP
+    [Fact]
+    public async Task Ble_setup_page_finds_the_box_puts_it_on_wifi_and_the_activation_is_refused()
+    {
+        var fake = AddBox();
+        var done = Open(nav => SeltabexBleSetupPage.ShowSearchAsync(nav, _ => Task.FromResult(true)));
+        Assert.Contains(fake.Name, WaitFor("Havnen"));
+        ScreenHost.Execute("tap Havnen");
+        ScreenHost.Execute($"type {Num("Entry")} havnen123");
+        ScreenHost.Execute("tap Forbind");
+        WaitFor("placeholder=\"E-mail\"");
+        ScreenHost.Execute($"type {Num("placeholder=\"E-mail\"")} ole@example.dk");
+        ScreenHost.Execute($"type {Num("placeholder=\"Adgangskode\"")} Hemmelig1");
+        ScreenHost.Execute($"toggle {Num("CheckBox")}");
+        ScreenHost.Execute($"toggle {Num("CheckBox [ ]")}");
+        ScreenHost.Execute($"tap {Num("Button \"Aktivér\"")}");
+        Assert.Contains("Licensen blev ikke aktiveret.", WaitFor("Licensen blev ikke aktiveret."));
+        Assert.Equal(["hello", "open", "status", "scan", "connect", "status", "activate"], fake.Ops);
+        ScreenHost.Execute("tap ✕");
+        Assert.Null(await done.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
+    public async Task Welcome_shows_the_choice_after_the_splash_and_logs_in_with_mail_and_password()
+    {
+        var welcome = Host(() => new WelcomeOverlay());
+        (string Email, string Password)? login = null;
+        var setUp = 0;
+        welcome.LoginRequested += (_, e) => login = e;
+        welcome.BleSetupRequested += (_, _) => setUp++;
+        UiLoop.Invoke(() => { welcome.ShowSearching(); welcome.SetNewBox("SELTABEX-28E0", -60); });
+        Assert.Contains("SearchingPanel", Screen());
+        WaitFor("ChoicePanel");
+        ScreenHost.Execute("tap Sæt op");
+        ScreenHost.Execute("tap Jeg har en boks");
+        Assert.Contains("Udfyld e-mail og adgangskode.", ScreenHost.Execute("tap Log ind"));
+        ScreenHost.Execute("type EmailEntry  ole@example.dk ");
+        ScreenHost.Execute("type PasswordEntry Hemmelig1");
+        ScreenHost.Execute("tap Log ind");
+        Assert.Equal(("ole@example.dk", "Hemmelig1"), login);
+        Assert.Equal(1, setUp);
+        Assert.Contains("ChoicePanel", ScreenHost.Execute("tap Tilbage"));
+    }
+
+    [Fact]
+    public void Welcome_reads_the_box_hotspot_qr_and_checks_the_sticker_code_against_the_box()
+    {
+        var name = new FakeSeltabexBox(Code).Name;
+        var welcome = Host(() => new WelcomeOverlay());
+        UiLoop.Invoke(welcome.ShowLoginFromGate);
+        ScreenHost.Execute($"tap {Num("Button \"Scan QR-kode\"")}");
+        var camera = UiLoop.Invoke(() => Application.Current!.Windows[0].Page!.Navigation.ModalStack[^1]
+            .GetVisualTreeDescendants().OfType<ZXing.Net.Maui.Controls.CameraBarcodeReaderView>().Single());
+        UiLoop.Invoke(() => camera.Detect("WIFI:T:WPA;S:Naboen;P:x;;"));
+        Assert.Contains("QR-koden er ikke fra en Seltabex-boks.", Screen());
+
+        ScreenHost.Execute($"tap {Num("Button \"Scan QR-kode\"")}");
+        camera = UiLoop.Invoke(() => Application.Current!.Windows[0].Page!.Navigation.ModalStack[^1]
+            .GetVisualTreeDescendants().OfType<ZXing.Net.Maui.Controls.CameraBarcodeReaderView>().Single());
+        UiLoop.Invoke(() => camera.Detect($"WIFI:T:WPA;S:{name};P:abcd-2345-efgh;;"));
+        var screen = Screen();
+        Assert.Contains($"Forbind denne enhed til boksens wifi {name}.", screen);
+
+        ScreenHost.Execute("type CodeEntry1 ABCD-2345-EFGJ");
+        Assert.Contains("Forkert kode", Screen());
+        ScreenHost.Execute("type CodeEntry3 efgh");
+        screen = Screen();
+        Assert.DoesNotContain("Forkert kode", screen);
+        Assert.Contains("CodeEntry2 \"2345\"", screen);
+        Assert.True(UiLoop.Invoke(() => welcome.FindByName<Button>("HotspotConnectButton").IsEnabled));
+    }
+
+    [Fact]
+    public async Task Onboarding_wizard_walks_boat_alarm_equipment_access_and_internet_to_the_download()
+    {
+        var wizard = Host(() => new OnboardingWizardOverlay());
+        var sent = new List<string>();
+        wizard.BoatInfoSubmitted += (_, e) => sent.Add(FormattableString.Invariant($"{e.BoatName} {e.BoatType} {e.LengthFeet} {e.FuelType} {e.AlarmEmail} {e.Height}"));
+        wizard.EquipmentRequested += (_, _) => UiLoop.Post(() => wizard.ShowEquipment(null, [new("tank", "1", "tank", "Tank 1", "Diesel", "")]));
+        wizard.EquipmentNamed += (_, e) => sent.Add(string.Join(";", e));
+        wizard.AccessSubmitted += (_, e) => sent.Add($"access {e.Closed}");
+        wizard.DownloadRequested += (_, _) => UiLoop.Post(() => wizard.ShowDownload(new() { Finished = true,
+            Items = [new() { Key = "firmware", State = "done" }, new() { Key = "maps", State = "done" }, new() { Key = "marinas", State = "done" }] }));
+        wizard.Completed += (_, _) => sent.Add("completed");
+        UiLoop.Invoke(() => { wizard.Show(); wizard.PrefillAlarmContact("ejer@example.dk", "12345678", "Ole"); });
+        Assert.Contains("Hej Ole.", Screen());
+        WaitFor("StepBoatInfo");
+        Assert.Contains("Angiv bådens navn.", ScreenHost.Execute("tap Næste"));
+        ScreenHost.Execute("type BoatNameEntry Havørnen");
+        ScreenHost.Execute("tap SailLabel");
+        ScreenHost.Execute("tap +");
+        ScreenHost.Execute("tap DieselLabel");
+        ScreenHost.Execute("tap Næste");
+        ScreenHost.Execute("type HeightEntry 14,5");
+        ScreenHost.Execute("type BeamEntry 3,9");
+        ScreenHost.Execute("type DraftEntry 1.9");
+        ScreenHost.Execute("tap Næste");
+        ScreenHost.Execute("tap AlarmNextButton");
+        ScreenHost.Execute($"type {Num("placeholder=\"Navn\"")} Dieseltank");
+        ScreenHost.Execute("tap Næste");
+        ScreenHost.Execute("tap AccessOpenLabel");
+        ScreenHost.Execute("tap Næste");
+        ScreenHost.Execute("tap 4G");
+        Assert.Contains("Alt er hentet.", Screen());
+        ScreenHost.Execute("tap FinishButton");
+        Assert.Equal(["Havørnen sail 30 Diesel ejer@example.dk 14.5", "(tank, 1, Dieseltank)", "access False", "completed"], sent);
+        Assert.False(wizard.IsVisible);
+    }
+#endif
 }
+
+
 
 /// <summary>
 /// The box's side of the Bluetooth setup protocol, played through the Plugin.BLE stand-in: it advertises,

@@ -7,12 +7,11 @@ namespace Seltabex.Display.Tests;
 [Collection("app")]
 public sealed class StartTests(AppFixture app)
 {
-    static Page Main => UiLoop.InvokeAsync(() => Task.FromResult(((Shell)Application.Current!.Windows[0].Page!).CurrentPage)).Result;
+    static Page Main => UiLoop.Invoke(() => ((Shell)Application.Current!.Windows[0].Page!).CurrentPage);
 
-    static T Named<T>(string name) where T : Element =>
-        UiLoop.InvokeAsync(() => Task.FromResult(Main.FindByName<T>(name))).Result;
+    static T Named<T>(string name) where T : Element => UiLoop.Invoke(() => Main.FindByName<T>(name));
 
-    static bool Visible(string name) => UiLoop.InvokeAsync(() => Task.FromResult(Named<VisualElement>(name).IsVisible)).Result;
+    static bool Visible(string name) => UiLoop.Invoke(() => Named<VisualElement>(name).IsVisible);
 
     /// <summary>Waits (settling the UI loop) until the condition holds, at most ~10 s.</summary>
     static bool Eventually(Func<bool> condition)
@@ -41,7 +40,8 @@ public sealed class StartTests(AppFixture app)
         Assert.True(Eventually(() => Visible("LicenseGate")));
         Assert.True(app.Box.Received("GET", "api/live"));
 
-        // Behind the gate nothing can be reached: tabs and menu are covered.
+        // Behind the gate nothing can be reached: tabs and menu are covered (also once the notice is read).
+        if (Visible("StartupNotice")) app.Do("tap Jeg har forstået");
         Assert.Contains("covered", app.Do("tap MapTabLabel"));
         Assert.Contains("covered", app.Do("tap MapMenuTabLabel"));
 
@@ -57,10 +57,11 @@ public sealed class StartTests(AppFixture app)
     [Fact]
     public void Live_data_from_the_box_reaches_MainPage_views()
     {
-        Assert.True(Eventually(() => Named<Label>("TitleLabel")?.Text == "Havørnen"));
+        // The boat's name from the box heads the top bar.
+        Assert.True(Eventually(() => UiLoop.Invoke(() => Named<ContentView>("AppTopBar").FindByName<Label>("TitleLabel").Text) == "Havørnen"));
         // The active alarm from api/live shows in the alarm banner.
         Assert.True(Visible("AlarmBanner"));
-        Assert.Contains("Startbatteri 11,9 V", Named<Label>("AlarmBannerLabel").Text);
+        Assert.Contains("Startbatteri 11,9 V", UiLoop.Invoke(() => Named<Label>("AlarmBannerLabel").Text));
         // The Lights tab is offered because the box reports Shelly devices.
         Assert.True(Visible("LightsTabRoot"));
     }

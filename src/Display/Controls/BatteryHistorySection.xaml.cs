@@ -16,7 +16,7 @@ public partial class BatteryHistorySection : ContentView
     private string? _key;
     private readonly BatteryHistoryChart _chart = new();
     private int _rangeDays = 14;
-    private BatteryChartSeries _series = BatteryChartSeries.StateOfCharge;
+    private BatteryChartSeries _series = BatteryChartSeries.Voltage;
     private BatteryReplacementSuggestion? _suggestion;
 
     public BatteryHistorySection()

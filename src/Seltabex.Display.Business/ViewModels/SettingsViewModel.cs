@@ -370,16 +370,24 @@ public partial class SettingsViewModel : ObservableObject
         ? Strings.Get("Settings_AisBeaconHasTransponder")
         : Strings.Get("Settings_AisBeaconHelp");
 
-    public List<FuelTypeOption> FuelTypeOptions { get; }
-    public List<FuelTypeOption> BoatTypeOptions { get; }
-    public ObservableCollection<InstrumentCardRow> InstrumentCards { get; }
+    public List<FuelTypeOption> FuelTypeOptions { get; } = new()
+    {
+        new(Strings.Get("Onboarding_FluidDiesel"), "Diesel"),
+        new(Strings.Get("Onboarding_FluidPetrol"), "Petrol"),
+    };
+    public List<FuelTypeOption> BoatTypeOptions { get; } = new()
+    {
+        new(Strings.Get("LightsPage_BoatType_Sailboat"), "sail"),
+        new("Motorbåd", "motor"),
+    };
+    public ObservableCollection<InstrumentCardRow> InstrumentCards { get; } = new();
 
     public bool CanEditBoatSettings => !_remoteState.IsRemote;
     public string BoatSettingsLockedText => Strings.Get("Settings_RemoteEditBlocked");
     public bool IsRemote => _remoteState.IsRemote;
     public double BoatSettingsOpacity => CanEditBoatSettings ? 1.0 : 0.45;
 
-    public ObservableCollection<SensorNameRow> SensorNameRows { get; }
+    public ObservableCollection<SensorNameRow> SensorNameRows { get; } = new();
     public bool HasNoSensorNames => SensorNameRows.Count == 0;
 
     public List<VoltageThresholdOption> LowBatteryThresholdOptions { get; } = BuildThresholdOptions();

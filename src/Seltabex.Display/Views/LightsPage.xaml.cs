@@ -109,8 +109,12 @@ public partial class LightsPage : ContentView
     // Skifter lyset på kortet bag den trykkede flade, som et tryk på selve kortet.
     void ToggleItem(object sender)
     {
-        if ((sender as Element)?.Parent is Layout layout && layout.Children.OfType<LightCardView>().FirstOrDefault() is { IsReachable: true } card)
-            card.SetOn(!card.IsOn);
+        for (var e = sender as Element; e != null; e = e.Parent)
+            if (e is Layout layout && layout.Children.OfType<LightCardView>().FirstOrDefault() is { } card)
+            {
+                if (card.IsReachable) card.SetOn(!card.IsOn);
+                return;
+            }
     }
 
     // ---- Boat --------------------------------------------------------------

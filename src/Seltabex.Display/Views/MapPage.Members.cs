@@ -200,14 +200,10 @@ public partial class MapPage
     private string? PilotHeading()
         => _store.Course?.HeadingDegrees is { } h ? $"{Math.Round(h) % 360:0}°" : null;
 
-    /// <summary>Piloten vises i den liggende databjælke, når der er plads til den.</summary>
+    /// <summary>Ruteplanens titelbånd følger panelets titel.</summary>
     private void AnvendSejlBaand()
     {
-        if (!PilotIBaandet || !DataBarKeys.Contains("autopilot")) { _pilot = null; return; }
-        NavDataLandscape.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        NavDataLandscape.Add(PilotBetjening(), 0, NavDataLandscape.RowDefinitions.Count - 1);
-        Grid.SetColumnSpan((View)NavDataLandscape.Children[^1], Math.Max(1, NavDataLandscape.ColumnDefinitions.Count));
-        OpdaterPilot();
+        if (_sailBandTitle != null) _sailBandTitle.Text = RoutePlanTitleLabel.Text;
     }
 
     // --- Navigation ---

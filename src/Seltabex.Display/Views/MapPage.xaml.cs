@@ -298,7 +298,7 @@ public partial class MapPage : ContentView
         {
             if (_widePassagesMmsi is not uint mmsi || nummer < 0 || nummer >= _wideTure.Count) return;
             var pas = _wideTure[nummer];
-            var punkter = await AisVesselDetailPage.HentTurpunkterAsync(_api, mmsi, pas);
+            var punkter = await AisVesselDetailPage.HentTurpunkterAsync(_api, mmsi, pas, default);
             if (_widePassagesMmsi != mmsi || _openAisMmsi != mmsi) return;
 
             if (punkter.Count == 0)

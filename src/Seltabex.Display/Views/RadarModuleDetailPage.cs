@@ -314,7 +314,7 @@ public sealed class RadarModuleDetailPage : ContentPage
             return;
         }
         Say(Strings.Get("RadarModules_Saving"), RadarUi.ToneMuted);
-        RadarModuleActionResult result = await _api.SetRadarModuleConfigAsync(_serial, name);
+        RadarModuleActionResult result = await _api.SetRadarModuleConfigAsync(_serial, new { name });
         Report(result);
     }
 
@@ -340,7 +340,7 @@ public sealed class RadarModuleDetailPage : ContentPage
             brand.Address = row.Value.Address.Text?.Trim() ?? "";
         }
         Say(Strings.Get("RadarModules_Saving"), RadarUi.ToneMuted);
-        RadarModuleActionResult result = await _api.SetRadarModuleConfigAsync(_serial, cable);
+        RadarModuleActionResult result = await _api.SetRadarModuleConfigAsync(_serial, new { cable });
         Report(result);
     }
 

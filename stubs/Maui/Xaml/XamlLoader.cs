@@ -197,7 +197,8 @@ namespace Microsoft.Maui.Controls.Xaml
                     if (obj is ResourceDictionary rd && a.Name.LocalName == "Source")
                     {
                         var (srcName, srcText) = XamlResources.ForSource(_asm, _resource, a.Value);
-                        LoadInto(rd, srcText, _asm, srcName);
+                        // As MAUI: a StaticResource in the Source dictionary also finds keys of the dictionaries it is loaded into.
+                        new XamlLoader(_asm, srcName, rd, new NameScope(), new List<object>(_stack)).Fill(rd, Parse(srcText).Root!);
                         continue;
                     }
                     if (a.Name.LocalName == "TargetType" && obj.GetType().GetProperty("TargetType")?.CanWrite != true) continue;
@@ -280,7 +281,7 @@ namespace Microsoft.Maui.Controls.Xaml
             foreach (var i in items)
             {
                 var v = CreateObject(i);
-                if (items.Count == 1 && m.Type.IsInstanceOfType(v) && !(current is ResourceDictionary && v is ResourceDictionary)) { Assign(obj, m, v, i); return; }
+                if (items.Count == 1 && m.Type.IsInstanceOfType(v) && v is not Element && !(current is ResourceDictionary && v is ResourceDictionary)) { Assign(obj, m, v, i); return; }
                 if (v is IMarkupExtension mx) v = Provide(mx, obj, m);
                 AddToCollection(current, v, i);
             }

@@ -97,7 +97,7 @@ public partial class InstrumentsPage : ContentView
     // A card's default size follows from the area of its footprint.
     private static CardSize DefaultSize(InstrumentCardType type)
     {
-        var (width, height) = CardSizes[type];
+        var (width, height) = CardSizes.GetValueOrDefault(type, (1, 1));
         return (width * height) switch
         {
             1 => CardSize.Small,
@@ -207,7 +207,7 @@ public partial class InstrumentsPage : ContentView
                 _ => 3,
             });
         }
-        var (width, height) = CardSizes[type];
+        var (width, height) = CardSizes.GetValueOrDefault(type, (1, 1));
         if (size == DefaultSize(type))
         {
             return (width, height);

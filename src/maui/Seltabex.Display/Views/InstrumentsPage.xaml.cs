@@ -205,8 +205,9 @@ public partial class InstrumentsPage : ContentView
     {
         if (!target.GestureRecognizers.OfType<PanGestureRecognizer>().Any())
         {
+            // TapOrHold swallows the tap that ends a hold itself.
             TapOrHold.Attach(target, () => { if (PickCard(target)) CardTapped(); },
-                () => { if (PickCard(target)) CardLongPressed(); });
+                () => { if (PickCard(target)) { CardLongPressed(); _suppressNextTap = false; } });
             var pan = new PanGestureRecognizer();
             Point last = default;
             pan.PanUpdated += (_, e) =>
