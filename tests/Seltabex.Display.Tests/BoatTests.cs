@@ -25,8 +25,8 @@ public sealed class BoatTests : IDisposable
         File.Copy(Path.Combine(BoxServer.SampleDir(), "api/settings/boat.json"), Path.Combine(fx.Box.DataDir, "api/settings/boat.json"), true);
         fx.Get<LiveDataStore>().ForgetLocalInstrumentLayout();
         Poll();
-        if (Find<Label>(l => l.Text == "Færdig" && IsShown(l)) is { } done) TapUp(done);
-        if (Find<View>(v => v.GetType().Name.EndsWith("FullscreenView") && IsShown(v)) is not null) TapUp(Find<Label>(l => l.Text == "✕")!);
+        if (Find<Label>(l => l.Text == "Færdig" && IsShown(l), Page) is { } done) TapUp(done);
+        if (Find<View>(v => v.GetType().Name.EndsWith("FullscreenView") && IsShown(v)) is not null) TapUp(Find<Label>(l => l.Text == "✕" && IsShown(l), Page)!);
         fx.Box.ClearRequests();
     }
 
@@ -102,8 +102,12 @@ public sealed class BoatTests : IDisposable
         UiLoop.Settle(TimeSpan.FromSeconds(2));
     }
 
-    List<InstrumentCardSetting> Stored() =>
-        JsonSerializer.Deserialize<BoatSettings>(_fx.Box.Stored("api/settings/boat"), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!.InstrumentLayout;
+    List<InstrumentCardSetting> Stored()
+    {
+        for (var i = 0; ; i++)
+            try { return JsonSerializer.Deserialize<BoatSettings>(_fx.Box.Stored("api/settings/boat"), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!.InstrumentLayout; }
+            catch (JsonException) when (i < 10) { Thread.Sleep(100); }   // the box is writing it
+    }
 
     // ---- jobs ---------------------------------------------------------------------------------------------
 
@@ -128,7 +132,7 @@ public sealed class BoatTests : IDisposable
         {
             TapCard(card);
             Assert.True(Find<View>(v => v.GetType().Name == view && IsShown(v)) is not null, card);
-            Tap("✕");
+            TapUp(Find<Label>(l => l.Text == "✕" && IsShown(l), Page)!);
             Assert.Null(Find<View>(v => v.GetType().Name == view && IsShown(v)));
         }
         Assert.True(_fx.Box.Received("GET", "api/battery-history/hourly"));
@@ -158,6 +162,16 @@ public sealed class BoatTests : IDisposable
         _fx.Get<LiveDataStore>().ForgetLocalInstrumentLayout();
         Poll();
         Assert.Null(Find<View>(v => v.GetType().Name == "DepthInstrumentCard" && IsShown(v), Page));
+    }
+
+    [Fact]
+    public void Dragging_a_card_in_edit_mode_moves_it_past_its_neighbour()
+    {
+        Hold("SpeedInstrumentCard");
+        var target = Catcher("SpeedInstrumentCard");
+        UiLoop.Invoke(() => target.GestureRecognizers.OfType<PanGestureRecognizer>().First().SendPan(target, 600, 0));
+        UiLoop.Settle(TimeSpan.FromSeconds(2));
+        Assert.True(Eventually(() => Stored().FindIndex(c => c.Type == "Depth") < Stored().FindIndex(c => c.Type == "Speed")));
     }
 
     [Fact]

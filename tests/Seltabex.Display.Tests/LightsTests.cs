@@ -32,6 +32,8 @@ public sealed class LightsTests : IDisposable
 
     public void Dispose() => _fx.CloseModals();
 
+    static IEnumerable<Element> All(Element e) => new[] { e }.Concat(e.ChildElements().Where(c => c != null).SelectMany(All));
+
     void Poll() => _fx.Get<DataPollingService>().RefreshNowAsync().GetAwaiter().GetResult();
 
     // Waits (up to 6 s) for what a request to the box brings about.
@@ -223,7 +225,7 @@ public sealed class LightsTests : IDisposable
     }
 
     [Fact]
-    public void Flows_new_scene_gets_a_default_name_and_a_flow_is_deleted_after_confirming()
+    public void Flows_new_scene_gets_a_default_name_a_flow_runs_now_and_is_deleted_after_confirming()
     {
         OpenFlows();
         ScreenWith("Cockpitlys ved solnedgang");
@@ -232,6 +234,8 @@ public sealed class LightsTests : IDisposable
         Assert.True(Sent("POST /api/automations/save"));
         Assert.Contains(Strings.Get("Flows_DefaultSceneName"), _fx.Box.Stored("api/automations"));
         _fx.Do("tap Cockpitlys ved solnedgang");
+        _fx.Do("tap Kør nu");
+        Assert.True(Sent("POST /api/automations/flows/solnedgang/run"));
         _fx.Do("tap Slet");
         _fx.Do("answer Slet");
         Assert.True(Eventually(() => !_fx.Box.Stored("api/automations").Contains("solnedgang")));
@@ -283,6 +287,8 @@ public sealed class LightsTests : IDisposable
         Assert.True(Sent("POST /api/media/0/command {\"action\":\"pause\""));
         _fx.Do("tap FM");
         Assert.True(Sent("POST /api/media/0/command {\"action\":\"source\",\"value\":0"));
+        UiLoop.Invoke(() => All(media).OfType<Slider>().First().Drag(15));
+        Assert.True(Sent("POST /api/media/0/command {\"action\":\"volume\",\"value\":15,\"zone\":0}"));
         UiLoop.Invoke(() => media.GetType().GetProperty("IsActiveTab")!.SetValue(media, false));
     }
 

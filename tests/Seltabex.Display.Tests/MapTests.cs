@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Headless;
 using Microsoft.Maui.Storage;
+using Seltabex.Display.Controls;
 using Seltabex.Display.Core;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
@@ -191,6 +192,37 @@ public sealed class MapTests : IDisposable
         Shows("Kyrkbacken", screen);
     }
 
+    [Fact]
+    public void Route_weather_warning_offers_a_harbour_and_returns_the_answer()
+    {
+        var advarsel = new RouteWeatherWarning { Id = "w1", RouteName = "København - Hven", WindMs = 14, SeekHarbour = true,
+            Harbour = new RouteWeatherHarbour { MarinaId = "DK-1001", Name = "Lynetten", DistanceNm = 2.4, BearingDegrees = 200 } };
+        var svar = UiLoop.InvokeAsync(() => Task.FromResult(RouteWeatherDialog.ShowAsync(advarsel))).Result;
+        Shows("Lynetten");
+        Do("tap " + Strings.Get("RouteWeather_GoToHarbour"));
+        Assert.True(svar.Wait(TimeSpan.FromSeconds(5)));
+        Assert.True(svar.Result);
+
+        // Without a harbour there is only OK, which answers nothing.
+        advarsel.Harbour = null;
+        svar = UiLoop.InvokeAsync(() => Task.FromResult(RouteWeatherDialog.ShowAsync(advarsel))).Result;
+        Shows(Strings.Get("RouteWeather_SeekNoHarbour"));
+        Do("tap " + Strings.Get("Common_Ok"));
+        Assert.True(svar.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Null(svar.Result);
+    }
+
+    [Fact]
+    public void Weather_map_opens_the_box_weather_chart_at_the_place_on_wifi()
+    {
+        var side = UiLoop.InvokeAsync(() => Task.FromResult(new WeatherMapPage(Get<IApiClient>(), Get<RemoteConnectionState>()))).Result;
+        Open(side);
+        UiLoop.Invoke(() => side.Open(55.69, 12.60, "Lynetten"));
+        var kilde = UiLoop.InvokeAsync(() => Task.FromResult(side.FindByName<WebView>("Browser").Source?.ToString() ?? "")).Result;
+        Assert.Contains("weather-map/index.html", kilde);
+        Assert.Contains("label=Lynetten", kilde);
+    }
+
 #if MAP_WIP
     static MapPage MapTab()
     {
@@ -259,8 +291,10 @@ public sealed class MapTests : IDisposable
     {
         UiLoop.InvokeAsync(() => ShareTripPage.ShowAsync(Application.Current!.Windows[0].Page!.Navigation, Get<IApiClient>(), "Havørnen", "da"))
             .GetAwaiter().GetResult();
+        Assert.True(Eventually(() => Box.Received("GET", "api/live-share")));   // not shared yet
+        Shows(Strings.Get("ShareTrip_Hours24"));
         Do("tap " + Strings.Get("ShareTrip_Hours24"));
-        Shows("havoernen-7f3a");
+        Shows("Delingen er startet");
         Assert.Contains("\"hours\":24", Box.Requests.First(l => l.StartsWith("POST /api/live-share")));
     }
 
@@ -279,8 +313,8 @@ public sealed class MapTests : IDisposable
             Box.Serve("api/routes/auto/jobs.POST", """{ "result": { "distanceNm": 3.1, "coverageComplete": true, "waypoints": [ { "latitude": 55.68, "longitude": 12.60 }, { "latitude": 55.69, "longitude": 12.61 } ] } }""");
             UiLoop.Invoke(() => map.StartAutoRouteToMarina(havn));
             Assert.True(Eventually(() => Box.Received("POST", "api/routes/auto/jobs?from=")));
-            Shows("#RoutePlanEditView");                          // the computed route opens for editing
-            Do("tap " + Strings.Get("MapPage_Annuller"));
+            Shows("#RoutePlanPhoneSummary");                      // the computed route opens for editing on the chart
+            Do("tap RoutePlanPhoneCancel");
         }
         finally
         {
@@ -288,5 +322,47 @@ public sealed class MapTests : IDisposable
             Box.Remove("api/routes/auto/jobs.POST");
         }
     }
+    [Fact]
+    public void Top_bar_back_arrow_names_and_closes_the_open_map_panel()
+    {
+        var map = MapTab();
+        var skift = 0;
+        UiLoop.Invoke(() => map.BackTargetChanged += (_, _) => skift++);
+        var arkiv = UiLoop.InvokeAsync(() => Task.FromResult(map.MapSettingsItems()
+            .First(i => i.Title == Strings.Get("MapMenu_Routes")).Children!()
+            .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")))).Result;
+        UiLoop.InvokeAsync(() => arkiv.Action!()).GetAwaiter().GetResult();
+        Assert.Equal(Strings.Get("MapPage_MenuRuteArkiv"), UiLoop.InvokeAsync(() => Task.FromResult(map.BackTitle)).Result);
+
+        UiLoop.Invoke(map.GoBack);
+        Assert.Null(UiLoop.InvokeAsync(() => Task.FromResult(map.BackTitle)).Result);
+        Assert.True(skift >= 2);
+    }
+    [Fact]
+    public void Anchor_watch_from_the_map_menu_stores_the_fence_at_the_boat_and_needs_a_position()
+    {
+        var map = MapTab();
+        var services = App.Value.Services;
+        var store = services.GetRequiredService<LiveDataStore>();
+        var live = Get<IApiClient>().GetLiveAsync(Get<ISettingsService>().GetOrCreateDeviceId()).GetAwaiter().GetResult();
+        UiLoop.Invoke(() => store.ApplyLocalAlarmSettings(live!.Del<AlarmSettings>("alarmSettings")!));
+        SideMenuItem Anker() => UiLoop.InvokeAsync(() => Task.FromResult(map.MapSettingsItems()
+            .First(i => i.Title == Strings.Get("MapMenu_AnchorWatch")))).Result;
+
+        UiLoop.InvokeAsync(() => Anker().Action!()).GetAwaiter().GetResult();
+        Assert.True(Eventually(() => Box.Received("PUT", "api/alarms/settings")));
+        var gemt = Box.Requests.Last(l => l.StartsWith("PUT /api/alarms/settings"));
+        Assert.Contains("55.6875", gemt);                              // the fence is centred on the boat
+        Assert.True(UiLoop.InvokeAsync(() => Task.FromResult(Anker().IsOn!())).Result);
+
+        // Without a position the watch is not set (and the menu row is greyed).
+        UiLoop.InvokeAsync(() => Anker().Action!()).GetAwaiter().GetResult();   // off again
+        UiLoop.Invoke(() => store.Apply(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, true));
+        Box.ClearRequests();
+        Assert.True(UiLoop.InvokeAsync(() => Task.FromResult(Anker().Disabled!())).Result);
+        UiLoop.InvokeAsync(() => Anker().Action!()).GetAwaiter().GetResult();
+        Assert.False(Box.Received("PUT", "api/alarms/settings"));
+    }
+
 #endif
 }

@@ -2,39 +2,44 @@ using System.Reflection;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Headless;
-using Microsoft.Maui.Storage;
-using Seltabex.Display.Pages;
 using Seltabex.Display.Services;
 
 namespace Seltabex.Display.Tests;
 
-/// <summary>Settings: the overlay MainPage opens (boat, mode, alarms, screen, access code, licence, reboot) and the
-/// alarms list behind it, against the box stand-in.</summary>
+/// <summary>Settings: the overlay MainPage opens (boat, mode, alarms, screen, weather place, connection, access code,
+/// licence, reboot) and the pages it opens (alarms, SMS, radar modules, Wi-Fi), and the assistant, against the box
+/// stand-in. What the auto-save rewrites on the box is put back after each test (the box is shared by the run).</summary>
 [Collection("app")]
 public class SettingsTests : IDisposable
 {
     readonly AppFixture _app;
-    readonly SettingsPage _page;
+    // Seltabex.Display.Pages.SettingsPage, reached through MainPage (dynamic: the overlay may still be work in progress).
+    readonly dynamic _page;
+    // What the settings' auto-save rewrites on the box, put back after each test.
+    static readonly string[] Saved = { "api/settings/boat", "api/alarms/settings", "api/settings/weather" };
+    readonly string[] _before;
 
     public SettingsTests(AppFixture app)
     {
         _app = app;
         _app.Box.ClearRequests();
+        _before = Saved.Select(_app.Box.Stored).ToArray();
         // As the side menu does: MainPage.OnSettingsRequested (access guard, then Show on its hosted overlay).
         var main = UiLoop.Invoke(() => Descendants(Application.Current!.Windows[0].Page!).OfType<Page>()
             .First(p => p.GetType().GetMethod("OnSettingsRequested", BindingFlags.Instance | BindingFlags.NonPublic) != null));
         UiLoop.Invoke(() => main.GetType().GetMethod("OnSettingsRequested", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(main, new object?[] { null, EventArgs.Empty }));
         _app.Screen();
-        _page = UiLoop.Invoke(() => Descendants(main).OfType<SettingsPage>().First());
-        Assert.True(_page.IsShown);
+        _page = UiLoop.Invoke(() => Descendants(main).First(e => e.GetType().FullName == "Seltabex.Display.Pages.SettingsPage"));
+        Assert.True((bool)_page.IsShown);
     }
 
     public void Dispose()
     {
         _app.CloseModals();
-        UiLoop.InvokeAsync(() => _page.CloseAsync()).GetAwaiter().GetResult();
+        UiLoop.InvokeAsync(() => (Task)_page.CloseAsync()).GetAwaiter().GetResult();
         _app.Screen();
+        for (int i = 0; i < Saved.Length; i++) _app.Box.Serve(Saved[i], _before[i]);
     }
 
     static IEnumerable<Element> Descendants(Element e) =>
@@ -54,8 +59,15 @@ public class SettingsTests : IDisposable
         throw new Xunit.Sdk.XunitException($"'{text}' is not in the settings overlay:\n{string.Join('\n', lines)}");
     }
 
+    /// <summary>The screen number of the first line starting with the type after the line showing label.</summary>
+    string After(string label, string type)
+    {
+        var lines = _app.Screen().Split('\n').SkipWhile(l => !l.Contains($"\"{label}\"")).Skip(1);
+        return lines.First(l => l.TrimStart().Split(' ', 2)[1].StartsWith(type)).Trim().Split(' ')[0];
+    }
+
     // A settings row answers its tap after a short flash.
-    string Tap(string text) { var s = _app.Do("tap " + Num(text)); Thread.Sleep(300); return _app.Screen(); }
+    string Tap(string text) { _app.Do("tap " + Num(text)); Thread.Sleep(300); return _app.Screen(); }
 
     /// <summary>A value of what the box stored on path (property names in either case).</summary>
     string? Stored(string path, params string[] names)
@@ -76,7 +88,9 @@ public class SettingsTests : IDisposable
     public void Boat_info_comes_from_the_box_and_an_edited_name_is_saved()
     {
         Tap("Båd");
-        _app.Do($"type {Num("Havørnen")} Søløven");
+        var name = After("Navn", "BorderlessEntry");
+        Assert.Contains("\"Havørnen\"", _app.Screen().Split('\n').First(l => l.TrimStart().StartsWith(name + " ")));
+        _app.Do($"type {name} Søløven");
         WaitFor(() => Stored("api/settings/boat", "boatName") == "Søløven");
         Assert.True(_app.Box.Received("PUT", "api/alarms/settings"));
     }
@@ -87,7 +101,7 @@ public class SettingsTests : IDisposable
         Tap("Båd");
         Tap("Ude");
         WaitFor(() => Stored("api/alarms/settings", "mode") == "1");
-        Assert.True(UiLoop.Invoke(() => _page.FindByName<Controls.SettingsRow>("ModeAwayRow").IsChecked));
+        Assert.True(UiLoop.Invoke(() => ((Element)_page).FindByName<Controls.SettingsRow>("ModeAwayRow").IsChecked));
         Tap("Hjemme");
         WaitFor(() => Stored("api/alarms/settings", "mode") == "0");
     }
@@ -101,7 +115,7 @@ public class SettingsTests : IDisposable
         Assert.Contains("\"55,68750, 12,60120\"", screen);
         _app.Do("toggle " + Num("Switch off"));
         WaitFor(() => Stored("api/alarms/settings", "geofence", "enabled") == "true");
-        UiLoop.InvokeAsync(() => _page.BackAsync()).GetAwaiter().GetResult();
+        UiLoop.InvokeAsync(() => (Task)_page.BackAsync()).GetAwaiter().GetResult();
         Assert.Contains("#AlarmsSection", _app.Screen());
     }
 
@@ -114,6 +128,8 @@ public class SettingsTests : IDisposable
         var keep = _app.Get<ISettingsService>().GetKeepScreenOn();
         _app.Do("toggle " + Num(keep ? "Switch on" : "Switch off"));
         Assert.Equal(!keep, _app.Get<ISettingsService>().GetKeepScreenOn());
+        _app.Get<ISettingsService>().SetScreensaverTimeoutSeconds(null);
+        _app.Get<ISettingsService>().SetKeepScreenOn(keep);
     }
 
     [Fact]
@@ -190,5 +206,78 @@ public class SettingsTests : IDisposable
             Assert.True(_app.Box.Received("GET", "api/alarms/active"));
         }
         finally { _app.Box.Serve("api/alarms/history", history); }
+    }
+
+    [Fact]
+    public void The_sms_row_shows_the_usage_and_opens_the_credits_page()
+    {
+        Tap("Alarmer");
+        WaitFor(() => _app.Screen().Contains("\"2 af 10 gratis brugt\""));
+        Tap("2 af 10 gratis brugt");
+        var screen = _app.Screen();
+        Assert.Contains("1 SmsCreditsPage", screen);
+        Assert.Contains("\"8 af 10\"", screen);
+        Assert.Contains("\"50 SMS'er\"", screen);
+    }
+
+    [Fact]
+    public void The_assistant_asks_the_box_and_shows_its_answer()
+    {
+        _app.Open(_app.Get<Views.AssistantPage>());
+        _app.Do("type QuestionEditor Hvor kan jeg tanke diesel?");
+        _app.Do("tap SendBtn");
+        WaitFor(() => _app.Screen().Contains("Svanemøllehavnen"));
+        Assert.True(_app.Box.Received("POST", "api/assistant/ask"));
+    }
+
+    [Fact]
+    public void A_radar_module_from_the_box_opens_and_is_renamed()
+    {
+        Tap("Forbindelse");
+        Tap("Radarmoduler");
+        WaitFor(() => _app.Screen().Contains("\"Radar: Garmin GMR Fantom 18x · 192.168.0.42 · transmit · aktiv\""));
+        _app.Do("tap Radarmodul RM-10042");
+        WaitFor(() => _app.Screen().Contains("1 RadarModuleDetailPage"));
+        var entry = _app.Screen().Split('\n').First(l => l.Contains("Entry \"Radarmodul RM-10042\"")).Trim().Split(' ')[0];
+        _app.Do($"type {entry} Radar agter");
+        _app.Do("tap Gem navn");
+        WaitFor(() => _app.Box.Requests.Any(l => l.StartsWith("PUT /api/radar/modules/RM-10042/config") && l.Contains("\"name\":\"Radar agter\"")));
+    }
+
+    [Fact]
+    public void Switch_wifi_lists_the_box_networks_and_sends_the_chosen_one()
+    {
+        Tap("Forbindelse");
+        Tap("Skift Wi-Fi");
+        WaitFor(() => _app.Screen().Contains("\"🔒 Lynetten-Gaest\""));
+        _app.Do("tap 🔒 Lynetten-Gaest");
+        var entry = _app.Screen().Split('\n').First(l => l.Contains("Entry \"\"")).Trim().Split(' ')[0];
+        _app.Do($"type {entry} hemmelig1");
+        _app.Do("tap Forbind");
+        WaitFor(() => _app.Box.Requests.Any(l => l.StartsWith("POST /api/system/wifi/switch") && l.Contains("\"password\":\"hemmelig1\"")));
+    }
+
+    [Fact]
+    public void A_fixed_weather_place_is_searched_on_the_box_and_saved()
+    {
+        Tap("Vejr");
+        if (!_app.Screen().Contains("\"Fast sted\"")) _app.Do("toggle " + After("Brug bådens position", "Switch"));
+        _app.Do($"type {After("Søg sted", "BorderlessEntry")} Skagen");
+        Tap("Søg");
+        WaitFor(() => _app.Screen().Contains("Button \"Helsingør\""));
+        _app.Do("tap Helsingør");
+        WaitFor(() => Stored("api/settings/weather", "fixedLocationName") == "Helsingør, Hovedstaden");
+    }
+
+    [Fact]
+    public void Connect_without_an_address_says_so_and_with_the_box_address_connects()
+    {
+        Tap("Forbindelse");
+        var entry = After("Adresse", "BorderlessEntry");
+        _app.Do($"type {entry}");
+        Assert.Contains("\"Angiv en adresse.\"", Tap("Forbind"));
+        _app.Do($"type {entry} {_app.Box.BaseUrl}");
+        Tap("Forbind");
+        WaitFor(() => _app.Screen().Contains("\"Forbundet til http://127.0.0.1"));
     }
 }

@@ -13,6 +13,14 @@ public sealed class StartTests(AppFixture app)
 
     static bool Visible(string name) => UiLoop.Invoke(() => Named<VisualElement>(name).IsVisible);
 
+    /// <summary>One poll of the box now, as the poller does (DataPollingService.RefreshNowAsync).</summary>
+    void PollNow()
+    {
+        dynamic polling = app.Services.GetService(Main.GetType().Assembly.GetType("Seltabex.Display.Services.DataPollingService", true)!)!;
+        UiLoop.InvokeAsync(() => (Task)polling.RefreshNowAsync()).GetAwaiter().GetResult();
+        app.Screen();
+    }
+
     /// <summary>Waits (settling the UI loop) until the condition holds, at most ~10 s.</summary>
     static bool Eventually(Func<bool> condition)
     {
@@ -21,35 +29,31 @@ public sealed class StartTests(AppFixture app)
     }
 
     [Fact]
-    public void Start_opens_MainPage_from_the_services_and_shows_the_startup_notice_until_acknowledged()
+    public void Start_shows_the_startup_notice_then_the_licence_gate_the_box_refuses()
     {
         Assert.Equal("Seltabex.Display.App", Application.Current!.GetType().FullName);
         Assert.Equal("Seltabex.Display.AppShell", Application.Current.Windows[0].Page!.GetType().FullName);
         Assert.Same(app.Services.GetService(Main.GetType()), Main);
 
+        // First screen: the safety notice, above the gate.
         Assert.Contains("Jeg har forstået", app.Screen());
         Assert.True(Visible("StartupNotice"));
-        var after = app.Do("tap Jeg har forstået");
-        Assert.Contains("clicked", after);
+        Assert.Contains("clicked", app.Do("tap Jeg har forstået"));
         Assert.False(Visible("StartupNotice"));
+
+        // The poller asked the stored box, which refuses the licence: the gate shows and covers tabs and menu.
+        Assert.True(app.Box.Received("GET", "api/live"));
+        Assert.True(Eventually(() => Visible("LicenseGate")));
+        Assert.Contains("covered", app.Do("tap MapTabLabel"));
+        Assert.Contains("covered", app.Do("tap MapMenuTabLabel"));
     }
 
     [Fact]
-    public void Licence_gate_shows_because_the_box_refuses_the_licence_and_holds()
+    public void Licence_gate_holds_on_a_fresh_poll()
     {
         Assert.True(Eventually(() => Visible("LicenseGate")));
-        Assert.True(app.Box.Received("GET", "api/live"));
-
-        // Behind the gate nothing can be reached: tabs and menu are covered (also once the notice is read).
-        if (Visible("StartupNotice")) app.Do("tap Jeg har forstået");
-        Assert.Contains("covered", app.Do("tap MapTabLabel"));
-        Assert.Contains("covered", app.Do("tap MapMenuTabLabel"));
-
-        // A fresh poll asks the box again; it still refuses, so the gate stays.
         app.Box.ClearRequests();
-        var polling = app.Get<Seltabex.Display.Services.DataPollingService>();
-        UiLoop.InvokeAsync(() => polling.RefreshNowAsync()).GetAwaiter().GetResult();
-        app.Screen();
+        PollNow();
         Assert.True(app.Box.Received("GET", "api/live"));
         Assert.True(Visible("LicenseGate"));
     }
@@ -62,7 +66,29 @@ public sealed class StartTests(AppFixture app)
         // The active alarm from api/live shows in the alarm banner.
         Assert.True(Visible("AlarmBanner"));
         Assert.Contains("Startbatteri 11,9 V", UiLoop.Invoke(() => Named<Label>("AlarmBannerLabel").Text));
-        // The Lights tab is offered because the box reports Shelly devices.
+    }
+
+    [Fact]
+    public void Tabs_follow_what_the_box_reports()
+    {
+        var live = System.Text.Json.Nodes.JsonNode.Parse(app.Box.Stored("api/live"))!;
+        var original = live.ToJsonString();
+        try
+        {
+            // A media player appears and the Shelly devices go: Media tab in, Lights tab out.
+            live["media"] = System.Text.Json.Nodes.JsonNode.Parse("""[{ "source": 1, "name": "Fusion", "powerOn": true }]""");
+            live["shellyDevices"] = new System.Text.Json.Nodes.JsonArray();
+            app.Box.Serve("api/live", live.ToJsonString());
+            PollNow();
+            Assert.True(Eventually(() => Visible("MediaTabRoot")));
+            Assert.False(Visible("LightsTabRoot"));
+        }
+        finally
+        {
+            app.Box.Serve("api/live", original);
+            PollNow();
+        }
         Assert.True(Visible("LightsTabRoot"));
+        Assert.False(Visible("MediaTabRoot"));
     }
 }

@@ -183,9 +183,8 @@ public sealed class WeatherTests : IDisposable
         Assert.Contains("Label \"Limhamns Småbåtshamn\"", screen);
 
         var star = screen.Split('\n').SkipWhile(l => !l.Contains("\"Svanemøllehavnen\"")).First(l => l.Contains("Button \"☆\"")).Trim().Split(' ')[0];
-        screen = Do("tap " + star);
-        Assert.Contains(Box.Requests, l => l.StartsWith("POST /api/marinas/DK-1002/favorite") && l.Contains("\"favorite\":true"));
-        Assert.Contains($"{star} Button \"★\"", screen);
+        Assert.Contains($"{star} Button \"★\"", Do("tap " + star));  // at once; the box is told after
+        Eventually(() => Box.Requests.Any(l => l.StartsWith("POST /api/marinas/DK-1002/favorite") && l.Contains("\"favorite\":true")));
 
         Do("tap Svanemøllehavnen");
         Assert.Contains("1 MarinaDetailPage", ScreenWith("1 MarinaDetailPage"));   // the row flashes 50 ms first

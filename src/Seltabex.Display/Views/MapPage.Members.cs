@@ -406,4 +406,50 @@ public partial class MapPage
         new SideMenuItem(Strings.Get("MapMenu_RealtimeContours"), null,
             () => SetDepthGridAsync(!_depthGridOn), IsOn: () => _depthGridOn),
     ];
+
+    // --- Tilbage-pilen i topbjælken (MainPage) ---
+    private EventHandler? _backTargetChanged;
+    private bool _backTargetsHooked;
+
+    /// <summary>Skifter, når et af kortets underpaneler åbnes eller lukkes.</summary>
+    public event EventHandler? BackTargetChanged
+    {
+        add
+        {
+            if (!_backTargetsHooked)
+            {
+                _backTargetsHooked = true;
+                foreach (var panel in new View[] { MarinaDetailPanel, AisDetailPanel, RoutePlanPanel })
+                    panel.PropertyChanged += (_, e) =>
+                    {
+                        if (e.PropertyName == nameof(IsVisible)) _backTargetChanged?.Invoke(this, EventArgs.Empty);
+                    };
+            }
+            _backTargetChanged += value;
+        }
+        remove => _backTargetChanged -= value;
+    }
+
+    /// <summary>Titlen på det åbne underpanel, som topbjælkens tilbage-pil viser; null, når intet er åbent.</summary>
+    public string? BackTitle =>
+        MarinaDetailPanel.IsVisible ? MarinaTitleLabel.Text ?? ""
+        : AisDetailPanel.IsVisible ? AisTitleLabel.Text ?? ""
+        : RoutePlanPanel.IsVisible ? RoutePlanTitleLabel.Text ?? ""
+        : null;
+
+    /// <summary>Lukker det øverste åbne underpanel.</summary>
+    public void GoBack()
+    {
+        if (MarinaDetailPanel.IsVisible) CloseMarinaDetail();
+        else if (AisDetailPanel.IsVisible) CloseAisDetail();
+        else if (RoutePlanPanel.IsVisible) CloseRoutePlanPanel();
+    }
+
+    /// <summary>Viser topbjælken titlen med tilbage-pil, skjules panelernes egen titel.</summary>
+    public void SetTopBarBackShown(bool shown)
+    {
+        AisTitleLabel.IsVisible = !shown;
+        if (shown) MarinaTitleLabel.IsVisible = false;
+        else ApplyMarinaTitleVisibility();
+    }
 }
