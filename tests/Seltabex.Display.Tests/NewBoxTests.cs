@@ -264,7 +264,6 @@ public class NewBoxTests
         Assert.False(intro.IsVisible);
     }
 
-#if NEWBOX_WIP
     [Fact]
     public async Task Ble_setup_page_finds_the_box_puts_it_on_wifi_and_the_activation_is_refused()
     {
@@ -372,7 +371,6 @@ public class NewBoxTests
         Assert.Equal(["Havørnen sail 30 Diesel ejer@example.dk 14.5", "(tank, 1, Dieseltank)", "access False", "completed"], sent);
         Assert.False(wizard.IsVisible);
     }
-#endif
 }
 
 

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Headless;
@@ -6,14 +5,14 @@ using Seltabex.Display.Services;
 
 namespace Seltabex.Display.Tests;
 
-/// <summary>Settings: the overlay MainPage opens (boat, mode, alarms, screen, weather place, connection, access code,
+/// <summary>Settings: the overlay MainPage hosts (boat, mode, alarms, screen, weather place, connection, access code,
 /// licence, reboot) and the pages it opens (alarms, SMS, radar modules, Wi-Fi), and the assistant, against the box
 /// stand-in. What the auto-save rewrites on the box is put back after each test (the box is shared by the run).</summary>
 [Collection("app")]
 public class SettingsTests : IDisposable
 {
     readonly AppFixture _app;
-    // Seltabex.Display.Pages.SettingsPage, reached through MainPage (dynamic: the overlay may still be work in progress).
+    // Seltabex.Display.Pages.SettingsPage (dynamic: the overlay may still be work in progress).
     readonly dynamic _page;
     // What the settings' auto-save rewrites on the box, put back after each test.
     static readonly string[] Saved = { "api/settings/boat", "api/alarms/settings", "api/settings/weather" };
@@ -24,27 +23,22 @@ public class SettingsTests : IDisposable
         _app = app;
         _app.Box.ClearRequests();
         _before = Saved.Select(_app.Box.Stored).ToArray();
-        // As the side menu does: MainPage.OnSettingsRequested (access guard, then Show on its hosted overlay).
-        var main = UiLoop.Invoke(() => Descendants(Application.Current!.Windows[0].Page!).OfType<Page>()
-            .First(p => p.GetType().GetMethod("OnSettingsRequested", BindingFlags.Instance | BindingFlags.NonPublic) != null));
-        UiLoop.Invoke(() => main.GetType().GetMethod("OnSettingsRequested", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .Invoke(main, new object?[] { null, EventArgs.Empty }));
+        // Behind the licence gate: the overlay from the app's services (as MainPage gets it), hosted on a page of its own.
+        var type = typeof(Seltabex.Display.Core.Strings).Assembly.GetType("Seltabex.Display.Pages.SettingsPage", true)!;
+        _page = UiLoop.Invoke(() => (View)_app.Services.GetService(type)!);
+        _app.Open(new ContentPage { Content = (View)_page });
+        UiLoop.Invoke(() => { _page.Show(); });
         _app.Screen();
-        _page = UiLoop.Invoke(() => Descendants(main).First(e => e.GetType().FullName == "Seltabex.Display.Pages.SettingsPage"));
         Assert.True((bool)_page.IsShown);
     }
 
     public void Dispose()
     {
-        _app.CloseModals();
         UiLoop.InvokeAsync(() => (Task)_page.CloseAsync()).GetAwaiter().GetResult();
+        _app.CloseModals();
         _app.Screen();
         for (int i = 0; i < Saved.Length; i++) _app.Box.Serve(Saved[i], _before[i]);
     }
-
-    static IEnumerable<Element> Descendants(Element e) =>
-        new[] { e }.Concat(e.ChildElements().SelectMany(Descendants))
-            .Concat(e is Shell s && s.CurrentPage is { } cp ? Descendants(cp) : Array.Empty<Element>());
 
     /// <summary>The screen number of the first element in the settings overlay whose line shows the text
     /// ("text", #name or what the line starts with: "Switch off"), not the section heading.</summary>

@@ -91,4 +91,31 @@ public sealed class StartTests(AppFixture app)
         Assert.True(Visible("LightsTabRoot"));
         Assert.False(Visible("MediaTabRoot"));
     }
+
+    [Fact]
+    public void A_ready_planned_trip_greets_once()
+    {
+        var live = System.Text.Json.Nodes.JsonNode.Parse(app.Box.Stored("api/live"))!;
+        var original = live.ToJsonString();
+        try
+        {
+            live["tripQueue"] = System.Text.Json.Nodes.JsonNode.Parse("""
+                { "routeId": "r-hven", "routeName": "København - Hven", "departureUtc": "2026-06-14T10:00:00Z",
+                  "speedKnots": 7, "ready": true, "destinationName": "Kyrkbacken" }
+                """);
+            app.Box.Serve("api/live", live.ToJsonString());
+            PollNow();
+            Assert.True(Eventually(() => UiLoop.Invoke(() => Application.Current!.Windows[0].Navigation.ModalStack.Count) > 0));
+            Assert.Contains("TripReadyPage", app.Screen().Split('\n')[0]);
+            Assert.True(app.Box.Received("POST", "api/route-weather/forecast"));
+            app.CloseModals();
+            PollNow();
+            Assert.Equal(0, UiLoop.Invoke(() => Application.Current!.Windows[0].Navigation.ModalStack.Count));
+        }
+        finally
+        {
+            app.Box.Serve("api/live", original);
+            PollNow();
+        }
+    }
 }

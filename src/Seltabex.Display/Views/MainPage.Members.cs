@@ -126,7 +126,7 @@ public partial class MainPage
         }
         await TripReadyPage.ShowAsync(Navigation, fornavn ?? "", _store.BoatName,
             tur.DestinationName ?? tur.RouteName, tur.DepartureUtc.ToLocalTime(),
-            vejr?.ArrivalUtc.ToLocalTime(), vejr);
+            vejr is { } v && v.ArrivalUtc > tur.DepartureUtc ? v.ArrivalUtc.ToLocalTime() : null, vejr);
     }
 
     /// <summary>Opsætningens downloads: vist som ventende, til SELTABEX melder fremdrift.</summary>

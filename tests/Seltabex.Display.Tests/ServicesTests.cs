@@ -1,0 +1,157 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Headless;
+using Microsoft.Maui.Storage;
+using Seltabex.Display.Core;
+using Seltabex.Display.Services;
+using Seltabex.Display.Views;
+
+namespace Seltabex.Display.Tests;
+
+/// <summary>ApiClient and the services over real HTTP against a box stand-in of their own (its 127.0.0.1 address in the settings).</summary>
+public sealed class ServicesTests : IDisposable
+{
+    readonly BoxFixture _box = new();
+    readonly ServiceProvider _services;
+
+    public ServicesTests()
+    {
+        UiLoop.Start();
+        Preferences.Default.Set("ApiBaseUrl", _box.BaseUrl);
+        // The services as MauiProgram registers them.
+        var s = new ServiceCollection();
+        s.AddSingleton<ISettingsService, SettingsService>();
+        s.AddSingleton<IApiClient, ApiClient>();
+        s.AddSingleton<IApiDiscoveryService, ApiDiscoveryService>();
+        s.AddSingleton<LiveDataStore>();
+        s.AddSingleton<DataPollingService>();
+        s.AddSingleton<RemoteConnectionState>();
+        s.AddSingleton<AccessCodeService>();
+        s.AddTransient<InAppBrowserPage>();
+        s.AddTransient<RenewalFlow>();
+        s.AddSingleton<TranslationService>();
+        _services = s.BuildServiceProvider();
+        var translations = Get<TranslationService>();
+        translations.InitializeAsync("da").GetAwaiter().GetResult();
+        Strings.Use(translations);
+    }
+
+    T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+
+    public void Dispose() { _services.Dispose(); _box.Dispose(); }
+
+    [Fact]
+    public async Task Poller_fills_LiveDataStore_from_the_live_envelope()
+    {
+        var store = Get<LiveDataStore>();
+        var filled = new TaskCompletionSource();
+        store.Updated += (_, _) => filled.TrySetResult();
+        var polling = Get<DataPollingService>();
+        polling.Start();
+        try { await filled.Task.WaitAsync(TimeSpan.FromSeconds(10)); }
+        finally { polling.Stop(); }
+
+        Assert.True(_box.Received("GET", "api/live?deviceId="));
+        Assert.True(store.IsApiReachable);
+        Assert.Equal(1850, store.Engines.Single().Rapid?.Rpm);
+        Assert.Equal(2, store.Batteries.Count);
+        Assert.Equal(7.4, store.Depth?.DepthMeters);
+        Assert.Equal("Havørnen", store.BoatName);
+        Assert.Equal(2, store.AisTargets.Count);
+        Assert.Equal("Startbatteri 11,9 V", store.ActiveAlarms.Single().Message);
+        Assert.Equal(212, store.Solar?.TotalPvPowerW);
+        Assert.False(store.License?.IsActivated);
+    }
+
+    [Fact]
+    public async Task Box_without_api_live_is_polled_piece_by_piece()
+    {
+        _box.Remove("api/live");
+        var store = Get<LiveDataStore>();
+        await Get<DataPollingService>().RefreshNowAsync();
+
+        Assert.True(_box.Received("GET", "api/status"));
+        Assert.True(store.IsApiReachable);
+        Assert.Equal(2, store.Tanks.Count);
+        Assert.Equal(55.6875, store.Position?.LatitudeDegrees);
+        Assert.Equal(2, store.ShellyDevices.Count);
+    }
+
+    [Fact]
+    public async Task Saved_boat_settings_are_read_back()
+    {
+        var api = Get<IApiClient>();
+        var device = Get<ISettingsService>().GetOrCreateDeviceId();
+        var boat = await api.GetBoatSettingsAsync(device);
+        boat!.BoatName = "Søløven";
+
+        Assert.True(await api.SetBoatSettingsAsync(boat, device));
+        Assert.Equal("Søløven", (await api.GetBoatSettingsAsync(device))?.BoatName);
+    }
+
+    [Fact]
+    public async Task Access_code_is_sent_as_header_and_verified_by_the_door()
+    {
+        var api = Get<IApiClient>();
+        var access = Get<AccessCodeService>();
+
+        Assert.Equal(AccessCodeCheck.Ok, await access.CloseAsync("4711"));
+        Assert.True(access.IsClosed);
+        _box.ClearRequests();
+        await api.GetStatusAsync();
+        Assert.EndsWith("[code 4711]", _box.Requests.Single());
+        Assert.Equal(AccessCodeCheck.Ok, await api.VerifyAccessCodeAsync("4711"));
+        Assert.Equal(AccessCodeCheck.Wrong, await api.VerifyAccessCodeAsync("1234"));
+
+        Assert.Equal(AccessCodeCheck.Ok, await access.OpenAsync("4711"));
+        Assert.Null(access.Code);
+        _box.ClearRequests();
+        await api.GetStatusAsync();
+        Assert.DoesNotContain("[code", _box.Requests.Single());
+    }
+
+    [Fact]
+    public async Task Licence_refusal_reaches_the_callers_as_refused()
+    {
+        var api = Get<IApiClient>();
+        var activation = await api.ActivateLicenseAsync("ABCD-EFGH");
+        Assert.False(activation?.Success);
+        Assert.Equal("notActivated", activation?.Code);
+
+        string? told = null;
+        Assert.False(await Get<RenewalFlow>().StartAsync(null!, m => told = m));
+        Assert.Equal("SELTABEX-licensen er ikke aktiveret", told);
+        Assert.False((await api.RefreshLicenseAsync())?.IsValid);
+    }
+
+    [Fact]
+    public async Task Errors_reach_LastError_and_the_poller_gives_up_after_three_failures()
+    {
+        var api = Get<IApiClient>();
+        _box.Remove("api/alarms/active");
+        Assert.Null(await api.GetActiveAlarmsAsync());
+        Assert.StartsWith("HTTP 404 Not Found", api.LastError);
+
+        var silent = new TcpListener(IPAddress.Loopback, 0);   // accepts, never answers
+        silent.Start();
+        api.RequestTimeout = TimeSpan.FromSeconds(1);
+        api.BaseUrl = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/";
+        Assert.Null(await api.GetStatusAsync());
+        Assert.Equal("Intet svar inden for tidsgrænsen", api.LastError);
+        silent.Stop();
+
+        api.BaseUrl = "http://127.0.0.1:9/";   // nothing listens there
+        Assert.Null(await api.GetStatusAsync());
+        Assert.StartsWith("Ingen forbindelse", api.LastError);
+        Assert.Equal(AccessCodeCheck.Unreachable, await api.VerifyAccessCodeAsync("4711"));
+
+        var polling = Get<DataPollingService>();
+        var (address, reason) = await polling.ConnectToAsync("127.0.0.1:9");
+        Assert.Null(address);
+        Assert.StartsWith("Ingen forbindelse", reason);
+        for (int i = 0; i < 3; i++) await polling.RefreshNowAsync();
+        Assert.False(Get<LiveDataStore>().IsApiReachable);
+        Assert.True(polling.ShouldOfferRemote);
+    }
+}
