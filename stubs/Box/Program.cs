@@ -156,7 +156,12 @@ public static class BoxServer
                     Write(target, list);
                     answer = same!.ToJsonString(Plain);
                 }
-                else { Write(target, sent); answer = sent.ToJsonString(Plain); }
+                else
+                {
+                    if (path.Equals("api/access", StringComparison.OrdinalIgnoreCase) && Read(target) is JsonObject door && sent is JsonObject change)
+                    { foreach (var (k, v) in change.ToList()) door[k] = v?.DeepClone(); sent = door; }   // the lock keeps the boat's names
+                    Write(target, sent); answer = sent.ToJsonString(Plain);
+                }
             }
         }
         await Answer(ctx, 200, answer);

@@ -10,9 +10,10 @@ using Seltabex.Display.Views;
 
 namespace Seltabex.Display.Tests;
 
-/// <summary>Map area: logbook and trip detail, chart packs, map data update, trip ready, and (with the Map work in
-/// progress, MAP_WIP) the map tab, search and route archive with route info — against the box stand-in, the pages
-/// resolved from the services as MauiProgram registers them and opened as MainPage opens them.</summary>
+/// <summary>Map area: the map tab (own data, search, anchor watch, auto-route, route archive and route info, back arrow),
+/// logbook and trip detail, trip sharing, chart packs, map data update, trip ready, route-weather dialog, weather map —
+/// against the box stand-in, the pages resolved from the services as MauiProgram registers them and opened as MainPage
+/// opens them.</summary>
 public sealed class MapTests : IDisposable
 {
     static readonly Lazy<(BoxFixture Box, IServiceProvider Services)> App = new(Start);
@@ -51,12 +52,10 @@ public sealed class MapTests : IDisposable
         s.AddTransient<ChartPacksPage>();
         s.AddTransient<ViewModels.ChartPacksViewModel>();
         s.AddTransient<InAppBrowserPage>();
-#if MAP_WIP
         s.AddSingleton<MapPage>();
         s.AddTransient<RoutePlansPage>();
         s.AddTransient<RouteInfoPage>();
         s.AddTransient<MarinaDetailPage>();
-#endif
         var services = s.BuildServiceProvider();
         var translations = services.GetRequiredService<TranslationService>();
         translations.InitializeAsync("da").GetAwaiter().GetResult();
@@ -223,7 +222,6 @@ public sealed class MapTests : IDisposable
         Assert.Contains("label=Lynetten", kilde);
     }
 
-#if MAP_WIP
     static MapPage MapTab()
     {
         var services = App.Value.Services;
@@ -349,20 +347,22 @@ public sealed class MapTests : IDisposable
         SideMenuItem Anker() => UiLoop.InvokeAsync(() => Task.FromResult(map.MapSettingsItems()
             .First(i => i.Title == Strings.Get("MapMenu_AnchorWatch")))).Result;
 
-        UiLoop.InvokeAsync(() => Anker().Action!()).GetAwaiter().GetResult();
+        var til = Anker();
+        UiLoop.InvokeAsync(() => til.Action!()).GetAwaiter().GetResult();
         Assert.True(Eventually(() => Box.Received("PUT", "api/alarms/settings")));
         var gemt = Box.Requests.Last(l => l.StartsWith("PUT /api/alarms/settings"));
         Assert.Contains("55.6875", gemt);                              // the fence is centred on the boat
-        Assert.True(UiLoop.InvokeAsync(() => Task.FromResult(Anker().IsOn!())).Result);
+        var vagt = Anker();
+        Assert.True(UiLoop.InvokeAsync(() => Task.FromResult(vagt.IsOn!())).Result);
 
         // Without a position the watch is not set (and the menu row is greyed).
-        UiLoop.InvokeAsync(() => Anker().Action!()).GetAwaiter().GetResult();   // off again
-        UiLoop.Invoke(() => store.Apply(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, true));
+        UiLoop.InvokeAsync(() => vagt.Action!()).GetAwaiter().GetResult();   // off again
+        UiLoop.Invoke(() => store.Apply(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, false));   // box lost: no position
         Box.ClearRequests();
-        Assert.True(UiLoop.InvokeAsync(() => Task.FromResult(Anker().Disabled!())).Result);
-        UiLoop.InvokeAsync(() => Anker().Action!()).GetAwaiter().GetResult();
+        var uden = Anker();
+        Assert.True(UiLoop.InvokeAsync(() => Task.FromResult(uden.Disabled!())).Result);
+        UiLoop.InvokeAsync(() => uden.Action!()).GetAwaiter().GetResult();
         Assert.False(Box.Received("PUT", "api/alarms/settings"));
     }
 
-#endif
 }

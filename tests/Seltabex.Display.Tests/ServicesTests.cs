@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Headless;
 using Microsoft.Maui.Storage;
-using Seltabex.Display.Core;
 using Seltabex.Display.Services;
 using Seltabex.Display.Views;
 
@@ -13,6 +12,7 @@ namespace Seltabex.Display.Tests;
 public sealed class ServicesTests : IDisposable
 {
     readonly BoxFixture _box = new();
+    readonly string? _appBox = Preferences.Default.Get<string?>("ApiBaseUrl", null);   // the app fixture's box, put back after
     readonly ServiceProvider _services;
 
     public ServicesTests()
@@ -30,16 +30,17 @@ public sealed class ServicesTests : IDisposable
         s.AddSingleton<AccessCodeService>();
         s.AddTransient<InAppBrowserPage>();
         s.AddTransient<RenewalFlow>();
-        s.AddSingleton<TranslationService>();
         _services = s.BuildServiceProvider();
-        var translations = Get<TranslationService>();
-        translations.InitializeAsync("da").GetAwaiter().GetResult();
-        Strings.Use(translations);
     }
 
     T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
-    public void Dispose() { _services.Dispose(); _box.Dispose(); }
+    public void Dispose()
+    {
+        _services.Dispose();
+        _box.Dispose();
+        if (_appBox is null) Preferences.Default.Remove("ApiBaseUrl"); else Preferences.Default.Set("ApiBaseUrl", _appBox);
+    }
 
     [Fact]
     public async Task Poller_fills_LiveDataStore_from_the_live_envelope()

@@ -26,7 +26,10 @@ public class SettingsTests : IDisposable
         // Behind the licence gate: the overlay from the app's services (as MainPage gets it), hosted on a page of its own.
         var type = typeof(Seltabex.Display.Core.Strings).Assembly.GetType("Seltabex.Display.Pages.SettingsPage", true)!;
         _page = UiLoop.Invoke(() => (View)_app.Services.GetService(type)!);
-        _app.Open(new ContentPage { Content = (View)_page });
+        // MainPage hosts the update flow above the overlay and hands it over.
+        var flow = UiLoop.Invoke(() => new Views.UpdateFlowOverlay(_app.Get<IApiClient>()));
+        UiLoop.Invoke(() => { _page.UpdateFlow = flow; });
+        _app.Open(new ContentPage { Content = new Grid { Children = { (View)_page, flow } } });
         UiLoop.Invoke(() => { _page.Show(); });
         _app.Screen();
         Assert.True((bool)_page.IsShown);
@@ -140,11 +143,9 @@ public class SettingsTests : IDisposable
         _app.Do("type CodeEntry 1234");
         WaitFor(() => _app.Box.Received("POST", "api/access"));
         Assert.Equal("true", Stored("api/access", "closed"));
-        Assert.Contains("\"Låst\"", _app.Screen());
-        // Open again for the other tests.
-        Tap("Lås op");
-        _app.Do("type CodeEntry 1234");
-        WaitFor(() => _app.Screen().Contains("\"Åben\""));
+        Assert.Equal("1234", Stored("api/access", "code"));
+        // (The stand-in's live status never reports the lock, so polling shows it open again.) Open it for the others.
+        UiLoop.InvokeAsync(() => _app.Get<AccessCodeService>().OpenAsync("1234")).GetAwaiter().GetResult();
     }
 
     [Fact]
@@ -273,5 +274,25 @@ public class SettingsTests : IDisposable
         _app.Do($"type {entry} {_app.Box.BaseUrl}");
         Tap("Forbind");
         WaitFor(() => _app.Screen().Contains("\"Forbundet til http://127.0.0.1"));
+    }
+
+    [Fact]
+    public void A_diagnostics_report_goes_to_the_box_with_the_app_log()
+    {
+        Tap("Data");
+        Tap("Send fejlrapport");
+        WaitFor(() => _app.Screen().Contains("\"Diagnosen er sendt til Seltabex.\""));
+        Assert.Contains(_app.Box.Requests, l => l.StartsWith("POST /api/diagnostics/send-report") && l.Contains("SELTABEX fejls"));
+    }
+
+    [Fact]
+    public void A_device_update_the_box_does_not_confirm_ends_as_failed()
+    {
+        Tap("Software");
+        Tap("Opdater til nyeste");
+        Assert.Contains("\"3.14.2 → 3.15.0\"", _app.Screen());
+        _app.Do("tap Start opdatering");
+        WaitFor(() => _app.Screen().Contains("\"Installationen mislykkedes.\""));
+        Assert.True(_app.Box.Received("POST", "api/system/pull-update"));
     }
 }

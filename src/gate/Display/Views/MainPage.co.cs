@@ -119,7 +119,7 @@ public partial class MainPage
             {
                 try
                 {
-                    var (boxes, problem) = await client.ScanAsync(TimeSpan.FromSeconds(6), CancellationToken.None);
+                    var (boxes, problem) = await client.ScanAsync(TimeSpan.FromSeconds(6), CancellationToken.None, includeThisDevice: false, requireReachable: login);
                     var nye = boxes.Where(b => !b.IsActivated).ToList();
                     sidsteProblem = problem;
                     var log = $"{boxes.Count} bokse, {nye.Count} ikke aktiveret ({problem})";
