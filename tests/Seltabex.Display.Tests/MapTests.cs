@@ -57,6 +57,7 @@ public sealed class MapTests : IDisposable
         s.AddTransient<RouteInfoPage>();
         s.AddTransient<MarinaDetailPage>();
         var services = s.BuildServiceProvider();
+        services.GetRequiredService<IApiClient>();   // takes this box's address now (other test classes store theirs)
         var translations = services.GetRequiredService<TranslationService>();
         translations.InitializeAsync("da").GetAwaiter().GetResult();
         Strings.Use(translations);
@@ -263,6 +264,38 @@ public sealed class MapTests : IDisposable
         Do("type MarinaSearchEntry Middel");
         Shows("Middelgrundsfort");
         Assert.True(Eventually(() => Box.Received("GET", "api/maps/places")));
+    }
+
+    [Fact]
+    public void Map_search_refuses_a_coordinate_it_cannot_read()
+    {
+        MapTab();
+        if (!Screen().Contains("#MarinaSearchPanel")) Do("tap MarinaSearchToggle");
+        Do("type CoordinateNorthEntry 91°00");
+        Do("type CoordinateEastEntry 12°34.2");
+        Do("tap Gå");
+        Shows(Strings.Get("Map_CoordinateInvalid"));
+    }
+
+    [Fact]
+    public void Route_archive_says_so_when_the_box_does_not_answer()
+    {
+        var map = MapTab();
+        try
+        {
+            Box.Remove("api/routes");
+            var arkiv = UiLoop.InvokeAsync(() => Task.FromResult(map.MapSettingsItems()
+                .First(i => i.Title == Strings.Get("MapMenu_Routes")).Children!()
+                .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")))).Result;
+            UiLoop.InvokeAsync(() => arkiv.Action!()).GetAwaiter().GetResult();
+            Shows("#RoutePlanStatusLabel");
+            Assert.DoesNotContain("København - Hven", Screen());
+        }
+        finally
+        {
+            Box.Serve("api/routes", Sample("api/routes"));
+            UiLoop.Invoke(map.GoBack);
+        }
     }
 
     [Fact]

@@ -295,4 +295,18 @@ public class SettingsTests : IDisposable
         WaitFor(() => _app.Screen().Contains("\"Installationen mislykkedes.\""));
         Assert.True(_app.Box.Received("POST", "api/system/pull-update"));
     }
+
+    [Fact]
+    public void Data_section_syncs_boat_data_checks_map_data_and_starts_a_recording()
+    {
+        Tap("Data");
+        Tap("Synkronisér nu");
+        WaitFor(() => _app.Box.Received("POST", "api/boatdata/upload-now"));
+        Tap("Tjek kortdata");
+        WaitFor(() => _app.Screen().Contains("\"Kortdata er opdateret.\""));
+        _app.Do($"pick {After("Varighed", "BorderlessPicker")} 0");
+        Tap("Start optagelse");
+        WaitFor(() => _app.Box.Received("POST", "api/diagnostics/recordings?durationSeconds=3600"));
+        WaitFor(() => _app.Screen().Contains("\"Optagelsen er startet.\""));
+    }
 }

@@ -341,7 +341,7 @@ public partial class MapPage
     private Task PushPlaybackSettingsAsync()
         => CallMapAsync(string.Create(CultureInfo.InvariantCulture, $"setRoutePlayback({{speedKnots:{_sailRate},departureUtc:'{SailDepartureUtc:O}'}});"));
 
-    /// <summary>Læser bådens stilling på den afspillede rute fra kortet og følger vejret med.</summary>
+    /// <summary>Læser tidspunktet for bådens stilling på den afspillede rute fra kortet; vejrlaget følger med.</summary>
     private async Task ReadBoatAsync()
     {
         var svar = Clean(await CallMapAsync("getRouteBoat ? JSON.stringify(window.SeltabexMap.getRouteBoat()) : ''"));
@@ -349,11 +349,6 @@ public partial class MapPage
         try
         {
             var boat = JsonDocument.Parse(svar).RootElement;
-            if (boat.TryGetProperty("progress", out var p))
-            {
-                _sailSliderFromCode = true;
-                try { /* slideren følger kortet */ } finally { _sailSliderFromCode = false; }
-            }
             if (_weatherOn && boat.TryGetProperty("hour", out var h) && h.TryGetDouble(out var time))
             {
                 _weatherSliderFromSail = true;
