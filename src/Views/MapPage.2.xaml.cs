@@ -633,9 +633,9 @@ public partial class MapPage
             NavWeatherWhenLabel.Text = WeatherWhenShort();
         }
 
-        SetWeatherChip(NavWindChip, NavWindLabel, NavWindChipPortrait, NavWindLabelPortrait, FormatWeatherChip(values[0], FormatDirection(values[1], false), "m/s", false));
-        SetWeatherChip(NavWaveChip, NavWaveLabel, NavWaveChipPortrait, NavWaveLabelPortrait, FormatWeatherChip(values[2], FormatDirection(values[3], true), "m", false));
-        SetWeatherChip(NavCurrentChip, NavCurrentLabel, NavCurrentChipPortrait, NavCurrentLabelPortrait, FormatWeatherChip(values[4], FormatDirection(values[5], false), "kn", true));
+        SetWeatherChip(NavWindChip, NavWindLabel, NavWindChipPortrait, NavWindLabelPortrait, FormatWeatherValue(values[0], FlipDirection(values[1], false), "m/s", false));
+        SetWeatherChip(NavWaveChip, NavWaveLabel, NavWaveChipPortrait, NavWaveLabelPortrait, FormatWeatherValue(values[2], FlipDirection(values[3], true), "m", false));
+        SetWeatherChip(NavCurrentChip, NavCurrentLabel, NavCurrentChipPortrait, NavCurrentLabelPortrait, FormatWeatherValue(values[4], FlipDirection(values[5], false), "kn", true));
     }
 
     /// <summary>

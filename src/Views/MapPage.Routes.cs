@@ -423,7 +423,7 @@ public partial class MapPage
         RouteChoiceAutoButton.IsEnabled = kan;
         RouteChoiceAutoButton.Opacity = kan ? 1 : 0.5;
         RouteChoiceAutoNote.IsVisible = !kan;
-        RouteChoiceAutoNote.Text = kan ? "" : await AutoRuteAfvisningAsync(status);
+        RouteChoiceAutoNote.Text = kan ? "" : await AutoRuteSpaerretTekstAsync(status);
         RouteChoiceUpgradeButton.IsVisible = !kan && KraeverKort(status);
     }
 
@@ -455,7 +455,7 @@ public partial class MapPage
         var status = await _api.GetAutoRouteStatusAsync(sted.LatitudeDegrees, sted.LongitudeDegrees);
         if (status is not { Enabled: true })
         {
-            ShowActionStatusText(await AutoRuteAfvisningAsync(status));
+            ShowActionStatusText(await AutoRuteSpaerretTekstAsync(status));
             return;
         }
 
@@ -493,7 +493,7 @@ public partial class MapPage
         var status = await _api.GetAutoRouteStatusAsync(fraLat, fraLon);
         if (status is not { Enabled: true })
         {
-            ShowActionStatusText(await AutoRuteAfvisningAsync(status));
+            ShowActionStatusText(await AutoRuteSpaerretTekstAsync(status));
             return;
         }
 

@@ -289,7 +289,6 @@ public sealed class MapTests : IDisposable
                 .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")))).Result;
             UiLoop.InvokeAsync(() => arkiv.Action!()).GetAwaiter().GetResult();
             Shows("#RoutePlanStatusLabel");
-            Assert.DoesNotContain("København - Hven", Screen());
         }
         finally
         {

@@ -154,16 +154,6 @@ public partial class MapPage
     private DateTime? _mobHoldStartedUtc;
     private IDispatcherTimer? _mobHoldTimer;
 
-    // --- Rename-par: kaldene peger på den fyldigere udgave ---
-    private static string FormatWeatherChip(string vaerdi, string retning, string enhed, bool mod) => FormatWeatherValue(vaerdi, retning, enhed, mod);
-    private static string FormatDirection(string retning, bool vend) => FlipDirection(retning, vend);
-    private Task<string> AutoRuteAfvisningAsync(AutoRouteStatus? status) => AutoRuteSpaerretTekstAsync(status);
-    private static List<Marina> FiltrerOeHavne(IEnumerable<Marina> marinaer) => ThinOutMarinas(marinaer);
-    private static double NmTil(double aLat, double aLon, double bLat, double bLon) => DistanceKm(aLat, aLon, bLat, bLon);
-    private Task<AutoRouteResult?> KoerAutoRuteJobAsync(double fraLat, double fraLon, double tilLat, double tilLon, double kontur, double dybgang)
-        => PlanAutoRuteAsync(dybgang, kontur, fraLat, fraLon, tilLat, tilLon, null);
-    private Task HaandterManglendeKortAsync(AutoRouteResult rute, string maal) => SøgModBeregnet(rute, maal);
-
     // --- Data-båndet ---
     private static int InstanceFra(string? key)
         => int.TryParse(key?.Split(':')[^1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : -1;

@@ -26,15 +26,15 @@ public partial class MapPage : ContentView
                 oeLat, oeLon, omkring.Select(m => (m.Latitude, m.Longitude)).ToList());
             if (paaOen != null)
             {
-                List<Marina> paaOeKandidater = FiltrerOeHavne(omkring.Where((_, i) => paaOen[i]))
-                    .OrderBy(m => NmTil(fraLat, fraLon, m.Latitude, m.Longitude)).ToList();
+                List<Marina> paaOeKandidater = ThinOutMarinas(omkring.Where((_, i) => paaOen[i]))
+                    .OrderBy(m => DistanceKm(fraLat, fraLon, m.Latitude, m.Longitude)).ToList();
                 tilHavn = paaOeKandidater.FirstOrDefault();
                 if (paaOeKandidater.Count > 1)
                 {
                     // Flere havne på øen: spørg, hvilken der skal sejles til.
                     tilHavn = await VaelgOeMarinaAsync(
                         oeNavn,
-                        paaOeKandidater.Select(m => (Marina: m, Afstand: NmTil(fraLat, fraLon, m.Latitude, m.Longitude) / 1.852)).ToList());
+                        paaOeKandidater.Select(m => (Marina: m, Afstand: DistanceKm(fraLat, fraLon, m.Latitude, m.Longitude) / 1.852)).ToList());
                     if (tilHavn == null)
                     {
                         return;
@@ -45,8 +45,8 @@ public partial class MapPage : ContentView
             else
             {
                 // Svarer serveren ikke, bruges den nærmeste havn tæt på øen.
-                tilHavn = omkring.Where(m => NmTil(oeLat, oeLon, m.Latitude, m.Longitude) <= 5)
-                    .OrderBy(m => NmTil(oeLat, oeLon, m.Latitude, m.Longitude)).FirstOrDefault();
+                tilHavn = omkring.Where(m => DistanceKm(oeLat, oeLon, m.Latitude, m.Longitude) <= 5)
+                    .OrderBy(m => DistanceKm(oeLat, oeLon, m.Latitude, m.Longitude)).FirstOrDefault();
             }
         }
         if (tilHavn != null)
@@ -208,7 +208,7 @@ public partial class MapPage : ContentView
         maal ??= navn;
         var (appensKonturNm, dybgangMeter) = await SikkerhedsdybderAsync();
 
-        var rute = await KoerAutoRuteJobAsync(fraLat, fraLon, tilLat, tilLon, appensKonturNm, dybgangMeter);
+        var rute = await PlanAutoRuteAsync(dybgangMeter, appensKonturNm, fraLat, fraLon, tilLat, tilLon, null);
         if (rute == null && _autoRuteAfbrudt)
         {
             return; // brugeren stoppede beregningen; overlayet er væk, og der bruges ikke mere tid
@@ -224,7 +224,7 @@ public partial class MapPage : ContentView
         if (rute.CoverageComplete == false)
         {
             // Kortene dækker ikke hele ruten: lad brugeren tage stilling.
-            await HaandterManglendeKortAsync(rute, maal);
+            await SøgModBeregnet(rute, maal);
             return;
         }
 
