@@ -110,6 +110,7 @@ public static class BoxServer
             {
                 live["license"] = JsonNode.Parse(NotActivated);   // the envelope's licence is the box's licence: not activated
                 if (Read(Path.Combine(dir, "api/settings/boat.json")) is JsonObject boat) live["boatSettings"] = boat;   // the boat settings as last saved
+                if (Read(Path.Combine(dir, "api/alarms/settings.json")) is JsonObject alarms) live["alarmSettings"] = alarms;   // likewise the alarm settings
                 json = live.ToJsonString(Plain);
             }
             await Answer(ctx, 200, json);
@@ -175,7 +176,13 @@ public static class BoxServer
 
     static JsonNode? Read(string file) { try { return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file), NodeOptions) : null; } catch (JsonException) { return null; } }
 
-    static void Write(string file, JsonNode node) => File.WriteAllText(file, node.ToJsonString(Pretty));
+    // Whole or not at all: a read while the box writes (the app polls api/live every 2 s) must not see half a file.
+    static void Write(string file, JsonNode node)
+    {
+        var temp = $"{file}.{Guid.NewGuid():N}.tmp";
+        File.WriteAllText(temp, node.ToJsonString(Pretty));
+        File.Move(temp, file, true);
+    }
 
     static Task Answer(HttpContext ctx, int status, string json)
     {

@@ -41,8 +41,12 @@ public sealed class BoxFixture : IDisposable
     {
         var file = Path.Combine(DataDir, path + ".json");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllText(file, json);
+        File.WriteAllText(file + ".tmp", json);   // whole, as the app may be reading it
+        File.Move(file + ".tmp", file, true);
     }
+
+    /// <summary>Puts the sample data's file for path back.</summary>
+    public void ServeSample(string path) => Serve(path, File.ReadAllText(Path.Combine(BoxServer.SampleDir(), path + ".json")));
 
     public void Remove(string path) => File.Delete(Path.Combine(DataDir, path + ".json"));
 
@@ -93,12 +97,45 @@ public sealed class AppFixture : IDisposable
         }
     }
 
+    /// <summary>MainPage, the page AppShell shows.</summary>
+    public Page Main => UiLoop.Invoke(() => ((Shell)Application.Current!.Windows[0].Page!).CurrentPage);
+
+    /// <summary>MainPage's own SwitchTab (Boat, Lights, Weather, Marina, Map, Media), as its tab bar calls it.</summary>
+    public void SwitchTab(string tab) => UiLoop.Invoke(() =>
+    {
+        var main = Main;
+        var m = main.GetType().GetMethod("SwitchTab", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        m.Invoke(main, [Enum.Parse(m.GetParameters()[0].ParameterType, tab), true]);
+    });
+
     public T Get<T>() where T : notnull => (T)Services.GetService(typeof(T))!;
+
+    /// <summary>One poll of the box now, as the poller does every 2 s, and the UI updated.</summary>
+    public void PollNow()
+    {
+        Get<Seltabex.Display.Services.DataPollingService>().RefreshNowAsync().GetAwaiter().GetResult();
+        Screen();
+    }
 
     /// <summary>Runs a host command (tap, type, pick, toggle, answer, back, screen ...) and returns the screen after it.</summary>
     public string Do(string command) => ScreenHost.Execute(command);
 
     public string Screen() { UiLoop.Settle(TimeSpan.FromSeconds(2)); return ScreenHost.Render(); }
+
+    /// <summary>The screen once it shows the text (box answers and timers come off the UI loop), at most ~6 s.</summary>
+    public string ScreenWith(string text, double seconds = 6)
+    {
+        var screen = Screen();
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); !screen.Contains(text) && DateTime.UtcNow < until; screen = Screen()) Thread.Sleep(50);
+        return screen;
+    }
+
+    /// <summary>Waits (polling every 50 ms) until the condition holds, at most ~6 s.</summary>
+    public static bool Eventually(Func<bool> condition, double seconds = 6)
+    {
+        for (var until = DateTime.UtcNow.AddSeconds(seconds); !condition() && DateTime.UtcNow < until;) Thread.Sleep(50);
+        return condition();
+    }
 
     /// <summary>Opens a page the way MainPage does (modal in a NavigationPage) and lets it load.</summary>
     public string Open(Page page)
@@ -107,14 +144,32 @@ public sealed class AppFixture : IDisposable
         return Screen();
     }
 
-    /// <summary>Closes every modal page the tests opened.</summary>
+    readonly List<(ContentView Host, View Tab)> _lent = [];
+
+    /// <summary>Opens one of MainPage's tabs (the app's own view, e.g. Get&lt;MapPage&gt;()) on a page above the licence
+    /// gate, which covers MainPage; CloseModals hands it back to its host in MainPage.</summary>
+    public string OpenTab(View tab)
+    {
+        UiLoop.Invoke(() => { if (tab.Parent is ContentView host) { _lent.Add((host, tab)); host.Content = null; } });
+        return Open(new ContentPage { Content = tab });
+    }
+
+    /// <summary>Closes every modal page and dialog the tests opened and gives lent tabs back to MainPage.</summary>
     public void CloseModals()
     {
         UiLoop.InvokeAsync(async () =>
         {
             var nav = Application.Current!.Windows[0].Page!.Navigation;
             while (nav.ModalStack.Count > 0) await nav.PopModalAsync();
+            DialogHost.Open.Clear();
+            foreach (var (host, tab) in _lent)
+            {
+                if (tab.Parent is ContentPage page) page.Content = null;
+                host.Content = tab;
+            }
+            _lent.Clear();
         }).GetAwaiter().GetResult();
+        UiLoop.Settle(TimeSpan.FromSeconds(1));
     }
 
     public void Dispose() { }

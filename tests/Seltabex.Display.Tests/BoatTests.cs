@@ -21,16 +21,31 @@ public sealed class BoatTests : IDisposable
     public BoatTests(AppFixture fx)
     {
         _fx = fx;
-        // Each test starts from the sample layout, out of edit mode and fullscreen.
-        File.Copy(Path.Combine(BoxServer.SampleDir(), "api/settings/boat.json"), Path.Combine(fx.Box.DataDir, "api/settings/boat.json"), true);
-        fx.Get<LiveDataStore>().ForgetLocalInstrumentLayout();
-        Poll();
-        if (Find<Label>(l => l.Text == "Færdig" && IsShown(l), Page) is { } done) TapUp(done);
-        if (Find<View>(v => v.GetType().Name.EndsWith("FullscreenView") && IsShown(v)) is not null) TapUp(Find<Label>(l => l.Text == "✕" && IsShown(l), Page)!);
+        Reset();
         fx.Box.ClearRequests();
     }
 
-    public void Dispose() => _fx.CloseModals();
+    public void Dispose()
+    {
+        _fx.CloseModals();
+        Reset();
+    }
+
+    // Out of edit mode (which saves the layout) and fullscreen, then back to the sample layout on the box and in the app.
+    void Reset()
+    {
+        if (Find<Label>(l => l.Text == "Færdig" && IsShown(l), Page) is { } done)
+        {
+            int Saves() => _fx.Box.Requests.Count(l => l.StartsWith("PUT /api/settings/boat") || l.StartsWith("POST /api/settings/boat"));
+            var before = Saves();
+            TapUp(done);
+            if (Eventually(() => Saves() > before, 1)) Thread.Sleep(100);   // the box stores what it logged
+        }
+        if (Find<View>(v => v.GetType().Name.EndsWith("FullscreenView") && IsShown(v)) is not null) TapUp(Find<Label>(l => l.Text == "✕" && IsShown(l), Page)!);
+        _fx.Box.ServeSample("api/settings/boat");
+        _fx.Get<LiveDataStore>().ForgetLocalInstrumentLayout();
+        Poll();
+    }
 
     // ---- the page and its tree ----------------------------------------------------------------------
 
@@ -49,26 +64,11 @@ public sealed class BoatTests : IDisposable
 
     View Card(string type) => Find<View>(v => v.GetType().Name == type && IsShown(v), Page) ?? throw new Xunit.Sdk.XunitException(type + " not shown");
 
-    // Waits (up to 6 s) for what a request to the box brings about.
-    static bool Eventually(Func<bool> ok)
-    {
-        for (var i = 0; i < 30 && !ok(); i++) Thread.Sleep(200);
-        return ok();
-    }
+    static bool Eventually(Func<bool> ok, double seconds = 6) => AppFixture.Eventually(ok, seconds);
 
-    // The screen once it shows text (page loads wait for the box).
-    string ScreenWith(string text)
-    {
-        var screen = _fx.Screen();
-        for (var i = 0; i < 30 && !screen.Contains(text); i++) { Thread.Sleep(200); screen = _fx.Screen(); }
-        return screen;
-    }
+    string ScreenWith(string text, double seconds = 6) => _fx.ScreenWith(text, seconds);
 
-    void Poll()
-    {
-        _fx.Get<DataPollingService>().RefreshNowAsync().GetAwaiter().GetResult();
-        UiLoop.Settle(TimeSpan.FromSeconds(2));
-    }
+    void Poll() => _fx.PollNow();
 
     // ---- touch ----------------------------------------------------------------------------------------
 
@@ -82,6 +82,15 @@ public sealed class BoatTests : IDisposable
             throw new InvalidOperationException("nothing to tap");
         });
         UiLoop.Settle(TimeSpan.FromSeconds(2));
+    }
+
+    // A page switch ends with a short pause (Task.Delay, which the UI loop's settle does not see) before the cards fade back in;
+    // until then the page takes no other switch.
+    void PageSwitched()
+    {
+        var switching = Page.GetType().GetField("_switchingPage", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        Assert.True(Eventually(() => !UiLoop.Invoke(() => (bool)switching.GetValue(Page)!)));
+        UiLoop.Settle(TimeSpan.FromSeconds(1));
     }
 
     void Tap(string text) => TapUp(Find<Label>(l => l.Text == text && IsShown(l)) ?? throw new Xunit.Sdk.XunitException($"no '{text}'"));
@@ -220,10 +229,11 @@ public sealed class BoatTests : IDisposable
 
         var dots = UiLoop.Invoke(() => All(Page).OfType<Grid>().Where(g => g.Children.Count == 1 && g.Children[0] is Microsoft.Maui.Controls.Shapes.Ellipse && IsShown(g)).ToList());
         TapUp(dots[0]);
+        PageSwitched();
         Assert.NotNull(Card("SpeedInstrumentCard"));
         var swipe = Find<View>(v => v.GestureRecognizers.OfType<SwipeGestureRecognizer>().Any(), Page)!;
         UiLoop.Invoke(() => swipe.GestureRecognizers.OfType<SwipeGestureRecognizer>().First().SendSwiped(swipe, SwipeDirection.Left));
-        UiLoop.Settle(TimeSpan.FromSeconds(2));
+        PageSwitched();
         Assert.Null(Find<View>(v => v.GetType().Name == "SpeedInstrumentCard" && IsShown(v), Page));
     }
 
@@ -269,7 +279,7 @@ public sealed class BoatTests : IDisposable
         try
         {
             // The page refreshes every five seconds.
-            Assert.Contains(Strings.Get("BusDevices_LoadFailed"), ScreenWith(Strings.Get("BusDevices_LoadFailed")));
+            Assert.Contains(Strings.Get("BusDevices_LoadFailed"), ScreenWith(Strings.Get("BusDevices_LoadFailed"), 10));
         }
         finally { _fx.Box.Serve("api/nmea2000/devices", saved); }
     }

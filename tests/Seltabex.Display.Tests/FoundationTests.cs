@@ -5,21 +5,14 @@ using Seltabex.Display.Services;
 
 namespace Seltabex.Display.Tests;
 
-public class FoundationTests
+/// <summary>The Danish catalog the app loaded at start (MauiProgram), and the pure helpers the jobs rest on.</summary>
+[Collection("app")]
+public class FoundationTests(AppFixture app)
 {
-    static TranslationService LoadCatalog()
-    {
-        var service = new TranslationService();
-        service.InitializeAsync("da").GetAwaiter().GetResult();
-        Strings.Use(service);
-        TranslateExtension.Use(service);
-        return service;
-    }
-
     [Fact]
     public void Catalog_resolves_code_and_xaml_keys_and_fills_format_arguments()
     {
-        LoadCatalog();
+        Assert.Equal("da", app.Get<TranslationService>().CurrentLanguage);
         Assert.Equal("Sejler", Strings.Get("BoatActivity_Sailing"));
         Assert.Equal("Gør Havørnen klar …", Strings.Format("BleSetup_Preparing", "Havørnen"));
         Assert.Equal("Ukendt_Nøgle", Strings.Get("Ukendt_Nøgle"));

@@ -22,37 +22,39 @@ public sealed class LightsTests : IDisposable
     public LightsTests(AppFixture fx)
     {
         _fx = fx;
-        foreach (var path in new[] { "api/live", "api/automations", "api/victron/solar", "api/switches/buttons" })
-            File.Copy(Path.Combine(BoxServer.SampleDir(), path + ".json"), Path.Combine(fx.Box.DataDir, path + ".json"), true);
-        Preferences.Default.Remove("LightConfigs");
-        Preferences.Default.Remove("lights_group_names");
-        Poll();
+        Reset();
         fx.Box.ClearRequests();
     }
 
-    public void Dispose() => _fx.CloseModals();
+    public void Dispose()
+    {
+        _fx.CloseModals();
+        Reset();
+    }
+
+    // What the tests change on the shared box and in the settings, back to the sample.
+    void Reset()
+    {
+        foreach (var path in new[] { "api/live", "api/automations", "api/victron/solar", "api/switches/buttons", "api/media" })
+            _fx.Box.ServeSample(path);
+        _fx.Box.Remove("api/shelly/pending");
+        Preferences.Default.Remove("LightConfigs");
+        Preferences.Default.Remove("lights_group_names");
+        Poll();
+    }
 
     static IEnumerable<Element> All(Element e) => new[] { e }.Concat(e.ChildElements().Where(c => c != null).SelectMany(All));
 
-    void Poll() => _fx.Get<DataPollingService>().RefreshNowAsync().GetAwaiter().GetResult();
+    void Poll() => _fx.PollNow();
 
-    // Waits (up to 6 s) for what a request to the box brings about.
-    static bool Eventually(Func<bool> ok)
-    {
-        for (var i = 0; i < 30 && !ok(); i++) Thread.Sleep(200);
-        return ok();
-    }
+    static bool Eventually(Func<bool> ok) => AppFixture.Eventually(ok);
 
-    string ScreenWith(string text)
-    {
-        Eventually(() => _fx.Screen().Contains(text));
-        return _fx.Screen();
-    }
+    string ScreenWith(string text) => _fx.ScreenWith(text);
 
     bool Sent(string line) => Eventually(() => _fx.Box.Requests.Any(l => l.StartsWith(line, StringComparison.Ordinal)));
 
-    // A page or tab view the app builds from its services, as MainPage gets its singletons (a fresh one here,
-    // so the tab MainPage already hosts stays where it is).
+    // A tab view built from the app's services as the container builds MainPage's (a fresh one per test: the tab keeps
+    // its lights' states and arranging between uses), opened above the licence gate as MainPage's pages are.
     View Tab(string name)
     {
         var type = typeof(Strings).Assembly.GetType("Seltabex.Display.Views." + name, true)!;
@@ -171,7 +173,7 @@ public sealed class LightsTests : IDisposable
             Assert.Contains("1 ordre venter på båden", ScreenWith("PendingBannerLabel"));
             Assert.DoesNotContain(_fx.Box.Requests, l => l.Contains("switch/0/off"));
         }
-        finally { UiLoop.Invoke(() => remote.SetRemote(false)); _fx.Box.Remove("api/shelly/pending"); }
+        finally { UiLoop.Invoke(() => remote.SetRemote(false)); }
     }
 
     [Fact]
@@ -300,6 +302,5 @@ public sealed class LightsTests : IDisposable
         UiLoop.Invoke(() => media.GetType().GetProperty("IsActiveTab")!.SetValue(media, true));
         Assert.Contains("Ingen afspiller fundet", ScreenWith("NoPlayerLabel"));
         UiLoop.Invoke(() => media.GetType().GetProperty("IsActiveTab")!.SetValue(media, false));
-        File.Copy(Path.Combine(BoxServer.SampleDir(), "api/media.json"), Path.Combine(_fx.Box.DataDir, "api/media.json"), true);
     }
 }

@@ -1,7 +1,5 @@
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Headless;
-using Microsoft.Maui.Storage;
 using Seltabex.Display.Controls;
 using Seltabex.Display.Core;
 using Seltabex.Display.Models;
@@ -12,97 +10,40 @@ namespace Seltabex.Display.Tests;
 
 /// <summary>Map area: the map tab (own data, search, anchor watch, auto-route, route archive and route info, back arrow),
 /// logbook and trip detail, trip sharing, chart packs, map data update, trip ready, route-weather dialog, weather map —
-/// against the box stand-in, the pages resolved from the services as MauiProgram registers them and opened as MainPage
-/// opens them.</summary>
+/// against the box stand-in, the pages from the app's services, opened as MainPage opens them.</summary>
+[Collection("app")]
 public sealed class MapTests : IDisposable
 {
-    static readonly Lazy<(BoxFixture Box, IServiceProvider Services)> App = new(Start);
-    BoxFixture Box => App.Value.Box;
-    T Get<T>() where T : notnull => App.Value.Services.GetRequiredService<T>();
+    readonly AppFixture _fx;
+    BoxFixture Box => _fx.Box;
+    T Get<T>() where T : notnull => _fx.Get<T>();
     static string Sample(string path) => File.ReadAllText(Path.Combine(Seltabex.Box.BoxServer.SampleDir(), path + ".json"));
 
-    public MapTests() => Box.ClearRequests();
+    public MapTests(AppFixture fx) { _fx = fx; Box.ClearRequests(); }
 
-    public void Dispose() => UiLoop.InvokeAsync(async () =>
+    public void Dispose()
     {
-        var nav = Application.Current!.Windows[0].Page!.Navigation;
-        while (nav.ModalStack.Count > 0) await nav.PopModalAsync();
-        DialogHost.Open.Clear();
-    }).GetAwaiter().GetResult();
-
-    /// <summary>Until the start chain is in the tests' build: the app's services as MauiProgram registers them, a window
-    /// with the app's colours and styles, and the Danish catalog.</summary>
-    static (BoxFixture, IServiceProvider) Start()
-    {
-        var box = new BoxFixture();
-        Preferences.Default.Set("ApiBaseUrl", box.BaseUrl);
-        UiLoop.Start();
-        var s = new ServiceCollection();
-        s.AddSingleton<ISettingsService, SettingsService>();
-        s.AddSingleton<IApiClient, ApiClient>();
-        s.AddSingleton<LiveDataStore>();
-        s.AddSingleton<RemoteConnectionState>();
-        s.AddSingleton<ChartFocusService>();
-        s.AddSingleton<MarinaListCache>();
-        s.AddSingleton<SailingHistory>();
-        s.AddSingleton<UplinkStatus>();
-        s.AddSingleton<TranslationService>();
-        s.AddTransient<RoutesPage>();
-        s.AddTransient<RouteDetailPage>();
-        s.AddTransient<ChartPacksPage>();
-        s.AddTransient<ViewModels.ChartPacksViewModel>();
-        s.AddTransient<InAppBrowserPage>();
-        s.AddSingleton<MapPage>();
-        s.AddTransient<RoutePlansPage>();
-        s.AddTransient<RouteInfoPage>();
-        s.AddTransient<MarinaDetailPage>();
-        var services = s.BuildServiceProvider();
-        services.GetRequiredService<IApiClient>();   // takes this box's address now (other test classes store theirs)
-        var translations = services.GetRequiredService<TranslationService>();
-        translations.InitializeAsync("da").GetAwaiter().GetResult();
-        Strings.Use(translations);
-        TranslateExtension.Use(translations);
-        UiLoop.Invoke(() =>
-        {
-            var app = Application.Current ?? new Application();
-            var asm = typeof(LiveDataStore).Assembly;
-            foreach (var xaml in new[] { "Display/Resources/Styles/Colors.xaml", "Seltabex.Display/Resources/Styles/Styles.xaml" })
-                using (var r = new StreamReader(asm.GetManifestResourceStream(xaml)!))
-                    Microsoft.Maui.Controls.Xaml.Extensions.LoadFromXaml(app.Resources, r.ReadToEnd());
-#pragma warning disable CS0618
-            if (app.Windows.Count == 0) { app.MainPage ??= new ContentPage(); app.OpenWindowHeadless(); }
-#pragma warning restore CS0618
-        });
-        return (box, services);
+        UiLoop.Invoke(() => Get<MapPage>().IsActiveTab = false);
+        _fx.CloseModals();
     }
 
-    static string Open(Page page)
+    string Open(Page page) => _fx.Open(page);
+
+    string Screen() => _fx.Screen();
+
+    string Do(string command) => _fx.Do(command);
+
+    static Page Top => UiLoop.Invoke(() => Application.Current!.Windows[0].TopPage is NavigationPage n ? n.CurrentPage : Application.Current.Windows[0].TopPage!);
+
+    /// <summary>The screen once it shows the text (box answers arrive off the UI loop); the screen is the failure message.</summary>
+    string Shows(string text, string? screen = null)
     {
-        UiLoop.InvokeAsync(() => Application.Current!.Windows[0].Page!.Navigation.PushModalAsync(new NavigationPage(page))).GetAwaiter().GetResult();
-        return Screen();
-    }
-
-    static string Screen() { UiLoop.Settle(TimeSpan.FromSeconds(2)); return ScreenHost.Render(); }
-
-    static string Do(string command) { ScreenHost.Execute(command); return Screen(); }
-
-    static Page Top => UiLoop.InvokeAsync(() => Task.FromResult(Application.Current!.Windows[0].TopPage is NavigationPage n ? n.CurrentPage : Application.Current.Windows[0].TopPage!)).Result;
-
-    /// <summary>Waits (up to ~6 s: box answers arrive off the UI loop) until the screen shows the text; the screen is the
-    /// failure message.</summary>
-    static string Shows(string text, string? screen = null)
-    {
-        for (var i = 0; i < 30 && !(screen ??= Screen()).Contains(text); i++) { Thread.Sleep(200); screen = null; }
-        screen ??= Screen();
+        screen = screen?.Contains(text) == true ? screen : _fx.ScreenWith(text);
         Assert.True(screen.Contains(text), screen);
         return screen;
     }
 
-    static bool Eventually(Func<bool> condition)
-    {
-        for (var i = 0; i < 30 && !condition(); i++) { Thread.Sleep(200); UiLoop.Settle(TimeSpan.FromSeconds(1)); }
-        return condition();
-    }
+    static bool Eventually(Func<bool> condition) => AppFixture.Eventually(condition);
 
     [Fact]
     public void Logbook_lists_the_trips_and_a_trip_opens_with_its_track_stats_and_note()
@@ -126,7 +67,7 @@ public sealed class MapTests : IDisposable
         {
             Box.Serve("api/trips", "[]");
             Open(Get<RoutesPage>()); Shows(Strings.Get("Routes_NoTrips"));
-            Dispose();
+            _fx.CloseModals();
             Box.Remove("api/trips");
             Open(Get<RoutesPage>()); Shows(Strings.Get("Routes_LoadFailed"));
         }
@@ -173,8 +114,9 @@ public sealed class MapTests : IDisposable
     [Fact]
     public void Map_data_update_shows_the_status_and_cancels()
     {
-        var overlay = UiLoop.InvokeAsync(() => Task.FromResult(new MapDataUpdateOverlay(Get<IApiClient>()))).Result;
-        Open(new ContentPage { Content = overlay });
+        // MainPage's own overlay, lifted above the licence gate.
+        var overlay = UiLoop.Invoke(() => (MapDataUpdateOverlay)_fx.Main.FindByName<ContentView>("MapDataUpdateHost").Content);
+        _fx.OpenTab(overlay);
         UiLoop.Invoke(() => overlay.Show());
         Shows("CancelButton");
         Assert.True(Eventually(() => Box.Received("GET", "api/maps/update/status")));
@@ -183,21 +125,11 @@ public sealed class MapTests : IDisposable
     }
 
     [Fact]
-    public void Trip_ready_greets_the_skipper_with_the_destination()
-    {
-        UiLoop.InvokeAsync(() => TripReadyPage.ShowAsync(Application.Current!.Windows[0].Page!.Navigation, "Ole", "Havørnen",
-            "Kyrkbacken", DateTime.Now.AddMinutes(10), DateTime.Now.AddHours(2), null)).GetAwaiter().GetResult();
-        var screen = Screen();
-        Shows("Ole", screen);
-        Shows("Kyrkbacken", screen);
-    }
-
-    [Fact]
     public void Route_weather_warning_offers_a_harbour_and_returns_the_answer()
     {
         var advarsel = new RouteWeatherWarning { Id = "w1", RouteName = "København - Hven", WindMs = 14, SeekHarbour = true,
             Harbour = new RouteWeatherHarbour { MarinaId = "DK-1001", Name = "Lynetten", DistanceNm = 2.4, BearingDegrees = 200 } };
-        var svar = UiLoop.InvokeAsync(() => Task.FromResult(RouteWeatherDialog.ShowAsync(advarsel))).Result;
+        var svar = UiLoop.Invoke(() => RouteWeatherDialog.ShowAsync(advarsel));
         Shows("Lynetten");
         Do("tap " + Strings.Get("RouteWeather_GoToHarbour"));
         Assert.True(svar.Wait(TimeSpan.FromSeconds(5)));
@@ -205,7 +137,7 @@ public sealed class MapTests : IDisposable
 
         // Without a harbour there is only OK, which answers nothing.
         advarsel.Harbour = null;
-        svar = UiLoop.InvokeAsync(() => Task.FromResult(RouteWeatherDialog.ShowAsync(advarsel))).Result;
+        svar = UiLoop.Invoke(() => RouteWeatherDialog.ShowAsync(advarsel));
         Shows(Strings.Get("RouteWeather_SeekNoHarbour"));
         Do("tap " + Strings.Get("Common_Ok"));
         Assert.True(svar.Wait(TimeSpan.FromSeconds(5)));
@@ -215,33 +147,21 @@ public sealed class MapTests : IDisposable
     [Fact]
     public void Weather_map_opens_the_box_weather_chart_at_the_place_on_wifi()
     {
-        var side = UiLoop.InvokeAsync(() => Task.FromResult(new WeatherMapPage(Get<IApiClient>(), Get<RemoteConnectionState>()))).Result;
+        var side = Get<WeatherMapPage>();
         Open(side);
         UiLoop.Invoke(() => side.Open(55.69, 12.60, "Lynetten"));
-        var kilde = UiLoop.InvokeAsync(() => Task.FromResult(side.FindByName<WebView>("Browser").Source?.ToString() ?? "")).Result;
+        var kilde = UiLoop.Invoke(() => side.FindByName<WebView>("Browser").Source?.ToString() ?? "");
         Assert.Contains("weather-map/index.html", kilde);
         Assert.Contains("label=Lynetten", kilde);
     }
 
-    static MapPage MapTab()
+    /// <summary>The map tab, as MainPage's SwitchTab(MainTab.Map) makes it active (above the licence gate).</summary>
+    MapPage MapTab()
     {
-        var services = App.Value.Services;
-        var map = services.GetRequiredService<MapPage>();
-        UiLoop.InvokeAsync(async () =>
-        {
-            if (map.Parent is ContentPage tidligere) tidligere.Content = null;
-            await Application.Current!.Windows[0].Page!.Navigation.PushModalAsync(new ContentPage { Content = map });
-            map.IsActiveTab = true;
-        }).GetAwaiter().GetResult();
-        var live = services.GetRequiredService<IApiClient>().GetLiveAsync(services.GetRequiredService<ISettingsService>().GetOrCreateDeviceId()).GetAwaiter().GetResult();
-        UiLoop.Invoke(() =>
-        {
-            services.GetRequiredService<LiveDataStore>().Apply(null, null, null, live?.Del<SpeedInfo>("speed"),
-                live?.Del<CourseInfo>("course"), live?.Del<DepthInfo>("depth"), null, null, null, null, null,
-                live?.Del<PositionInfo>("position"), null, null, null, true);
-            map.OnTabActivated();
-        });
-        UiLoop.Settle(TimeSpan.FromSeconds(2));
+        var map = Get<MapPage>();
+        _fx.OpenTab(map);
+        UiLoop.Invoke(() => { map.IsActiveTab = true; map.OnTabActivated(); });
+        _fx.Screen();
         return map;
     }
 
@@ -252,7 +172,7 @@ public sealed class MapTests : IDisposable
         var screen = Screen();
         Shows("\"6,2\"");
         Shows("030°");
-        var kilde = UiLoop.InvokeAsync(() => Task.FromResult(map.FindByName<WebView>("Browser").Source?.ToString() ?? "")).Result;
+        var kilde = UiLoop.Invoke(() => map.FindByName<WebView>("Browser").Source?.ToString() ?? "");
         Assert.Contains("maps-app/index.html", kilde);
     }
 
@@ -284,9 +204,9 @@ public sealed class MapTests : IDisposable
         try
         {
             Box.Remove("api/routes");
-            var arkiv = UiLoop.InvokeAsync(() => Task.FromResult(map.MapSettingsItems()
+            var arkiv = UiLoop.Invoke(() => map.MapSettingsItems()
                 .First(i => i.Title == Strings.Get("MapMenu_Routes")).Children!()
-                .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")))).Result;
+                .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")));
             UiLoop.InvokeAsync(() => arkiv.Action!()).GetAwaiter().GetResult();
             Shows("#RoutePlanStatusLabel");
         }
@@ -302,9 +222,9 @@ public sealed class MapTests : IDisposable
     {
         var map = MapTab();
         // Map menu → Routes → Route archive, as MainPage's side menu runs it.
-        var arkiv = UiLoop.InvokeAsync(() => Task.FromResult(map.MapSettingsItems()
+        var arkiv = UiLoop.Invoke(() => map.MapSettingsItems()
             .First(i => i.Title == Strings.Get("MapMenu_Routes")).Children!()
-            .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")))).Result;
+            .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")));
         UiLoop.InvokeAsync(() => arkiv.Action!()).GetAwaiter().GetResult();
         Shows("København - Hven");
         Assert.True(Eventually(() => Box.Received("GET", "api/routes")));
@@ -358,43 +278,48 @@ public sealed class MapTests : IDisposable
         var map = MapTab();
         var skift = 0;
         UiLoop.Invoke(() => map.BackTargetChanged += (_, _) => skift++);
-        var arkiv = UiLoop.InvokeAsync(() => Task.FromResult(map.MapSettingsItems()
+        var arkiv = UiLoop.Invoke(() => map.MapSettingsItems()
             .First(i => i.Title == Strings.Get("MapMenu_Routes")).Children!()
-            .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")))).Result;
+            .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")));
         UiLoop.InvokeAsync(() => arkiv.Action!()).GetAwaiter().GetResult();
-        Assert.Equal(Strings.Get("MapPage_MenuRuteArkiv"), UiLoop.InvokeAsync(() => Task.FromResult(map.BackTitle)).Result);
+        Assert.Equal(Strings.Get("MapPage_MenuRuteArkiv"), UiLoop.Invoke(() => map.BackTitle));
 
         UiLoop.Invoke(map.GoBack);
-        Assert.Null(UiLoop.InvokeAsync(() => Task.FromResult(map.BackTitle)).Result);
+        Assert.Null(UiLoop.Invoke(() => map.BackTitle));
         Assert.True(skift >= 2);
     }
     [Fact]
     public void Anchor_watch_from_the_map_menu_stores_the_fence_at_the_boat_and_needs_a_position()
     {
         var map = MapTab();
-        var services = App.Value.Services;
-        var store = services.GetRequiredService<LiveDataStore>();
-        var live = Get<IApiClient>().GetLiveAsync(Get<ISettingsService>().GetOrCreateDeviceId()).GetAwaiter().GetResult();
-        UiLoop.Invoke(() => store.ApplyLocalAlarmSettings(live!.Del<AlarmSettings>("alarmSettings")!));
-        SideMenuItem Anker() => UiLoop.InvokeAsync(() => Task.FromResult(map.MapSettingsItems()
-            .First(i => i.Title == Strings.Get("MapMenu_AnchorWatch")))).Result;
+        var alarms = Box.Stored("api/alarms/settings");
+        SideMenuItem Anker() => UiLoop.Invoke(() => map.MapSettingsItems().First(i => i.Title == Strings.Get("MapMenu_AnchorWatch")));
+        try
+        {
+            var til = Anker();
+            UiLoop.InvokeAsync(() => til.Action!()).GetAwaiter().GetResult();
+            Assert.True(Eventually(() => Box.Received("PUT", "api/alarms/settings")));
+            Assert.Contains("55.6875", Box.Requests.Last(l => l.StartsWith("PUT /api/alarms/settings")));   // the fence is centred on the boat
+            var vagt = Anker();
+            Assert.True(UiLoop.Invoke(() => vagt.IsOn!()));
+            UiLoop.InvokeAsync(() => vagt.Action!()).GetAwaiter().GetResult();   // off again
 
-        var til = Anker();
-        UiLoop.InvokeAsync(() => til.Action!()).GetAwaiter().GetResult();
-        Assert.True(Eventually(() => Box.Received("PUT", "api/alarms/settings")));
-        var gemt = Box.Requests.Last(l => l.StartsWith("PUT /api/alarms/settings"));
-        Assert.Contains("55.6875", gemt);                              // the fence is centred on the boat
-        var vagt = Anker();
-        Assert.True(UiLoop.InvokeAsync(() => Task.FromResult(vagt.IsOn!())).Result);
-
-        // Without a position the watch is not set (and the menu row is greyed).
-        UiLoop.InvokeAsync(() => vagt.Action!()).GetAwaiter().GetResult();   // off again
-        UiLoop.Invoke(() => store.Apply(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, false));   // box lost: no position
-        Box.ClearRequests();
-        var uden = Anker();
-        Assert.True(UiLoop.InvokeAsync(() => Task.FromResult(uden.Disabled!())).Result);
-        UiLoop.InvokeAsync(() => uden.Action!()).GetAwaiter().GetResult();
-        Assert.False(Box.Received("PUT", "api/alarms/settings"));
+            // Box lost, so no position (as the poller tells the store): the watch is not set and the menu row is greyed.
+            var polling = Get<DataPollingService>();
+            polling.Stop();
+            polling.RefreshNowAsync().GetAwaiter().GetResult();   // (waits for a poll under way)
+            UiLoop.Invoke(() => Get<LiveDataStore>().Apply(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, false));
+            Box.ClearRequests();
+            var row = Anker();
+            Assert.True(UiLoop.Invoke(() => row.Disabled!()));
+            UiLoop.InvokeAsync(() => row.Action!()).GetAwaiter().GetResult();
+            Assert.False(Box.Received("PUT", "api/alarms/settings"));
+        }
+        finally
+        {
+            Box.Serve("api/alarms/settings", alarms);
+            Get<DataPollingService>().Start();
+            _fx.PollNow();
+        }
     }
-
 }

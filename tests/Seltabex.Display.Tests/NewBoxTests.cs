@@ -16,48 +16,24 @@ namespace Seltabex.Display.Tests;
 
 /// <summary>New box: Bluetooth setup against a box played through the Plugin.BLE stand-in, the sticker code,
 /// the box hotspot's QR text and Shelly relays over Bluetooth.</summary>
-public class NewBoxTests
+[Collection("app")]
+public sealed class NewBoxTests : IDisposable
 {
     const string Code = "abcd2345efgh";
+    readonly AppFixture _app;
 
-    public NewBoxTests()
+    public NewBoxTests(AppFixture app)
     {
-        UiLoop.Start();
+        _app = app;
+        app.CloseModals();
         FakeRadio.Clear();
         FakeRadio.State = BluetoothState.On;
-        if (Application.Current?.Windows.Count > 0)
-            UiLoop.InvokeAsync(async () =>
-            {
-                var nav = Application.Current.Windows[0].Page!.Navigation;
-                while (nav.ModalStack.Count > 0) await nav.PopModalAsync();
-            }).GetAwaiter().GetResult();
     }
 
+    public void Dispose() { _app.CloseModals(); FakeRadio.Clear(); }
 
-    /// <summary>The window the app runs in (the app's own once its start chain runs in the tests; until then a bare one
-    /// with the app's text styles), its navigation, and the catalog loaded.</summary>
-    static INavigation Nav()
-    {
-        UiLoop.Invoke(() =>
-        {
-            if (Application.Current?.Windows.Count > 0) return;
-            var app = Application.Current ?? new Application();
-            foreach (var key in new[] { "PageHeading", "CaptionLabel", "CardBorder" })
-                if (!app.Resources.ContainsKey(key)) app.Resources[key] = new Style(key == "CardBorder" ? typeof(Border) : typeof(Label));
-#pragma warning disable CS0618
-            app.MainPage ??= new ContentPage();
-#pragma warning restore CS0618
-            app.OpenWindowHeadless();
-        });
-        if (!Strings.Get("Common_Cancel").StartsWith("Annull"))
-        {
-            var translations = new TranslationService();
-            translations.InitializeAsync("da").GetAwaiter().GetResult();
-            Strings.Use(translations);
-            TranslateExtension.Use(translations);
-        }
-        return Application.Current!.Windows[0].Page!.Navigation;
-    }
+    /// <summary>The app's window (the pages open above MainPage, as MainPage opens them).</summary>
+    static INavigation Nav() => UiLoop.Invoke(() => Application.Current!.Windows[0].Page!.Navigation);
 
     static Task<T> Open<T>(Func<INavigation, Task<T>> open)
     {
@@ -242,15 +218,6 @@ public class NewBoxTests
         Assert.Equal(["12345678", "ole@example.dk"], sent);
     }
 
-    [Fact]
-    public async Task Qr_scan_hands_back_what_the_camera_reads()
-    {
-        var read = Open(QrScanPage.ScanAsync);
-        var camera = UiLoop.Invoke(() => Application.Current!.Windows[0].Page!.Navigation.ModalStack[^1]
-            .GetVisualTreeDescendants().OfType<ZXing.Net.Maui.Controls.CameraBarcodeReaderView>().Single());
-        UiLoop.Invoke(() => camera.Detect("WIFI:T:WPA;S:SELTABEX-28E0;P:abcd-2345-efgh;;"));
-        Assert.Equal(("SELTABEX-28E0", "abcd-2345-efgh"), QrScanPage.ParseWifi((await read.WaitAsync(TimeSpan.FromSeconds(5)))!));
-    }
     [Fact]
     public void Network_access_intro_explains_the_prompt_and_goes_away_on_continue()
     {

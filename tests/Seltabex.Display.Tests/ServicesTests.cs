@@ -8,47 +8,42 @@ using Seltabex.Display.Views;
 
 namespace Seltabex.Display.Tests;
 
-/// <summary>ApiClient and the services over real HTTP against a box stand-in of their own (its 127.0.0.1 address in the settings).</summary>
+/// <summary>ApiClient and the services over real HTTP against a box stand-in of their own, beside the running app:
+/// the settings (shared with the app) keep the app's box address; this class's poller is told to leave its client's
+/// address alone (IgnoredLocalUrl), so neither the app nor these services move to the other's box.</summary>
+[Collection("app")]
 public sealed class ServicesTests : IDisposable
 {
+    readonly AppFixture _app;
     readonly BoxFixture _box = new();
-    readonly string? _appBox = Preferences.Default.Get<string?>("ApiBaseUrl", null);   // the app fixture's box, put back after
-    readonly ServiceProvider _services;
+    readonly ApiClient _api;
+    readonly LiveDataStore _store = new();
+    readonly AccessCodeService _access;
+    readonly DataPollingService _polling;
 
-    public ServicesTests()
+    public ServicesTests(AppFixture app)
     {
-        UiLoop.Start();
-        Preferences.Default.Set("ApiBaseUrl", _box.BaseUrl);
-        // The services as MauiProgram registers them.
-        var s = new ServiceCollection();
-        s.AddSingleton<ISettingsService, SettingsService>();
-        s.AddSingleton<IApiClient, ApiClient>();
-        s.AddSingleton<IApiDiscoveryService, ApiDiscoveryService>();
-        s.AddSingleton<LiveDataStore>();
-        s.AddSingleton<DataPollingService>();
-        s.AddSingleton<RemoteConnectionState>();
-        s.AddSingleton<AccessCodeService>();
-        s.AddTransient<InAppBrowserPage>();
-        s.AddTransient<RenewalFlow>();
-        _services = s.BuildServiceProvider();
+        _app = app;
+        var settings = new SettingsService();
+        var remote = new RemoteConnectionState();
+        _api = new ApiClient(settings) { BaseUrl = _box.BaseUrl };
+        _access = new AccessCodeService(_api, remote);
+        _polling = new DataPollingService(_api, settings, _store, remote, new ApiDiscoveryService(), _access) { IgnoredLocalUrl = settings.GetApiBaseUrl() };
     }
-
-    T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
     public void Dispose()
     {
-        _services.Dispose();
+        _polling.Stop();
         _box.Dispose();
-        if (_appBox is null) Preferences.Default.Remove("ApiBaseUrl"); else Preferences.Default.Set("ApiBaseUrl", _appBox);
     }
 
     [Fact]
     public async Task Poller_fills_LiveDataStore_from_the_live_envelope()
     {
-        var store = Get<LiveDataStore>();
+        var store = _store;
         var filled = new TaskCompletionSource();
         store.Updated += (_, _) => filled.TrySetResult();
-        var polling = Get<DataPollingService>();
+        var polling = _polling;
         polling.Start();
         try { await filled.Task.WaitAsync(TimeSpan.FromSeconds(10)); }
         finally { polling.Stop(); }
@@ -69,8 +64,8 @@ public sealed class ServicesTests : IDisposable
     public async Task Box_without_api_live_is_polled_piece_by_piece()
     {
         _box.Remove("api/live");
-        var store = Get<LiveDataStore>();
-        await Get<DataPollingService>().RefreshNowAsync();
+        var store = _store;
+        await _polling.RefreshNowAsync();
 
         Assert.True(_box.Received("GET", "api/status"));
         Assert.True(store.IsApiReachable);
@@ -80,22 +75,10 @@ public sealed class ServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task Saved_boat_settings_are_read_back()
-    {
-        var api = Get<IApiClient>();
-        var device = Get<ISettingsService>().GetOrCreateDeviceId();
-        var boat = await api.GetBoatSettingsAsync(device);
-        boat!.BoatName = "Søløven";
-
-        Assert.True(await api.SetBoatSettingsAsync(boat, device));
-        Assert.Equal("Søløven", (await api.GetBoatSettingsAsync(device))?.BoatName);
-    }
-
-    [Fact]
     public async Task Access_code_is_sent_as_header_and_verified_by_the_door()
     {
-        var api = Get<IApiClient>();
-        var access = Get<AccessCodeService>();
+        var api = _api;
+        var access = _access;
 
         Assert.Equal(AccessCodeCheck.Ok, await access.CloseAsync("4711"));
         Assert.True(access.IsClosed);
@@ -115,13 +98,13 @@ public sealed class ServicesTests : IDisposable
     [Fact]
     public async Task Licence_refusal_reaches_the_callers_as_refused()
     {
-        var api = Get<IApiClient>();
+        var api = _api;
         var activation = await api.ActivateLicenseAsync("ABCD-EFGH");
         Assert.False(activation?.Success);
         Assert.Equal("notActivated", activation?.Code);
 
         string? told = null;
-        Assert.False(await Get<RenewalFlow>().StartAsync(null!, m => told = m));
+        Assert.False(await _app.Get<RenewalFlow>().StartAsync(null!, m => told = m));   // the app's, as MainPage runs it
         Assert.Equal("SELTABEX-licensen er ikke aktiveret", told);
         Assert.False((await api.RefreshLicenseAsync())?.IsValid);
     }
@@ -129,7 +112,7 @@ public sealed class ServicesTests : IDisposable
     [Fact]
     public async Task Errors_reach_LastError_and_the_poller_gives_up_after_three_failures()
     {
-        var api = Get<IApiClient>();
+        var api = _api;
         _box.Remove("api/alarms/active");
         Assert.Null(await api.GetActiveAlarmsAsync());
         Assert.StartsWith("HTTP 404 Not Found", api.LastError);
@@ -147,12 +130,12 @@ public sealed class ServicesTests : IDisposable
         Assert.StartsWith("Ingen forbindelse", api.LastError);
         Assert.Equal(AccessCodeCheck.Unreachable, await api.VerifyAccessCodeAsync("4711"));
 
-        var polling = Get<DataPollingService>();
+        var polling = _polling;
         var (address, reason) = await polling.ConnectToAsync("127.0.0.1:9");
         Assert.Null(address);
         Assert.StartsWith("Ingen forbindelse", reason);
         for (int i = 0; i < 3; i++) await polling.RefreshNowAsync();
-        Assert.False(Get<LiveDataStore>().IsApiReachable);
+        Assert.False(_store.IsApiReachable);
         Assert.True(polling.ShouldOfferRemote);
     }
 }

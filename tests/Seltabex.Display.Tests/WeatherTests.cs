@@ -12,96 +12,50 @@ using Seltabex.Shared;
 namespace Seltabex.Display.Tests;
 
 /// <summary>Weather tab and day detail, marinas (list, detail, webcams), AIS vessels — against the box stand-in,
-/// the pages resolved from the services as MauiProgram registers them and opened as MainPage opens them.</summary>
+/// the pages from the app's services, opened as MainPage opens them (its tabs lifted above the licence gate).</summary>
+[Collection("app")]
 public sealed class WeatherTests : IDisposable
 {
-    static readonly Lazy<(BoxFixture Box, IServiceProvider Services)> App = new(Start);
-    BoxFixture Box => App.Value.Box;
-    T Get<T>() where T : notnull => App.Value.Services.GetRequiredService<T>();
+    readonly AppFixture _fx;
+    BoxFixture Box => _fx.Box;
+    T Get<T>() where T : notnull => _fx.Get<T>();
+    // What the tests change on the box, put back after each.
+    static readonly string[] Changed = { "api/weather/forecast", "api/settings/weather", "api/marinas/favorites", "api/ais/nearby", "api/ais/vessels" };
+    readonly string?[] _before;
 
-    public WeatherTests() => Box.ClearRequests();
-
-    public void Dispose() => UiLoop.InvokeAsync(async () =>
+    public WeatherTests(AppFixture fx)
     {
-        var nav = Application.Current!.Windows[0].Page!.Navigation;
-        while (nav.ModalStack.Count > 0) await nav.PopModalAsync();
-        DialogHost.Open.Clear();
-    }).GetAwaiter().GetResult();
-
-    /// <summary>Until the start chain is in the tests' build: the app's services as MauiProgram registers them,
-    /// a window with the app's colours and styles, the Danish catalog and the live data the poller would fill in.</summary>
-    static (BoxFixture, IServiceProvider) Start()
-    {
-        var box = new BoxFixture();
-        Preferences.Default.Set("ApiBaseUrl", box.BaseUrl);
-        UiLoop.Start();
-        var s = new ServiceCollection();
-        s.AddSingleton<ISettingsService, SettingsService>();
-        s.AddSingleton<IApiClient, ApiClient>();
-        s.AddSingleton<LiveDataStore>();
-        s.AddSingleton<RemoteConnectionState>();
-        s.AddSingleton<ChartFocusService>();
-        s.AddSingleton<MarinaListCache>();
-        s.AddSingleton<WeatherForecastCache>();
-        s.AddSingleton<UplinkStatus>();
-        s.AddSingleton<TranslationService>();
-        s.AddSingleton<WeatherPage>();
-        s.AddTransient<WeatherDayDetailPage>();
-        s.AddSingleton<MarinasPage>();
-        s.AddTransient<MarinaDetailPage>();
-        s.AddTransient<MarinaWebcamsPage>();
-        s.AddTransient<InAppBrowserPage>();
-        s.AddTransient<AisVesselsPage>();
-        s.AddTransient<AisVesselDetailPage>();
-        s.AddTransient<AisPassageDetailPage>();
-        var services = s.BuildServiceProvider();
-        var translations = services.GetRequiredService<TranslationService>();
-        translations.InitializeAsync("da").GetAwaiter().GetResult();
-        Strings.Use(translations);
-        TranslateExtension.Use(translations);
-        UiLoop.Invoke(() =>
-        {
-            var app = Application.Current ?? new Application();
-            var asm = typeof(LiveDataStore).Assembly;
-            foreach (var xaml in new[] { "Display/Resources/Styles/Colors.xaml", "Seltabex.Display/Resources/Styles/Styles.xaml" })
-                using (var r = new StreamReader(asm.GetManifestResourceStream(xaml)!))
-                    Microsoft.Maui.Controls.Xaml.Extensions.LoadFromXaml(app.Resources, r.ReadToEnd());
-#pragma warning disable CS0618
-            if (app.Windows.Count == 0) { app.MainPage ??= new ContentPage(); app.OpenWindowHeadless(); }
-#pragma warning restore CS0618
-        });
-        var api = services.GetRequiredService<IApiClient>();
-        var live = api.GetLiveAsync(services.GetRequiredService<ISettingsService>().GetOrCreateDeviceId()).GetAwaiter().GetResult();
-        services.GetRequiredService<LiveDataStore>().Apply(null, null, null, null, null, null, null, null, null, null, null,
-            live?.Del<PositionInfo>("position"), null, live?.Del<WeatherDisplaySettings>("weatherSettings"), null, true);
-        return (box, services);
+        _fx = fx;
+        _before = Changed.Select(p => File.Exists(Path.Combine(Box.DataDir, p + ".json")) ? Box.Stored(p) : null).ToArray();
+        Box.ClearRequests();
     }
 
-    static string Open(Page page)
+    public void Dispose()
     {
-        UiLoop.InvokeAsync(() => Application.Current!.Windows[0].Page!.Navigation.PushModalAsync(new NavigationPage(page))).GetAwaiter().GetResult();
-        return Screen();
+        UiLoop.Invoke(() => Get<MarinasPage>().IsActiveTab = false);
+        _fx.CloseModals();
+        for (int i = 0; i < Changed.Length; i++)
+            if (_before[i] is { } json) Box.Serve(Changed[i], json); else Box.Remove(Changed[i]);
     }
 
-    static string Screen() { UiLoop.Settle(TimeSpan.FromSeconds(2)); return ScreenHost.Render(); }
+    string Open(Page page) => _fx.Open(page);
 
-    /// <summary>The screen once it shows <paramref name="text"/> (the box answers off the UI loop), at most 5 s.</summary>
-    static string ScreenWith(string text)
+    string ScreenWith(string text) => _fx.ScreenWith(text);
+
+    static void Eventually(Func<bool> condition) => Assert.True(AppFixture.Eventually(condition));
+
+    string Do(string command) => _fx.Do(command);
+
+    /// <summary>The weather tab as MainPage shows it; it fetches the forecast when it loads.</summary>
+    string WeatherTab() => _fx.OpenTab(Get<WeatherPage>());
+
+    /// <summary>The marinas tab as MainPage's SwitchTab(MainTab.Marina) makes it active.</summary>
+    void MarinasTab()
     {
-        var until = DateTime.UtcNow.AddSeconds(5);
-        var screen = Screen();
-        while (!screen.Contains(text) && DateTime.UtcNow < until) { Thread.Sleep(100); screen = Screen(); }
-        return screen;
+        var page = Get<MarinasPage>();
+        _fx.OpenTab(page);
+        UiLoop.Invoke(() => { page.IsActiveTab = true; page.OnTabActivated(); });
     }
-
-    static void Eventually(Func<bool> condition)
-    {
-        var until = DateTime.UtcNow.AddSeconds(5);
-        while (!condition() && DateTime.UtcNow < until) Thread.Sleep(100);
-        Assert.True(condition());
-    }
-
-    static string Do(string command) => ScreenHost.Execute(command);
 
     /// <summary>A five-day forecast from today, an hour every third hour.</summary>
     static string Forecast()
@@ -124,7 +78,7 @@ public sealed class WeatherTests : IDisposable
     public void Weather_tab_shows_the_forecast_and_a_searched_place_becomes_the_fixed_location()
     {
         Box.Serve("api/weather/forecast", Forecast());
-        Open(new ContentPage { Content = Get<WeatherPage>() });
+        WeatherTab();
         var screen = ScreenWith("Kuling i Kattegat");
         Assert.Contains("#TodayTempLabel \"14° / 8°\"", screen);
         Assert.Contains("#DateLabel \"I morgen\"", screen);
@@ -147,8 +101,7 @@ public sealed class WeatherTests : IDisposable
     public void Weather_tab_says_so_when_the_box_has_no_forecast()
     {
         Box.Remove("api/weather/forecast");
-        var page = new WeatherPage(Get<LiveDataStore>(), Get<IApiClient>(), App.Value.Services, Get<ISettingsService>());
-        Open(new ContentPage { Content = page });
+        WeatherTab();
         var screen = ScreenWith("#StatusLabel");
         Assert.Contains("#StatusLabel \"" + Strings.Get("Weather_FetchFailed"), screen);
         Assert.DoesNotContain("#TodayCard", screen);
@@ -158,7 +111,7 @@ public sealed class WeatherTests : IDisposable
     public void A_day_opens_with_its_hours_and_a_tapped_hour_shows_its_wind()
     {
         Box.Serve("api/weather/forecast", Forecast());
-        Open(new ContentPage { Content = new WeatherPage(Get<LiveDataStore>(), Get<IApiClient>(), App.Value.Services, Get<ISettingsService>()) });
+        WeatherTab();
         ScreenWith("I morgen");
         var screen = Do("tap I morgen");
         Assert.Contains("1 WeatherDayDetailPage", screen);
@@ -175,9 +128,7 @@ public sealed class WeatherTests : IDisposable
     [Fact]
     public void Marinas_list_shows_nearby_marinas_and_a_star_marks_a_favourite_on_the_box()
     {
-        var page = Get<MarinasPage>();
-        Open(new ContentPage { Content = page });
-        UiLoop.Invoke(() => { page.IsActiveTab = true; page.OnTabActivated(); });
+        MarinasTab();
         var screen = ScreenWith("Limhamns Småbåtshamn");
         Assert.Contains("Label \"Svanemøllehavnen\"", screen);
         Assert.Contains("Label \"Limhamns Småbåtshamn\"", screen);
@@ -194,18 +145,15 @@ public sealed class WeatherTests : IDisposable
     [Fact]
     public void Marinas_favourites_tab_says_so_when_the_box_cannot_answer()
     {
-        var favourites = File.ReadAllText(Path.Combine(Box.DataDir, "api/marinas/favorites.json"));
-        Box.Remove("api/marinas/favorites");
+        Box.Remove("api/marinas/favorites");   // (put back by Dispose)
         try
         {
-            var page = ActivatorUtilities.CreateInstance<MarinasPage>(App.Value.Services);
-            Open(new ContentPage { Content = page });
-            UiLoop.Invoke(() => { page.IsActiveTab = true; page.OnTabActivated(); });
+            MarinasTab();
             Do("tap FAVORITTER");
             var screen = ScreenWith(Strings.Get("Marinas_FavoritesFailed"));
             Assert.Contains("Label \"" + Strings.Get("Marinas_FavoritesFailed") + "\"", screen);
         }
-        finally { Box.Serve("api/marinas/favorites", favourites); }
+        finally { Do("tap I NÆRHEDEN"); }   // the tab is the app's own: leave it on its first list
     }
 
     [Fact]
@@ -227,15 +175,6 @@ public sealed class WeatherTests : IDisposable
         Assert.Contains("Label \"Broen ved solnedgang\"", screen);       // gallery caption
         Assert.True(Box.Received("GET", "api/marinas/DK-1001/photo"));
 
-        Marina? onChart = null, routeTo = null;
-        Get<ChartFocusService>().MarinaRequested += (_, m) => onChart = m;
-        Get<ChartFocusService>().RouteRequested += (_, m) => routeTo = m;
-        var chartTap = screen.Split('\n').SkipWhile(l => !l.Contains("#ChartPlaceholder")).Skip(1).First().Trim().Split(' ')[0];
-        Do("tap " + chartTap);
-        Do("tap RouteHereButton");
-        Assert.Equal("DK-1001", onChart?.Id);
-        Assert.Equal("DK-1001", routeTo?.Id);
-
         screen = Do("tap WebcamWallLink");
         Assert.Contains("1 MarinaWebcamsPage", screen);
         Assert.Contains("Label \"Havneindløbet\"", screen);
@@ -243,6 +182,24 @@ public sealed class WeatherTests : IDisposable
 
         Do("tap Havneindløbet");
         Assert.Contains("1 InAppBrowserPage", ScreenWith("1 InAppBrowserPage"));
+        Do("back");
+
+        // The chart and "route here" hand the marina to MainPage, which closes the pages and shows it on the map tab.
+        Marina? onChart = null, routeTo = null;
+        Get<ChartFocusService>().MarinaRequested += (_, m) => onChart = m;
+        Get<ChartFocusService>().RouteRequested += (_, m) => routeTo = m;
+        try
+        {
+            var chartTap = ScreenWith("#ChartPlaceholder").Split('\n').SkipWhile(l => !l.Contains("#ChartPlaceholder")).Skip(1).First().Trim().Split(' ')[0];
+            Do("tap " + chartTap);
+            Assert.Equal("DK-1001", onChart?.Id);
+            Assert.True(AppFixture.Eventually(() => UiLoop.Invoke(() => Application.Current!.Windows[0].Navigation.ModalStack.Count) == 0));
+            Assert.True(UiLoop.Invoke(() => _fx.Main.FindByName<VisualElement>("MapHost").IsVisible));
+            Open(page);
+            Do("tap RouteHereButton");
+            Assert.Equal("DK-1001", routeTo?.Id);
+        }
+        finally { _fx.SwitchTab("Boat"); }
         Assert.True(Box.Received("GET", "api/system/wifi/uplink"));
     }
 

@@ -47,15 +47,15 @@ public partial class MapPage
     private const double SailSpeedKnots = 5;
     private static DateTime SailDepartureUtc => DateTime.UtcNow;
 
-    private const string IconLayers = "🗺";
-    private const string IconRoute = "🧭";
-    private const string IconNewRoute = "➕";
-    private const string IconRouteArchive = "📂";
-    private const string IconAnchor = "⚓";
-    private const string IconMarkDepth = "⤓";
-    private const string IconSatellite = "🛰";
-    private const string IconFullscreen = "⛶";
-    private const string IconRefresh = "⟳";
+    private const string IconLayers = "M12 3 L22 8 L12 13 L2 8 Z M4.2 11.1 L12 15 L19.8 11.1 L22 12.2 L12 17.2 L2 12.2 Z";
+    private const string IconRoute = "M6 3 A3 3 0 1 1 5.99 3 Z M18 15 A3 3 0 1 1 17.99 15 Z M5 9 H7 V13 A2 2 0 0 0 9 15 H15 V17 H9 A4 4 0 0 1 5 13 Z";
+    private const string IconNewRoute = "M11 4 H13 V11 H20 V13 H13 V20 H11 V13 H4 V11 H11 Z";
+    private const string IconRouteArchive = "M3 5 H10 L12 7 H21 V19 H3 Z";
+    private const string IconAnchor = "M12 2 A2 2 0 1 1 11.99 2 Z M11 6 H13 V20 H11 Z M7 8 H17 V10 H7 Z M3 13 H5 A7 7 0 0 0 19 13 H21 A9 9 0 0 1 3 13 Z";
+    private const string IconMarkDepth = "M11 3 H13 V14 L16 11 L17.4 12.4 L12 17.8 L6.6 12.4 L8 11 L11 14 Z M5 19 H19 V21 H5 Z";
+    private const string IconSatellite = "M10 10 H14 V14 H10 Z M2 10 H8 V14 H2 Z M16 10 H22 V14 H16 Z M11 15 H13 V19 H11 Z";
+    private const string IconFullscreen = "M3 3 H9 V5 H5 V9 H3 Z M15 3 H21 V9 H19 V5 H15 Z M3 15 H5 V19 H9 V21 H3 Z M19 15 H21 V21 H15 V19 H19 Z";
+    private const string IconRefresh = "M12 4 A8 8 0 1 0 20 12 H18 A6 6 0 1 1 12 6 L12 9 L16 5 L12 1 Z";
 
     // --- Tilstand ---
     private string? _loadedBaseUrl;
