@@ -89,6 +89,7 @@ public sealed class AppFixture : IDisposable
             if (_app != null) return;
             _box = new BoxFixture();
             Preferences.Default.Set("ApiBaseUrl", _box.BaseUrl);
+            Preferences.Default.Set("RemoteBaseUrl", _box.BaseUrl); // the cloud addresses stay on this machine too
             UiLoop.Start();
             // The WinUI host class (Platforms/Windows/App.xaml.cs), as Program.cs starts it.
             var host = typeof(Seltabex.Display.Core.Strings).Assembly.GetType("Seltabex.Display.WinUI.App", true)!;
