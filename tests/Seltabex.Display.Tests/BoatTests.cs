@@ -53,8 +53,10 @@ public sealed class BoatTests : IDisposable
 
     static IEnumerable<Element> All(Element e) => new[] { e }.Concat(e.ChildElements().Where(c => c != null).SelectMany(All));
 
-    T? Find<T>(Func<T, bool> match, Element? root = null) where T : Element =>
-        UiLoop.Invoke(() => All(root ?? Application.Current!.Windows[0].Page!).OfType<T>().FirstOrDefault(match));
+    // In root, else in the pages open above MainPage (top first) and MainPage.
+    T? Find<T>(Func<T, bool> match, Element? root = null) where T : Element => UiLoop.Invoke(() =>
+        (root is null ? Application.Current!.Windows[0].Page!.Navigation.ModalStack.Reverse<Element>().Append(Application.Current!.Windows[0].Page!) : [root!])
+            .SelectMany(All).OfType<T>().FirstOrDefault(match));
 
     static bool IsShown(Element e)
     {
@@ -100,15 +102,14 @@ public sealed class BoatTests : IDisposable
 
     void TapCard(string type) => TapUp(Catcher(type));
 
+    // Held from the screen (the tab on a page above the licence gate): the touch target is the BoxView after the card, at its depth.
     void Hold(string type)
     {
-        var target = Catcher(type);
-        UiLoop.Invoke(() => target.GestureRecognizers.OfType<PointerGestureRecognizer>().First().SendPointerPressed(target));
-        Thread.Sleep(800);
-        // Released, the platform reports the press as a tap too.
-        UiLoop.Invoke(() => target.GestureRecognizers.OfType<PointerGestureRecognizer>().First().SendPointerReleased(target));
-        UiLoop.Invoke(() => target.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(target));
-        UiLoop.Settle(TimeSpan.FromSeconds(2));
+        var lines = _fx.OpenTab(Page).Split('\n');
+        int at = Array.FindIndex(lines, l => l.Contains(" " + type + " ") || l.EndsWith(" " + type)), depth = lines[at].Length - lines[at].TrimStart().Length;
+        var target = lines.Skip(at + 1).First(l => l.Length - l.TrimStart().Length == depth).Trim().Split(' ');
+        Assert.Equal("BoxView", target[1]);
+        Assert.DoesNotContain("!", _fx.Do($"hold {target[0]} 800").Split('\n')[1]);
     }
 
     List<InstrumentCardSetting> Stored()

@@ -243,6 +243,8 @@ public sealed class NewBoxTests : IDisposable
         WaitFor("placeholder=\"E-mail\"");
         ScreenHost.Execute($"type {Num("placeholder=\"E-mail\"")} ole@example.dk");
         ScreenHost.Execute($"type {Num("placeholder=\"Adgangskode\"")} Hemmelig1");
+        Assert.Contains("1 TermsPage", ScreenHost.Execute("tap vilkårene"));   // the link in the terms text
+        ScreenHost.Execute("back");
         ScreenHost.Execute($"toggle {Num("CheckBox")}");
         ScreenHost.Execute($"toggle {Num("CheckBox [ ]")}");
         ScreenHost.Execute($"tap {Num("Button \"Aktivér\"")}");

@@ -5,10 +5,12 @@ using Microsoft.Maui.Controls;
 namespace Microsoft.Maui.Headless;
 
 /// <summary>Prints the top page as an indented, numbered text tree and carries out the commands
-/// tap, type, pick, toggle, answer, back, wait, screen, quit (one per line), settling the UI loop after each.</summary>
+/// tap, hold, type, pick, toggle, answer, back, wait, screen, quit (one per line), settling the UI loop after each.</summary>
 public static partial class ScreenHost
 {
     static readonly TimeSpan SettleTime = TimeSpan.FromSeconds(2);
+    // Longer than the app's longest hold (the map's man-overboard button, 2 s).
+    const int DefaultHoldMs = 2500;
     static List<Item> _items = new();
 
     sealed record Item(int Number, Element Element, string? Text, bool Covered);
@@ -54,12 +56,8 @@ public static partial class ScreenHost
         var rest = sp < 0 ? "" : command[(sp + 1)..].Trim();
         string? message = null;
         if (verb == "wait") Thread.Sleep(int.TryParse(rest, out var ms) ? ms : 0);
-        else if (verb is not ("screen" or "quit"))
-            UiLoop.Invoke(() =>
-            {
-                try { message = Do(verb, rest); }
-                catch (Exception e) { message = $"! {verb} raised {e.GetType().Name}: {e.Message}"; UiLoop.Report(e); }
-            });
+        else if (verb == "hold") message = Hold(rest);
+        else if (verb is not ("screen" or "quit")) message = OnUi(verb, () => Do(verb, rest));
         UiLoop.Settle(SettleTime);
         var sb = new StringBuilder("> ").AppendLine(command);
         if (message != null) sb.AppendLine(message);
@@ -67,11 +65,22 @@ public static partial class ScreenHost
         return sb.ToString();
     }
 
+    static string? OnUi(string verb, Func<string?> action)
+    {
+        string? message = null;
+        UiLoop.Invoke(() =>
+        {
+            try { message = action(); }
+            catch (Exception e) { message = $"! {verb} raised {e.GetType().Name}: {e.Message}"; UiLoop.Report(e); }
+        });
+        return message;
+    }
+
     static string? Do(string verb, string rest)
     {
         switch (verb)
         {
-            case "tap": return Find(rest, out var e) ?? Tap(e!);
+            case "tap": return Find(rest, out var e) is { } missing ? TapSpan(rest) ?? missing : Tap(e!);
             case "toggle": return Find(rest, out e) ?? Toggle(e!) ?? "! not a switch or check box";
             case "type":
             {
@@ -87,7 +96,7 @@ public static partial class ScreenHost
             }
             case "answer": return Answer(rest);
             case "back": return Back();
-            default: return $"! unknown command '{verb}' (tap, type, pick, toggle, answer, back, wait, screen, quit)";
+            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, answer, back, wait, screen, quit)";
         }
     }
 
@@ -229,6 +238,8 @@ public static partial class ScreenHost
             if (e is ImageButton ib) { ib.SendClicked(); return $"clicked {Describe(ib)}"; }
             if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList() is { Count: > 0 } taps)
             {
+                // A finger presses and lifts before the tap.
+                foreach (var pointer in v.GestureRecognizers.OfType<PointerGestureRecognizer>().ToList()) { pointer.SendPointerPressed(v); pointer.SendPointerReleased(v); }
                 foreach (var tap in taps) tap.SendTapped(v);
                 return $"tapped {Describe(v)}";
             }
@@ -244,6 +255,49 @@ public static partial class ScreenHost
             }
         }
         return $"! nothing reacts to a tap on {Describe(target)}";
+    }
+
+    // A tappable span, by its text, in the formatted text of a label on the screen.
+    static string? TapSpan(string text)
+    {
+        foreach (var item in _items.Where(i => i.Element is Label { FormattedText: not null }))
+            foreach (var span in ((Label)item.Element).FormattedText!.Spans)
+                if (span.Text?.Trim().Equals(text.Trim(), StringComparison.OrdinalIgnoreCase) == true
+                    && span.GestureRecognizers.OfType<TapGestureRecognizer>().ToList() is { Count: > 0 } taps)
+                {
+                    if (Find(item.Number.ToString(), out _) is { } refused) return refused;
+                    foreach (var tap in taps) tap.SendTapped(span);
+                    return $"tapped {Quote(span.Text)} in {Describe(item.Element)}";
+                }
+        return null;
+    }
+
+    // hold N|name|text [ms]: pressed as a finger does, the UI loop runs ms, then released; no tap after it.
+    static string? Hold(string rest)
+    {
+        int ms = DefaultHoldMs, sp = rest.LastIndexOf(' ');
+        if (sp > 0 && int.TryParse(rest[(sp + 1)..], out var given)) (ms, rest) = (given, rest[..sp].Trim());
+        Action? release = null;
+        var message = OnUi("hold", () => Find(rest, out var e) ?? Press(e!, out release));
+        if (release == null) return message;
+        Thread.Sleep(ms);
+        return OnUi("hold", () => { release(); return message + $" for {ms} ms, released"; });
+    }
+
+    static string Press(Element target, out Action? release)
+    {
+        for (Element? e = target; e != null; e = e.Parent)
+        {
+            if (e is Button b) { b.SendPressed(); release = b.SendReleased; return $"pressed {Describe(b)}"; }
+            if (e is View v && v.GestureRecognizers.OfType<PointerGestureRecognizer>().ToList() is { Count: > 0 } pointers)
+            {
+                foreach (var pointer in pointers) pointer.SendPointerPressed(v);
+                release = () => { foreach (var pointer in pointers) pointer.SendPointerReleased(v); };
+                return $"pressed {Describe(v)}";
+            }
+        }
+        release = null;
+        return $"! nothing reacts to a press on {Describe(target)}";
     }
 
     static string? Toggle(Element e)
