@@ -83,6 +83,9 @@ public static class BoxServer
         string code = req.Headers["X-Seltabex-Code"].ToString();
         log.Add($"{req.Method} /{path}{req.QueryString} {shown.ReplaceLineEndings(" ")}".TrimEnd() + (code.Length > 0 ? $" [code {code}]" : ""));
 
+        // Remote mode: the cloud passes remote/api/... on to this boat as api/... (the licence rule below still holds).
+        if (path.StartsWith("remote/api/", StringComparison.OrdinalIgnoreCase)) path = path["remote/".Length..];
+
         string full = Path.GetFullPath(Path.Combine(dir, path));
         if (full != dir && !full.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.Ordinal)) { await Answer(ctx, 400, """{"error":"bad path"}"""); return; }
 
@@ -141,6 +144,22 @@ public static class BoxServer
                 if (File.Exists(target)) File.Delete(target);
                 else if (Read(parent) is JsonArray list && Find(list, Path.GetFileName(full)) is { } gone) { list.Remove(gone); Write(parent, list); }
             }
+            else if (sent is JsonObject update && !save && !File.Exists(target))
+            {
+                // An update of one item of a list: X/{id} merges into the item in X.json; a part of it (X/{id}/notes) merges
+                // into that item wherever it is kept (X/{id}.json, the item in X.json). The answer is the merged item.
+                if (update.ContainsKey("voyageId"))   // a trip moved to a voyage reads back that voyage's name
+                    update["voyageName"] = Read(Path.Combine(dir, "api/voyages.json")) is JsonArray voyages && update["voyageId"]?.ToString() is { } voyage
+                        ? Find(voyages, voyage)?["name"]?.DeepClone() : null;
+                if (Read(parent) is JsonArray list && Find(list, Path.GetFileName(full)) is JsonObject item)
+                { Merge(item, update); Write(parent, list); answer = item.ToJsonString(Plain); }
+                else
+                {
+                    string owner = Path.GetDirectoryName(full)!, id = Path.GetFileName(owner), owners = Path.GetDirectoryName(owner) + ".json";
+                    if (Read(owners) is JsonArray all && Find(all, id) is JsonObject listed) { Merge(listed, update); Write(owners, all); answer = listed.ToJsonString(Plain); }
+                    if (Read(owner + ".json") is JsonObject own && own["id"]?.ToString() == id) { Merge(own, update); Write(owner + ".json", own); answer = own.ToJsonString(Plain); }
+                }
+            }
             else if (sent is not null && (save || File.Exists(target)))
             {
                 if (Read(target) is JsonArray list && sent is JsonObject item)
@@ -173,6 +192,8 @@ public static class BoxServer
 
     static JsonNode? Find(JsonArray list, string key) => list.FirstOrDefault(n => n is JsonObject o && (o["id"]?.ToString() == key
         || (o["instanceKey"] is { } k && $"{o["sensorType"]}|{k}" == key)));
+
+    static void Merge(JsonObject item, JsonObject change) { foreach (var (k, v) in change.ToList()) item[k] = v?.DeepClone(); }
 
     static JsonNode? Read(string file) { try { return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file), NodeOptions) : null; } catch (JsonException) { return null; } }
 

@@ -236,6 +236,35 @@ public sealed class MapTests : IDisposable
         Assert.True(Eventually(() => Box.Received("POST", "api/route-weather/forecast")));
         Assert.True(Eventually(() => Box.Received("POST", "api/routes/check")));
     }
+
+    [Fact]
+    public void Route_info_saves_a_new_speed_on_the_route_and_keeps_the_route()
+    {
+        var map = MapTab();
+        try
+        {
+            var arkiv = UiLoop.Invoke(() => map.MapSettingsItems()
+                .First(i => i.Title == Strings.Get("MapMenu_Routes")).Children!()
+                .First(i => i.Title == Strings.Get("MapPage_MenuRuteArkiv")));
+            UiLoop.InvokeAsync(() => arkiv.Action!()).GetAwaiter().GetResult();
+            Shows("København - Hven");
+            Do("tap København - Hven");
+            Do("tap Rute …");
+            Shows("1t 54m");                                  // 13,4 sm at 7 kn
+            Do("type SpeedEntry 9");
+            Assert.True(Eventually(() => Box.Received("PUT", "api/routes/r-hven")));
+            Do("type SpeedEntry 12");                         // a second save goes to the same route
+            Assert.True(Eventually(() => Box.Stored("api/routes").Contains("\"speedKnots\": 12")));
+            Shows("1t 06m"); Shows("13,4 sm");
+            Assert.Single(System.Text.Json.Nodes.JsonNode.Parse(Box.Stored("api/routes"))!.AsArray());
+        }
+        finally
+        {
+            Box.Serve("api/routes", Sample("api/routes"));
+            _fx.CloseModals();
+            UiLoop.Invoke(map.GoBack);
+        }
+    }
     [Fact]
     public void Sharing_the_trip_live_starts_a_link_on_the_box()
     {
