@@ -89,8 +89,9 @@ public static class BoxServer
         string full = Path.GetFullPath(Path.Combine(dir, path));
         if (full != dir && !full.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.Ordinal)) { await Answer(ctx, 400, """{"error":"bad path"}"""); return; }
 
-        // Licence: refused whatever the data folder holds.
-        if (path.StartsWith("api/license", StringComparison.OrdinalIgnoreCase))
+        // Licence: refused whatever the data folder holds. So is the cloud sign-in: from the licence gate it opens the app
+        // on the boat through the cloud and hides the gate.
+        if (path.StartsWith("api/license", StringComparison.OrdinalIgnoreCase) || path.StartsWith("api/app/remote/sign-in", StringComparison.OrdinalIgnoreCase))
         {
             bool status = HttpMethods.IsGet(req.Method) && path.Equals("api/license/status", StringComparison.OrdinalIgnoreCase);
             await Answer(ctx, status ? 200 : 403, status ? NotActivated : Refused);

@@ -61,6 +61,26 @@ public sealed class ServicesTests : IDisposable
     }
 
     [Fact]
+    public async Task Remote_connection_polls_the_boat_through_the_cloud_with_the_stored_key()
+    {
+        var settings = new SettingsService();
+        var state = new RemoteConnectionState();
+        var api = new ApiClient(settings);
+        var polling = new DataPollingService(api, settings, _store, state, new ApiDiscoveryService(), new AccessCodeService(api, state)) { IgnoredLocalUrl = settings.GetApiBaseUrl() };
+        settings.SetRemoteApiKey("fjernnoegle");   // as a cloud sign-in stores it (the stand-in's cloud refuses sign-ins)
+        try
+        {
+            Assert.True(new RemoteConnectionService(api, settings, state).Connect("http://127.0.0.1:1/"));
+            await polling.RefreshNowAsync();
+        }
+        finally { settings.SetRemoteApiKey(null); }
+
+        Assert.Contains(_app.Box.Requests, l => l.StartsWith("GET /remote/api/live?deviceId="));
+        Assert.True(state.IsRemote && _store.IsApiReachable);
+        Assert.Equal(7.4, _store.Depth?.DepthMeters);
+    }
+
+    [Fact]
     public async Task Box_without_api_live_is_polled_piece_by_piece()
     {
         _box.Remove("api/live");
