@@ -104,6 +104,22 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void Closing_the_settings_keeps_the_box_alarm_settings()
+    {
+        // MainPage's own overlay: its view model was built with MainPage, before the first poll.
+        dynamic page = UiLoop.Invoke(() => ((Element)_app.Main).FindByName<ContentView>("SettingsHost").Content);
+        _app.OpenTab((View)page);
+        UiLoop.Invoke(() => { page.Show(); });
+        Tap("Båd");
+        Tap("Ude");
+        UiLoop.InvokeAsync(() => (Task)page.CloseAsync()).GetAwaiter().GetResult();
+        Assert.Equal("1", Stored("api/alarms/settings", "mode"));
+        Assert.Contains("11.8", Stored("api/alarms/settings", "lowBatteryRules"));
+        Assert.Equal("55.6875", Stored("api/alarms/settings", "geofence", "centerLatitude"));
+        Assert.Equal("Mette Sørensen", Stored("api/alarms/settings", "emergencyContact", "name"));
+    }
+
+    [Fact]
     public void An_alarm_row_opens_its_sub_section_whose_switch_is_saved()
     {
         Tap("Alarmer");

@@ -68,60 +68,7 @@ public partial class SettingsViewModel : ObservableObject
 
         var alarms = store.AlarmSettings ?? new AlarmSettings();
         _boatMode = alarms.Mode;
-        BatteryOptions = BuildBatteryOptions(store);
-
-        var lowBatteryRule = alarms.LowBatteryRules.FirstOrDefault(r => r.Enabled)
-            ?? alarms.LowBatteryRules.FirstOrDefault();
-        double? storedThreshold = lowBatteryRule?.ThresholdVoltage;
-        _selectedLowBatteryThreshold = LowBatteryThresholdOptions.FirstOrDefault(o =>
-            o.Volts is { } v && storedThreshold is { } s && Math.Abs(v - s) < 0.05) ?? LowBatteryThresholdOptions[0];
-
-        _geofenceEnabled = alarms.Geofence.Enabled;
-        _geofenceRadiusMeters = alarms.Geofence.RadiusMeters;
-        _geofenceSoundEnabled = alarms.Geofence.Channels.SoundEnabled;
-        _geofenceEmailEnabled = alarms.Geofence.Channels.EmailEnabled;
-        _geofenceSmsEnabled = alarms.Geofence.Channels.SmsEnabled;
-        _geofenceCenterLat = alarms.Geofence.CenterLatitude;
-        _geofenceCenterLon = alarms.Geofence.CenterLongitude;
-        _geofenceCenterText = FormatGeofenceCenter();
-
-        _shorePowerEnabled = alarms.ShorePower.Enabled;
-        _shorePowerBatteryInstance = alarms.ShorePower.BatteryInstance;
-        _shorePowerBatteryKey = alarms.ShorePower.BatteryKey;
-        _selectedShorePowerBattery = BatteryOptions.FirstOrDefault(o => o.Key == _shorePowerBatteryKey)
-            ?? BatteryOptions.FirstOrDefault(o => o.Instance == _shorePowerBatteryInstance);
-        _shorePowerSoundEnabled = alarms.ShorePower.Channels.SoundEnabled;
-        _shorePowerEmailEnabled = alarms.ShorePower.Channels.EmailEnabled;
-        _shorePowerSmsEnabled = alarms.ShorePower.Channels.SmsEnabled;
-
-        var ais = alarms.AisCollision ?? new AisCollisionRule();
-        _aisCollisionEnabled = ais.Enabled;
-        _selectedAisCollisionMinutes = AisCollisionMinutesOptions.FirstOrDefault(o => o.Minutes == ais.WarningMinutes)
-            ?? AisCollisionMinutesOptions.First(o => o.Minutes == 3);
-        _aisCollisionSoundEnabled = ais.Channels.SoundEnabled;
-        _aisCollisionEmailEnabled = ais.Channels.EmailEnabled;
-        _aisCollisionSmsEnabled = ais.Channels.SmsEnabled;
-        int passing = ais.PassingDistanceMeters ?? 100;
-        _selectedAisPassingDistance = AisPassingDistanceOptions.FirstOrDefault(o => o.Meters == passing)
-            ?? AisPassingDistanceOptions.OrderBy(o => Math.Abs(o.Meters - passing)).First();
-        UpdateAisCollisionSummary();
-
-        LoadSwitchInputs(alarms);
-        var routeWeather = alarms.RouteWeather ?? new RouteWeatherRule();
-        _routeWeatherEnabled = routeWeather.Enabled;
-        _routeWeatherSoundEnabled = routeWeather.Channels.SoundEnabled;
-        _routeWeatherEmailEnabled = routeWeather.Channels.EmailEnabled;
-        _routeWeatherSmsEnabled = routeWeather.Channels.SmsEnabled;
-        _emailAddress = alarms.Notifications.EmailAddress;
-        _smsPhoneNumber = alarms.Notifications.SmsPhoneNumber;
-        _emergencyName = alarms.EmergencyContact?.Name;
-        _emergencyPhone = alarms.EmergencyContact?.Phone;
-        _emergencyEmail = alarms.EmergencyContact?.Email;
-        OnPropertyChanged(nameof(EmergencyName));
-        OnPropertyChanged(nameof(EmergencyPhone));
-        OnPropertyChanged(nameof(EmergencyEmail));
-
-        _knownBatteriesText = FormatKnownBatteries(store.Batteries);
+        ApplyAlarmSettings(alarms);
 
         _selectedScreensaverTimeoutOption = ScreensaverTimeoutOptions.FirstOrDefault(o =>
             o.Seconds == settings.GetScreensaverTimeoutSeconds()) ?? ScreensaverTimeoutOptions[3];
@@ -256,6 +203,65 @@ public partial class SettingsViewModel : ObservableObject
         };
     }
 
+    // Det af alarmindstillingerne, som konstruktøren og ReloadAlarmsFromStore læser fra LiveDataStore.
+    private void ApplyAlarmSettings(AlarmSettings alarms)
+    {
+        BatteryOptions = BuildBatteryOptions(_store);
+
+        var lowBatteryRule = alarms.LowBatteryRules.FirstOrDefault(r => r.Enabled)
+            ?? alarms.LowBatteryRules.FirstOrDefault();
+        double? storedThreshold = lowBatteryRule?.ThresholdVoltage;
+        _selectedLowBatteryThreshold = LowBatteryThresholdOptions.FirstOrDefault(o =>
+            o.Volts is { } v && storedThreshold is { } s && Math.Abs(v - s) < 0.05) ?? LowBatteryThresholdOptions[0];
+
+        _geofenceEnabled = alarms.Geofence.Enabled;
+        _geofenceRadiusMeters = alarms.Geofence.RadiusMeters;
+        _geofenceSoundEnabled = alarms.Geofence.Channels.SoundEnabled;
+        _geofenceEmailEnabled = alarms.Geofence.Channels.EmailEnabled;
+        _geofenceSmsEnabled = alarms.Geofence.Channels.SmsEnabled;
+        _geofenceCenterLat = alarms.Geofence.CenterLatitude;
+        _geofenceCenterLon = alarms.Geofence.CenterLongitude;
+        _geofenceCenterText = FormatGeofenceCenter();
+
+        _shorePowerEnabled = alarms.ShorePower.Enabled;
+        _shorePowerBatteryInstance = alarms.ShorePower.BatteryInstance;
+        _shorePowerBatteryKey = alarms.ShorePower.BatteryKey;
+        _selectedShorePowerBattery = BatteryOptions.FirstOrDefault(o => o.Key == _shorePowerBatteryKey)
+            ?? BatteryOptions.FirstOrDefault(o => o.Instance == _shorePowerBatteryInstance);
+        _shorePowerSoundEnabled = alarms.ShorePower.Channels.SoundEnabled;
+        _shorePowerEmailEnabled = alarms.ShorePower.Channels.EmailEnabled;
+        _shorePowerSmsEnabled = alarms.ShorePower.Channels.SmsEnabled;
+
+        var ais = alarms.AisCollision ?? new AisCollisionRule();
+        _aisCollisionEnabled = ais.Enabled;
+        _selectedAisCollisionMinutes = AisCollisionMinutesOptions.FirstOrDefault(o => o.Minutes == ais.WarningMinutes)
+            ?? AisCollisionMinutesOptions.First(o => o.Minutes == 3);
+        _aisCollisionSoundEnabled = ais.Channels.SoundEnabled;
+        _aisCollisionEmailEnabled = ais.Channels.EmailEnabled;
+        _aisCollisionSmsEnabled = ais.Channels.SmsEnabled;
+        int passing = ais.PassingDistanceMeters ?? 100;
+        _selectedAisPassingDistance = AisPassingDistanceOptions.FirstOrDefault(o => o.Meters == passing)
+            ?? AisPassingDistanceOptions.OrderBy(o => Math.Abs(o.Meters - passing)).First();
+        UpdateAisCollisionSummary();
+
+        LoadSwitchInputs(alarms);
+        var routeWeather = alarms.RouteWeather ?? new RouteWeatherRule();
+        _routeWeatherEnabled = routeWeather.Enabled;
+        _routeWeatherSoundEnabled = routeWeather.Channels.SoundEnabled;
+        _routeWeatherEmailEnabled = routeWeather.Channels.EmailEnabled;
+        _routeWeatherSmsEnabled = routeWeather.Channels.SmsEnabled;
+        _emailAddress = alarms.Notifications.EmailAddress;
+        _smsPhoneNumber = alarms.Notifications.SmsPhoneNumber;
+        _emergencyName = alarms.EmergencyContact?.Name;
+        _emergencyPhone = alarms.EmergencyContact?.Phone;
+        _emergencyEmail = alarms.EmergencyContact?.Email;
+        OnPropertyChanged(nameof(EmergencyName));
+        OnPropertyChanged(nameof(EmergencyPhone));
+        OnPropertyChanged(nameof(EmergencyEmail));
+
+        _knownBatteriesText = FormatKnownBatteries(_store.Batteries);
+    }
+
     /// <summary>
     /// Syncs the alarm controls from the store's alarm settings.
     /// </summary>
@@ -290,7 +296,8 @@ public partial class SettingsViewModel : ObservableObject
             RouteWeatherEmailEnabled = routeWeather.Channels.EmailEnabled;
             RouteWeatherSmsEnabled = routeWeather.Channels.SmsEnabled;
 
-            LoadSwitchInputs(alarms);
+            ApplyAlarmSettings(alarms);
+            OnPropertyChanged(string.Empty);
         }
         finally
         {
