@@ -75,6 +75,16 @@ public sealed class ServicesTests : IDisposable
     }
 
     [Fact]
+    public void The_app_poller_confirms_a_pending_wifi_switch_and_clears_it()
+    {
+        var settings = _app.Get<ISettingsService>();
+        settings.SetPendingWifiSwitchToken("skift-4711");   // as SeltabexInternetPage stores it before the switch
+        _app.PollNow();
+        Assert.Contains(_app.Box.Requests, l => l.StartsWith("POST /api/system/wifi/confirm") && l.Contains("skift-4711"));
+        Assert.Null(settings.GetPendingWifiSwitchToken());
+    }
+
+    [Fact]
     public async Task Access_code_is_sent_as_header_and_verified_by_the_door()
     {
         var api = _api;

@@ -158,6 +158,10 @@ public sealed class DataPollingService
         if (ok) _failures = 0;
         else if (++_failures == FailuresBeforeUnreachable)
             _store.Apply(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, reachable: false);
+        // Et ventende Wi-Fi-skift bekræftes, når boksen svarer (på sit nye net); bekræftet ⇒ tokenet ryddes.
+        if (ok && _settings.GetPendingWifiSwitchToken() is { } token
+            && (await _api.ConfirmWifiSwitchAsync(token).ConfigureAwait(false))?.Success == true)
+            _settings.SetPendingWifiSwitchToken(null);
 
         if (remote && ok) _remote.Update(await _api.GetRemoteInfoAsync().ConfigureAwait(false));
         SetOfferRemote(!remote && _failures >= FailuresBeforeUnreachable);

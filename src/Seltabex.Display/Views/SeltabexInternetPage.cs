@@ -229,6 +229,7 @@ public sealed class SeltabexInternetPage : ContentPage
         _kode.Text = "";
         _valgTrin.IsVisible = false;
         _kodeTrin.IsVisible = true;
+        _venteTrin.IsVisible = false;
         _kode.Focus();
     }
 
@@ -282,8 +283,8 @@ public sealed class SeltabexInternetPage : ContentPage
             if (switchResult is not null && !switchResult.Success)
             {
                 _settings.SetPendingWifiSwitchToken(null);
-                Fejl(Strings.Format("SeltabexNet_Failed", ssid));
                 VisKode(ssid);
+                Fejl(Strings.Format("SeltabexNet_Failed", ssid));
                 return;
             }
 
@@ -331,8 +332,8 @@ public sealed class SeltabexInternetPage : ContentPage
             var svar = await _api.SwitchWifiAsync(ssid, _kode.Text ?? "", tid);
             if (svar is not null && !svar.Success)
             {
-                Fejl(Strings.Format("SeltabexNet_Failed", ssid) + (string.IsNullOrWhiteSpace(svar.Message) ? "" : "\n" + svar.Message));
                 VisKode(ssid);
+                Fejl(Strings.Format("SeltabexNet_Failed", ssid) + (string.IsNullOrWhiteSpace(svar.Message) ? "" : "\n" + svar.Message));
                 return;
             }
 
@@ -381,8 +382,8 @@ public sealed class SeltabexInternetPage : ContentPage
             if (start is null || !start.Success)
             {
                 var besked = start?.Message;
-                Fejl(besked is { Length: > 0 } ? besked : Strings.Format("SeltabexNet_Failed", ssid));
                 VisKode(ssid);
+                Fejl(besked is { Length: > 0 } ? besked : Strings.Format("SeltabexNet_Failed", ssid));
                 return;
             }
             // Netværket gemmes også på tabletten.
@@ -422,8 +423,8 @@ public sealed class SeltabexInternetPage : ContentPage
                         StopNedtaelling();
                         if (status.Status.Code is "wrongPassword" or "notFound" or "only5ghz" or "busy")
                         {
-                            Fejl(Strings.Format("SeltabexNet_Failed", ssid));
                             VisKode(ssid);
+                            Fejl(Strings.Format("SeltabexNet_Failed", ssid));
                             return;
                         }
                         _tekst.Text = status.Status.Code == "rejected" && !string.IsNullOrWhiteSpace(status.Status.Message)
