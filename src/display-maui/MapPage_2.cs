@@ -390,7 +390,7 @@ public partial class MapPage : ContentView
     // ---- Man overboard ----
     // Knappen skal holdes i hele ManOverboardHold, før alarmen udløses.
 
-    private void OnManOverboardHoldStarted()
+    private void OnManOverboardHoldStarted(object? sender, EventArgs e)
     {
         _mobHoldStartedUtc = DateTime.UtcNow;
         _mobHoldTimer ??= CreateHoldTimer();
@@ -399,7 +399,7 @@ public partial class MapPage : ContentView
         RenderHold();
     }
 
-    private void OnManOverboardHoldEnded() => ResetHold();
+    private void OnManOverboardHoldEnded(object? sender, EventArgs e) => ResetHold();
 
     private IDispatcherTimer CreateHoldTimer()
     {

@@ -138,6 +138,15 @@ public sealed class AppFixture : IDisposable
         return condition();
     }
 
+    /// <summary>What the stand-ins print (the launcher opening an address ...) while the action runs and the UI settles.</summary>
+    public static string Printed(Action action)
+    {
+        var before = Console.Out; var printed = new StringWriter();
+        Console.SetOut(printed);
+        try { action(); UiLoop.Settle(TimeSpan.FromSeconds(1)); } finally { Console.SetOut(before); }
+        return printed.ToString();
+    }
+
     /// <summary>Opens a page the way MainPage does (modal in a NavigationPage) and lets it load.</summary>
     public string Open(Page page)
     {

@@ -177,6 +177,19 @@ public sealed class MapTests : IDisposable
     }
 
     [Fact]
+    public void Man_overboard_is_declared_on_the_box_by_holding_the_button_not_by_a_tap()
+    {
+        var map = MapTab();
+        var mob = UiLoop.Invoke(() => map.FindByName<Button>("ManOverboardButton"));
+        Assert.Contains("clicked", Do("tap ManOverboardButton"));   // a tap is no hold
+        Thread.Sleep(2500);
+        Assert.False(Box.Received("POST", "api/alarms/mob"));
+        UiLoop.Invoke(mob.SendPressed);          // held for the hold time (2 s)
+        Assert.True(Eventually(() => Box.Received("POST", "api/alarms/mob")));
+        UiLoop.Invoke(mob.SendReleased);
+    }
+
+    [Fact]
     public void Map_search_finds_a_place_from_the_box()
     {
         MapTab();

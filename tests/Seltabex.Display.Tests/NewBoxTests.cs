@@ -303,6 +303,15 @@ public sealed class NewBoxTests : IDisposable
     }
 
     [Fact]
+    public void Open_source_licences_show_the_licence_text()
+    {
+        UiLoop.InvokeAsync(() => OpenSourceLicensesPage.ShowAsync(Nav())).GetAwaiter().GetResult();
+        WaitFor(Strings.Get("OpenSource_ShowLicense"));
+        ScreenHost.Execute("tap " + Strings.Get("OpenSource_ShowLicense"));
+        Assert.Contains("TERMS AND CONDITIONS FOR USE, REPRODUCTION, AND DISTRIBUTION", WaitFor("TERMS AND CONDITIONS", 5));
+    }
+
+    [Fact]
     public async Task Onboarding_wizard_walks_boat_alarm_equipment_access_and_internet_to_the_download()
     {
         var wizard = Host(() => new OnboardingWizardOverlay());

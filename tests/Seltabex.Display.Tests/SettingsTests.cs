@@ -157,7 +157,7 @@ public class SettingsTests : IDisposable
         _app.Do("tap ResetLicenseButton");
         _app.Do("answer Nulstil");
         WaitFor(() => _app.Box.Received("POST", "api/license/reset"));
-        WaitFor(() => _app.Screen().Contains("\"Kun appen\""));
+        WaitFor(() => _app.Screen().Contains(Core.Strings.Get("Settings_FactoryResetAppOnly")));
         _app.Do("answer Annullér");
     }
 
@@ -237,6 +237,31 @@ public class SettingsTests : IDisposable
         _app.Do($"type {entry} Radar agter");
         _app.Do("tap Gem navn");
         WaitFor(() => _app.Box.Requests.Any(l => l.StartsWith("PUT /api/radar/modules/RM-10042/config") && l.Contains("\"name\":\"Radar agter\"")));
+    }
+
+    [Fact]
+    public void Pairing_a_radar_module_nearby_says_so_after_the_list_is_refreshed()
+    {
+        try
+        {
+            _app.Box.Serve("api/radar/modules", _app.Box.Stored("api/radar/modules").Replace("\"nearby\": []",
+                """ "nearby": [ { "address": "AA:BB:CC:00:20:77", "name": "SELTABEX-RM-2077", "rssi": -60 } ]"""));
+            _app.Box.Serve("api/radar/modules/pair.POST", """{ "serial": "RM-2077" }""");
+            UiLoop.InvokeAsync(() => Views.RadarModulesPage.ShowAsync(Application.Current!.Windows[0].Page!.Navigation, _app.Get<IApiClient>())).GetAwaiter().GetResult();
+            WaitFor(() => _app.Screen().Contains("SELTABEX-RM-2077"));
+            _app.Do("tap " + Core.Strings.Get("RadarModules_Pair"));
+            Assert.True(_app.Box.Received("POST", "api/radar/modules/pair"));
+            Assert.Contains(Core.Strings.Format("RadarModules_Paired", "SELTABEX-RM-2077"), _app.Screen());
+        }
+        finally { _app.Box.ServeSample("api/radar/modules"); _app.Box.Remove("api/radar/modules/pair.POST"); }
+    }
+
+    [Fact]
+    public void Ring_112_in_the_mayday_card_calls_112()
+    {
+        _app.Open(_app.Get<Views.SafetyPage>());
+        var printed = AppFixture.Printed(() => _app.Do("tap " + Core.Strings.Get("Safety_Call112")));
+        Assert.Contains("[launcher] open tel:112", printed);
     }
 
     [Fact]

@@ -59,6 +59,23 @@ public sealed class StartTests(AppFixture app)
     }
 
     [Fact]
+    public void Version_gate_downloads_the_update_from_the_box_address()
+    {
+        var gate = UiLoop.Invoke(() => new Seltabex.Display.Views.AppVersionGateOverlay());
+        try
+        {
+            app.Box.Serve("api/system/app-update", """{ "available": true, "version": "9.0.0", "minimumVersion": "9.0.0", "downloadUrl": "api/system/app-update/download" }""");
+            app.Open(new ContentPage { Content = gate });
+            UiLoop.InvokeAsync(() => gate.CheckAsync(app.Get<Seltabex.Display.Services.IApiClient>())).GetAwaiter().GetResult();
+            var hent = Seltabex.Display.Core.Strings.Get("VersionGate_Download");
+            Assert.Contains(hent, app.ScreenWith(hent));
+            var printed = AppFixture.Printed(() => app.Do("tap " + hent));
+            Assert.Contains($"[launcher] open {app.Box.BaseUrl}api/system/app-update/download", printed);
+        }
+        finally { app.Box.ServeSample("api/system/app-update"); app.CloseModals(); }
+    }
+
+    [Fact]
     public void Live_data_from_the_box_reaches_MainPage_views()
     {
         // The boat's name from the box heads the top bar.

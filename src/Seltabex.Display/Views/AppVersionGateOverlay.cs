@@ -91,7 +91,8 @@ namespace Seltabex.Display.Views
             {
                 if (forGammel)
                 {
-                    _downloadUrl = info.DownloadUrl;
+                    _downloadUrl = !string.IsNullOrWhiteSpace(info.DownloadUrl) && Uri.TryCreate(api.BaseUrl, UriKind.Absolute, out var boks)
+                        && Uri.TryCreate(boks, info.DownloadUrl, out var hent) ? hent.ToString() : info.DownloadUrl;
                     _tekst.Text = Strings.Format("VersionGate_Text", installeret, info.MinimumVersion ?? "");
                     _hent.IsVisible = !string.IsNullOrWhiteSpace(_downloadUrl);
                     if (!IsVisible) DebugLog.Write("Versionsspærre", $"{installeret} < {info.MinimumVersion} - appen er spærret");

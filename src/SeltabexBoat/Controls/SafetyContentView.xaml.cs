@@ -112,6 +112,9 @@ public partial class SafetyContentView : ContentView
                         TextColor      = Color.FromArgb("#FF8A96"),
                     },
                 };
+                var ring112 = new TapGestureRecognizer();
+                ring112.Tapped += OnCall112Tapped;
+                callRow.GestureRecognizers.Add(ring112);
                 steps.Add(callRow);
 
                 steps.Add(BuildStep(1, Strings.Get("Safety_SwitchToChannel16"), true));

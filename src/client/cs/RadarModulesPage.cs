@@ -295,9 +295,9 @@ public sealed class RadarModulesPage : ContentPage
             RadarUi.Tone(_status, RadarUi.ToneBad);
             return;
         }
+        await RefreshAsync();
         _status.Text = Strings.Format("RadarModules_Paired", n.Name);
         RadarUi.Tone(_status, RadarUi.ToneGood);
-        await RefreshAsync();
     }
 
     internal static (string Text, (string Bg, string Fg) Tone) StateText(string state, string? pairedWith) =>
