@@ -177,16 +177,13 @@ public sealed class MapTests : IDisposable
     }
 
     [Fact]
-    public void Man_overboard_is_declared_on_the_box_by_holding_the_button_not_by_a_tap()
+    public void Man_overboard_is_declared_on_the_box_by_holding_the_button_for_its_time()
     {
-        var map = MapTab();
-        var mob = UiLoop.Invoke(() => map.FindByName<Button>("ManOverboardButton"));
-        Assert.Contains("clicked", Do("tap ManOverboardButton"));   // a tap is no hold
-        Thread.Sleep(2500);
+        MapTab();
+        Assert.Contains("pressed", Do("hold ManOverboardButton 1000"));   // let go before the hold time (2 s)
         Assert.False(Box.Received("POST", "api/alarms/mob"));
-        UiLoop.Invoke(mob.SendPressed);          // held for the hold time (2 s)
+        Do("hold ManOverboardButton");
         Assert.True(Eventually(() => Box.Received("POST", "api/alarms/mob")));
-        UiLoop.Invoke(mob.SendReleased);
     }
 
     [Fact]
