@@ -115,6 +115,7 @@ public class SettingsTests : IDisposable
         UiLoop.InvokeAsync(() => (Task)page.CloseAsync()).GetAwaiter().GetResult();
         Assert.Equal("1", Stored("api/alarms/settings", "mode"));
         Assert.Contains("11.8", Stored("api/alarms/settings", "lowBatteryRules"));
+        Assert.Contains("lb-0", Stored("api/alarms/settings", "lowBatteryRules"));   // the same rule, not a new one
         Assert.Equal("55.6875", Stored("api/alarms/settings", "geofence", "centerLatitude"));
         Assert.Equal("Mette Sørensen", Stored("api/alarms/settings", "emergencyContact", "name"));
     }

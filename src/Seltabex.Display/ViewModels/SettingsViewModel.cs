@@ -211,6 +211,7 @@ public partial class SettingsViewModel : ObservableObject
         var lowBatteryRule = alarms.LowBatteryRules.FirstOrDefault(r => r.Enabled)
             ?? alarms.LowBatteryRules.FirstOrDefault();
         double? storedThreshold = lowBatteryRule?.ThresholdVoltage;
+        _lowBatteryRuleId = lowBatteryRule?.Id;
         _selectedLowBatteryThreshold = LowBatteryThresholdOptions.FirstOrDefault(o =>
             o.Volts is { } v && storedThreshold is { } s && Math.Abs(v - s) < 0.05) ?? LowBatteryThresholdOptions[0];
 
@@ -296,6 +297,7 @@ public partial class SettingsViewModel : ObservableObject
             RouteWeatherEmailEnabled = routeWeather.Channels.EmailEnabled;
             RouteWeatherSmsEnabled = routeWeather.Channels.SmsEnabled;
 
+            BoatMode = alarms.Mode;
             ApplyAlarmSettings(alarms);
             OnPropertyChanged(string.Empty);
         }
