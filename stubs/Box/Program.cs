@@ -166,7 +166,7 @@ public static class BoxServer
                 if (Read(target) is JsonArray list && sent is JsonObject item)
                 {
                     var same = Key(item) is { } key ? Find(list, key) : null;
-                    if (same is JsonObject old) foreach (var (k, v) in item.ToList()) old[k] = v?.DeepClone();
+                    if (same is JsonObject old) Merge(old, item);
                     else
                     {
                         if (Key(item) is null && list.FirstOrDefault() is JsonObject { } first && first.ContainsKey("id"))
@@ -180,7 +180,7 @@ public static class BoxServer
                 else
                 {
                     if (path.Equals("api/access", StringComparison.OrdinalIgnoreCase) && Read(target) is JsonObject door && sent is JsonObject change)
-                    { foreach (var (k, v) in change.ToList()) door[k] = v?.DeepClone(); sent = door; }   // the lock keeps the boat's names
+                    { Merge(door, change); sent = door; }   // the lock keeps the boat's names
                     Write(target, sent); answer = sent.ToJsonString(Plain);
                 }
             }
