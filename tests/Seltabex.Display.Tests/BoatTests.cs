@@ -102,14 +102,20 @@ public sealed class BoatTests : IDisposable
 
     void TapCard(string type) => TapUp(Catcher(type));
 
-    // Held from the screen (the tab on a page above the licence gate): the touch target is the BoxView after the card, at its depth.
+    // Held from the screen (the tab on a page above the licence gate).
     void Hold(string type)
     {
-        var lines = _fx.OpenTab(Page).Split('\n');
+        Assert.DoesNotContain("!", _fx.Do($"hold {Target(type, _fx.OpenTab(Page))} 800").Split('\n')[1]);
+    }
+
+    // The card's touch target on the screen: the BoxView after the card, at its depth.
+    string Target(string type, string? screen = null)
+    {
+        var lines = (screen ?? _fx.Screen()).Split('\n');
         int at = Array.FindIndex(lines, l => l.Contains(" " + type + " ") || l.EndsWith(" " + type)), depth = lines[at].Length - lines[at].TrimStart().Length;
         var target = lines.Skip(at + 1).First(l => l.Length - l.TrimStart().Length == depth).Trim().Split(' ');
         Assert.Equal("BoxView", target[1]);
-        Assert.DoesNotContain("!", _fx.Do($"hold {target[0]} 800").Split('\n')[1]);
+        return target[0];
     }
 
     List<InstrumentCardSetting> Stored()
@@ -178,9 +184,7 @@ public sealed class BoatTests : IDisposable
     public void Dragging_a_card_in_edit_mode_moves_it_past_its_neighbour()
     {
         Hold("SpeedInstrumentCard");
-        var target = Catcher("SpeedInstrumentCard");
-        UiLoop.Invoke(() => target.GestureRecognizers.OfType<PanGestureRecognizer>().First().SendPan(target, 600, 0));
-        UiLoop.Settle(TimeSpan.FromSeconds(2));
+        Assert.DoesNotContain("!", _fx.Do($"pan {Target("SpeedInstrumentCard")} 600 0").Split('\n')[1]);
         Assert.True(Eventually(() => Stored().FindIndex(c => c.Type == "Depth") < Stored().FindIndex(c => c.Type == "Speed")));
     }
 
@@ -232,8 +236,7 @@ public sealed class BoatTests : IDisposable
         TapUp(dots[0]);
         PageSwitched();
         Assert.NotNull(Card("SpeedInstrumentCard"));
-        var swipe = Find<View>(v => v.GestureRecognizers.OfType<SwipeGestureRecognizer>().Any(), Page)!;
-        UiLoop.Invoke(() => swipe.GestureRecognizers.OfType<SwipeGestureRecognizer>().First().SendSwiped(swipe, SwipeDirection.Left));
+        Assert.DoesNotContain("!", _fx.Do($"swipe {Target("SpeedInstrumentCard")} left").Split('\n')[1]);
         PageSwitched();
         Assert.Null(Find<View>(v => v.GetType().Name == "SpeedInstrumentCard" && IsShown(v), Page));
     }

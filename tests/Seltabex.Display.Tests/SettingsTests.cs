@@ -129,8 +129,18 @@ public class SettingsTests : IDisposable
         Assert.Contains("\"55,68750, 12,60120\"", screen);
         _app.Do("toggle " + Num("Switch off"));
         WaitFor(() => Stored("api/alarms/settings", "geofence", "enabled") == "true");
+        Assert.Contains("Slider value=150 (25..2000)", screen);
+        _app.Do($"slide {Num("Slider")} 600");
+        WaitFor(() => Stored("api/alarms/settings", "geofence", "radiusMeters") == "600");
         UiLoop.InvokeAsync(() => (Task)_page.BackAsync()).GetAwaiter().GetResult();
         Assert.Contains("#AlarmsSection", _app.Screen());
+
+        // Reopened after the next poll: the radius the box keeps.
+        UiLoop.InvokeAsync(() => (Task)_page.CloseAsync()).GetAwaiter().GetResult();
+        _app.PollNow();
+        UiLoop.Invoke(() => { _page.Show(); });
+        Tap("Alarmer");
+        Assert.Contains("Slider value=600 (25..2000)", Tap("Geofence"));
     }
 
     [Fact]

@@ -96,7 +96,11 @@ public static partial class ScreenHost
             }
             case "answer": return Answer(rest);
             case "back": return Back();
-            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, answer, back, wait, screen, quit)";
+            case "slide": return Slide(rest);
+            case "swipe": return Swipe(rest);
+            case "pan": return Pan(rest);
+            case "drag": return Drag(rest);
+            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, answer, back, slide, swipe, pan, drag, wait, screen, quit)";
         }
     }
 
@@ -139,7 +143,7 @@ public static partial class ScreenHost
             sb.AppendLine();
             depth++;
         }
-        var children = e.ChildElements().Where(c => c != null).ToList();
+        var children = ShownChildren(e).Where(c => c != null).ToList();
         for (int i = 0; i < children.Count; i++)
             Walk(children[i], depth, covered || (e is Grid g && IsCovered(g, children, i)), sb, items);
     }
@@ -180,6 +184,7 @@ public static partial class ScreenHost
         Slider s => $"value={s.Value:0.##} ({s.Minimum:0.##}..{s.Maximum:0.##})",
         Stepper s => $"value={s.Value:0.##}",
         ProgressBar p => $"progress={p.Progress:0.##}",
+        CarouselView c => "item " + CarouselText(c),
         ActivityIndicator a => a.IsRunning ? "running" : "idle",
         GraphicsView g => Drawn(g),
         Page p when !string.IsNullOrEmpty(p.Title) => Quote(p.Title),
