@@ -92,6 +92,9 @@ public sealed class LightsTests : IDisposable
         Assert.True(Sent("POST /api/shelly/devices/shellyplusrgbw-cockpit/light/0 {\"on\":null,\"brightnessPercent\":25}"));
         _fx.Do("tap Luk");
         Assert.Contains("value=25", _fx.Screen());
+        // The card's own slider, dragged.
+        Assert.Contains("slid", _fx.Do("slide BrightnessSlider 40"));
+        Assert.True(Sent("POST /api/shelly/devices/shellyplusrgbw-cockpit/light/0 {\"on\":null,\"brightnessPercent\":40}"));
     }
 
     [Fact]
@@ -125,8 +128,13 @@ public sealed class LightsTests : IDisposable
         Assert.Contains("Forlanterner  ✎", _fx.Screen());
         _fx.Do("tap Forlanterner  ✎");
         _fx.Do("answer Annullér");
+        // A light dragged onto another group lands there, and its config says so.
+        Assert.DoesNotContain("!", _fx.Do("drag Cockpitlys to Udvendigt  ✎").Split('\n')[1]);
+        Assert.Equal(2, _fx.Get<ISettingsService>().GetLightConfigs()["shellyplusrgbw-cockpit:0"].Group);
         _fx.Do("tap FÆRDIG");
         Assert.Contains("Forlanterner", Preferences.Default.Get("lights_group_names", ""));
+        var screen = _fx.Screen();
+        Assert.Contains("Cockpitlys", screen[screen.IndexOf("\"Udvendigt\"")..]);
     }
 
     [Fact]
@@ -289,7 +297,7 @@ public sealed class LightsTests : IDisposable
         Assert.True(Sent("POST /api/media/0/command {\"action\":\"pause\""));
         _fx.Do("tap FM");
         Assert.True(Sent("POST /api/media/0/command {\"action\":\"source\",\"value\":0"));
-        UiLoop.Invoke(() => All(media).OfType<Slider>().First().Drag(15));
+        _fx.Do("slide " + _fx.Screen().Split('\n').First(l => l.Contains(" Slider value=")).Trim().Split(' ')[0] + " 15");
         Assert.True(Sent("POST /api/media/0/command {\"action\":\"volume\",\"value\":15,\"zone\":0}"));
         UiLoop.Invoke(() => media.GetType().GetProperty("IsActiveTab")!.SetValue(media, false));
     }

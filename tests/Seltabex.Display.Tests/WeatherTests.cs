@@ -174,6 +174,14 @@ public sealed class WeatherTests : IDisposable
         Assert.Contains("#BookingButton \"Book via Dockspot\"", screen);
         Assert.Contains("Label \"Broen ved solnedgang\"", screen);       // gallery caption
         Assert.True(Box.Received("GET", "api/marinas/DK-1001/photo"));
+        // A swipe shows the second photo; a tap opens it full screen there.
+        Assert.Contains("CarouselView item 1/2", screen);
+        screen = Do("swipe Broen ved solnedgang left");
+        Assert.Contains("CarouselView item 2/2", screen);
+        Assert.DoesNotContain("Label \"Broen ved solnedgang\"", screen);
+        var photo = screen.Split('\n').SkipWhile(l => !l.Contains("CarouselView item 2/2")).First(l => l.Contains(" Image")).Trim().Split(' ')[0];
+        Assert.Contains("CarouselView item 2/2", Do("tap " + photo).Split("#GalleryFullOverlay")[1]);
+        Do("tap ✕");
 
         screen = Do("tap WebcamWallLink");
         Assert.Contains("1 MarinaWebcamsPage", screen);
