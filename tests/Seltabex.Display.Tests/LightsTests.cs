@@ -83,6 +83,24 @@ public sealed class LightsTests : IDisposable
     }
 
     [Fact]
+    public void Lights_pulled_down_fetch_the_boat_again()
+    {
+        var polling = _fx.Get<DataPollingService>();
+        var lights = Tab("LightsPage");
+        ScreenWith("Cockpitlys");
+        polling.Stop();                                      // only the pull asks the box now
+        try
+        {
+            Thread.Sleep(500);
+            _fx.Box.ClearRequests();
+            Assert.Contains("pulled", _fx.Do("refresh LightsRefresh"));
+            Assert.True(Sent("GET /api/live"));
+            Assert.False(UiLoop.Invoke(() => lights.FindByName<RefreshView>("LightsRefresh").IsRefreshing));
+        }
+        finally { polling.Start(); }
+    }
+
+    [Fact]
     public void Lights_dimmer_dialog_sets_the_brightness()
     {
         Tab("LightsPage");
@@ -224,6 +242,23 @@ public sealed class LightsTests : IDisposable
         Assert.Equal(-15, (int?)flow["Trigger"]!["OffsetMinutes"]);
         Assert.Equal("sun", (string?)flow["Conditions"]![0]!["Type"]);
         Assert.Contains("AutomationsPage", _fx.Screen());
+    }
+
+    [Fact]
+    public void Flows_editor_saves_a_time_trigger_as_hours_and_minutes()
+    {
+        OpenFlows();
+        ScreenWith("Cockpitlys ved solnedgang");
+        _fx.Do("tap Cockpitlys ved solnedgang");
+        var type = ScreenWith("Forskydning").Split('\n').First(l => l.Contains($" Picker \"{Strings.Get("Flows_T_sun")}\"")).Trim().Split(' ')[0];
+        _fx.Do($"pick {type} {Strings.Get("Flows_T_time")}");
+        var time = ScreenWith(" TimePicker ").Split('\n').First(l => l.Contains(" TimePicker ")).Trim().Split(' ')[0];
+        Assert.Contains($"TimePicker \"{DateTime.Today.AddHours(22):HH:mm}\"", _fx.Do($"type {time} 22:00"));
+        _fx.Do("tap Gem");
+        Assert.True(Sent("POST /api/automations/save"));
+        var trigger = JsonNode.Parse(_fx.Box.Stored("api/automations"))!["Flows"]![0]!["Trigger"]!;
+        Assert.Equal("time", (string?)trigger["Type"]);
+        Assert.Equal("22:00", (string?)trigger["Time"]);
     }
 
     [Fact]

@@ -245,6 +245,18 @@ public sealed class MapTests : IDisposable
         Shows("København - Hven");
         Assert.True(Eventually(() => Box.Received("POST", "api/route-weather/forecast")));
         Assert.True(Eventually(() => Box.Received("POST", "api/routes/check")));
+
+        // The departure set to another day and hour in its date and time pickers: the route keeps it, the weather follows it.
+        var day = DateTime.Today.AddDays(3);
+        var utc = (day + new TimeSpan(18, 30, 0)).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        try
+        {
+            Shows($"#DepartureDatePicker \"{day:ddd d. MMM}\"", Do($"type DepartureDatePicker {day:yyyy-MM-dd}"));
+            Shows($"#DepartureTimePicker \"{DateTime.Today.AddHours(18.5):HH:mm}\"", Do("type DepartureTimePicker 18:30"));
+            Assert.True(Eventually(() => Box.Requests.Any(l => l.StartsWith("POST /api/route-weather/forecast") && l.Contains(utc))));
+            Assert.True(Eventually(() => Box.Stored("api/routes").Contains($"\"departureUtc\": \"{utc}")));
+        }
+        finally { Box.Serve("api/routes", Sample("api/routes")); }
     }
 
     [Fact]

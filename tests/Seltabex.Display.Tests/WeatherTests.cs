@@ -290,6 +290,9 @@ public sealed class WeatherTests : IDisposable
         var screen = ScreenWith("OSLOBÅDEN");
         Assert.Contains("Label \"OSLOBÅDEN\"", screen);
         Assert.DoesNotContain("GAMMEL", screen);                   // older than 30 minutes
+        Box.ClearRequests();
+        Assert.Contains("pulled", Do("refresh ListRefresh"));     // pulled down: the list is fetched again
+        Eventually(() => Box.Received("GET", "api/ais/nearby"));
 
         Do("tap OSLOBÅDEN");
         screen = ScreenWith("#PassagesHost");

@@ -5,7 +5,7 @@ using Microsoft.Maui.Controls;
 namespace Microsoft.Maui.Headless;
 
 /// <summary>Prints the top page as an indented, numbered text tree and carries out the commands
-/// tap, hold, type, pick, toggle, answer, back, wait, screen, quit (one per line), settling the UI loop after each.</summary>
+/// tap, hold, type, pick, toggle, refresh, answer, back, wait, screen, quit (one per line), settling the UI loop after each.</summary>
 public static partial class ScreenHost
 {
     static readonly TimeSpan SettleTime = TimeSpan.FromSeconds(2);
@@ -94,9 +94,10 @@ public static partial class ScreenHost
                 if (sp < 0) return "! usage: pick N index|text";
                 return Find(rest[..sp], out e) ?? Pick(e!, rest[(sp + 1)..].Trim());
             }
+            case "refresh": return Find(rest, out e) ?? Refresh(e!);
             case "answer": return Answer(rest);
             case "back": return Back();
-            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, answer, back, wait, screen, quit)";
+            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, refresh, answer, back, wait, screen, quit)";
         }
     }
 
@@ -176,6 +177,8 @@ public static partial class ScreenHost
         InputView i => Quote(i.Text) + (string.IsNullOrEmpty(i.Text) && !string.IsNullOrEmpty(i.Placeholder) ? $" placeholder={Quote(i.Placeholder)}" : ""),
         Picker p => $"{Quote(PickerText(p, p.SelectedIndex))}{(string.IsNullOrEmpty(p.Title) ? "" : $" title={Quote(p.Title)}")} ({PickerCount(p)} items)",
         Switch s => s.IsToggled ? "on" : "off",
+        DatePicker d => DateText(d),
+        TimePicker t => TimeText(t),
         CheckBox c => c.IsChecked ? "[x]" : "[ ]",
         Slider s => $"value={s.Value:0.##} ({s.Minimum:0.##}..{s.Maximum:0.##})",
         Stepper s => $"value={s.Value:0.##}",
@@ -318,6 +321,8 @@ public static partial class ScreenHost
             case SearchBar s: s.Text = text; s.OnSearchButtonPressed(); return $"typed into {Describe(s)} and searched";
             case Entry en: en.Text = text; en.SendCompleted(); return $"typed into {Describe(en)}";
             case Editor ed: ed.Text = text; ed.SendCompleted(); return $"typed into {Describe(ed)}";
+            case DatePicker d: return TypeDate(d, text);
+            case TimePicker t: return TypeTime(t, text);
             default: return $"! {Describe(e)} takes no text";
         }
     }

@@ -1,0 +1,55 @@
+// Stand-in: the screen host's date/time pickers and pull-to-refresh — headless replacement for MAUI's Windows renderer, not MAUI itself.
+using System.Globalization;
+using Microsoft.Maui.Controls;
+
+namespace Microsoft.Maui.Headless;
+
+public static partial class ScreenHost
+{
+    static readonly string[] DateFormats = { "yyyy-MM-dd", "yyyy-M-d" };
+    static readonly string[] TimeFormats = { @"h\:mm", @"hh\:mm", @"h\:mm\:ss", @"hh\:mm\:ss" };
+
+    /// <summary>A date picker shows its date in its format, and its range when it has one.</summary>
+    static string DateText(DatePicker d) =>
+        Quote(d.DisplayText) + (d.MinimumDate != null || d.MaximumDate != null
+            ? $" ({d.MinimumDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}..{d.MaximumDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)})" : "");
+
+    static string TimeText(TimePicker t) => Quote(t.DisplayText);
+
+    // type N 2026-12-24: the date picked in the picker's calendar; one outside its minimum/maximum cannot be picked.
+    static string TypeDate(DatePicker d, string text)
+    {
+        if (!DateTime.TryParseExact(text.Trim(), DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+            return $"! {Describe(d)} takes a date as yyyy-MM-dd, not '{text}'";
+        if (d.MinimumDate is { } min && date < min.Date)
+            return $"! {date:yyyy-MM-dd} is before the first date {min:yyyy-MM-dd} of {Describe(d)}";
+        if (d.MaximumDate is { } max && date > max.Date)
+            return $"! {date:yyyy-MM-dd} is after the last date {max:yyyy-MM-dd} of {Describe(d)}";
+        if (d.Date?.Date == date) return $"{date:yyyy-MM-dd} was already picked in {Describe(d)}";
+        d.Date = date;
+        return $"picked {date:yyyy-MM-dd} in {Describe(d)}";
+    }
+
+    // type N 18:30: the time picked in the picker's clock.
+    static string TypeTime(TimePicker t, string text)
+    {
+        if (!TimeSpan.TryParseExact(text.Trim(), TimeFormats, CultureInfo.InvariantCulture, out var time) || time >= TimeSpan.FromDays(1))
+            return $"! {Describe(t)} takes a time as HH:mm, not '{text}'";
+        if (t.Time == time) return $"{time:hh\\:mm} was already picked in {Describe(t)}";
+        t.Time = time;
+        return $"picked {time:hh\\:mm} in {Describe(t)}";
+    }
+
+    // refresh N|name: a finger pulls the refresh view (or the one around the element) down: it starts refreshing.
+    static string Refresh(Element target)
+    {
+        for (Element? e = target; e != null; e = e.Parent)
+        {
+            if (e is not RefreshView r) continue;
+            if (r.IsRefreshing) return $"! {Describe(r)} is already refreshing";
+            r.Pull();
+            return r.IsRefreshing ? $"pulled {Describe(r)}: refreshing" : $"pulled {Describe(r)}: nothing to refresh";
+        }
+        return $"! no pull-to-refresh at {Describe(target)}";
+    }
+}
