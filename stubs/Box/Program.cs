@@ -77,7 +77,9 @@ public static class BoxServer
     {
         var req = ctx.Request;
         string path = Uri.UnescapeDataString(req.Path.Value ?? "").Trim('/');
-        string body = await new StreamReader(req.Body).ReadToEndAsync();
+        var raw = new MemoryStream();
+        await req.Body.CopyToAsync(raw);
+        string body = System.Text.Encoding.UTF8.GetString(raw.ToArray());
         string shown = (req.ContentType ?? "").StartsWith("multipart/") ? $"[{req.ContentType?.Split(';')[0]} {body.Length} chars]"
             : body.Length > 300 ? body[..300] + "..." : body;
         string code = req.Headers["X-Seltabex-Code"].ToString();
@@ -129,6 +131,8 @@ public static class BoxServer
         // Other methods: a canned answer if the folder has one (path.METHOD.json) ...
         string canned = $"{full}.{req.Method.ToUpperInvariant()}.json";
         if (File.Exists(canned)) { await Answer(ctx, 200, await File.ReadAllTextAsync(canned)); return; }
+        if ((req.ContentType ?? "").StartsWith("multipart/") && Read(full + ".json") is JsonArray uploads)
+        { await Answer(ctx, 200, await Upload(req.ContentType!, raw, full, uploads, log)); return; }
 
         // ... else the write lands where the app reads it back.
         bool save = path.EndsWith("/save", StringComparison.OrdinalIgnoreCase);
@@ -186,6 +190,37 @@ public static class BoxServer
             }
         }
         await Answer(ctx, 200, answer);
+    }
+
+    // An upload (multipart) to a list: a new item with the form's fields, its file kept as X/{id}/image.
+    static async Task<string> Upload(string contentType, MemoryStream raw, string full, JsonArray list, object gate)
+    {
+        var item = new JsonObject();
+        byte[]? file = null;
+        raw.Position = 0;
+        var boundary = Microsoft.Net.Http.Headers.HeaderUtilities.RemoveQuotes(Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(contentType).Boundary).Value;
+        var reader = new Microsoft.AspNetCore.WebUtilities.MultipartReader(boundary!, raw);
+        while (await reader.ReadNextSectionAsync() is { } part)
+        {
+            var disposition = Microsoft.Net.Http.Headers.ContentDispositionHeaderValue.Parse(part.ContentDisposition);
+            var data = new MemoryStream();
+            await part.Body.CopyToAsync(data);
+            if (disposition.FileName.HasValue) { file = data.ToArray(); item["contentType"] = part.ContentType; item["sizeBytes"] = file.Length; }
+            else item[disposition.Name.Value!.Trim('"')] = System.Text.Encoding.UTF8.GetString(data.ToArray());
+        }
+        lock (gate)
+        {
+            item["id"] = list.Select(n => n?["id"] is JsonValue v && v.TryGetValue(out long l) ? l : 0).DefaultIfEmpty().Max() + 1;
+            item["uploadedUtc"] = DateTime.UtcNow.ToString("O");
+            if (file != null)
+            {
+                Directory.CreateDirectory(Path.Combine(full, item["id"]!.ToString()));
+                File.WriteAllBytes(Path.Combine(full, item["id"]!.ToString(), "image"), file);
+            }
+            list.Add(item);
+            Write(full + ".json", list);
+        }
+        return item.ToJsonString(Plain);
     }
 
     static string? Key(JsonObject item) => item["id"]?.ToString() is { Length: > 0 } id ? id

@@ -58,6 +58,21 @@ public sealed class MapTests : IDisposable
         Do("type NotesEditor Fin aften med sol");
         Do("tap SaveNoteButton");
         Assert.Contains("Fin aften med sol", Box.Requests.Last(l => l.StartsWith("PUT /api/trips/1/notes")));
+
+        // Photos: with none in the tablet's library the pick is cancelled; with two, both are sent and shown.
+        try
+        {
+            Microsoft.Maui.Media.MediaPicker.ClearLibrary();
+            Do("tap AddPhotoButton");
+            Assert.False(Box.Received("POST", "api/trips/1/photos"));
+            Do("photo sail.png harbour.jpg");
+            Do("tap AddPhotoButton");
+            Assert.True(Eventually(() => Box.Requests.Count(l => l.StartsWith("POST /api/trips/1/photos [multipart/form-data")) == 2));
+            Assert.True(Eventually(() => Box.Requests.Count(l => l.StartsWith("GET /api/trips/1/photos/") && l.EndsWith("/image")) == 2));
+            Assert.Equal(2, UiLoop.Invoke(() => Top.FindByName<Layout>("PhotoStrip").Children.Count));
+            Assert.DoesNotContain("#PhotoStatusLabel", Screen());     // no "no photos yet" any more
+        }
+        finally { Microsoft.Maui.Media.MediaPicker.ClearLibrary(); Box.Serve("api/trips/1/photos", "[]"); }
     }
 
     [Fact]

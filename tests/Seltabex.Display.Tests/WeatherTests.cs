@@ -204,6 +204,27 @@ public sealed class WeatherTests : IDisposable
     }
 
     [Fact]
+    public void Marina_photo_from_the_library_is_sent_to_the_marina_with_its_caption()
+    {
+        var page = Get<MarinaDetailPage>();
+        var marina = Get<IApiClient>().GetMarinaAsync("DK-1001").GetAwaiter().GetResult()!;
+        UiLoop.Invoke(() => page.SetMarina(marina));
+        Open(page);
+        try
+        {
+            Do("photo sail.png");
+            Do("tap AddPhotoButton");
+            Do("answer " + Strings.Get("MarinaDetailPage_VaelgBillede"));
+            Assert.Contains(Strings.Get("MarinaDetailPage_Billedtekst"), ScreenWith("[dialog prompt]"));
+            Do("answer Broen ved solnedgang");
+            Assert.True(AppFixture.Eventually(() => Box.Requests.Any(l => l.StartsWith("POST /api/marinas/DK-1001/photos [multipart/form-data"))));
+            Assert.Contains(Strings.Get("MarinaDetailPage_TakTitel"), ScreenWith(Strings.Get("MarinaDetailPage_TakTitel")));
+            Do("answer OK");
+        }
+        finally { Microsoft.Maui.Media.MediaPicker.ClearLibrary(); }
+    }
+
+    [Fact]
     public void Marina_webcams_stay_shut_on_mobile_data()
     {
         Box.Serve("api/system/wifi/uplink", """{"channel":"cellular","metered":true}""");

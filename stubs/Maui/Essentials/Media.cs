@@ -24,15 +24,33 @@ namespace Microsoft.Maui.Media
         Task<FileResult?> CaptureVideoAsync(MediaPickerOptions? options = null);
     }
 
-    /// <summary>No camera and no photo library on the headless kiosk: nothing to give (a cancelled pick).</summary>
+    /// <summary>The kiosk's photo library and camera: empty until the host puts image files in it (the screen host's
+    /// <c>photo FILE…</c>); a pick returns the library's photos, a capture the latest; with none, every pick and capture
+    /// comes back cancelled (null / empty).</summary>
     public static partial class MediaPicker
     {
+        static readonly List<string> Library = new();
+
+        /// <summary>Not MAUI: puts an image file into the tablet's photo library (what the camera then sees, too).</summary>
+        public static void AddToLibrary(string path) { lock (Library) Library.Add(Path.GetFullPath(path)); }
+        /// <summary>Not MAUI: empties the photo library.</summary>
+        public static void ClearLibrary() { lock (Library) Library.Clear(); }
+        /// <summary>Not MAUI: the library's files, oldest first.</summary>
+        public static IReadOnlyList<string> LibraryFiles { get { lock (Library) return Library.ToList(); } }
+
+        static List<FileResult> Latest(int count)
+        {
+            var files = LibraryFiles.Where(File.Exists).ToList();
+            return files.Skip(count > 0 ? Math.Max(0, files.Count - count) : 0).Select(f => new FileResult(f)).ToList();
+        }
+
         sealed class Impl : IMediaPicker
         {
-            public bool IsCaptureSupported => false;
-            public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(null);
-            public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions? options = null) => Task.FromResult(new List<FileResult>());
-            public Task<FileResult?> CapturePhotoAsync(MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(null);
+            public bool IsCaptureSupported => true;
+            public Task<FileResult?> PickPhotoAsync(MediaPickerOptions? options = null) => Task.FromResult(Latest(1).FirstOrDefault());
+            // SelectionLimit 0 or less: no limit.
+            public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions? options = null) => Task.FromResult(Latest(options?.SelectionLimit ?? 1));
+            public Task<FileResult?> CapturePhotoAsync(MediaPickerOptions? options = null) => Task.FromResult(Latest(1).FirstOrDefault());
             public Task<FileResult?> PickVideoAsync(MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(null);
             public Task<FileResult?> CaptureVideoAsync(MediaPickerOptions? options = null) => Task.FromResult<FileResult?>(null);
         }

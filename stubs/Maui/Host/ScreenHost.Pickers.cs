@@ -1,6 +1,7 @@
-// Stand-in: the screen host's date/time pickers and pull-to-refresh — headless replacement for MAUI's Windows renderer, not MAUI itself.
+// Stand-in: the screen host's date/time pickers, pull-to-refresh and photo library — headless replacement for MAUI's Windows renderer and the tablet's photos, not MAUI itself.
 using System.Globalization;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Media;
 
 namespace Microsoft.Maui.Headless;
 
@@ -51,5 +52,54 @@ public static partial class ScreenHost
             return r.IsRefreshing ? $"pulled {Describe(r)}: refreshing" : $"pulled {Describe(r)}: nothing to refresh";
         }
         return $"! no pull-to-refresh at {Describe(target)}";
+    }
+
+    // photo FILE…: image files into the tablet's photo library (a path, or a name of the samples in photos/ beside the host).
+    static string Photo(string rest)
+    {
+        var names = SplitArgs(rest);
+        if (names.Count == 0)
+        {
+            var files = MediaPicker.LibraryFiles;
+            return $"! usage: photo FILE… (the library holds {(files.Count == 0 ? "no photos" : string.Join(", ", files.Select(Path.GetFileName)))})";
+        }
+        var paths = new List<string>();
+        foreach (var name in names)
+        {
+            var path = File.Exists(name) ? name : Path.Combine(AppContext.BaseDirectory, "photos", name);
+            if (!File.Exists(path)) return $"! no file '{name}' (nor in {Path.Combine(AppContext.BaseDirectory, "photos")})";
+            if (!IsImage(path)) return $"! '{name}' is not a JPEG, PNG or GIF image";
+            paths.Add(path);
+        }
+        foreach (var path in paths) MediaPicker.AddToLibrary(path);
+        return $"photo library: {string.Join(", ", MediaPicker.LibraryFiles.Select(Path.GetFileName))} (latest last)";
+    }
+
+    static bool IsImage(string path)
+    {
+        var ext = Path.GetExtension(path).ToLowerInvariant();
+        if (ext is not (".jpg" or ".jpeg" or ".png" or ".gif")) return false;
+        var head = new byte[4];
+        using (var f = File.OpenRead(path)) if (f.Read(head, 0, 4) < 4) return false;
+        return ext switch
+        {
+            ".png" => head is [0x89, (byte)'P', (byte)'N', (byte)'G'],
+            ".gif" => head is [(byte)'G', (byte)'I', (byte)'F', (byte)'8'],
+            _ => head is [0xFF, 0xD8, 0xFF, _],
+        };
+    }
+
+    // Words, or "quoted words" for a path with spaces.
+    static List<string> SplitArgs(string rest)
+    {
+        var args = new List<string>();
+        for (int i = 0; i < rest.Length;)
+        {
+            if (char.IsWhiteSpace(rest[i])) { i++; continue; }
+            int end;
+            if (rest[i] == '"') { end = rest.IndexOf('"', i + 1); if (end < 0) end = rest.Length; args.Add(rest[(i + 1)..end]); i = end + 1; }
+            else { end = i; while (end < rest.Length && !char.IsWhiteSpace(rest[end])) end++; args.Add(rest[i..end]); i = end; }
+        }
+        return args;
     }
 }

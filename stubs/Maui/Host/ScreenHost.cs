@@ -5,7 +5,7 @@ using Microsoft.Maui.Controls;
 namespace Microsoft.Maui.Headless;
 
 /// <summary>Prints the top page as an indented, numbered text tree and carries out the commands
-/// tap, hold, type, pick, toggle, refresh, answer, back, wait, screen, quit (one per line), settling the UI loop after each.</summary>
+/// tap, hold, type, pick, toggle, refresh, photo, answer, back, wait, screen, quit (one per line), settling the UI loop after each.</summary>
 public static partial class ScreenHost
 {
     static readonly TimeSpan SettleTime = TimeSpan.FromSeconds(2);
@@ -95,9 +95,10 @@ public static partial class ScreenHost
                 return Find(rest[..sp], out e) ?? Pick(e!, rest[(sp + 1)..].Trim());
             }
             case "refresh": return Find(rest, out e) ?? Refresh(e!);
+            case "photo": return Photo(rest);
             case "answer": return Answer(rest);
             case "back": return Back();
-            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, refresh, answer, back, wait, screen, quit)";
+            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, refresh, photo, answer, back, wait, screen, quit)";
         }
     }
 
