@@ -58,6 +58,21 @@ public sealed class MapTests : IDisposable
         Do("type NotesEditor Fin aften med sol");
         Do("tap SaveNoteButton");
         Assert.Contains("Fin aften med sol", Box.Requests.Last(l => l.StartsWith("PUT /api/trips/1/notes")));
+
+        // Photos: with none in the tablet's library the pick is cancelled; with two, both are sent and shown.
+        try
+        {
+            Microsoft.Maui.Media.MediaPicker.ClearLibrary();
+            Do("tap AddPhotoButton");
+            Assert.False(Box.Received("POST", "api/trips/1/photos"));
+            Do("photo sail.png harbour.jpg");
+            Do("tap AddPhotoButton");
+            Assert.True(Eventually(() => Box.Requests.Count(l => l.StartsWith("POST /api/trips/1/photos [multipart/form-data")) == 2));
+            Assert.True(Eventually(() => Box.Requests.Count(l => l.StartsWith("GET /api/trips/1/photos/") && l.EndsWith("/image")) == 2));
+            Assert.Equal(2, UiLoop.Invoke(() => Top.FindByName<Layout>("PhotoStrip").Children.Count));
+            Assert.DoesNotContain("#PhotoStatusLabel", Screen());     // no "no photos yet" any more
+        }
+        finally { Microsoft.Maui.Media.MediaPicker.ClearLibrary(); Box.Serve("api/trips/1/photos", "[]"); }
     }
 
     [Fact]
@@ -245,6 +260,18 @@ public sealed class MapTests : IDisposable
         Shows("København - Hven");
         Assert.True(Eventually(() => Box.Received("POST", "api/route-weather/forecast")));
         Assert.True(Eventually(() => Box.Received("POST", "api/routes/check")));
+
+        // The departure set to another day and hour in its date and time pickers: the route keeps it, the weather follows it.
+        var day = DateTime.Today.AddDays(3);
+        var utc = (day + new TimeSpan(18, 30, 0)).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        try
+        {
+            Shows($"#DepartureDatePicker \"{day:ddd d. MMM}\"", Do($"type DepartureDatePicker {day:yyyy-MM-dd}"));
+            Shows($"#DepartureTimePicker \"{DateTime.Today.AddHours(18.5):HH:mm}\"", Do("type DepartureTimePicker 18:30"));
+            Assert.True(Eventually(() => Box.Requests.Any(l => l.StartsWith("POST /api/route-weather/forecast") && l.Contains(utc))));
+            Assert.True(Eventually(() => Box.Stored("api/routes").Contains($"\"departureUtc\": \"{utc}")));
+        }
+        finally { Box.Serve("api/routes", Sample("api/routes")); }
     }
 
     [Fact]
