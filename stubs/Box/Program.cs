@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.StaticFiles;
 
 namespace Seltabex.Box;
@@ -73,12 +74,25 @@ public static class BoxServer
     /// <summary>The requests a started stand-in has answered so far.</summary>
     public static BoxLog RequestLog(this WebApplication app) => app.Services.GetRequiredService<BoxLog>();
 
+    /// <summary>Fields the box owns (it reads them from its devices): a write that sends one empty (null, "", false) keeps
+    /// the stored value.</summary>
+    static readonly HashSet<string> Owned = new(["id", "mmsi", "isReachable", "isOn", "hasKey"], StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The api/live parts the box keeps in files of their own: the envelope gives the file when it exists.</summary>
+    static readonly (string Part, string File)[] LiveParts =
+    [
+        ("boatSettings", "api/settings/boat"), ("alarmSettings", "api/alarms/settings"), ("weatherSettings", "api/settings/weather"),
+        ("sensorNames", "api/sensor-names"), ("shellyDevices", "api/shelly/devices"), ("shorePower", "api/shorepower"),
+        ("solar", "api/victron/solar"),
+    ];
+
     static async Task Handle(HttpContext ctx, string dir, BoxLog log)
     {
         var req = ctx.Request;
         string path = Uri.UnescapeDataString(req.Path.Value ?? "").Trim('/');
-        string body = await new StreamReader(req.Body).ReadToEndAsync();
-        string shown = (req.ContentType ?? "").StartsWith("multipart/") ? $"[{req.ContentType?.Split(';')[0]} {body.Length} chars]"
+        var form = (req.ContentType ?? "").StartsWith("multipart/") ? await req.ReadFormAsync() : null;
+        string body = form is null ? await new StreamReader(req.Body).ReadToEndAsync() : "";
+        string shown = form is not null ? $"[{req.ContentType?.Split(';')[0]} {form.Files.Sum(f => f.Length)} bytes]"
             : body.Length > 300 ? body[..300] + "..." : body;
         string code = req.Headers["X-Seltabex-Code"].ToString();
         log.Add($"{req.Method} /{path}{req.QueryString} {shown.ReplaceLineEndings(" ")}".TrimEnd() + (code.Length > 0 ? $" [code {code}]" : ""));
@@ -93,8 +107,8 @@ public static class BoxServer
         // on the boat through the cloud and hides the gate.
         if (path.StartsWith("api/license", StringComparison.OrdinalIgnoreCase) || path.StartsWith("api/app/remote/sign-in", StringComparison.OrdinalIgnoreCase))
         {
-            bool status = HttpMethods.IsGet(req.Method) && path.Equals("api/license/status", StringComparison.OrdinalIgnoreCase);
-            await Answer(ctx, status ? 200 : 403, status ? NotActivated : Refused);
+            bool asked = HttpMethods.IsGet(req.Method) && path.Equals("api/license/status", StringComparison.OrdinalIgnoreCase);
+            await Answer(ctx, asked ? 200 : 403, asked ? NotActivated : Refused);
             return;
         }
 
@@ -108,13 +122,23 @@ public static class BoxServer
                 await ctx.Response.SendFileAsync(file);
                 return;
             }
-            if (!File.Exists(full + ".json")) { await Answer(ctx, 404, """{"error":"not found"}"""); return; }
+            if (!File.Exists(full + ".json"))
+            {
+                // X/{id} with no file of its own: the item with that id in the list X.json.
+                var listed = Read(Path.GetDirectoryName(full) + ".json") is JsonArray items ? Find(items, Path.GetFileName(full)) : null;
+                await Answer(ctx, listed is null ? 404 : 200, listed?.ToJsonString(Plain) ?? """{"error":"not found"}""");
+                return;
+            }
             string json = await File.ReadAllTextAsync(full + ".json");
             if (path.Equals("api/live", StringComparison.OrdinalIgnoreCase) && JsonNode.Parse(json, NodeOptions) is JsonObject live)
             {
                 live["license"] = JsonNode.Parse(NotActivated);   // the envelope's licence is the box's licence: not activated
-                if (Read(Path.Combine(dir, "api/settings/boat.json")) is JsonObject boat) live["boatSettings"] = boat;   // the boat settings as last saved
-                if (Read(Path.Combine(dir, "api/alarms/settings.json")) is JsonObject alarms) live["alarmSettings"] = alarms;   // likewise the alarm settings
+                foreach (var (part, partFile) in LiveParts)   // the parts kept in files of their own, as last written
+                    if (Read(Path.Combine(dir, partFile + ".json")) is { } kept) live[part] = kept;
+                if (live["tanks"] is JsonArray tanks)   // a tank's capacity as set with its name
+                    foreach (var tank in tanks.OfType<JsonObject>())
+                        if (Item(live["sensorNames"], false, ("sensorType", "tank"), ("instanceKey", tank["instance"]?.ToString()))?["capacityLitres"] is { } litres)
+                            tank["capacityLitres"] = litres.DeepClone();
                 json = live.ToJsonString(Plain);
             }
             await Answer(ctx, 200, json);
@@ -126,23 +150,77 @@ public static class BoxServer
             && JsonNode.Parse(body.Length > 0 ? body : "{}", NodeOptions)?["code"]?.ToString() != lockCode.ToString())
         { await Answer(ctx, 401, """{"message":"forkert kode"}"""); return; }
 
-        // Other methods: a canned answer if the folder has one (path.METHOD.json) ...
+        // Other methods: a canned answer if the folder has one (path.METHOD.json); a PUT still lands below, the file is its answer.
         string canned = $"{full}.{req.Method.ToUpperInvariant()}.json";
-        if (File.Exists(canned)) { await Answer(ctx, 200, await File.ReadAllTextAsync(canned)); return; }
+        string? cannedAnswer = File.Exists(canned) ? await File.ReadAllTextAsync(canned) : null;
+        if (cannedAnswer is not null && !HttpMethods.IsPut(req.Method)) { await Answer(ctx, 200, cannedAnswer); return; }
 
-        // ... else the write lands where the app reads it back.
+        // ... else the write lands where the app reads it back: .../save on its parent path, POST .../delete deletes it.
         bool save = path.EndsWith("/save", StringComparison.OrdinalIgnoreCase);
-        string target = (save ? full[..^"/save".Length] : full) + ".json";
+        bool delete = HttpMethods.IsDelete(req.Method);
+        if (save || (HttpMethods.IsPost(req.Method) && path.EndsWith("/delete", StringComparison.OrdinalIgnoreCase)))
+        { delete |= !save; path = path[..path.LastIndexOf('/')]; full = Path.GetDirectoryName(full)!; }
+        string target = full + ".json";
         string parent = Path.GetDirectoryName(full) + ".json";
+        string[] at = path.Split('/');
         JsonNode? sent = null;
-        try { if (body.Length > 0 && !(req.ContentType ?? "").StartsWith("multipart/")) sent = JsonNode.Parse(body, NodeOptions); } catch (JsonException) { }
+        try { if (body.Length > 0) sent = JsonNode.Parse(body, NodeOptions); } catch (JsonException) { }
+        var query = new JsonObject(NodeOptions);
+        foreach (var (k, v) in req.Query) query[k] = v.ToString();
+        var upload = new MemoryStream();
+        if (form?.Files.FirstOrDefault() is { } uploaded) await uploaded.CopyToAsync(upload);
 
+        // A starred marina: the star is its isFavorite (merged into the marina below), api/marinas/favorites lists it.
+        string? starred = at is ["api", "marinas", var marina, "favorite"] && sent is JsonObject star ? marina : null;
+        if (starred is not null) sent = new JsonObject { ["isFavorite"] = sent!["favorite"]?.DeepClone() };
+
+        int status = 200;
         string answer = "{}";
         lock (log)
         {
-            if (HttpMethods.IsDelete(req.Method))
+            if (at is ["api", "live-share"] or ["api", "live-share", "stop"])
             {
-                if (File.Exists(target)) File.Delete(target);
+                // One live share: POST starts it, DELETE (remote mode: POST .../stop) ends it; GET answers its state.
+                var now = DateTime.UtcNow;
+                var state = HttpMethods.IsPost(req.Method) && at.Length == 2
+                    ? new JsonObject { ["active"] = true, ["url"] = "http://127.0.0.1/live/" + Guid.NewGuid().ToString("N")[..8], ["startedUtc"] = now,
+                        ["expiresUtc"] = now.AddHours((double?)sent?["hours"] ?? 24) }
+                    : new JsonObject { ["active"] = false };
+                Write(Path.Combine(dir, "api/live-share.json"), state);
+                answer = state.ToJsonString(Plain);
+            }
+            else if (at is ["api", "trips", var trip, "merge-previous"]) (status, answer) = MergeTrip(dir, trip);
+            else if (form is not null)
+            {
+                // An upload (a trip's photo): a new item of the list X.json with the form's fields, its file kept as X/{id}/image.
+                var list = Read(target) as JsonArray ?? new JsonArray();
+                var item = new JsonObject { ["id"] = NewId(list), ["uploadedUtc"] = DateTime.UtcNow, ["contentType"] = form.Files.FirstOrDefault()?.ContentType, ["sizeBytes"] = upload.Length };
+                foreach (var (k, v) in form) item[k] = v.ToString();
+                Directory.CreateDirectory(Path.Combine(full, item["id"]!.ToString()));
+                File.WriteAllBytes(Path.Combine(full, item["id"]!.ToString(), "image"), upload.ToArray());
+                list.Add(item);
+                Write(target, list);
+                answer = item.ToJsonString(Plain);
+            }
+            else if (Part(at, sent as JsonObject ?? query, delete) is ({ } file, { } place, { } change) && Read(Path.Combine(dir, file + ".json")) is { } data
+                     && place(data) is { } found)
+            {
+                // A write the box keeps inside a file of another name: merged into its place there, or the place removed.
+                if (delete) (found.Parent as JsonArray)?.Remove(found);
+                else Merge(found, change);
+                if (file == "api/shorepower" && found["breakerAmps"] is { } amps) data["limitA"] = amps.DeepClone();   // the breaker is the limit
+                Write(Path.Combine(dir, file + ".json"), data);
+                answer = (delete || found.Parent is JsonArray ? data : found).ToJsonString(Plain);
+            }
+            else if (delete)
+            {
+                if (query.Count > 0 && Read(target) is JsonArray matching)   // X?k=v: the items of X with those values
+                {
+                    foreach (var gone in matching.OfType<JsonObject>().Where(o => query.All(q => o[q.Key]?.ToString() == q.Value?.ToString())).ToList())
+                        matching.Remove(gone);
+                    Write(target, matching);
+                }
+                else if (File.Exists(target)) File.Delete(target);
                 else if (Read(parent) is JsonArray list && Find(list, Path.GetFileName(full)) is { } gone) { list.Remove(gone); Write(parent, list); }
             }
             else if (sent is JsonObject update && !save && !File.Exists(target))
@@ -163,29 +241,103 @@ public static class BoxServer
             }
             else if (sent is not null && (save || File.Exists(target)))
             {
-                if (Read(target) is JsonArray list && sent is JsonObject item)
+                var old = Read(target);
+                if (old is JsonArray list && sent is JsonObject item)
                 {
+                    // One item of a list: updates the item with the same key, or is added with an id in the list's style.
                     var same = Key(item) is { } key ? Find(list, key) : null;
-                    if (same is JsonObject old) Merge(old, item);
+                    if (same is JsonObject kept) Merge(kept, item);
                     else
                     {
-                        if (Key(item) is null && list.FirstOrDefault() is JsonObject { } first && first.ContainsKey("id"))
-                            item["id"] = list.Select(n => n?["id"] is JsonValue v && v.TryGetValue(out long l) ? l : 0).DefaultIfEmpty().Max() + 1;
+                        if (Key(item) is null && (list.Count == 0 || list[0] is JsonObject first && first.ContainsKey("id"))) item["id"] = NewId(list);
                         list.Add(item.DeepClone());
                         same = item;
                     }
                     Write(target, list);
-                    answer = same!.ToJsonString(Plain);
+                    answer = same.ToJsonString(Plain);
                 }
                 else
                 {
-                    if (path.Equals("api/access", StringComparison.OrdinalIgnoreCase) && Read(target) is JsonObject door && sent is JsonObject change)
-                    { Merge(door, change); sent = door; }   // the lock keeps the boat's names
-                    Write(target, sent); answer = sent.ToJsonString(Plain);
+                    if (old is JsonObject stored && sent is JsonObject changed) { Merge(stored, changed); sent = stored; }   // an object: the change merged in
+                    else if (old is JsonArray before && sent is JsonArray whole)   // a whole list: each item keeps what the box owns
+                        foreach (var each in whole.OfType<JsonObject>())
+                            if (Key(each) is { } key && Find(before, key) is JsonObject had) Keep(had, each);
+                            else if (each.ContainsKey("id")) each["id"] = NewId(whole);
+                    Write(target, sent);
+                    answer = sent.ToJsonString(Plain);
                 }
             }
+
+            if (delete && Directory.Exists(full)) Directory.Delete(full, true);   // and what is kept under it (a photo's image, a module's config)
+
+            // What shows elsewhere: a radar module's new name in the module list, a starred marina in the favourites.
+            if (at is ["api", "radar", "modules", var serial, "config"] && sent is JsonObject { } config && config["name"] is { } name
+                && Read(Path.Combine(dir, "api/radar/modules.json")) is { } modules && Item(modules["modules"], false, ("serial", serial)) is { } module)
+            { module["name"] = name.DeepClone(); Write(Path.Combine(dir, "api/radar/modules.json"), modules); }
+            if (starred is not null && answer != "{}" && Read(Path.Combine(dir, "api/marinas/favorites.json")) is JsonArray favourites)
+            {
+                if (Find(favourites, starred) is { } was) favourites.Remove(was);
+                if (sent!["isFavorite"]?.GetValueKind() == JsonValueKind.True) favourites.Add(JsonNode.Parse(answer, NodeOptions));
+                Write(Path.Combine(dir, "api/marinas/favorites.json"), favourites);
+            }
         }
-        await Answer(ctx, 200, answer);
+        await Answer(ctx, status, cannedAnswer ?? answer);
+    }
+
+    /// <summary>Writes the box keeps inside a file of another name: the file, the object in it the write lands on (a tank's
+    /// entry or a charger is made when new) and the change in that file's own field names. A DELETE removes the place.</summary>
+    static (string File, Func<JsonNode, JsonObject?> Place, JsonObject Change)? Part(string[] at, JsonObject b, bool delete) => at switch
+    {
+        ["api", "sensor-names", "tank-capacity"] =>
+            ("api/sensor-names", f => Item(f, true, ("sensorType", "tank"), ("instanceKey", b["instanceKey"]?.ToString())), b),
+        ["api", "shelly", "devices", var d, "components", var c, "displayname"] =>
+            ("api/shelly/devices", f => Item(Item(f, false, ("name", d))?["components"], false, ("id", c)), new() { ["displayName"] = b["name"]?.DeepClone() }),
+        ["api", "shelly", "devices", var d, "switch", var c, "auto-off"] =>
+            ("api/shelly/devices", f => Item(Item(f, false, ("name", d))?["components"], false, ("id", c)), new() { ["autoOffHours"] = b["hours"]?.DeepClone() }),
+        ["api", "shorepower", "settings"] => ("api/shorepower", f => Child(f, "settings"), b),
+        ["api", "depth-grid", "settings"] => ("api/depth-grid/status", f => Child(f, "settings"), b),
+        ["api", "victron", "chargers"] when !delete => ("api/victron/solar", f => Item(f["chargers"], true, ("mac", b["mac"]?.ToString())),
+            new() { ["name"] = b["name"]?.DeepClone(), ["hasKey"] = b["key"]?.ToString() is { Length: > 0 } }),
+        ["api", "victron", "chargers", var mac] when delete => ("api/victron/solar", f => Item(f["chargers"], false, ("mac", mac)), b),
+        ["api", "radar", "modules", var serial] when delete => ("api/radar/modules", f => Item(f["modules"], false, ("serial", serial)), b),
+        _ => null,
+    };
+
+    /// <summary>POST api/trips/{id}/merge-previous: the trip joins the one that started before it, which then ends where
+    /// this one ended and holds both tracks, photos and sums; this one goes. Answers the merged trip.</summary>
+    static (int Status, string Answer) MergeTrip(string dir, string id)
+    {
+        string file = Path.Combine(dir, "api/trips.json");
+        if (Read(file) is not JsonArray trips || Find(trips, id) is not JsonObject trip) return (404, """{"message":"turen findes ikke"}""");
+        static string Start(JsonObject t) => t["startUtc"]?.ToString() ?? "";
+        if (trips.OfType<JsonObject>().Where(t => string.CompareOrdinal(Start(t), Start(trip)) < 0).MaxBy(Start) is not { } into)
+            return (409, """{"message":"der er ingen tidligere tur"}""");
+        foreach (var k in new[] { "endUtc", "isOpen", "endFuelPercent" }) into[k] = trip[k]?.DeepClone();
+        foreach (var k in new[] { "durationSeconds", "distanceNm", "fuelUsedPercent", "photoCount" }) into[k] = ((double?)into[k] ?? 0) + ((double?)trip[k] ?? 0);
+        into["notes"] = string.Join("\n", new[] { into["notes"], trip["notes"] }.Select(n => n?.ToString()).Where(n => !string.IsNullOrEmpty(n)));
+        string from = Path.Combine(dir, "api/trips", id), to = Path.Combine(dir, "api/trips", into["id"]!.ToString());
+        foreach (var part in new[] { "points", "photos" })   // the track, and the photos (with new ids, their images along)
+            if (Read($"{from}/{part}.json") is JsonArray items)
+            {
+                var all = Read($"{to}/{part}.json") as JsonArray ?? new JsonArray();
+                foreach (var each in items.Select(n => n!.DeepClone()))
+                {
+                    if (part == "photos" && each["id"]?.ToString() is { } old)
+                    {
+                        each["id"] = NewId(all);
+                        if (Directory.Exists($"{from}/photos/{old}")) { Directory.CreateDirectory($"{to}/photos"); Directory.Move($"{from}/photos/{old}", $"{to}/photos/{each["id"]}"); }
+                    }
+                    all.Add(each);
+                }
+                Directory.CreateDirectory(to);
+                Write($"{to}/{part}.json", all);
+            }
+        trips.Remove(trip);
+        Write(file, trips);
+        if (Read(to + ".json") is JsonObject own) { Merge(own, into); Write(to + ".json", own); }
+        File.Delete(from + ".json");
+        if (Directory.Exists(from)) Directory.Delete(from, true);
+        return (200, into.ToJsonString(Plain));
     }
 
     static string? Key(JsonObject item) => item["id"]?.ToString() is { Length: > 0 } id ? id
@@ -194,7 +346,49 @@ public static class BoxServer
     static JsonNode? Find(JsonArray list, string key) => list.FirstOrDefault(n => n is JsonObject o && (o["id"]?.ToString() == key
         || (o["instanceKey"] is { } k && $"{o["sensorType"]}|{k}" == key)));
 
-    static void Merge(JsonObject item, JsonObject change) { foreach (var (k, v) in change.ToList()) item[k] = v?.DeepClone(); }
+    /// <summary>The item of a list whose fields have these values; made and added when <paramref name="add"/>.</summary>
+    static JsonObject? Item(JsonNode? list, bool add, params (string Key, string? Value)[] match)
+    {
+        if (list is not JsonArray items) return null;
+        var item = items.OfType<JsonObject>().FirstOrDefault(o => match.All(m => o[m.Key]?.ToString() == m.Value));
+        if (item is null && add)
+        {
+            item = new JsonObject(NodeOptions);
+            foreach (var (k, v) in match) item[k] = v;
+            items.Add(item);
+        }
+        return item;
+    }
+
+    static JsonObject Child(JsonNode node, string name) => node[name] as JsonObject ?? (JsonObject)(node[name] = new JsonObject(NodeOptions));
+
+    /// <summary>A new id in the style of the list's ids: the next number; else the next number after the same prefix
+    /// ("dk-1" → "dk-2"); else a short unique string. An empty list starts at 1.</summary>
+    static JsonNode NewId(JsonArray list)
+    {
+        var ids = list.Select(n => n is JsonObject o ? o["id"] : null).OfType<JsonValue>().Where(v => v.ToString().Length > 0).ToList();
+        if (ids.Count == 0 || ids[0].GetValueKind() == JsonValueKind.Number)
+            return JsonValue.Create(ids.Select(v => v.TryGetValue(out long l) ? l : 0).DefaultIfEmpty().Max() + 1);
+        if (Regex.Match(ids[0].ToString(), @"^(\D*)\d+$") is not { Success: true } m) return JsonValue.Create(Guid.NewGuid().ToString("N")[..8]);
+        string prefix = m.Groups[1].Value;
+        return JsonValue.Create(prefix + (ids.Select(v => v.ToString()).Where(s => s.StartsWith(prefix) && long.TryParse(s[prefix.Length..], out _))
+            .Max(s => long.Parse(s[prefix.Length..])) + 1));
+    }
+
+    /// <summary>The change written into the item; a field the box owns keeps its stored value when sent empty.</summary>
+    static void Merge(JsonObject item, JsonObject change)
+    {
+        Keep(item, change);
+        foreach (var (k, v) in change.ToList()) { item.Remove(k); item[k] = v?.DeepClone(); }   // in the name as sent
+    }
+
+    /// <summary>The fields the box owns that the change sends empty (null, "", false) get their stored values back.</summary>
+    static void Keep(JsonObject stored, JsonObject change)
+    {
+        foreach (var (k, v) in change.ToList())
+            if (Owned.Contains(k) && (v is null || v.GetValueKind() == JsonValueKind.False || v.ToString() == "") && stored[k] is { } had)
+                change[k] = had.DeepClone();
+    }
 
     static JsonNode? Read(string file) { try { return File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file), NodeOptions) : null; } catch (JsonException) { return null; } }
 

@@ -35,7 +35,7 @@ public sealed class LightsTests : IDisposable
     // What the tests change on the shared box and in the settings, back to the sample.
     void Reset()
     {
-        foreach (var path in new[] { "api/live", "api/automations", "api/victron/solar", "api/switches/buttons", "api/media" })
+        foreach (var path in new[] { "api/live", "api/shelly/devices", "api/automations", "api/victron/solar", "api/switches/buttons", "api/media" })
             _fx.Box.ServeSample(path);
         _fx.Box.Remove("api/shelly/pending");
         Preferences.Default.Remove("LightConfigs");
@@ -143,9 +143,9 @@ public sealed class LightsTests : IDisposable
     [Fact]
     public void Lights_shore_power_relay_asks_before_switching_off()
     {
-        var live = JsonNode.Parse(_fx.Box.Stored("api/live"))!;
-        live["shellyDevices"]![0]!["components"]![0]!["isShorePower"] = true;
-        _fx.Box.Serve("api/live", live.ToJsonString());
+        var devices = JsonNode.Parse(_fx.Box.Stored("api/shelly/devices"))!;
+        devices[0]!["components"]![0]!["isShorePower"] = true;
+        _fx.Box.Serve("api/shelly/devices", devices.ToJsonString());
         Poll();
         Tab("LightsPage");
         ScreenWith("Loftlys");

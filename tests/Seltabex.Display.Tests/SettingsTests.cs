@@ -15,7 +15,7 @@ public class SettingsTests : IDisposable
     // Seltabex.Display.Pages.SettingsPage (dynamic: the overlay may still be work in progress).
     readonly dynamic _page;
     // What the settings' auto-save rewrites on the box, put back after each test.
-    static readonly string[] Saved = { "api/settings/boat", "api/alarms/settings", "api/settings/weather" };
+    static readonly string[] Saved = { "api/settings/boat", "api/alarms/settings", "api/settings/weather", "api/sensor-names" };
     readonly string[] _before;
 
     public SettingsTests(AppFixture app)
@@ -90,6 +90,13 @@ public class SettingsTests : IDisposable
         _app.Do($"type {name} Søløven");
         WaitFor(() => Stored("api/settings/boat", "boatName") == "Søløven");
         Assert.True(_app.Box.Received("PUT", "api/alarms/settings"));
+        // A sensor renamed here is the name on its Boat tab card after the next poll.
+        _app.Do($"type {_app.Screen().Split('\n').First(l => l.Contains("Entry \"Husbatteri\"")).Trim().Split(' ')[0]} Forbrug");
+        WaitFor(() => _app.Box.Stored("api/sensor-names").Contains("Forbrug"));
+        _app.CloseModals();
+        _app.PollNow();
+        IEnumerable<Element> All(Element e) => e.ChildElements().Where(c => c != null).SelectMany(All).Prepend(e);
+        Assert.Contains("Forbrug", UiLoop.Invoke(() => All(_app.Main).OfType<Label>().Where(l => l.StyleId == "bat-name").Select(l => l.Text).ToList()));
     }
 
     [Fact]

@@ -94,7 +94,7 @@ public sealed class StartTests(AppFixture app)
         {
             // A media player appears and the Shelly devices go: Media tab in, Lights tab out.
             live["media"] = System.Text.Json.Nodes.JsonNode.Parse("""[{ "source": 1, "name": "Fusion", "powerOn": true }]""");
-            live["shellyDevices"] = new System.Text.Json.Nodes.JsonArray();
+            app.Box.Serve("api/shelly/devices", "[]");
             app.Box.Serve("api/live", live.ToJsonString());
             PollNow();
             Assert.True(Eventually(() => Visible("MediaTabRoot")));
@@ -103,6 +103,7 @@ public sealed class StartTests(AppFixture app)
         finally
         {
             app.Box.Serve("api/live", original);
+            app.Box.ServeSample("api/shelly/devices");
             PollNow();
         }
         Assert.True(Visible("LightsTabRoot"));

@@ -20,7 +20,7 @@ public sealed class WeatherTests : IDisposable
     BoxFixture Box => _fx.Box;
     T Get<T>() where T : notnull => _fx.Get<T>();
     // What the tests change on the box, put back after each.
-    static readonly string[] Changed = { "api/weather/forecast", "api/settings/weather", "api/marinas/favorites", "api/ais/nearby", "api/ais/vessels" };
+    static readonly string[] Changed = { "api/weather/forecast", "api/settings/weather", "api/marinas/favorites", "api/marinas", "api/marinas/DK-1002", "api/ais/nearby", "api/ais/vessels" };
     readonly string?[] _before;
 
     public WeatherTests(AppFixture fx)
@@ -136,6 +136,9 @@ public sealed class WeatherTests : IDisposable
         var star = screen.Split('\n').SkipWhile(l => !l.Contains("\"Svanemøllehavnen\"")).First(l => l.Contains("Button \"☆\"")).Trim().Split(' ')[0];
         Assert.Contains($"{star} Button \"★\"", Do("tap " + star));  // at once; the box is told after
         Eventually(() => Box.Requests.Any(l => l.StartsWith("POST /api/marinas/DK-1002/favorite") && l.Contains("\"favorite\":true")));
+        _fx.CloseModals(); Box.ClearRequests(); MarinasTab();   // the favourites read again from the box: the star stays
+        Eventually(() => Box.Received("GET", "api/marinas/favorites"));
+        Assert.Contains("Button \"★\"", ScreenWith("Limhamns Småbåtshamn").Split('\n').SkipWhile(l => !l.Contains("\"Svanemøllehavnen\"")).First(l => l.Contains("Button \"")));
 
         Do("tap Svanemøllehavnen");
         Assert.Contains("1 MarinaDetailPage", ScreenWith("1 MarinaDetailPage"));   // the row flashes 50 ms first
