@@ -94,9 +94,10 @@ public class SettingsTests : IDisposable
         _app.Do($"type {_app.Screen().Split('\n').First(l => l.Contains("Entry \"Husbatteri\"")).Trim().Split(' ')[0]} Forbrug");
         WaitFor(() => _app.Box.Stored("api/sensor-names").Contains("Forbrug"));
         _app.CloseModals();
-        _app.PollNow();
         IEnumerable<Element> All(Element e) => e.ChildElements().Where(c => c != null).SelectMany(All).Prepend(e);
-        Assert.Contains("Forbrug", UiLoop.Invoke(() => All(_app.Main).OfType<Label>().Where(l => l.StyleId == "bat-name").Select(l => l.Text).ToList()));
+        List<string> Cards() => UiLoop.Invoke(() => All(_app.Main).OfType<Label>().Where(l => l.StyleId == "bat-name").Select(l => l.Text).ToList());
+        WaitFor(() => { _app.PollNow(); return Cards().Contains("Forbrug"); });   // the battery card redraws every 4th poll
+        Assert.Contains("Forbrug", Cards());
     }
 
     [Fact]
