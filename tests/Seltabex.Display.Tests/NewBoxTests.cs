@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json.Nodes;
 using Plugin.BLE.Abstractions;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
@@ -188,6 +185,37 @@ public sealed class NewBoxTests : IDisposable
         Assert.Equal(3, result.TotalSeen);
     }
     [Fact]
+    public async Task Shelly_search_in_the_settings_finds_a_relay_and_its_prompt_puts_it_on_the_boats_wifi()
+    {
+        var shelly = new FakeShelly("ShellyPlus1-AABBCC");
+        FakeRadio.Add(shelly.Device);
+        _app.Box.ClearRequests();
+        // MainPage takes the settings' search once the startup notice is acknowledged (a test may not have done so).
+        UiLoop.Invoke(() => _app.Main.GetType().GetMethod("StartShellyScanning", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(_app.Main, null));
+        var settings = _app.Get<ViewModels.SettingsViewModel>();
+        await UiLoop.InvokeAsync(settings.ScanForShellysNowAsync);   // the settings' "Søg efter Shelly-relæer"
+        Assert.Equal(Strings.Format("Settings_ShellyScanFound", "ShellyPlus1"), settings.ShellyScanStatusText);
+
+        // MainPage's prompt lies under the licence gate: lent to a page above it (its events stay MainPage's).
+        var prompt = UiLoop.Invoke(() => _app.Main.FindByName<View>("ShellyPrompt"));
+        var (grid, index) = UiLoop.Invoke(() => { var g = (Grid)prompt.Parent; var i = g.Children.IndexOf(prompt); g.Children.Remove(prompt); return (g, i); });
+        try
+        {
+            _app.Open(new ContentPage { Content = prompt });
+            ScreenHost.Execute("type NameEntry Landstrøm");
+            ScreenHost.Execute("tap ConfirmButton");
+            Assert.True(AppFixture.Eventually(() => UiLoop.Invoke(() => !prompt.IsVisible), 15), ScreenHost.Render());
+        }
+        finally
+        {
+            _app.CloseModals();
+            UiLoop.Invoke(() => { ((ContentPage)prompt.Parent).Content = null; grid.Children.Insert(index, prompt); });
+        }
+        Assert.Equal(("Lynetten-Gaest", "lynetten2026", "Landstrøm", "got ip"), (shelly.Ssid, shelly.Password, shelly.GivenName, shelly.WifiStatus));
+        Assert.True(_app.Box.Received("GET", "api/shelly/provisioning/wifi") && _app.Box.Received("POST", "api/shelly/provisioning/names"));
+    }
+
+    [Fact]
     public async Task Bluetooth_status_page_lists_new_boxes_and_hands_back_the_one_tapped()
     {
         AddBox(flags: SeltabexBleClient.FlagActivated);
@@ -283,15 +311,10 @@ public sealed class NewBoxTests : IDisposable
         var welcome = Host(() => new WelcomeOverlay());
         UiLoop.Invoke(welcome.ShowLoginFromGate);
         ScreenHost.Execute($"tap {Num("Button \"Scan QR-kode\"")}");
-        var camera = UiLoop.Invoke(() => Application.Current!.Windows[0].Page!.Navigation.ModalStack[^1]
-            .GetVisualTreeDescendants().OfType<ZXing.Net.Maui.Controls.CameraBarcodeReaderView>().Single());
-        UiLoop.Invoke(() => camera.Detect("WIFI:T:WPA;S:Naboen;P:x;;"));
-        Assert.Contains("QR-koden er ikke fra en Seltabex-boks.", Screen());
+        Assert.Contains("QR-koden er ikke fra en Seltabex-boks.", ScreenHost.Execute("qr WIFI:T:WPA;S:Naboen;P:x;;"));
 
         ScreenHost.Execute($"tap {Num("Button \"Scan QR-kode\"")}");
-        camera = UiLoop.Invoke(() => Application.Current!.Windows[0].Page!.Navigation.ModalStack[^1]
-            .GetVisualTreeDescendants().OfType<ZXing.Net.Maui.Controls.CameraBarcodeReaderView>().Single());
-        UiLoop.Invoke(() => camera.Detect($"WIFI:T:WPA;S:{name};P:abcd-2345-efgh;;"));
+        ScreenHost.Execute($"qr WIFI:T:WPA;S:{name};P:abcd-2345-efgh;;");
         var screen = Screen();
         Assert.Contains($"Forbind denne enhed til boksens wifi {name}.", screen);
 
@@ -351,109 +374,3 @@ public sealed class NewBoxTests : IDisposable
     }
 }
 
-
-
-/// <summary>
-/// The box's side of the Bluetooth setup protocol, played through the Plugin.BLE stand-in: it advertises,
-/// answers hello/open/auth/status/scan/connect/activate, and reports the Wi-Fi steps. Activation is refused,
-/// as the real licence server refuses it here.
-/// </summary>
-public sealed class FakeSeltabexBox
-{
-    public static readonly Guid Service = Guid.Parse("6a1f0001-7c3e-4d5b-9a2e-a71000000001");
-    static readonly Guid RxId = Guid.Parse("6a1f0002-7c3e-4d5b-9a2e-a71000000001");
-    static readonly Guid TxId = Guid.Parse("6a1f0003-7c3e-4d5b-9a2e-a71000000001");
-
-    public FakeDevice Device { get; }
-    public string Code { get; }
-    /// <summary>Without a code the box meets the app with ECDH ("open"); with one it wants "auth".</summary>
-    public bool RequireCode { get; set; }
-    public string WifiMode { get; private set; } = "ap";
-    public string? WifiSsid { get; private set; }
-    public string WifiPassword { get; set; } = "havnen123";
-    public List<string> Ops { get; } = [];
-
-    readonly FakeCharacteristic _tx;
-    readonly SeltabexBleProtocol.Reassembler _in = new();
-    readonly string _nonce = SeltabexBleProtocol.NewNonce();
-    byte[]? _session;
-
-    /// <summary>A box named after its sticker code, as boxes are made.</summary>
-    public FakeSeltabexBox(string code, byte flags = 0, int rssi = -55)
-    {
-        Code = code;
-        var name = "SELTABEX-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("seltabex-hotspot|" + code)), 0, 2);
-        Device = new FakeDevice(name, rssi,
-            new AdvertisementRecord(AdvertisementRecordType.ManufacturerSpecificData, [0xFF, 0xFF, (byte)'S', (byte)'X', 1, flags]),
-            new AdvertisementRecord(AdvertisementRecordType.CompleteLocalName, Encoding.UTF8.GetBytes(name)));
-        var service = Device.AddService(Service);
-        var rx = service.AddCharacteristic(RxId, CharacteristicPropertyType.Write);
-        _tx = service.AddCharacteristic(TxId, CharacteristicPropertyType.Notify);
-        rx.Written += chunk => { if (_in.Add(chunk) is { } text) Handle(JsonNode.Parse(text)!.AsObject()); };
-    }
-
-    public string Name => Device.Name;
-
-    void Send(JsonObject message)
-    {
-        foreach (var chunk in SeltabexBleProtocol.Split(message.ToJsonString(), 20)) _tx.Notify(chunk);
-    }
-
-    void Handle(JsonObject m)
-    {
-        var op = m["op"]!.GetValue<string>();
-        var id = m["id"]!.GetValue<int>();
-        lock (Ops) Ops.Add(op);
-        switch (op)
-        {
-            case "hello":
-                Send(new() { ["id"] = id, ["nonce"] = _nonce, ["version"] = "1.0" });
-                break;
-            case "open":
-                if (RequireCode) { Send(new() { ["id"] = id, ["ok"] = false }); break; }
-                var (mine, pub) = SeltabexBleProtocol.NewKeyPair();
-                _session = SeltabexBleProtocol.OpenSessionKey(mine, m["appPublic"]!.GetValue<string>(), _nonce, m["appNonce"]!.GetValue<string>());
-                Send(new() { ["id"] = id, ["ok"] = true, ["boxPublic"] = pub });
-                break;
-            case "auth":
-                var key = SeltabexBleProtocol.KeyFromCode(Code);
-                var appNonce = m["appNonce"]!.GetValue<string>();
-                if (!SeltabexBleProtocol.ProofEquals(m["proof"]!.GetValue<string>(), SeltabexBleProtocol.ClientProof(key, _nonce, appNonce)))
-                { Send(new() { ["id"] = id, ["ok"] = false, ["error"] = "wrongCode" }); break; }
-                _session = SeltabexBleProtocol.SessionKey(key, _nonce, appNonce);
-                Send(new() { ["id"] = id, ["ok"] = true, ["proof"] = SeltabexBleProtocol.BoxProof(key, _nonce, appNonce) });
-                break;
-            case "status":
-                Send(new()
-                {
-                    ["id"] = id, ["activated"] = false,
-                    ["wifi"] = new JsonObject { ["mode"] = WifiMode, ["ssid"] = WifiSsid, ["ip"] = WifiMode == "client" ? "127.0.0.1" : null, ["cloud"] = WifiMode == "client" },
-                    ["cellular"] = new JsonObject { ["modem"] = false },
-                    ["hotspot"] = new JsonObject { ["ssid"] = Name, ["password"] = SeltabexBleProtocol.Encrypt(_session!, HotspotCode.Format(Code)) },
-                });
-                break;
-            case "scan":
-                Send(new() { ["id"] = id, ["networks"] = new JsonArray(
-                    new JsonObject { ["ssid"] = "Havnen", ["signal"] = 80, ["secured"] = true, ["band"] = "2.4" },
-                    new JsonObject { ["ssid"] = "Klubhuset-5G", ["signal"] = 90, ["secured"] = true, ["band"] = "5" }) });
-                break;
-            case "connect":
-                var ssid = m["ssid"]!.GetValue<string>();
-                var password = SeltabexBleProtocol.Decrypt(_session!, m["password"]!.GetValue<string>());
-                Send(new() { ["id"] = id, ["ok"] = true });
-                Send(new() { ["ev"] = "wifi", ["id"] = id, ["step"] = "associated" });
-                if (password == WifiPassword) { WifiMode = "client"; WifiSsid = ssid; Send(new() { ["ev"] = "wifi", ["id"] = id, ["step"] = "done" }); }
-                else Send(new() { ["ev"] = "wifi", ["id"] = id, ["step"] = "failed", ["code"] = "wrongPassword" });
-                break;
-            case "activate":
-                // The login arrives sealed; the licence server refuses it (not activated), as always here.
-                var login = SeltabexBleProtocol.Decrypt(_session!, m["login"]!.GetValue<string>());
-                Send(new() { ["id"] = id, ["ok"] = true, ["result"] = new JsonObject
-                {
-                    ["success"] = false, ["code"] = "notActivated",
-                    ["message"] = login is null ? "Forseglingen kunne ikke åbnes." : "Licensen blev ikke aktiveret.",
-                } });
-                break;
-        }
-    }
-}

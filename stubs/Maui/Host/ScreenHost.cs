@@ -96,7 +96,10 @@ public static partial class ScreenHost
             }
             case "answer": return Answer(rest);
             case "back": return Back();
-            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, answer, back, wait, screen, quit)";
+            case "blebox": return Device(verb, rest);
+            case "shelly": return Device(verb, rest);
+            case "qr": return Device(verb, rest);
+            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, answer, back, blebox, shelly, qr, wait, screen, quit)";
         }
     }
 
