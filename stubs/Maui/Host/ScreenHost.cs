@@ -102,7 +102,8 @@ public static partial class ScreenHost
             case "swipe": return Swipe(rest);
             case "pan": return Pan(rest);
             case "drag": return Drag(rest);
-            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, refresh, photo, answer, back, slide, swipe, pan, drag, wait, screen, quit)";
+            case "blebox": case "shelly": case "qr": return Device(verb, rest);
+            default: return $"! unknown command '{verb}' (tap, hold, type, pick, toggle, refresh, photo, answer, back, slide, swipe, pan, drag, blebox, shelly, qr, wait, screen, quit)";
         }
     }
 
