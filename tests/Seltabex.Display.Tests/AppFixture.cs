@@ -154,13 +154,17 @@ public sealed class AppFixture : IDisposable
         return Screen();
     }
 
-    readonly List<(ContentView Host, View Tab)> _lent = [];
+    readonly List<(Element Host, View Tab)> _lent = [];
 
-    /// <summary>Opens one of MainPage's tabs (the app's own view, e.g. Get&lt;MapPage&gt;()) on a page above the licence
-    /// gate, which covers MainPage; CloseModals hands it back to its host in MainPage.</summary>
+    /// <summary>Opens one of MainPage's tabs or overlays (the app's own view, e.g. Get&lt;MapPage&gt;()) on a page above
+    /// the licence gate, which covers MainPage; CloseModals hands it back to its host (or grid) in MainPage.</summary>
     public string OpenTab(View tab)
     {
-        UiLoop.Invoke(() => { if (tab.Parent is ContentView host) { _lent.Add((host, tab)); host.Content = null; } });
+        UiLoop.Invoke(() =>
+        {
+            if (tab.Parent is ContentView host) { _lent.Add((host, tab)); host.Content = null; }
+            else if (tab.Parent is Layout layout) _lent.Add((layout, tab));
+        });
         return Open(new ContentPage { Content = tab });
     }
 
@@ -175,7 +179,7 @@ public sealed class AppFixture : IDisposable
             foreach (var (host, tab) in _lent)
             {
                 if (tab.Parent is ContentPage page) page.Content = null;
-                host.Content = tab;
+                if (host is ContentView view) view.Content = tab; else tab.Parent = host;
             }
             _lent.Clear();
         }).GetAwaiter().GetResult();

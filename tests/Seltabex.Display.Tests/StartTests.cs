@@ -86,6 +86,23 @@ public sealed class StartTests(AppFixture app)
     }
 
     [Fact]
+    public void Screensaver_goes_away_on_a_swipe_up()
+    {
+        // MainPage's own screensaver, lifted above the licence gate and shown as its idle timer shows it.
+        var saver = UiLoop.Invoke(() => Named<Seltabex.Display.Views.ScreensaverOverlay>("Screensaver"));
+        try
+        {
+            app.OpenTab(saver);
+            UiLoop.Invoke(saver.Show);
+            Assert.StartsWith("!", app.Do("swipe ClockLabel down").Split('\n')[1]);   // only up takes it away
+            Assert.True(UiLoop.Invoke(() => saver.IsVisible));
+            app.Do("swipe ClockLabel up");
+            Assert.False(UiLoop.Invoke(() => saver.IsVisible));
+        }
+        finally { UiLoop.Invoke(saver.Hide); app.CloseModals(); }
+    }
+
+    [Fact]
     public void Tabs_follow_what_the_box_reports()
     {
         var live = System.Text.Json.Nodes.JsonNode.Parse(app.Box.Stored("api/live"))!;
