@@ -40,6 +40,16 @@ public sealed class WeatherTests : IDisposable
 
     string Open(Page page) => _fx.Open(page);
 
+    // The sample's first marina (DK-1001) on its detail page, opened as the marina list opens it.
+    MarinaDetailPage OpenMarinaDetail()
+    {
+        var page = Get<MarinaDetailPage>();
+        var marina = Get<IApiClient>().GetMarinaAsync("DK-1001").GetAwaiter().GetResult()!;
+        UiLoop.Invoke(() => page.SetMarina(marina));
+        Open(page);
+        return page;
+    }
+
     string ScreenWith(string text) => _fx.ScreenWith(text);
 
     static void Eventually(Func<bool> condition) => Assert.True(AppFixture.Eventually(condition));
@@ -162,10 +172,7 @@ public sealed class WeatherTests : IDisposable
     [Fact]
     public void Marina_detail_shows_the_marina_its_services_shops_and_pharmacy_hours_and_opens_its_webcam()
     {
-        var page = Get<MarinaDetailPage>();
-        var marina = Get<IApiClient>().GetMarinaAsync("DK-1001").GetAwaiter().GetResult()!;
-        UiLoop.Invoke(() => page.SetMarina(marina));
-        Open(page);
+        var page = OpenMarinaDetail();
         var screen = ScreenWith("Østerbro Apotek");
         screen = ScreenWith("Broen ved solnedgang");
         Assert.Contains("Label \"Lynetten Lystbådehavn\"", screen);
@@ -217,10 +224,7 @@ public sealed class WeatherTests : IDisposable
     [Fact]
     public void Marina_photo_from_the_library_is_sent_to_the_marina_with_its_caption()
     {
-        var page = Get<MarinaDetailPage>();
-        var marina = Get<IApiClient>().GetMarinaAsync("DK-1001").GetAwaiter().GetResult()!;
-        UiLoop.Invoke(() => page.SetMarina(marina));
-        Open(page);
+        OpenMarinaDetail();
         try
         {
             Do("photo sail.png");
@@ -242,10 +246,7 @@ public sealed class WeatherTests : IDisposable
         Get<UplinkStatus>().Invalidate();
         try
         {
-            var page = Get<MarinaDetailPage>();
-            var marina = Get<IApiClient>().GetMarinaAsync("DK-1001").GetAwaiter().GetResult()!;
-            UiLoop.Invoke(() => page.SetMarina(marina));
-            Open(page);
+            OpenMarinaDetail();
             Do("tap Havneindløbet");
             var screen = ScreenWith("#WebcamWifiNote");
             Assert.Contains("1 MarinaDetailPage", screen);
@@ -272,10 +273,7 @@ public sealed class WeatherTests : IDisposable
     [Fact]
     public void In_app_browser_shows_the_marina_website_and_closes_on_back_or_on_its_done_address()
     {
-        var page = Get<MarinaDetailPage>();
-        var marina = Get<IApiClient>().GetMarinaAsync("DK-1001").GetAwaiter().GetResult()!;
-        UiLoop.Invoke(() => page.SetMarina(marina));
-        Open(page);
+        OpenMarinaDetail();
         var screen = Do("tap https://lynetten.example");
         Assert.Contains("1 InAppBrowserPage", screen);
         Assert.Contains("#UrlLabel \"lynetten.example\"", screen);

@@ -15,8 +15,6 @@ public static partial class ScreenHost
         Quote(d.DisplayText) + (d.MinimumDate != null || d.MaximumDate != null
             ? $" ({d.MinimumDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}..{d.MaximumDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)})" : "");
 
-    static string TimeText(TimePicker t) => Quote(t.DisplayText);
-
     // type N 2026-12-24: the date picked in the picker's calendar; one outside its minimum/maximum cannot be picked.
     static string TypeDate(DatePicker d, string text)
     {

@@ -5,7 +5,7 @@ using Microsoft.Maui.Controls;
 namespace Microsoft.Maui.Headless;
 
 /// <summary>Prints the top page as an indented, numbered text tree and carries out the commands
-/// tap, hold, type, pick, toggle, refresh, photo, answer, back, wait, screen, quit (one per line), settling the UI loop after each.</summary>
+/// tap, hold, type, pick, toggle, refresh, photo, answer, back, slide, swipe, pan, drag, blebox, shelly, qr, wait, screen, quit (one per line), settling the UI loop after each.</summary>
 public static partial class ScreenHost
 {
     static readonly TimeSpan SettleTime = TimeSpan.FromSeconds(2);
@@ -184,7 +184,7 @@ public static partial class ScreenHost
         Picker p => $"{Quote(PickerText(p, p.SelectedIndex))}{(string.IsNullOrEmpty(p.Title) ? "" : $" title={Quote(p.Title)}")} ({PickerCount(p)} items)",
         Switch s => s.IsToggled ? "on" : "off",
         DatePicker d => DateText(d),
-        TimePicker t => TimeText(t),
+        TimePicker t => Quote(t.DisplayText),
         CheckBox c => c.IsChecked ? "[x]" : "[ ]",
         Slider s => $"value={s.Value:0.##} ({s.Minimum:0.##}..{s.Maximum:0.##})",
         Stepper s => $"value={s.Value:0.##}",
