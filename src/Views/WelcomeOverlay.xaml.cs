@@ -157,6 +157,7 @@ public partial class WelcomeOverlay : ContentView
         OnBoardLayer.IsVisible = false;
         if (!HotspotPromptLayer.IsVisible) ShowHotspotPrompt(wifi.Value.Item1);
         _hotspotSsid = wifi.Value.Item1;
+        ValidateCode();
         HotspotFoundLabel.Text = Strings.Format("Welcome_HotspotReadyText", wifi.Value.Item1);
         await JoinHotspotAsync(wifi.Value.Item1, wifi.Value.Item2 ?? "");
     }

@@ -126,7 +126,11 @@ public sealed class LightsTests : IDisposable
         _fx.Do("tap Lanterner");
         _fx.Do("toggle AutoOffCheck");
         _fx.Do("tap 2 timer");
+        // Polls that land while the save waits for the box bring back the box's old name; the saved one is sent.
+        using var stop = new CancellationTokenSource();
+        var polls = Task.Run(async () => { while (!stop.IsCancellationRequested) await _fx.Get<DataPollingService>().RefreshNowAsync(); });
         _fx.Do("tap GEM");
+        stop.Cancel(); polls.Wait();
         Assert.True(Sent("PUT /api/shelly/devices/shellypro2-salon/components/0/displayname {\"name\":\"Salonlys\"}"));
         Assert.True(Sent("PUT /api/shelly/devices/shellypro2-salon/switch/0/auto-off {\"hours\":2}"));
         var cfg = _fx.Get<ISettingsService>().GetLightConfigs()["shellypro2-salon:0"];

@@ -59,18 +59,27 @@ public sealed class MapTests : IDisposable
         Do("tap SaveNoteButton");
         Assert.Contains("Fin aften med sol", Box.Requests.Last(l => l.StartsWith("PUT /api/trips/1/notes")));
 
-        // Photos: with none in the tablet's library the pick is cancelled; with two, both are sent and shown.
+        // Photos: with none in the tablet's library the pick is cancelled; with three, all are sent and shown.
         try
         {
             Microsoft.Maui.Media.MediaPicker.ClearLibrary();
             Do("tap AddPhotoButton");
             Assert.False(Box.Received("POST", "api/trips/1/photos"));
-            Do("photo sail.png harbour.jpg");
+            Do("photo sail.png harbour.jpg sail.png");
             Do("tap AddPhotoButton");
-            Assert.True(Eventually(() => Box.Requests.Count(l => l.StartsWith("POST /api/trips/1/photos [multipart/form-data")) == 2));
-            Assert.True(Eventually(() => Box.Requests.Count(l => l.StartsWith("GET /api/trips/1/photos/") && l.EndsWith("/image")) == 2));
-            Assert.Equal(2, UiLoop.Invoke(() => Top.FindByName<Layout>("PhotoStrip").Children.Count));
+            Assert.True(Eventually(() => Box.Requests.Count(l => l.StartsWith("POST /api/trips/1/photos [multipart/form-data")) == 3));
+            Assert.True(Eventually(() => Box.Requests.Count(l => l.StartsWith("GET /api/trips/1/photos/") && l.EndsWith("/image")) == 3));
+            Assert.Equal(3, UiLoop.Invoke(() => Top.FindByName<Layout>("PhotoStrip").Children.Count));
             Assert.DoesNotContain("#PhotoStatusLabel", Screen());     // no "no photos yet" any more
+            // One deleted: the box keeps the others, and the strip shows each once.
+            var lines = Screen().Split('\n');
+            Do("tap " + lines[Array.FindIndex(lines, l => l.Contains("#PhotoStrip")) + 1].Trim().Split(' ')[0]);
+            Do("tap Slet billede");
+            Do("answer Slet billede");
+            Assert.True(Eventually(() => Box.Received("POST", "api/trips/1/photos/1/delete")));
+            Assert.True(Eventually(() => UiLoop.Invoke(() => Top is RouteDetailPage && Top.FindByName<Layout>("PhotoStrip").Children.Count == 2)));
+            Screen();
+            Assert.Equal(2, UiLoop.Invoke(() => Top.FindByName<Layout>("PhotoStrip").Children.Count));
         }
         finally { Microsoft.Maui.Media.MediaPicker.ClearLibrary(); Box.Serve("api/trips/1/photos", "[]"); }
     }

@@ -322,6 +322,13 @@ public class SettingsTests : IDisposable
         WaitFor(() => _app.Screen().Contains("Button \"Helsingør\""));
         _app.Do("tap Helsingør");
         WaitFor(() => Stored("api/settings/weather", "fixedLocationName") == "Helsingør, Hovedstaden");
+        // A place the box holds that the open settings did not set (as after a restart): reopening reads it, closing keeps it.
+        UiLoop.InvokeAsync(() => (Task)_page.CloseAsync()).GetAwaiter().GetResult();
+        _app.Box.Serve("api/settings/weather", "{\"enabled\":true,\"useBoatPosition\":false,\"fixedLocationName\":\"Skagen\"}");
+        _app.PollNow();
+        UiLoop.Invoke(() => { _page.Show(); });
+        UiLoop.InvokeAsync(() => (Task)_page.CloseAsync()).GetAwaiter().GetResult();
+        Assert.Equal("Skagen", Stored("api/settings/weather", "fixedLocationName"));
     }
 
     [Fact]

@@ -154,13 +154,17 @@ public partial class RouteDetailPage : ContentPage
 
     // --- Photos ------------------------------------------------------------------
 
+    int _photoLoad;   // the newest load fills the strip; an older one still awaiting gives up
+
     async Task LoadPhotosAsync()
     {
         TripSummary? trip = _trip;
         if (trip == null) return;
 
+        int load = ++_photoLoad;
         PhotoStrip.Children.Clear();
         List<TripPhoto>? photos = await _api.GetTripPhotosAsync(trip.Id);
+        if (load != _photoLoad) return;
         if (photos == null)
         {
             // null = not fetched (offline / failed) — distinct from an empty trip.
@@ -172,6 +176,7 @@ public partial class RouteDetailPage : ContentPage
         foreach (TripPhoto photo in photos.OrderBy(p => p.TakenUtc ?? p.UploadedUtc))
         {
             byte[]? bytes = await _api.GetTripPhotoBytesAsync(trip.Id, photo.Id);
+            if (load != _photoLoad) return;
             if (bytes == null) continue;
 
             var image = new Image

@@ -298,10 +298,11 @@ public partial class LightsPage : ContentView
     private async void OnEditSaved(object? sender, LightCardItem item)
     {
         bool wasShore = item.IsShorePower;
+        var name = item.Name;
         SaveConfig(item);
         await SaveAutoOffAsync(item);
         await SaveShorePowerRoleAsync(item, wasShore);
-        _api.SetShellyComponentNameAsync(item.DeviceName, item.ComponentId, item.Name);
+        _api.SetShellyComponentNameAsync(item.DeviceName, item.ComponentId, name);
         ApplyWidths();
         if (_boatLayout) FillColumns();   // gruppe/funksjonsendring kan flytte kortet
         UpdateBoat();

@@ -162,12 +162,13 @@ public sealed partial class DimmerDialog : ContentPage
 
     private void OnSliderDragCompleted(object? sender, EventArgs e)
     {
+        var value = _slider.Value;
         if (!_card.IsOn)
         {
             _card.SetOn(true);
         }
 
-        _card.SetBrightness(_slider.Value);
+        _card.SetBrightness(value);
     }
 
     private void ApplyPreset(int value)

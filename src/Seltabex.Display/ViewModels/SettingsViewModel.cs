@@ -76,14 +76,19 @@ public partial class SettingsViewModel : ObservableObject
         _nightMode = settings.GetNightMode();
         settings.NightModeChanged += (_, _) => MainThread.BeginInvokeOnMainThread(() => NightMode = settings.GetNightMode());
 
-        var weather = store.WeatherSettings ?? WeatherDisplaySettings.CreateDefault();
+        ApplyWeatherSettings(store.WeatherSettings ?? WeatherDisplaySettings.CreateDefault());
+
+        RefreshSensorNameRows();
+    }
+
+    // Det af vejrindstillingerne, som konstruktøren og ReloadAlarmsFromStore læser fra LiveDataStore.
+    private void ApplyWeatherSettings(WeatherDisplaySettings weather)
+    {
         _weatherEnabled = weather.Enabled;
         _useBoatPosition = weather.UseBoatPosition;
         _fixedLocationName = weather.FixedLocationName;
         _fixedLatitude = weather.FixedLatitude;
         _fixedLongitude = weather.FixedLongitude;
-
-        RefreshSensorNameRows();
     }
 
     public void RefreshFromLiveData()
@@ -269,6 +274,12 @@ public partial class SettingsViewModel : ObservableObject
     public void ReloadAlarmsFromStore()
     {
         ShowShoreBatteryGuess = _store.ShorePower?.MeterKnown != true;
+
+        if (_store.WeatherSettings is { } weather)
+        {
+            ApplyWeatherSettings(weather);
+            OnPropertyChanged(string.Empty);
+        }
 
         var alarms = _store.AlarmSettings;
         if (alarms is null) return;

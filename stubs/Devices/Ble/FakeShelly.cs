@@ -71,7 +71,7 @@ public sealed class FakeShelly
     byte[] Answer(JsonObject frame)
     {
         var method = frame["method"]?.GetValue<string>() ?? "";
-        var p = frame["parameters"] as JsonObject;   // the arguments, under the name the app sends them
+        var p = frame["params"] as JsonObject;   // the arguments (Shelly RPC: id, src, method, params)
         lock (Calls) Calls.Add(method);
         JsonNode? result = null;
         switch (method)

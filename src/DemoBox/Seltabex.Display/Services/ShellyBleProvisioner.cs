@@ -276,7 +276,7 @@ public sealed class ShellyBleProvisioner
         ICharacteristic rx, string method, object parameters, int chunkSize, CancellationToken ct)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(
-            new { id = Random.Shared.Next(1, int.MaxValue), src = "seltabex", method, parameters }, RawUtf8);
+            new { id = Random.Shared.Next(1, int.MaxValue), src = "seltabex", method, @params = parameters }, RawUtf8);
         var length = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(length, (uint)payload.Length);
         if (await tx.WriteAsync(length, ct) != 0)
