@@ -320,6 +320,8 @@ public sealed class MapTests : IDisposable
         Shows(Strings.Get("ShareTrip_Hours24"));
         Do("tap " + Strings.Get("ShareTrip_Hours24"));
         Shows("Delingen er startet");
+        Do("tap " + Strings.Get("ShareTrip_NotNow"));
+        Shows("\"Aktiv i 0 min\"");   // the time since it started
         Assert.Contains("\"hours\":24", Box.Requests.First(l => l.StartsWith("POST /api/live-share")));
     }
 
