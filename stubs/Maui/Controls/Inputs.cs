@@ -120,8 +120,8 @@ public partial class DatePicker : View
 {
     public static readonly BindableProperty DateProperty = BP.Create<DatePicker, DateTime?>(nameof(Date), null, BindingMode.TwoWay,
         changed: (p, o, n) => p.DateSelected?.Invoke(p, new DateChangedEventArgs(o, n)), coerce: (p, d) => d?.Date);
-    public static readonly BindableProperty MinimumDateProperty = BP.Create<DatePicker, DateTime?>(nameof(MinimumDate));
-    public static readonly BindableProperty MaximumDateProperty = BP.Create<DatePicker, DateTime?>(nameof(MaximumDate));
+    public static readonly BindableProperty MinimumDateProperty = BP.Create<DatePicker, DateTime?>(nameof(MinimumDate), new DateTime(1900, 1, 1));
+    public static readonly BindableProperty MaximumDateProperty = BP.Create<DatePicker, DateTime?>(nameof(MaximumDate), new DateTime(2100, 12, 31));
     public static readonly BindableProperty FormatProperty = BP.Create<DatePicker, string>(nameof(Format), "d");
     public static readonly BindableProperty TextColorProperty = BP.Create<DatePicker, Color?>(nameof(TextColor));
     public static readonly BindableProperty FontSizeProperty = BP.Create<DatePicker, double>(nameof(FontSize), 14d);
