@@ -152,7 +152,7 @@ public static partial class ScreenHost
     }
 
     // A later (or higher ZIndex), visible, not input-transparent child of the same Grid that spans the
-    // child's cells (and, once laid out, its bounds) covers it.
+    // child's cells and whose laid-out area lies over it covers it; one with no laid-out size covers nothing.
     static bool IsCovered(Grid grid, List<Element> children, int i)
     {
         if (children[i] is not View c) return false;
@@ -163,7 +163,7 @@ public static partial class ScreenHost
             if ((d.ZIndex, j).CompareTo((c.ZIndex, i)) < 0) continue;
             var (dr, dc) = (Grid.GetRow(d), Grid.GetColumn(d));
             if (dr > r || dc > cl || dr + Grid.GetRowSpan(d) < r + rs || dc + Grid.GetColumnSpan(d) < cl + cs) continue;
-            if (c.Width > 0 && c.Height > 0 && d.Width > 0 && d.Height > 0 && !d.Bounds.Contains(c.Bounds)) continue;
+            if (d.Width <= 0 || d.Height <= 0 || !d.Bounds.Contains(c.Bounds)) continue;
             return true;
         }
         return false;
