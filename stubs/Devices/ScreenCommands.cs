@@ -21,14 +21,17 @@ static class ScreenCommands
         ScreenHost.AddCommand("qr", Qr);
     }
 
-    // blebox CODE: a new (not activated) Seltabex box with this sticker code comes into Bluetooth range.
-    static string BleBox(string code)
+    // blebox CODE [code]: a new (not activated) Seltabex box with this sticker code comes into Bluetooth range;
+    // with the word "code" it asks the app for its sticker code.
+    static string BleBox(string rest)
     {
-        if (new string(code.Where(char.IsLetterOrDigit).ToArray()).Length != 12) return "! usage: blebox CODE (the sticker's 12 letters and digits, e.g. abcd2345efgh)";
-        var box = new FakeSeltabexBox(code);
+        var asks = rest.EndsWith(" code", StringComparison.OrdinalIgnoreCase);
+        var code = asks ? rest[..^5] : rest;
+        if (new string(code.Where(char.IsLetterOrDigit).ToArray()).Length != 12) return "! usage: blebox CODE [code] (the sticker's 12 letters and digits, e.g. abcd2345efgh; code: the box asks for it)";
+        var box = new FakeSeltabexBox(code) { RequireCode = asks };
         FakeRadio.Add(box.Device);
         return $"{box.Name} is in Bluetooth range: sticker code {box.StickerCode}, QR \"{box.HotspotQr}\"; "
-             + $"its Wi-Fi scan finds Havnen (password {box.WifiPassword}) and Klubhuset-5G";
+             + $"its Wi-Fi scan finds Havnen (password {box.WifiPassword}) and Klubhuset-5G" + (asks ? "; it asks for its sticker code" : "");
     }
 
     // shelly NAME: a Shelly relay in pairing mode comes into Bluetooth range.
