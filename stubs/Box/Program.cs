@@ -1,5 +1,6 @@
 // Stand-in for the Seltabex box (the boat computer): a plain HTTP server over a data folder, not the box itself.
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -130,7 +131,16 @@ public static class BoxServer
                 return;
             }
             string json = await File.ReadAllTextAsync(full + ".json");
-            if (path.Equals("api/live", StringComparison.OrdinalIgnoreCase) && JsonNode.Parse(json, NodeOptions) is JsonObject live)
+            bool isLive = path.Equals("api/live", StringComparison.OrdinalIgnoreCase), isStatus = path.Equals("api/status", StringComparison.OrdinalIgnoreCase);
+            string? text = req.Query.Where(q => q.Key is "q" or "query" or "search").Select(q => q.Value.ToString()).FirstOrDefault();
+            if ((isStatus || text is not null) && JsonNode.Parse(json, NodeOptions) is { } read)
+            {
+                if (text is not null)   // a free-text search: the items holding the text, at most take/limit of them
+                    Search(read, text, int.TryParse(req.Query["take"].FirstOrDefault() ?? req.Query["limit"].FirstOrDefault(), out int cap) ? cap : null);
+                if (isStatus) Lock(read, dir);
+                json = read.ToJsonString(Plain);
+            }
+            if (isLive && JsonNode.Parse(json, NodeOptions) is JsonObject live)
             {
                 live["license"] = JsonNode.Parse(NotActivated);   // the envelope's licence is the box's licence: not activated
                 foreach (var (part, partFile) in LiveParts)   // the parts kept in files of their own, as last written
@@ -139,6 +149,7 @@ public static class BoxServer
                     foreach (var tank in tanks.OfType<JsonObject>())
                         if (Item(live["sensorNames"], false, ("sensorType", "tank"), ("instanceKey", tank["instance"]?.ToString()))?["capacityLitres"] is { } litres)
                             tank["capacityLitres"] = litres.DeepClone();
+                Lock(live["status"], dir);
                 json = live.ToJsonString(Plain);
             }
             await Answer(ctx, 200, json);
@@ -190,6 +201,16 @@ public static class BoxServer
                 answer = state.ToJsonString(Plain);
             }
             else if (at is ["api", "trips", var trip, "merge-previous"]) (status, answer) = MergeTrip(dir, trip);
+            else if (at is ["api", "route-weather", "forecast"]) answer = RouteWeather(dir, sent);
+            else if (at is ["api", "victron", "chargers"] && !delete && string.IsNullOrWhiteSpace((sent as JsonObject)?["mac"]?.ToString()))
+                (status, answer) = (400, """{"message":"Laderen mangler en MAC-adresse"}""");
+            else if (Commands(dir, at, sent).ToList() is { Count: > 0 } commands)
+            {
+                // A command to the box's devices: what it switches is what the box then reports.
+                foreach (var (file, place, change) in commands)
+                    if (Read(Path.Combine(dir, file + ".json")) is { } data && place(data) is { } device)
+                    { change(device); Write(Path.Combine(dir, file + ".json"), data); }
+            }
             else if (form is not null)
             {
                 // An upload (a trip's photo): a new item of the list X.json with the form's fields, its file kept as X/{id}/image.
@@ -291,9 +312,11 @@ public static class BoxServer
         ["api", "sensor-names", "tank-capacity"] =>
             ("api/sensor-names", f => Item(f, true, ("sensorType", "tank"), ("instanceKey", b["instanceKey"]?.ToString())), b),
         ["api", "shelly", "devices", var d, "components", var c, "displayname"] =>
-            ("api/shelly/devices", f => Item(Item(f, false, ("name", d))?["components"], false, ("id", c)), new() { ["displayName"] = b["name"]?.DeepClone() }),
+            ("api/shelly/devices", f => Component(f, d, c), new() { ["displayName"] = b["name"]?.DeepClone() }),
         ["api", "shelly", "devices", var d, "switch", var c, "auto-off"] =>
-            ("api/shelly/devices", f => Item(Item(f, false, ("name", d))?["components"], false, ("id", c)), new() { ["autoOffHours"] = b["hours"]?.DeepClone() }),
+            ("api/shelly/devices", f => Component(f, d, c), new() { ["autoOffHours"] = b["hours"]?.DeepClone() }),
+        ["api", "shelly", "provisioning", "names"] when b["deviceId"]?.ToString() is { Length: > 0 } relay =>   // a new relay, one switch
+            ("api/shelly/devices", f => Item(f, true, ("name", relay)) is { } d ? Relay(d) : null, new() { ["displayName"] = b["name"]?.DeepClone() }),
         ["api", "shorepower", "settings"] => ("api/shorepower", f => Child(f, "settings"), b),
         ["api", "depth-grid", "settings"] => ("api/depth-grid/status", f => Child(f, "settings"), b),
         ["api", "victron", "chargers"] when !delete => ("api/victron/solar", f => Item(f["chargers"], true, ("mac", b["mac"]?.ToString())),
@@ -302,6 +325,135 @@ public static class BoxServer
         ["api", "radar", "modules", var serial] when delete => ("api/radar/modules", f => Item(f["modules"], false, ("serial", serial)), b),
         _ => null,
     };
+
+    static JsonObject? Component(JsonNode f, string? device, string? id) => Item(Item(f, false, ("name", device))?["components"], false, ("id", id));
+
+    static JsonObject Relay(JsonObject device)
+    {
+        device["components"] ??= new JsonArray(new JsonObject { ["id"] = 0, ["kind"] = "switch", ["output"] = false });
+        return device;
+    }
+
+    /// <summary>Commands to the box's devices: the file and place of each device a command reaches and what it changes
+    /// there (a Shelly output, a switch button, the media player as api/media and the envelope list it).</summary>
+    static IEnumerable<(string File, Func<JsonNode, JsonObject?> Place, Action<JsonObject> Change)> Commands(string dir, string[] at, JsonNode? b)
+    {
+        static (string, Func<JsonNode, JsonObject?>, Action<JsonObject>) Shelly(JsonNode? device, JsonNode? id, JsonNode? on, JsonNode? brightness) =>
+            ("api/shelly/devices", f => Component(f, device?.ToString(), id?.ToString()), c =>
+            {
+                if (on is not null) c["output"] = on.DeepClone();
+                if (brightness is not null) c["brightnessPercent"] = brightness.DeepClone();
+            });
+        var o = b as JsonObject;
+        switch (at)
+        {
+            case ["api", "shelly", "devices", var d, "switch", var c, "on" or "off"]: yield return Shelly(d, c, at[^1] == "on", null); break;
+            case ["api", "shelly", "devices", var d, "light", var c] when o is not null: yield return Shelly(d, c, o["on"], o["brightnessPercent"]); break;
+            case ["api", "shelly", "command"] when o is not null: yield return Shelly(o["deviceName"], o["componentId"], o["on"], o["brightnessPercent"]); break;
+            case ["api", "switches", "buttons", var id, "on" or "off"]:
+                yield return ("api/switches/buttons", f => Item(f, false, ("id", id)), button => button["isOn"] = at[^1] == "on"); break;
+            case ["api", "automations", "scenes", var id, "run"]:   // a scene: its Shelly actions
+                foreach (var a in (Item(Read(Path.Combine(dir, "api/automations.json"))?["scenes"], false, ("id", id))?["actions"] as JsonArray ?? []).OfType<JsonObject>())
+                    if (a["type"]?.ToString() == "shelly")
+                        yield return Shelly(a["device"], a["component"] ?? (JsonNode)0, a["state"]?.ToString() switch { "on" => true, "off" => false, _ => null }, a["brightness"]);
+                break;
+            case ["api", "media", var source, "command"] when o is not null:
+                foreach (var file in new[] { "api/media", "api/live" })
+                    yield return (file, f => Item(f is JsonObject live ? live["media"] : f, false, ("source", source)), p => Play(p, o)); break;
+        }
+    }
+
+    /// <summary>The media player after an action MediaView sends, within its own fields (a zone's limit, volumeMax, trackCount).</summary>
+    static void Play(JsonObject p, JsonObject b)
+    {
+        string? action = b["action"]?.ToString();
+        int? value = (int?)b["value"];
+        switch (action)
+        {
+            case "play" or "pause": p["playStatus"] = action == "play" ? "playing" : "paused"; break;
+            case "mute" or "unmute": p["muted"] = action == "mute"; break;
+            case "next" or "previous":
+                int track = ((int?)p["trackNumber"] ?? 1) + (action == "next" ? 1 : -1);
+                p["trackNumber"] = Math.Max(1, Math.Min(track, (int?)p["trackCount"] ?? track));
+                p["positionSeconds"] = 0;
+                break;
+            case "volume" when value is { } v && Item(p["zones"], false, ("zone", b["zone"]?.ToString())) is { } zone:
+                zone["volume"] = Math.Clamp(v, 0, (int?)zone["limit"] is int limit and > 0 ? limit : (int?)p["volumeMax"] ?? 24); break;
+            case "source" when Item(p["sources"], false, ("id", value?.ToString())) is { } chosen:
+                p["currentSourceId"] = value;
+                p["currentSourceType"] = chosen["type"]?.DeepClone();
+                break;
+        }
+    }
+
+    /// <summary>The door lock in a status list: the AccessLock module is connected while api/access holds closed.</summary>
+    static void Lock(JsonNode? status, string dir)
+    {
+        if (Item(status, false, ("module", "AccessLock")) is { } lockModule)
+            lockModule["connected"] = Read(Path.Combine(dir, "api/access.json"))?["closed"]?.GetValueKind() == JsonValueKind.True;
+    }
+
+    /// <summary>A free-text search: a list keeps the items with a field that holds the text (no case), at most cap of
+    /// them; an answer object has each of its lists searched (AIS items, localItems) and its total recounted.</summary>
+    static void Search(JsonNode found, string text, int? cap)
+    {
+        List<JsonArray> lists = found is JsonArray one ? [one] : found.AsObject().Select(p => p.Value).OfType<JsonArray>().ToList();
+        foreach (var list in lists)
+        {
+            var hits = list.Where(i => i is JsonObject o && o.Any(f => f.Value is JsonValue v && v.ToString().Contains(text, StringComparison.OrdinalIgnoreCase)))
+                .Take(cap ?? int.MaxValue).ToList();
+            foreach (var miss in list.Except(hits).ToList()) list.Remove(miss);
+        }
+        if (found is JsonObject answer && answer.ContainsKey("total") && answer["items"] is JsonArray items) answer["total"] = items.Count;
+    }
+
+    /// <summary>POST api/route-weather/forecast: the weather along the route from the box's forecast (api/weather/forecast),
+    /// at the departure, each hour after it and the arrival at the speed sent (else 5 kn, assumed); an hour on a day the
+    /// forecast does not hold is not covered. Wind, gust and rain from the forecast's hour, else its day.</summary>
+    static string RouteWeather(string dir, JsonNode? b)
+    {
+        var points = (b?["waypoints"] as JsonArray ?? []).Select(w => ((double?)w?["latitude"] ?? 0, (double?)w?["longitude"] ?? 0)).ToList();
+        double nm = points.Zip(points.Skip(1), (x, y) => 3440.065 * 2 * Math.Asin(Math.Sqrt(Math.Pow(Math.Sin((y.Item1 - x.Item1) * Math.PI / 360), 2)
+            + Math.Cos(x.Item1 * Math.PI / 180) * Math.Cos(y.Item1 * Math.PI / 180) * Math.Pow(Math.Sin((y.Item2 - x.Item2) * Math.PI / 360), 2)))).Sum();
+        double? asked = (double?)b?["speedKnots"];
+        double speed = asked is > 0 ? asked.Value : 5;
+        var offset = TimeSpan.FromMinutes((double?)b?["clientUtcOffsetMinutes"] ?? 0);   // the forecast's times are local
+        var departure = b?["departureUtc"]?.GetValue<DateTime>().ToUniversalTime() ?? DateTime.UtcNow;
+        var arrival = departure.AddHours(nm / speed);
+        var forecast = Read(Path.Combine(dir, "api/weather/forecast.json"));
+        JsonObject? Day(DateTime utc) => Item(forecast?["days"], false, ("dateLocal", (utc + offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+        DateTime? Utc(JsonNode? local) => local is null ? null : DateTime.SpecifyKind(local.GetValue<DateTime>() - offset, DateTimeKind.Utc);
+        var hours = new JsonArray();
+        for (var t = departure; ; t = t.AddHours(1) < arrival ? t.AddHours(1) : arrival)
+        {
+            var day = Day(t);
+            var hour = (day?["hours"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(h => Utc(h["timeLocal"]) is { } u && u.Date == t.Date && u.Hour == t.Hour);
+            double? wind = (double?)(hour?["windSpeedMs"] ?? day?["windSpeedMaxMs"]), gust = (double?)hour?["windGustsMs"];
+            hours.Add(new JsonObject
+            {
+                ["utc"] = t, ["distanceNm"] = Math.Round(Math.Min(nm, speed * (t - departure).TotalHours), 1), ["windMs"] = wind, ["gustMs"] = gust,
+                ["windFromDegrees"] = (hour?["windDirectionDeg"] ?? day?["windDirectionDegDominant"])?.DeepClone(),
+                ["rainMmH"] = day is null ? (double?)null : Math.Round(((double?)day["precipitationSumMm"] ?? 0) / 24, 2),
+                ["level"] = wind >= 14 || gust >= 20 ? 2 : wind >= 10 || gust >= 15 ? 1 : 0, ["covered"] = day is not null,
+            });
+            if (t == arrival) break;
+        }
+        var all = hours.OfType<JsonObject>().ToList();
+        double? Max(string k) => all.Max(h => (double?)h[k]);
+        var worst = all.MaxBy(h => ((int?)h["level"], (double?)h["windMs"]));
+        var last = Day(arrival);
+        DateTime? sunrise = Utc(last?["sunriseLocal"]), sunset = Utc(last?["sunsetLocal"]);
+        return new JsonObject
+        {
+            ["issuedUtc"] = (forecast?["fetchedAtUtc"] ?? DateTime.UtcNow).DeepClone(), ["departureUtc"] = departure, ["arrivalUtc"] = arrival,
+            ["speedKnots"] = speed, ["speedAssumed"] = asked is not > 0, ["covered"] = all.All(h => (bool)h["covered"]!),
+            ["coveredShare"] = all.Count(h => (bool)h["covered"]!) / (double)all.Count, ["level"] = all.Max(h => (int)h["level"]!),
+            ["maxWindMs"] = Max("windMs"), ["maxGustMs"] = Max("gustMs"), ["maxWaveM"] = null, ["maxRainMmH"] = Max("rainMmH"),
+            ["rainHours"] = all.Count(h => (double?)h["rainMmH"] >= 0.1), ["worst"] = worst?.DeepClone(),
+            ["sunriseUtc"] = sunrise, ["sunsetUtc"] = sunset, ["arrivesInDark"] = arrival < sunrise || arrival > sunset,
+            ["limits"] = new JsonObject { ["redWindMs"] = 14, ["redWaveM"] = 2, ["redGustMs"] = 20 }, ["hours"] = hours, ["alternatives"] = new JsonArray(),
+        }.ToJsonString(Plain);
+    }
 
     /// <summary>POST api/trips/{id}/merge-previous: the trip joins the one that started before it, which then ends where
     /// this one ended and holds both tracks, photos and sums; this one goes. Answers the merged trip.</summary>

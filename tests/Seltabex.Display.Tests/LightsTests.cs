@@ -80,6 +80,9 @@ public sealed class LightsTests : IDisposable
         _fx.Do("tap Ankerlys");
         Assert.True(Sent("POST /api/shelly/devices/shellypro2-salon/switch/1/on"));
         Assert.Contains("#ActiveCountLabel \"1\"", _fx.Screen());
+        Thread.Sleep(4500);                                  // past the tap's hold: the box reports what it switched
+        Poll(); Poll();
+        Assert.Contains("#ActiveCountLabel \"1\"", _fx.Screen());
     }
 
     [Fact]

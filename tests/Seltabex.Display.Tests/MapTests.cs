@@ -269,6 +269,9 @@ public sealed class MapTests : IDisposable
             Shows($"#DepartureDatePicker \"{day:ddd d. MMM}\"", Do($"type DepartureDatePicker {day:yyyy-MM-dd}"));
             Shows($"#DepartureTimePicker \"{DateTime.Today.AddHours(18.5):HH:mm}\"", Do("type DepartureTimePicker 18:30"));
             Assert.True(Eventually(() => Box.Requests.Any(l => l.StartsWith("POST /api/route-weather/forecast") && l.Contains(utc))));
+            var weather = Shows("Label \"20:24\"");             // the route's weather hour by hour, to the arrival: 13,4 sm at 7 kn
+            Assert.Contains("Label \"18:30\"", weather);
+            Assert.DoesNotContain(Strings.Format("RouteInfo_KunneIkkeTjekkes", "").TrimEnd(' ', ':', '.'), weather);
             Assert.True(Eventually(() => Box.Stored("api/routes").Contains($"\"departureUtc\": \"{utc}")));
         }
         finally { Box.Serve("api/routes", Sample("api/routes")); }

@@ -179,7 +179,15 @@ public class SettingsTests : IDisposable
         WaitFor(() => _app.Box.Received("POST", "api/access"));
         Assert.Equal("true", Stored("api/access", "closed"));
         Assert.Equal("1234", Stored("api/access", "code"));
-        // (The stand-in's live status never reports the lock, so polling shows it open again.) Open it for the others.
+        // The box reports the lock closed: it stays locked over polls and asks for the code before the settings reopen.
+        _app.PollNow(); _app.PollNow();
+        Assert.Contains("\"Låst\"", _app.Screen());
+        var asked = UiLoop.Invoke(() => _app.Get<AccessCodeService>().EnsureEditUnlockedAsync(true));
+        _app.ScreenWith("#CodeEntry");
+        _app.Do("type CodeEntry 1234");
+        _app.Do("tap ConfirmButton");
+        Assert.True(asked.Wait(6000) && asked.Result);
+        // Open it for the others.
         UiLoop.InvokeAsync(() => _app.Get<AccessCodeService>().OpenAsync("1234")).GetAwaiter().GetResult();
     }
 
@@ -317,7 +325,7 @@ public class SettingsTests : IDisposable
     {
         Tap("Vejr");
         if (!_app.Screen().Contains("\"Fast sted\"")) _app.Do("toggle " + After("Brug bådens position", "Switch"));
-        _app.Do($"type {After("Søg sted", "BorderlessEntry")} Skagen");
+        _app.Do($"type {After("Søg sted", "BorderlessEntry")} Hels");
         Tap("Søg");
         WaitFor(() => _app.Screen().Contains("Button \"Helsingør\""));
         _app.Do("tap Helsingør");
