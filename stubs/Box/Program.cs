@@ -84,7 +84,7 @@ public static class BoxServer
     [
         ("boatSettings", "api/settings/boat"), ("alarmSettings", "api/alarms/settings"), ("weatherSettings", "api/settings/weather"),
         ("sensorNames", "api/sensor-names"), ("shellyDevices", "api/shelly/devices"), ("shorePower", "api/shorepower"),
-        ("solar", "api/victron/solar"),
+        ("solar", "api/victron/solar"), ("media", "api/media"),
     ];
 
     static async Task Handle(HttpContext ctx, string dir, BoxLog log)
@@ -335,7 +335,7 @@ public static class BoxServer
     }
 
     /// <summary>Commands to the box's devices: the file and place of each device a command reaches and what it changes
-    /// there (a Shelly output, a switch button, the media player as api/media and the envelope list it).</summary>
+    /// there (a Shelly output, a switch button, the media player in api/media).</summary>
     static IEnumerable<(string File, Func<JsonNode, JsonObject?> Place, Action<JsonObject> Change)> Commands(string dir, string[] at, JsonNode? b)
     {
         static (string, Func<JsonNode, JsonObject?>, Action<JsonObject>) Shelly(JsonNode? device, JsonNode? id, JsonNode? on, JsonNode? brightness) =>
@@ -358,8 +358,7 @@ public static class BoxServer
                         yield return Shelly(a["device"], a["component"] ?? (JsonNode)0, a["state"]?.ToString() switch { "on" => true, "off" => false, _ => null }, a["brightness"]);
                 break;
             case ["api", "media", var source, "command"] when o is not null:
-                foreach (var file in new[] { "api/media", "api/live" })
-                    yield return (file, f => Item(f is JsonObject live ? live["media"] : f, false, ("source", source)), p => Play(p, o)); break;
+                yield return ("api/media", f => Item(f, false, ("source", source)), p => Play(p, o)); break;
         }
     }
 

@@ -326,10 +326,6 @@ public sealed class LightsTests : IDisposable
     [Fact]
     public void Media_shows_the_player_and_sends_its_commands()
     {
-        var live = JsonNode.Parse(_fx.Box.Stored("api/live"))!;
-        live["media"] = JsonNode.Parse(_fx.Box.Stored("api/media"));
-        _fx.Box.Serve("api/live", live.ToJsonString());
-        Poll();
         var media = Tab("MediaView");
         UiLoop.Invoke(() => media.GetType().GetProperty("IsActiveTab")!.SetValue(media, true));
         var screen = ScreenWith("Sejlervise");

@@ -105,26 +105,26 @@ public sealed class StartTests(AppFixture app)
     [Fact]
     public void Tabs_follow_what_the_box_reports()
     {
-        var live = System.Text.Json.Nodes.JsonNode.Parse(app.Box.Stored("api/live"))!;
-        var original = live.ToJsonString();
         try
         {
+            // The media player goes: Media tab out.
+            app.Box.Serve("api/media", "[]");
+            PollNow();
+            Assert.True(Eventually(() => !Visible("MediaTabRoot")));
             // A media player appears and the Shelly devices go: Media tab in, Lights tab out.
-            live["media"] = System.Text.Json.Nodes.JsonNode.Parse("""[{ "source": 1, "name": "Fusion", "powerOn": true }]""");
+            app.Box.ServeSample("api/media");
             app.Box.Serve("api/shelly/devices", "[]");
-            app.Box.Serve("api/live", live.ToJsonString());
             PollNow();
             Assert.True(Eventually(() => Visible("MediaTabRoot")));
             Assert.False(Visible("LightsTabRoot"));
         }
         finally
         {
-            app.Box.Serve("api/live", original);
+            app.Box.ServeSample("api/media");
             app.Box.ServeSample("api/shelly/devices");
             PollNow();
         }
         Assert.True(Visible("LightsTabRoot"));
-        Assert.False(Visible("MediaTabRoot"));
     }
 
     [Fact]
