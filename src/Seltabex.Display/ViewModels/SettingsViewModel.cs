@@ -275,14 +275,10 @@ public partial class SettingsViewModel : ObservableObject
     {
         ShowShoreBatteryGuess = _store.ShorePower?.MeterKnown != true;
 
-        if (_store.WeatherSettings is { } weather)
-        {
-            ApplyWeatherSettings(weather);
-            OnPropertyChanged(string.Empty);
-        }
+        if (_store.WeatherSettings is { } weather) ApplyWeatherSettings(weather);
 
         var alarms = _store.AlarmSettings;
-        if (alarms is null) return;
+        if (alarms is null) { OnPropertyChanged(string.Empty); return; }
 
         _reloadingAlarms = true;
         try
