@@ -133,6 +133,7 @@ public partial class LightsPage : ContentView
                     ComponentId = comp.Id,
                     IsLightComponent = comp.Kind == "light",
                     IsOn = comp.Output ?? false,
+                    Brightness = comp.BrightnessPercent ?? 100,
                     IsReachable = true,
                     Name = comp.DisplayName ?? cfg?.Name ?? displayName,
                     Icon = cfg?.Icon ?? LightIconType.Cabin,

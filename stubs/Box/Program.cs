@@ -131,13 +131,17 @@ public static class BoxServer
                 return;
             }
             string json = await File.ReadAllTextAsync(full + ".json");
-            bool isLive = path.Equals("api/live", StringComparison.OrdinalIgnoreCase), isStatus = path.Equals("api/status", StringComparison.OrdinalIgnoreCase);
+            bool isLive = path.Equals("api/live", StringComparison.OrdinalIgnoreCase), isStatus = path.Equals("api/status", StringComparison.OrdinalIgnoreCase),
+                isShelly = path.Equals("api/shelly/devices", StringComparison.OrdinalIgnoreCase),
+                isWeather = path.ToLowerInvariant() is "api/weather/forecast" or "api/weather/cached" or "api/weather/warnings";
             string? text = req.Query.Where(q => q.Key is "q" or "query" or "search").Select(q => q.Value.ToString()).FirstOrDefault();
-            if ((isStatus || text is not null) && JsonNode.Parse(json, NodeOptions) is { } read)
+            if ((isStatus || isShelly || isWeather || text is not null) && JsonNode.Parse(json, NodeOptions) is { } read)
             {
                 if (text is not null)   // a free-text search: the items holding the text, at most take/limit of them
                     Search(read, text, int.TryParse(req.Query["take"].FirstOrDefault() ?? req.Query["limit"].FirstOrDefault(), out int cap) ? cap : null);
                 if (isStatus) Lock(read, dir);
+                if (isShelly) Shore(read, dir);
+                if (isWeather) Today(read, dir);
                 json = read.ToJsonString(Plain);
             }
             if (isLive && JsonNode.Parse(json, NodeOptions) is JsonObject live)
@@ -150,6 +154,7 @@ public static class BoxServer
                         if (Item(live["sensorNames"], false, ("sensorType", "tank"), ("instanceKey", tank["instance"]?.ToString()))?["capacityLitres"] is { } litres)
                             tank["capacityLitres"] = litres.DeepClone();
                 Lock(live["status"], dir);
+                Shore(live["shellyDevices"], dir);
                 json = live.ToJsonString(Plain);
             }
             await Answer(ctx, 200, json);
@@ -378,9 +383,11 @@ public static class BoxServer
                 break;
             case "volume" when value is { } v && Item(p["zones"], false, ("zone", b["zone"]?.ToString())) is { } zone:
                 zone["volume"] = Math.Clamp(v, 0, (int?)zone["limit"] is int limit and > 0 ? limit : (int?)p["volumeMax"] ?? 24); break;
+            case "power-on" or "power-off": p["powerOn"] = action == "power-on"; break;
             case "source" when Item(p["sources"], false, ("id", value?.ToString())) is { } chosen:
                 p["currentSourceId"] = value;
                 p["currentSourceType"] = chosen["type"]?.DeepClone();
+                p["isRadio"] = (int?)chosen["type"] is 0 or 1 or 14 or 15;   // the radio sources (MediaIcons.ForSource)
                 break;
         }
     }
@@ -390,6 +397,38 @@ public static class BoxServer
     {
         if (Item(status, false, ("module", "AccessLock")) is { } lockModule)
             lockModule["connected"] = Read(Path.Combine(dir, "api/access.json"))?["closed"]?.GetValueKind() == JsonValueKind.True;
+    }
+
+    /// <summary>The shore-power relay: the component that the shore-power settings' shellySource names
+    /// ("device:switch:id", or "device:id") reports isShorePower, the others not.</summary>
+    static void Shore(JsonNode? devices, string dir)
+    {
+        string? source = Read(Path.Combine(dir, "api/shorepower.json"))?["settings"]?["shellySource"]?.ToString();
+        foreach (var device in (devices as JsonArray ?? []).OfType<JsonObject>())
+            foreach (var c in (device["components"] as JsonArray ?? []).OfType<JsonObject>())
+                c["isShorePower"] = source == $"{device["name"]}:{c["kind"]}:{c["id"]}" || source == $"{device["name"]}:{c["id"]}";
+    }
+
+    /// <summary>The sample's weather as fetched today: every date and time in it moves by the whole days from the
+    /// forecast's fetchedAtUtc to today; the values stay the file's.</summary>
+    static JsonNode? Today(JsonNode? weather, string dir)
+    {
+        int days = Read(Path.Combine(dir, "api/weather/forecast.json"))?["fetchedAtUtc"] is JsonValue fetched && fetched.TryGetValue(out DateTime at)
+            ? (DateTime.UtcNow.Date - at.ToUniversalTime().Date).Days : 0;
+        void Move(JsonNode? node)
+        {
+            if (node is JsonObject o) foreach (var (k, v) in o.ToList()) { if (Moved(v) is { } moved) o[k] = moved; }
+            else if (node is JsonArray a) for (int i = 0; i < a.Count; i++) { if (Moved(a[i]) is { } moved) a[i] = moved; }
+        }
+        JsonNode? Moved(JsonNode? v)   // a date or date-time string, moved; else null (and what it holds is moved)
+        {
+            if (v is not JsonValue value || value.GetValueKind() != JsonValueKind.String) { Move(v); return null; }
+            string s = value.ToString();
+            return Regex.IsMatch(s, @"^\d{4}-\d{2}-\d{2}(T|$)") && DateTime.TryParseExact(s[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+                ? JsonValue.Create(JsonSerializer.SerializeToElement(d.AddDays(days).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + s[10..])) : null;
+        }
+        Move(weather);
+        return weather;
     }
 
     /// <summary>A free-text search: a list keeps the items with a field that holds the text (no case), at most cap of
@@ -414,12 +453,12 @@ public static class BoxServer
         var points = (b?["waypoints"] as JsonArray ?? []).Select(w => ((double?)w?["latitude"] ?? 0, (double?)w?["longitude"] ?? 0)).ToList();
         double nm = points.Zip(points.Skip(1), (x, y) => 3440.065 * 2 * Math.Asin(Math.Sqrt(Math.Pow(Math.Sin((y.Item1 - x.Item1) * Math.PI / 360), 2)
             + Math.Cos(x.Item1 * Math.PI / 180) * Math.Cos(y.Item1 * Math.PI / 180) * Math.Pow(Math.Sin((y.Item2 - x.Item2) * Math.PI / 360), 2)))).Sum();
-        double? asked = (double?)b?["speedKnots"];
-        double speed = asked is > 0 ? asked.Value : 5;
+        double? asked = (double?)b?["speedKnots"], standard = (double?)Read(Path.Combine(dir, "api/settings/boat.json"))?["defaultSpeedKnots"];
+        double speed = asked is > 0 ? asked.Value : standard is > 0.5 and <= 60 ? standard.Value : 5;   // as the route page: the boat's speed, else 5
         var offset = TimeSpan.FromMinutes((double?)b?["clientUtcOffsetMinutes"] ?? 0);   // the forecast's times are local
         var departure = b?["departureUtc"]?.GetValue<DateTime>().ToUniversalTime() ?? DateTime.UtcNow;
         var arrival = departure.AddHours(nm / speed);
-        var forecast = Read(Path.Combine(dir, "api/weather/forecast.json"));
+        var forecast = Today(Read(Path.Combine(dir, "api/weather/forecast.json")), dir);
         JsonObject? Day(DateTime utc) => Item(forecast?["days"], false, ("dateLocal", (utc + offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         DateTime? Utc(JsonNode? local) => local is null ? null : DateTime.SpecifyKind(local.GetValue<DateTime>() - offset, DateTimeKind.Utc);
         var hours = new JsonArray();

@@ -35,7 +35,7 @@ public sealed class LightsTests : IDisposable
     // What the tests change on the shared box and in the settings, back to the sample.
     void Reset()
     {
-        foreach (var path in new[] { "api/live", "api/shelly/devices", "api/automations", "api/victron/solar", "api/switches/buttons", "api/media" })
+        foreach (var path in new[] { "api/live", "api/shelly/devices", "api/automations", "api/victron/solar", "api/switches/buttons", "api/media", "api/shorepower" })
             _fx.Box.ServeSample(path);
         _fx.Box.Remove("api/shelly/pending");
         Preferences.Default.Remove("LightConfigs");
@@ -176,12 +176,15 @@ public sealed class LightsTests : IDisposable
     [Fact]
     public void Lights_shore_power_relay_asks_before_switching_off()
     {
-        var devices = JsonNode.Parse(_fx.Box.Stored("api/shelly/devices"))!;
-        devices[0]!["components"]![0]!["isShorePower"] = true;
-        _fx.Box.Serve("api/shelly/devices", devices.ToJsonString());
-        Poll();
+        // Made the shore-power relay in its editor: the box's shore-power settings name it, and it stays so over polls.
         Tab("LightsPage");
         ScreenWith("Loftlys");
+        _fx.Do("tap ✎");
+        _fx.Do("tap Landstrøm");
+        _fx.Do("tap GEM");
+        Assert.True(Sent("PUT /api/shorepower/settings {\"BreakerAmps\":16,\"ShellySource\":\"shellypro2-salon:switch:0\""));
+        Poll();
+        Poll();
         Assert.Contains("[dialog]", _fx.Do("tap Loftlys"));
         _fx.Do("answer Annullér");
         Thread.Sleep(500);
@@ -330,6 +333,7 @@ public sealed class LightsTests : IDisposable
         UiLoop.Invoke(() => media.GetType().GetProperty("IsActiveTab")!.SetValue(media, true));
         var screen = ScreenWith("Sejlervise");
         Assert.Contains("\"Kaptajnen\"", screen);
+        Assert.Contains("#TrackLabel \"Nr. 2 af 11\"", screen);
         Assert.Contains("Slider value=12", screen);
         _fx.Do("tap PlayButton");
         Assert.True(Sent("POST /api/media/0/command {\"action\":\"pause\""));
@@ -337,6 +341,10 @@ public sealed class LightsTests : IDisposable
         Assert.True(Sent("POST /api/media/0/command {\"action\":\"source\",\"value\":0"));
         _fx.Do("slide " + _fx.Screen().Split('\n').First(l => l.Contains(" Slider value=")).Trim().Split(' ')[0] + " 15");
         Assert.True(Sent("POST /api/media/0/command {\"action\":\"volume\",\"value\":15,\"zone\":0}"));
+        _fx.Do("tap PowerButton");                   // off, and still off when the box is polled
+        Assert.True(Sent("POST /api/media/0/command {\"action\":\"power-off\""));
+        Poll();
+        Assert.Contains("#StatusLabel \"SLUKKET\"", _fx.Screen());
         UiLoop.Invoke(() => media.GetType().GetProperty("IsActiveTab")!.SetValue(media, false));
     }
 

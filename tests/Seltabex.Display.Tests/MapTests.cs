@@ -271,7 +271,7 @@ public sealed class MapTests : IDisposable
         Assert.True(Eventually(() => Box.Received("POST", "api/routes/check")));
 
         // The departure set to another day and hour in its date and time pickers: the route keeps it, the weather follows it.
-        var day = DateTime.Today.AddDays(3);
+        var day = DateTime.Today.AddDays(1);
         var utc = (day + new TimeSpan(18, 30, 0)).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
         try
         {
@@ -280,6 +280,9 @@ public sealed class MapTests : IDisposable
             Assert.True(Eventually(() => Box.Requests.Any(l => l.StartsWith("POST /api/route-weather/forecast") && l.Contains(utc))));
             var weather = Shows("Label \"20:24\"");             // the route's weather hour by hour, to the arrival: 13,4 sm at 7 kn
             Assert.Contains("Label \"18:30\"", weather);
+            Assert.Contains("vind op til 10,5 m/s", weather);   // the box's forecast covers tomorrow
+            // An unreadable speed: the weather is computed with the boat's default speed, as the page's own times are.
+            Assert.Contains("Label \"20:24\"", Shows(Strings.Format("RouteInfo_VejrFartAntaget", 7), Do("type SpeedEntry abc")));
             Assert.DoesNotContain(Strings.Format("RouteInfo_KunneIkkeTjekkes", "").TrimEnd(' ', ':', '.'), weather);
             Assert.True(Eventually(() => Box.Stored("api/routes").Contains($"\"departureUtc\": \"{utc}")));
         }

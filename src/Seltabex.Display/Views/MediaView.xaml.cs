@@ -261,7 +261,7 @@ public partial class MediaView : ContentView
             AlbumLabel.Text = on ? (p.Album ?? "") : "";
         }
         TrackLabel.Text = on && !p.IsRadio && p.TrackNumber is int t && p.TrackCount is int n && n > 0
-            ? Strings.Format("Media_TrackOf", t + 1, n) : "";
+            ? Strings.Format("Media_TrackOf", t, n) : "";
 
         // Play shows pause while playing. Radio: station seek, otherwise track step.
         PlayIcon.Data = p.IsPlaying ? MediaIcons.Pause : MediaIcons.Afspil;
