@@ -131,17 +131,16 @@ public static class BoxServer
                 return;
             }
             string json = await File.ReadAllTextAsync(full + ".json");
+            if (path.ToLowerInvariant() is "api/weather/forecast" or "api/weather/cached" or "api/weather/warnings") json = Today(json, dir);
             bool isLive = path.Equals("api/live", StringComparison.OrdinalIgnoreCase), isStatus = path.Equals("api/status", StringComparison.OrdinalIgnoreCase),
-                isShelly = path.Equals("api/shelly/devices", StringComparison.OrdinalIgnoreCase),
-                isWeather = path.ToLowerInvariant() is "api/weather/forecast" or "api/weather/cached" or "api/weather/warnings";
+                isShelly = path.Equals("api/shelly/devices", StringComparison.OrdinalIgnoreCase);
             string? text = req.Query.Where(q => q.Key is "q" or "query" or "search").Select(q => q.Value.ToString()).FirstOrDefault();
-            if ((isStatus || isShelly || isWeather || text is not null) && JsonNode.Parse(json, NodeOptions) is { } read)
+            if ((isStatus || isShelly || text is not null) && JsonNode.Parse(json, NodeOptions) is { } read)
             {
                 if (text is not null)   // a free-text search: the items holding the text, at most take/limit of them
                     Search(read, text, int.TryParse(req.Query["take"].FirstOrDefault() ?? req.Query["limit"].FirstOrDefault(), out int cap) ? cap : null);
                 if (isStatus) Lock(read, dir);
                 if (isShelly) Shore(read, dir);
-                if (isWeather) Today(read, dir);
                 json = read.ToJsonString(Plain);
             }
             if (isLive && JsonNode.Parse(json, NodeOptions) is JsonObject live)
@@ -409,26 +408,15 @@ public static class BoxServer
                 c["isShorePower"] = source == $"{device["name"]}:{c["kind"]}:{c["id"]}" || source == $"{device["name"]}:{c["id"]}";
     }
 
-    /// <summary>The sample's weather as fetched today: every date and time in it moves by the whole days from the
-    /// forecast's fetchedAtUtc to today; the values stay the file's.</summary>
-    static JsonNode? Today(JsonNode? weather, string dir)
+    /// <summary>The sample's weather as fetched today: every date and time in it (a string that begins with a date) moves
+    /// by the whole days from the forecast's fetchedAtUtc to today; the values stay the file's.</summary>
+    static string Today(string weather, string dir)
     {
         int days = Read(Path.Combine(dir, "api/weather/forecast.json"))?["fetchedAtUtc"] is JsonValue fetched && fetched.TryGetValue(out DateTime at)
             ? (DateTime.UtcNow.Date - at.ToUniversalTime().Date).Days : 0;
-        void Move(JsonNode? node)
-        {
-            if (node is JsonObject o) foreach (var (k, v) in o.ToList()) { if (Moved(v) is { } moved) o[k] = moved; }
-            else if (node is JsonArray a) for (int i = 0; i < a.Count; i++) { if (Moved(a[i]) is { } moved) a[i] = moved; }
-        }
-        JsonNode? Moved(JsonNode? v)   // a date or date-time string, moved; else null (and what it holds is moved)
-        {
-            if (v is not JsonValue value || value.GetValueKind() != JsonValueKind.String) { Move(v); return null; }
-            string s = value.ToString();
-            return Regex.IsMatch(s, @"^\d{4}-\d{2}-\d{2}(T|$)") && DateTime.TryParseExact(s[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
-                ? JsonValue.Create(JsonSerializer.SerializeToElement(d.AddDays(days).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + s[10..])) : null;
-        }
-        Move(weather);
-        return weather;
+        return Regex.Replace(weather, @"""(\d{4}-\d{2}-\d{2})(?=[T""])", m =>
+            DateTime.TryParseExact(m.Groups[1].Value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+                ? "\"" + d.AddDays(days).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : m.Value);
     }
 
     /// <summary>A free-text search: a list keeps the items with a field that holds the text (no case), at most cap of
@@ -458,7 +446,7 @@ public static class BoxServer
         var offset = TimeSpan.FromMinutes((double?)b?["clientUtcOffsetMinutes"] ?? 0);   // the forecast's times are local
         var departure = b?["departureUtc"]?.GetValue<DateTime>().ToUniversalTime() ?? DateTime.UtcNow;
         var arrival = departure.AddHours(nm / speed);
-        var forecast = Today(Read(Path.Combine(dir, "api/weather/forecast.json")), dir);
+        var forecast = Read(Path.Combine(dir, "api/weather/forecast.json")) is { } read ? JsonNode.Parse(Today(read.ToJsonString(), dir), NodeOptions) : null;
         JsonObject? Day(DateTime utc) => Item(forecast?["days"], false, ("dateLocal", (utc + offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
         DateTime? Utc(JsonNode? local) => local is null ? null : DateTime.SpecifyKind(local.GetValue<DateTime>() - offset, DateTimeKind.Utc);
         var hours = new JsonArray();
