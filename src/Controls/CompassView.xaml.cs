@@ -33,7 +33,7 @@ public partial class CompassView : ContentView
     public CompassView()
     {
         InitializeComponent();
-        BindingContext = this;
+        if (Content != null) Content.BindingContext = this;
         
         UpdateDrawable();
 
