@@ -148,7 +148,7 @@ public sealed class MapInstrumentCard : ContentView, IInstrumentCard
         var heading = (store.Course?.HeadingDegrees ?? store.Course?.CourseOverGroundDegrees ?? 0.0)
             .ToString(CultureInfo.InvariantCulture);
         var aisJson = NearbyAisJson(store, pos.LatitudeDegrees, pos.LongitudeDegrees);
-        _ = PushPositionAsync(lat, lon, heading, aisJson, _embedded ? "" : OverlayScript(store));
+        _ = PushPositionAsync(lat, lon, heading, aisJson, _embedded || _pushing ? "" : OverlayScript(store));
     }
 
     /// <summary>
@@ -295,9 +295,14 @@ public sealed class MapInstrumentCard : ContentView, IInstrumentCard
                 _zoomedToBoat = true;     // posisjonen satt — følgingen går på
                 _pushedAisJson = aisJson; // AIS-utvalget gikk med — ikke send det igjen neste dytt
             }
+            else
+            {
+                ForgetOverlays();
+            }
         }
         catch
         {
+            ForgetOverlays();
             // Kartet er nyinnlastet/ikke klart — skriptet sendes igjen neste dytt
         }
         finally
