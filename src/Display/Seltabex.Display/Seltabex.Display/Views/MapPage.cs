@@ -108,6 +108,7 @@ public partial class MapPage
         var raekke = new Grid { ColumnSpacing = 4, RowSpacing = 4, Margin = new Thickness(0, 4, 0, 0) };
         raekke.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
         raekke.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+        for (int r = 0; r < 3; r++) raekke.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         raekke.Add(standby, 0, 0);
         raekke.Add(auto, 1, 0);
         for (int i = 0; i < justeringer.Length; i++) raekke.Add(justeringer[i], i % 2, 1 + i / 2);
