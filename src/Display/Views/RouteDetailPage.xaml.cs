@@ -235,17 +235,27 @@ public partial class RouteDetailPage : ContentPage
 
         AddPhotoButton.IsEnabled = false;
         var failed = new List<string?>();
-        for (int i = 0; i < files.Count; i++)
+        try
         {
-            FileResult? file = files[i];
-            if (file == null) continue;
-            SetPhotoStatus(Strings.Format("Trip_PhotoUploading", i + 1, files.Count));
-            await using Stream stream = await file.OpenReadAsync();
-            string content = string.IsNullOrWhiteSpace(file.ContentType) ? "image/jpeg" : file.ContentType;
-            (bool ok, string? error) = await _api.UploadTripPhotoAsync(trip.Id, stream, content);
-            if (!ok) failed.Add(error);
+            for (int i = 0; i < files.Count; i++)
+            {
+                FileResult? file = files[i];
+                if (file == null) continue;
+                SetPhotoStatus(Strings.Format("Trip_PhotoUploading", i + 1, files.Count));
+                await using Stream stream = await file.OpenReadAsync();
+                string content = string.IsNullOrWhiteSpace(file.ContentType) ? "image/jpeg" : file.ContentType;
+                (bool ok, string? error) = await _api.UploadTripPhotoAsync(trip.Id, stream, content);
+                if (!ok) failed.Add(error);
+            }
         }
-        AddPhotoButton.IsEnabled = true;
+        catch (Exception ex)
+        {
+            failed.Add(ex.Message);
+        }
+        finally
+        {
+            AddPhotoButton.IsEnabled = true;
+        }
 
         await LoadPhotosAsync();
         if (failed.Count > 0) SetPhotoStatus(Strings.Format("Trip_PhotoFailed", failed[0]));
