@@ -325,7 +325,9 @@ public partial class LightsPage : ContentView
             }
             item.IsOn = false;
             MarkPressed(item);
-            if (!item.IsLightComponent)
+            if (_remote.IsRemote)
+                _ = QueueAndRefreshAsync(item, false);
+            else if (!item.IsLightComponent)
                 _ = _api.SetShellySwitchAsync(item.DeviceName, item.ComponentId, false, confirm: false);
             else
                 _ = _api.SetShellyLightAsync(item.DeviceName, item.ComponentId, false, null);
