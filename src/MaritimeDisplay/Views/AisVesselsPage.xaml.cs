@@ -14,6 +14,7 @@ public partial class AisVesselsPage : ContentPage
     private readonly LiveDataStore _store;
     private CancellationTokenSource? _soegning;
     private string _sidsteSoegning = "";
+    private int _opdatering;
 
     public AisVesselsPage(IApiClient api, IServiceProvider services, LiveDataStore store)
     {
@@ -51,6 +52,7 @@ public partial class AisVesselsPage : ContentPage
     {
         var soeg = SearchEntry.Text?.Trim() ?? "";
         _sidsteSoegning = soeg;
+        _opdatering++;
 
         ClearLabel.IsVisible = soeg.Length > 0;
         ListHost.Children.Clear();
@@ -68,11 +70,12 @@ public partial class AisVesselsPage : ContentPage
     private async Task VisNuAsync()
     {
         List<AisTarget>? data;
+        var nummer = _opdatering;
         try { data = await _api.GetNearbyAisTargetsAsync(); }
         catch { data = null; }
 
-        // Brugeren er gået videre til en søgning.
-        if (_sidsteSoegning.Length != 0) return;
+        // Brugeren er gået videre til en søgning, eller en nyere opdatering er startet.
+        if (_sidsteSoegning.Length != 0 || nummer != _opdatering) return;
 
         if (data is null)
         {
@@ -102,11 +105,12 @@ public partial class AisVesselsPage : ContentPage
     private async Task VisSoegningAsync(string soeg)
     {
         AisVesselSearchResponse? resultat;
+        var nummer = _opdatering;
         try { resultat = await _api.SearchAisVesselsAsync(soeg, 25); }
         catch { resultat = null; }
 
-        // Brugeren er gået videre til en ny søgning.
-        if (_sidsteSoegning != soeg) return;
+        // Brugeren er gået videre til en ny søgning, eller en nyere opdatering er startet.
+        if (_sidsteSoegning != soeg || nummer != _opdatering) return;
 
         if (resultat is null)
         {
