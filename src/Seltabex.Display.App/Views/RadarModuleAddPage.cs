@@ -296,6 +296,12 @@ public sealed class RadarModuleAddPage : ContentPage
             Strings.Get("RadarModules_PowerCycleWhy"),
             Strings.Get("Common_Ok"));
 
+    protected override bool OnBackButtonPressed()
+    {
+        _ = CloseAsync();
+        return true;
+    }
+
     private async Task CloseAsync()
     {
         _scan?.Cancel();
