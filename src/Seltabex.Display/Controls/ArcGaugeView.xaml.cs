@@ -101,7 +101,8 @@ public partial class ArcGaugeView : ContentView
     public ArcGaugeView()
     {
         InitializeComponent();
-        BindingContext = this;
+        if (Content is { } content)
+            content.BindingContext = this;
 
         UpdateDrawable();
 
