@@ -58,8 +58,8 @@ public partial class MapPage : ContentView
             (string Key, string LabelKey, Func<EngineSummary, string?> Raw)[] felter =
             {
                 ("rpm", "DataBar_rpm", e => e.Rapid?.Rpm is double r && r > 0 ? Math.Round(r, 0).ToString(kultur) : null),
-                ("coolant", "DataBar_coolant", e => e.Dynamic?.CoolantTempK is double k ? Math.Round(k - 273.15, 0).ToString(kultur) + (_metricUnits ? "°C" : "°F") : null),
-                ("oiltemp", "DataBar_oiltemp", e => e.Dynamic?.OilTempK is double o ? Math.Round(o - 273.15, 0).ToString(kultur) + (_metricUnits ? "°C" : "°F") : null),
+                ("coolant", "DataBar_coolant", e => e.Dynamic?.CoolantTempK is double k ? Math.Round(_metricUnits ? k - 273.15 : (k - 273.15) * 9 / 5 + 32, 0).ToString(kultur) + (_metricUnits ? "°C" : "°F") : null),
+                ("oiltemp", "DataBar_oiltemp", e => e.Dynamic?.OilTempK is double o ? Math.Round(_metricUnits ? o - 273.15 : (o - 273.15) * 9 / 5 + 32, 0).ToString(kultur) + (_metricUnits ? "°C" : "°F") : null),
                 ("oilpress", "DataBar_oilpress", e => e.Dynamic?.OilPressureKpa is double p ? Math.Round(p / (_metricUnits ? 1 : 6.89476), 0).ToString(kultur)
                     + (_metricUnits ? " " + Strings.Get("Onboarding_UnitKpa") : " psi") : null),
                 ("fuelrate", "DataBar_fuelrate", e => e.Dynamic?.FuelRateLh is double f ? (f / 3.78541).ToString("F2", kultur) + " gal/h" : null),
