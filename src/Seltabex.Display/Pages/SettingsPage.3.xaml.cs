@@ -19,7 +19,7 @@ public partial class SettingsPage : ContentPage
         InitializeComponent();
         _viewModel = viewModel;
         BindingContext = viewModel;
-        _logCapture = Handler?.MauiContext?.Services.GetService<SettingsLogCapture>();
+        _logCapture = IPlatformApplication.Current?.Services.GetService<SettingsLogCapture>();
         if (_logCapture != null)
         {
             _logCapture.Entries.CollectionChanged += OnLogEntriesChanged;
