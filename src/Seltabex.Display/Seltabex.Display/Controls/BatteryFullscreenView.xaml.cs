@@ -7,6 +7,7 @@ namespace Seltabex.Display.Controls;
 public partial class BatteryFullscreenView : ContentView, IInstrumentCard
 {
     private string? _historyKey;
+    private string _historyKeysSig = "";
     private IApiClient? _api;
 
     public BatteryFullscreenView()
@@ -68,12 +69,19 @@ public partial class BatteryFullscreenView : ContentView, IInstrumentCard
         }
 
         var keys = bats.Select(b => b.Key).ToList();
+        var sig = string.Join("\n", keys);
         if (_historyKey == null || !keys.Contains(_historyKey))
         {
             _historyKey = keys.FirstOrDefault();
+            _historyKeysSig = sig;
             BuildHistoryPicker(keys, store);
             History.IsVisible = _historyKey != null && _api != null;
             if (_historyKey != null && _api != null) _ = History.LoadAsync(_api, _historyKey);
+        }
+        else if (sig != _historyKeysSig)
+        {
+            _historyKeysSig = sig;
+            BuildHistoryPicker(keys, store);
         }
     }
 
