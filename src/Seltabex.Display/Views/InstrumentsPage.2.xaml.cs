@@ -317,7 +317,7 @@ public partial class InstrumentsPage : ContentView
         var tKlar = t.ElapsedMilliseconds;
         await FullscreenHost.FadeTo(1, (uint)FullscreenFadeMs, Easing.CubicIn);
         if (tKlar > 250) PerfLog.Info($"fuldskaerm klar efter {tKlar}ms: knap={t1} hændelse={t2 - t1} data={t3 - t2} vis={tKlar - t3}");
-        NormalContent.IsVisible = false;        // Først når den er hel væk, så den ikke sprinter ved siden af
+        if (_fullscreenActive) NormalContent.IsVisible = false;        // Først når den er hel væk, så den ikke sprinter ved siden af
     }
 
     private async void CloseFullscreen()
