@@ -28,7 +28,7 @@ public partial class MapPage
     {
         if (age.TotalMinutes < 1)
             return Seltabex.Display.Core.Strings.Get("Age_JustNow");
-        if (age.TotalMinutes < RouteWarningSwipeDistance)
+        if (age.TotalMinutes < 60)
             return Seltabex.Display.Core.Strings.Format("Age_Minutes", new object[] { (int)age.TotalMinutes });
         if (age.TotalHours < 24)
             return Seltabex.Display.Core.Strings.Format("Age_HoursShort", new object[] { (int)age.TotalHours });
