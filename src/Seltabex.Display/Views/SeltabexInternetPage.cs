@@ -257,6 +257,11 @@ public sealed class SeltabexInternetPage : ContentPage
             if (_foerSkift is not null)
                 await _foerSkift(this, ssid, _kode.Text ?? "");
         }
+        catch (Exception ex)
+        {
+            Fejl(Strings.Format("SeltabexNet_Failed", ssid) + (string.IsNullOrWhiteSpace(ex.Message) ? "" : "\n" + ex.Message));
+            return;
+        }
         finally { StopNedtaelling(); _venter = false; _forbind.IsEnabled = true; }
 
         var pendingToken = Guid.NewGuid().ToString("N");
