@@ -14,6 +14,7 @@ public sealed class VictronSolarPage : ContentPage
     private readonly IApiClient _api;
     private readonly VerticalStackLayout _configured = new() { Spacing = 10 };
     private readonly VerticalStackLayout _nearby = new() { Spacing = 10 };
+    private readonly Dictionary<string, VictronNearbyDevice> _seen = new();
     private readonly Label _status;
     private readonly Entry _mac;
     private readonly Entry _key;
@@ -225,7 +226,9 @@ public sealed class VictronSolarPage : ContentPage
                 _configured.Add(ChargerCard(charger));
 
             _nearby.Children.Clear();
-            var devices = nearby?.Devices ?? new List<VictronNearbyDevice>();
+            foreach (var device in nearby?.Devices ?? new List<VictronNearbyDevice>())
+                _seen[device.Mac] = device;
+            var devices = _seen.Values;
             if (devices.Count == 0)
                 _nearby.Add(Note("Solar_NoneNearby"));
             foreach (var device in devices)
