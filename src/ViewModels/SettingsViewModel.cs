@@ -168,11 +168,12 @@ public partial class SettingsViewModel : ObservableObject
         {
             try
             {
-                await RefreshRecordingsAsync();
+                await MainThread.InvokeOnMainThreadAsync(() => RefreshRecordingsAsync());
             }
-            catch
+            catch (Exception ex)
             {
                 // The next tick tries again.
+                DebugLog.Write("Optagelse", "Opdatering af optagelser fejlede: " + ex.Message);
             }
         };
         _recordingTimer.Start();
