@@ -60,8 +60,10 @@ public sealed class AutomationsPage : ContentPage
         Content = root;
 
         var loaded = false;
+        var visible = false;
         Loaded += async (_, _) =>
         {
+            visible = true;
             if (loaded)
             {
                 _timer?.Start();
@@ -75,9 +77,13 @@ public sealed class AutomationsPage : ContentPage
             _timer = Dispatcher.CreateTimer();
             _timer.Interval = TimeSpan.FromSeconds(5);
             _timer.Tick += async (_, _) => await RefreshLogAsync();
-            _timer.Start();
+            if (visible) _timer.Start();
         };
-        Unloaded += (_, _) => _timer?.Stop();
+        Unloaded += (_, _) =>
+        {
+            visible = false;
+            _timer?.Stop();
+        };
     }
 
     async Task LoadAsync()
@@ -213,11 +219,18 @@ public sealed class AutomationsPage : ContentPage
         var card = Card(head);
         card.Opacity = flow.Enabled ? 1 : 0.6;
 
+        var reverting = false;
         toggle.Toggled += async (_, e) =>
         {
             flow.Enabled = e.Value;
             card.Opacity = e.Value ? 1 : 0.6;
-            if (!await SaveAsync()) toggle.IsToggled = !e.Value;
+            if (reverting) return;
+            if (!await SaveAsync())
+            {
+                reverting = true;
+                toggle.IsToggled = !e.Value;
+                reverting = false;
+            }
         };
         card.GestureRecognizers.Add(new TapGestureRecognizer
         {
