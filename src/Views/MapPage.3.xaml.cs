@@ -91,7 +91,7 @@ namespace Seltabex.Display.Views
                 }
                 raekker.Add(raeke);
             }
-            foreach (var (broNr, stop, broNavn, broStatus) in broer)
+            foreach (var (stop, broNr, broNavn, broStatus) in broer)
             {
                 var label = new Label
                 {
