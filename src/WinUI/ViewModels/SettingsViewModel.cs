@@ -436,7 +436,7 @@ public partial class SettingsViewModel : ObservableObject
         WifiPendingSwitch? pending = status.PendingSwitch;
         if (pending != null && !pending.Confirmed)
         {
-            WifiStatusText = Strings.Format("Settings_WifiSwitchPending", pending.NewSsid, pending.ExpiresUtc.ToString("HH\\:mm"));
+            WifiStatusText = Strings.Format("Settings_WifiSwitchPending", pending.NewSsid, pending.ExpiresUtc.ToLocalTime().ToString("HH\\:mm"));
         }
         else if (status.IsApMode)
         {
