@@ -88,7 +88,9 @@ public partial class MapPage : ContentView
 			await SetSatelliteAsync(true);
 			return;
 		}
-		var aktiv = Clean(await Browser.EvaluateJavaScriptAsync("window.SeltabexMap && window.SeltabexMap.getManualSatellite ? window.SeltabexMap.getManualSatellite() : false")) == "true";
+		bool aktiv;
+		try { aktiv = Clean(await Browser.EvaluateJavaScriptAsync("window.SeltabexMap && window.SeltabexMap.getManualSatellite ? window.SeltabexMap.getManualSatellite() : false")) == "true"; }
+		catch { return; }
 		ShowIconMenu(SatelliteToggleBorder,
 			new IconMenuOption("🛰️", Seltabex.Display.Core.Strings.Get("MapPage_MenuSatellitTil"), aktiv, () => SetSatelliteAsync(true)),
 			new IconMenuOption("🗺️", Seltabex.Display.Core.Strings.Get("MapPage_MenuSatellitFra"), !aktiv, () => SetSatelliteAsync(false)));
@@ -270,7 +272,9 @@ public partial class MapPage : ContentView
 
 	private async void OnOrientationToggleTapped(object? sender, TappedEventArgs e)
 	{
-		var kursOp = Clean(await Browser.EvaluateJavaScriptAsync("window.SeltabexMap && window.SeltabexMap.getOrientation ? window.SeltabexMap.getOrientation() : ''")) == "course-up";
+		bool kursOp;
+		try { kursOp = Clean(await Browser.EvaluateJavaScriptAsync("window.SeltabexMap && window.SeltabexMap.getOrientation ? window.SeltabexMap.getOrientation() : ''")) == "course-up"; }
+		catch { return; }
 		ShowIconMenu(OrientationToggleBorder,
 			new IconMenuOption("🧭", Seltabex.Display.Core.Strings.Get("MapPage_MenuNordOp"), !kursOp, () => SetOrientationAsync(false)),
 			new IconMenuOption("⬆️", Seltabex.Display.Core.Strings.Get("MapPage_MenuKursOp"), kursOp, () => SetOrientationAsync(true)));
