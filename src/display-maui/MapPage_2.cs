@@ -436,7 +436,15 @@ public partial class MapPage : ContentView
         // Fuldt holdt: nulstil og meld mand over bord.
         ResetHold();
         var position = _store.Position;
-        _api.DeclareManOverboardAsync(position?.LatitudeDegrees, position?.LongitudeDegrees, source: "kortet");
+        MeldMandOverBord(position?.LatitudeDegrees, position?.LongitudeDegrees);
+    }
+
+    private async void MeldMandOverBord(double? lat, double? lon)
+    {
+        if (!await _api.DeclareManOverboardAsync(lat, lon, source: "kortet"))
+        {
+            ShowActionStatusText(_api.LastError ?? Strings.Get("MapPage_MandOverBordFejlede"));
+        }
     }
 
     private void ResetHold()
