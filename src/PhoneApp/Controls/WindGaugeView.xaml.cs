@@ -22,7 +22,7 @@ public partial class WindGaugeView : ContentView
     public WindGaugeView()
     {
         InitializeComponent();
-        BindingContext = this;
+        if (Content != null) Content.BindingContext = this;
 
         UpdateDrawable();
 
