@@ -207,7 +207,9 @@ public sealed class LightsTests : IDisposable
             _fx.Do("tap Loftlys");
             Assert.True(Sent("POST /api/shelly/command {\"deviceName\":\"shellypro2-salon\",\"componentId\":0,\"kind\":\"switch\",\"on\":false"));
             Assert.Contains("1 ordre venter på båden", ScreenWith("PendingBannerLabel"));
-            Assert.DoesNotContain(_fx.Box.Requests, l => l.Contains("switch/0/off"));
+            _fx.Do("tap SLUK ALLE");                                // all off is queued too, light by light
+            Assert.True(Sent("POST /api/shelly/command {\"deviceName\":\"shellyplusrgbw-cockpit\",\"componentId\":0,\"kind\":\"light\",\"on\":false"));
+            Assert.DoesNotContain(_fx.Box.Requests, l => l.Contains("switch/0/off") || l.Contains("/light/0 "));
         }
         finally { UiLoop.Invoke(() => remote.SetRemote(false)); }
     }
@@ -243,6 +245,19 @@ public sealed class LightsTests : IDisposable
         _fx.Do("toggle on");
         Assert.True(Sent("POST /api/automations/save"));
         Assert.False((bool?)JsonNode.Parse(_fx.Box.Stored("api/automations"))!["Flows"]![0]!["Enabled"]);
+
+        // With the box offline the save fails once: one alert, and the switch goes back without saving again.
+        var api = _fx.Get<IApiClient>();
+        var box = api.BaseUrl;
+        UiLoop.Invoke(() => api.BaseUrl = "http://127.0.0.1:9/");   // nothing listens there
+        try
+        {
+            Assert.Contains("[dialog] \"Kunne ikke gemme\"", _fx.Do("toggle off"));
+            var screen = _fx.Do("answer OK");
+            Assert.DoesNotContain("[dialog]", screen);
+            Assert.Contains("Switch off", screen);
+        }
+        finally { UiLoop.Invoke(() => api.BaseUrl = box); }
     }
 
     [Fact]

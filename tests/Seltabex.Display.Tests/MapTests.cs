@@ -203,11 +203,23 @@ public sealed class MapTests : IDisposable
     [Fact]
     public void Man_overboard_is_declared_on_the_box_by_holding_the_button_for_its_time()
     {
-        MapTab();
+        var map = MapTab();
         Assert.Contains("pressed", Do("hold ManOverboardButton 1000"));   // let go before the hold time (2 s)
         Assert.False(Box.Received("POST", "api/alarms/mob"));
         Do("hold ManOverboardButton");
         Assert.True(Eventually(() => Box.Received("POST", "api/alarms/mob")));
+
+        // A declaration the box does not take is told on the map.
+        var api = Get<IApiClient>();
+        var box = api.BaseUrl;
+        UiLoop.Invoke(() => api.BaseUrl = "http://127.0.0.1:9/");   // nothing listens there
+        try
+        {
+            Do("hold ManOverboardButton");
+            var scripts = UiLoop.Invoke(() => map.FindByName<WebView>("Browser")).EvaluatedScripts;
+            Assert.True(Eventually(() => UiLoop.Invoke(() => scripts.Any(s => s.Contains("showActionStatus(\"Ingen forbindelse")))));
+        }
+        finally { UiLoop.Invoke(() => api.BaseUrl = box); }
     }
 
     [Fact]
