@@ -1,42 +1,50 @@
-using Seltabex.Display.Models;
 using Seltabex.Display.Services;
-using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
 
-namespace Seltabex.Display.ViewModels;
+namespace Seltabex.Display.Controls;
 
-public partial class SettingsViewModel : ObservableObject
+public partial class SpeedFullscreenView : ContentView, IInstrumentCard
 {
-    [ObservableProperty] private string _statusText = "Enter your API key and tap Save.";
-    [ObservableProperty] private string _boatName = DefaultBoatName;
-    [ObservableProperty] private string _draftText = FormatDistance(NumericSettingsService.DefaultBoatDraftMeters);
-    [ObservableProperty] private string _lengthText = FormatDistance(NumericSettingsService.DefaultBoatLengthMeters);
-    [ObservableProperty] private string _beamText = FormatDistance(NumericSettingsService.DefaultBoatBeamMeters);
-    [ObservableProperty] private string _heightText = FormatDistance(NumericSettingsService.DefaultBoatHeightMeters);
-    [ObservableProperty] private string _defaultSpeedText = "0.1";
-    [ObservableProperty] private bool _soundingsOwnOnly = true;
-    [ObservableProperty] private bool _depthShareEnabled;
-    [ObservableProperty] private string _transducerDepthText = FormatDistance(NumericSettingsService.DefaultTransducerDraftMeters);
-    [ObservableProperty] private bool _depthGridAvailable;
-    [ObservableProperty] private string _depthGridStatusText = "Paddle not set up";
-    [ObservableProperty] private string _mmsiText = "";
-    [ObservableProperty] private string _mmsiDescription = AisFoundationService.MmsiPendingDescription;
-    [ObservableProperty] private bool _aisBeaconEnabled;
-    [ObservableProperty] private FuelTypeOption _selectedFuelTypeOption = FuelTypeOptions[0];
-    [ObservableProperty] private FuelTypeOption _selectedBoatTypeOption = BoatTypeOptions[0];
-    [ObservableProperty] private BoatMode _boatMode = BoatMode.Cruising;
-    [ObservableProperty] private VoltageThresholdOption _selectedLowBatteryThreshold = LowBatteryThresholdOptions[2];
-    [ObservableProperty] private List<BatteryOption> _batteryOptions = [NoBatteryOption];
-    [ObservableProperty] private BatteryOption _selectedShorePowerBattery = NoBatteryOption;
-    [ObservableProperty] private string _shorePowerBatteryKey = "";
-    [ObservableProperty] private bool _geofenceEnabled;
-    [ObservableProperty] private double _geofenceRadiusMeters = BoatNotificationGeofenceService.DefaultRadiusMeters;
-    [ObservableProperty] private bool _geofenceSoundEnabled = true;
-    [ObservableProperty] private bool _geofenceEmailEnabled;
-    [ObservableProperty] private bool _geofenceSmsEnabled;
-    [ObservableProperty] private string _geofenceCenterText = "Anchor this boat first.";
-    [ObservableProperty] private bool _shorePowerEnabled;
-    [ObservableProperty] private bool _showShoreBatteryGuess;
-    [ObservableProperty] private int _shorePowerBatteryInstance = ShorePowerBatteryService.DefaultBatteryInstance;
-    [ObservableProperty] private bool _shorePowerSoundEnabled = true;
-    [ObservableProperty] private bool _shorePowerEmailEnabled;
+	readonly View[] _baseCards;
+
+	View? _focus;
+	LiveDataStore? _store;
+
+	public SpeedFullscreenView()
+	{
+		InitializeComponent();
+		_baseCards = [_depthPosition, _rpm, _temp, _tanks];
+		WireBaseCards();
+	}
+
+	bool _twoEngines;
+
+	/// <summary>Uebertraegt den aktuellen Datenstand auf alle Instrumente.</summary>
+	public void Refresh(LiveDataStore store)
+	{
+		_store = store;
+		SpeedInstrumentCard.ApplySpeed(SpeedGauge, store.Speed?.SpeedOverGroundKnots ?? 0);
+		Compass.HeadingDegrees = store.Course?.HeadingDegrees ?? store.Course?.CourseOverGroundDegrees;
+		_depthPosition.Refresh(store);
+		_rpm.Refresh(store);
+		_temp.Refresh(store);
+		_tanks.Refresh(store);
+		if (_focus is not null) _speedCompassSmall.Refresh(store);
+		// Motorenzahl geaendert: untere Karten neu verteilen.
+		var twoEngines = store.Engines.Count >= 2;
+		var hasEngines = store.Engines.Count > 0;
+		if (twoEngines != _twoEngines || hasEngines != _hasEngines)
+		{
+			_twoEngines = twoEngines;
+			_hasEngines = hasEngines;
+			// Letzter Motor weg: die fokussierte Motorkarte gibt es nicht mehr.
+			if (!hasEngines && _focus is EngineRpmInstrumentCard or EngineTempInstrumentCard)
+				SetFocus(null);
+			PlaceBottom();
+		}
+		RefreshFocus(store);
+	}
+
+	bool _hasEngines = true;
 }

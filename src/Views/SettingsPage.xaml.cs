@@ -1,7 +1,0 @@
-using Microsoft.Maui.Controls;
-
-namespace Seltabex.Display.Pages;
-
-public partial class SettingsPage : ContentView
-{
-}

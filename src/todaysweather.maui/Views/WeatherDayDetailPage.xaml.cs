@@ -1,5 +1,0 @@
-namespace Seltabex.Display.Views;
-
-public partial class WeatherDayDetailPage : ContentPage
-{
-}
