@@ -7,7 +7,7 @@ using Microsoft.Maui.ApplicationModel;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
-using EventArgs = Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs;
+using DeviceEventArgs = Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs;
 
 namespace Seltabex.Display.Services;
 
@@ -101,7 +101,7 @@ public sealed class ShellyBleProvisioner
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var nameless = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        void OnDiscovered(object? sender, EventArgs e)
+        void OnDiscovered(object? sender, DeviceEventArgs e)
         {
             var d = e.Device;
             if (d == null) return;

@@ -1,7 +1,6 @@
 using Seltabex.Display.Core;
 using Seltabex.Display.Models;
 using Seltabex.Display.Services;
-using MConfig = Microsoft.Maui.Controls.Application;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Layouts;
 
@@ -490,7 +489,7 @@ public sealed class AutomationsPage : ContentPage
         return pill;
     }
 
-    internal static bool Dark => MConfig.Current?.RequestedTheme == AppTheme.Dark;
+    internal static bool Dark => Application.Current?.RequestedTheme == AppTheme.Dark;
     internal static Color Gold => Color.FromArgb(Dark ? "#C8A96E" : "#B45309");
     internal static Color Muted => Color.FromArgb(Dark ? "#8A9AB8" : "#5A6480");
     internal static Color Text => Color.FromArgb(Dark ? "#E8EDF5" : "#0F1A2E");

@@ -6,7 +6,6 @@ using Seltabex.Display.Models;
 using Seltabex.Display.Services;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
-using MauiApp = Microsoft.Maui.Controls.Application;
 
 namespace Seltabex.Display.Views
 {
@@ -36,7 +35,7 @@ namespace Seltabex.Display.Views
                 (float)((width - drawnWidth) / 2), (float)((height - boatHeight) / 2), (float)drawnWidth, (float)boatHeight);
             BoatWater.SetBoat(_boatRect);
             BoatShade.SetBoat(_boatRect, _boatHulls.GetValueOrDefault(_boatType),
-                MauiApp.Current?.RequestedTheme == AppTheme.Dark);
+                Application.Current?.RequestedTheme == AppTheme.Dark);
         }
 
         // The picture's width:height, read from the PNG header itself.
@@ -84,10 +83,10 @@ namespace Seltabex.Display.Views
         // One heading style for every group.
         private static View GroupHeader(string text, out Label title, out Label count, out BoxView line)
         {
-            title = new Label { Text = text, Style = (Style)MauiApp.Current!.Resources["SectionLabel"], FontSize = 14, Margin = new Thickness(3, 0, 0, 0) };
+            title = new Label { Text = text, Style = (Style)Application.Current!.Resources["SectionLabel"], FontSize = 14, Margin = new Thickness(3, 0, 0, 0) };
             count = new Label
             {
-                Style = (Style)MauiApp.Current!.Resources["CaptionLabel"],
+                Style = (Style)Application.Current!.Resources["CaptionLabel"],
                 FontSize = 11,
                 HorizontalOptions = LayoutOptions.End,
                 VerticalOptions = LayoutOptions.Center
@@ -105,7 +104,7 @@ namespace Seltabex.Display.Views
 
         // Whether the dark palette applies: anything but an explicit light theme counts as dark.
         private static bool IsDarkTheme =>
-            MauiApp.Current is not { } app || app.RequestedTheme != AppTheme.Light;
+            Application.Current is not { } app || app.RequestedTheme != AppTheme.Light;
 
         // Tells the groups apart in both themes.
         private static Color GroupAccent(int g) => g switch
@@ -145,7 +144,7 @@ namespace Seltabex.Display.Views
         private static Label HiddenHint() => new()
         {
             Text = Strings.Get("LightsPage_HiddenHint"),
-            Style = (Style)MauiApp.Current!.Resources["CaptionLabel"],
+            Style = (Style)Application.Current!.Resources["CaptionLabel"],
             Margin = new Thickness(3, -4, 0, 8)
         };
 
@@ -163,7 +162,7 @@ namespace Seltabex.Display.Views
             if (!_themeHooked)
             {
                 _themeHooked = true;
-                MauiApp.Current!.RequestedThemeChanged += (_, _) => PaintGroupSections();
+                Application.Current!.RequestedThemeChanged += (_, _) => PaintGroupSections();
             }
 
             for (int g = 0; g < LightGroups.Length; g++)
@@ -184,7 +183,7 @@ namespace Seltabex.Display.Views
                 var empty = new Label
                 {
                     Text = Strings.Get("LightsPage_DropHere"),
-                    Style = (Style)MauiApp.Current!.Resources["CaptionLabel"],
+                    Style = (Style)Application.Current!.Resources["CaptionLabel"],
                     HorizontalOptions = LayoutOptions.Center,
                     Margin = new Thickness(0, 14),
                     IsVisible = false
