@@ -53,7 +53,7 @@ public sealed class LayoutPickerSheet : Grid
             _tileBorders.Add(Tile(items[i], i));
         }
 
-        var noteLabel = new Label { Text = note, Style = Find("CaptionLabel") as Style, FontSize = 12, VerticalOptions = LayoutOptions.Center, LineBreakMode = LineBreakMode.WordWrap };
+        var noteLabel = new Label { Text = note, Style = Find("CaptionLabel"), FontSize = 12, VerticalOptions = LayoutOptions.Center, LineBreakMode = LineBreakMode.WordWrap };
         var cancel = Button(cancelText, primary: false);
         cancel.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => Close(null)) });
         _applyButton = Button(applyText, primary: true);
@@ -68,7 +68,7 @@ public sealed class LayoutPickerSheet : Grid
         panelContent.Add(footer, 0, 2);
         _panel = new Border
         {
-            Style = Find("InstrumentCardBorder") as Style,
+            Style = Find("InstrumentCardBorder"),
             Padding = 0, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center,
             Content = panelContent, Opacity = 0
         };
@@ -133,7 +133,7 @@ public sealed class LayoutPickerSheet : Grid
         count.SetAppThemeColor(Label.TextColorProperty, AccentLight, AccentDark);
         var titleRow = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } };
         titleRow.Add(name, 0); titleRow.Add(count, 1);
-        var description = new Label { Text = item.Description, Style = Find("CaptionLabel") as Style, FontSize = 12, LineBreakMode = LineBreakMode.WordWrap };
+        var description = new Label { Text = item.Description, Style = Find("CaptionLabel"), FontSize = 12, LineBreakMode = LineBreakMode.WordWrap };
 
         var inner = new VerticalStackLayout { Spacing = 6, Padding = new Thickness(14, 12), Children = { titleRow, description, Preview(item) } };
         var frame = new Border { StrokeThickness = 1, Padding = 0, Content = inner };

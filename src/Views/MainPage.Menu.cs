@@ -59,7 +59,7 @@ public partial class MainPage : ContentPage
             // Always offered.
             fns.Add(Row(NavMenuIcons.Skibe,    Strings.Get("AisList_Title"), NavMenuTarget.AisVessels));
             fns.Add(Row(NavMenuIcons.Alarm, Strings.Get("Nav_AlarmHistory"), NavMenuTarget.AlarmHistory));
-            return (IReadOnlyList<SideMenuItem>)fns;
+            return fns;
         },
         Figure: NavMenuIcons.Funktioner));
 
@@ -87,7 +87,7 @@ public partial class MainPage : ContentPage
             {
                 settings.Add(Row(NavMenuIcons.Afslut, Strings.Get("Nav_Quit"), NavMenuTarget.Quit));
             }
-            return (IReadOnlyList<SideMenuItem>)settings;
+            return settings;
         },
         Figure: NavMenuIcons.Indstillinger));
 

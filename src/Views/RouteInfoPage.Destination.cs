@@ -93,7 +93,7 @@ public partial class RouteInfoPage : ContentPage
             if (fuld != null) hele[m.Id] = fuld;
         }
 
-        havne.Fill(naer.Select(x => (View)PlaceItem("F0 M11.1 7.4 H12.9 V21.4 H11.1 Z M12 2.2 A2.6 2.6 0 1 1 11.99 2.2 Z M12 4 A0.8 0.8 0 1 0 12.01 4 Z M7.6 8.4 H16.4 V10.1 H7.6 Z M3.2 13.2 H5 C5 17 8.1 20.1 11.9 20.1 V21.9 C7.1 21.9 3.2 18 3.2 13.2 Z M19 13.2 H20.8 C20.8 18 16.9 21.9 12.1 21.9 V20.1 C15.9 20.1 19 17 19 13.2 Z", Color.FromArgb("#D63384"),
+        havne.Fill(naer.Select(x => PlaceItem("F0 M11.1 7.4 H12.9 V21.4 H11.1 Z M12 2.2 A2.6 2.6 0 1 1 11.99 2.2 Z M12 4 A0.8 0.8 0 1 0 12.01 4 Z M7.6 8.4 H16.4 V10.1 H7.6 Z M3.2 13.2 H5 C5 17 8.1 20.1 11.9 20.1 V21.9 C7.1 21.9 3.2 18 3.2 13.2 Z M19 13.2 H20.8 C20.8 18 16.9 21.9 12.1 21.9 V20.1 C15.9 20.1 19 17 19 13.2 Z", Color.FromArgb("#D63384"),
             x.m.Name, SingleLine(GeoMath.DistanceSm(maal.Latitude, maal.Longitude, x.m.Latitude, x.m.Longitude)),
             GeoMath.DistanceSm(maal.Latitude, maal.Longitude, x.m.Latitude, x.m.Longitude) is < 0.1 ? null : ShortDistance(GeoMath.HaversineMeters(maal.Latitude, maal.Longitude, x.m.Latitude, x.m.Longitude)),
             () => Go(x.m))).ToList(), Strings.Format("RouteInfo_IntetFundet", radius));
@@ -101,7 +101,7 @@ public partial class RouteInfoPage : ContentPage
         var braende = naer
             .Select(x => (m: x.m, afstand: x.afstand, tjenester: x.m.Services ?? Array.Empty<string>()))
             .Where(x => x.tjenester.Contains("diesel") || x.tjenester.Contains("petrol")).ToList();
-        braendstof.Fill(braende.Select(x => (View)PlaceItem(MarinaServiceCatalog.All["diesel"].IconData, Color.FromArgb("#E07B1A"), x.m.Name,
+        braendstof.Fill(braende.Select(x => PlaceItem(MarinaServiceCatalog.All["diesel"].IconData, Color.FromArgb("#E07B1A"), x.m.Name,
             SingleLine(MarinaServiceCatalog.All["diesel"].Label), SingleLine(DistanceHelper.Short(x.afstand)),
             () => Go(x.m))).ToList(), Strings.Format("RouteInfo_IntetFundet", radius));
 
@@ -111,11 +111,11 @@ public partial class RouteInfoPage : ContentPage
                 if (!steder.Any(s => s.sted.Name == sted.Name && GeoMath.HaversineMeters(s.sted.Latitude, s.sted.Longitude, sted.Latitude, sted.Longitude) < 50))
                     steder.Add((sted, SafeDistance(sted.Latitude, sted.Longitude)));
         dagligvarer.Fill(steder.Where(s => s.sted.IsGrocery).OrderBy(s => s.afstand).Take(3)
-            .Select(s => (View)PlaceItem("F1 M1.6 2.6 H5.4 L6.2 5.6 H21.4 L19.2 14.2 H8 L8.5 16.2 H19.4 V18.2 H7 L4 4.6 H1.6 Z M8.6 19 A1.6 1.6 0 1 1 8.59 19 Z M17.2 19 A1.6 1.6 0 1 1 17.19 19 Z", Color.FromArgb("#2E9E5B"), s.sted.Name, Join(Distance(s.afstand), Hours(s.sted)),
+            .Select(s => PlaceItem("F1 M1.6 2.6 H5.4 L6.2 5.6 H21.4 L19.2 14.2 H8 L8.5 16.2 H19.4 V18.2 H7 L4 4.6 H1.6 Z M8.6 19 A1.6 1.6 0 1 1 8.59 19 Z M17.2 19 A1.6 1.6 0 1 1 17.19 19 Z", Color.FromArgb("#2E9E5B"), s.sted.Name, Join(Distance(s.afstand), Hours(s.sted)),
                 s.sted.Phone, null)).ToList(), Strings.Format("RouteInfo_IntetFundet", radius));
 
         sevaerdigheder.Fill(steder.Where(s => s.sted.Kind == "sight").OrderBy(s => s.afstand).Take(5)
-            .Select(s => (View)PlaceItem("F1 M12 2 L14.9 8.6 L22 9.3 L16.6 14 L18.2 21 L12 17.3 L5.8 21 L7.4 14 L2 9.3 L9.1 8.6 Z", Color.FromArgb("#1E6FD9"), s.sted.Name, Join(Distance(s.afstand), SightKind(s.sted.Category)), null, null)).ToList(), Strings.Format("RouteInfo_IntetFundet", radius));
+            .Select(s => PlaceItem("F1 M12 2 L14.9 8.6 L22 9.3 L16.6 14 L18.2 21 L12 17.3 L5.8 21 L7.4 14 L2 9.3 L9.1 8.6 Z", Color.FromArgb("#1E6FD9"), s.sted.Name, Join(Distance(s.afstand), SightKind(s.sted.Category)), null, null)).ToList(), Strings.Format("RouteInfo_IntetFundet", radius));
         RestoreScrollAsync();
     }
 

@@ -291,7 +291,7 @@ public sealed class VictronSolarPage : ContentPage
                 Good),
             // The store always holds the last reading; past these windows it is no longer
             // worth trusting, so it is shown as old rather than mixed in with a live read.
-            "ok" => ((string)Strings.Get("Solar_NotSeen"), Muted),
+            "ok" => (Strings.Get("Solar_NotSeen"), Muted),
             "wrongKey" => (Strings.Get("Solar_WrongKey"), Bad),
             "notSolar" => (Strings.Get("Solar_NotSolar"), Warn),
             _ => (Strings.Get("Solar_NotSeen"), Muted),
@@ -416,7 +416,7 @@ public sealed class VictronSolarPage : ContentPage
     {
         var (key, color) = rssi switch
         {
-            >= -75 => ("Solar_SignalGood", (Color)Good),
+            >= -75 => ("Solar_SignalGood", Good),
             >= -88 => ("Solar_SignalOk", Warn),
             _ => ("Solar_SignalWeak", Bad),
         };
