@@ -13,7 +13,6 @@ public partial class AisVesselsPage : ContentPage
     private readonly IServiceProvider _services;
     private readonly LiveDataStore _store;
     private CancellationTokenSource? _soegning;
-    private string _sidsteSoegning = "";
     private int _opdatering;
 
     public AisVesselsPage(IApiClient api, IServiceProvider services, LiveDataStore store)
@@ -51,7 +50,6 @@ public partial class AisVesselsPage : ContentPage
     private async Task RefreshAsync()
     {
         var soeg = SearchEntry.Text?.Trim() ?? "";
-        _sidsteSoegning = soeg;
         _opdatering++;
 
         ClearLabel.IsVisible = soeg.Length > 0;
@@ -75,7 +73,7 @@ public partial class AisVesselsPage : ContentPage
         catch { data = null; }
 
         // Brugeren er gået videre til en søgning, eller en nyere opdatering er startet.
-        if (_sidsteSoegning.Length != 0 || nummer != _opdatering) return;
+        if (nummer != _opdatering) return;
 
         if (data is null)
         {
@@ -110,7 +108,7 @@ public partial class AisVesselsPage : ContentPage
         catch { resultat = null; }
 
         // Brugeren er gået videre til en ny søgning, eller en nyere opdatering er startet.
-        if (_sidsteSoegning != soeg || nummer != _opdatering) return;
+        if (nummer != _opdatering) return;
 
         if (resultat is null)
         {
