@@ -111,6 +111,17 @@ public sealed class AppFixture : IDisposable
 
     public T Get<T>() where T : notnull => (T)Services.GetService(typeof(T))!;
 
+    /// <summary>Runs the action with the box offline (the app's box address on a port where nothing listens), then
+    /// points the app back at the box.</summary>
+    public void WhileBoxOffline(Action action)
+    {
+        var api = Get<Seltabex.Display.Services.IApiClient>();
+        var box = api.BaseUrl;
+        UiLoop.Invoke(() => api.BaseUrl = "http://127.0.0.1:9/");
+        try { action(); }
+        finally { UiLoop.Invoke(() => api.BaseUrl = box); }
+    }
+
     /// <summary>One poll of the box now, as the poller does every 2 s, and the UI updated.</summary>
     public void PollNow()
     {

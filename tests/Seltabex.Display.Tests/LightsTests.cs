@@ -247,17 +247,13 @@ public sealed class LightsTests : IDisposable
         Assert.False((bool?)JsonNode.Parse(_fx.Box.Stored("api/automations"))!["Flows"]![0]!["Enabled"]);
 
         // With the box offline the save fails once: one alert, and the switch goes back without saving again.
-        var api = _fx.Get<IApiClient>();
-        var box = api.BaseUrl;
-        UiLoop.Invoke(() => api.BaseUrl = "http://127.0.0.1:9/");   // nothing listens there
-        try
+        _fx.WhileBoxOffline(() =>
         {
             Assert.Contains("[dialog] \"Kunne ikke gemme\"", _fx.Do("toggle off"));
             var screen = _fx.Do("answer OK");
             Assert.DoesNotContain("[dialog]", screen);
             Assert.Contains("Switch off", screen);
-        }
-        finally { UiLoop.Invoke(() => api.BaseUrl = box); }
+        });
     }
 
     [Fact]

@@ -210,16 +210,12 @@ public sealed class MapTests : IDisposable
         Assert.True(Eventually(() => Box.Received("POST", "api/alarms/mob")));
 
         // A declaration the box does not take is told on the map.
-        var api = Get<IApiClient>();
-        var box = api.BaseUrl;
-        UiLoop.Invoke(() => api.BaseUrl = "http://127.0.0.1:9/");   // nothing listens there
-        try
+        _fx.WhileBoxOffline(() =>
         {
             Do("hold ManOverboardButton");
             var scripts = UiLoop.Invoke(() => map.FindByName<WebView>("Browser")).EvaluatedScripts;
             Assert.True(Eventually(() => UiLoop.Invoke(() => scripts.Any(s => s.Contains("showActionStatus(\"Ingen forbindelse")))));
-        }
-        finally { UiLoop.Invoke(() => api.BaseUrl = box); }
+        });
     }
 
     [Fact]
